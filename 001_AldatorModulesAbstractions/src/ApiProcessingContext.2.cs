@@ -1,0 +1,14 @@
+using Aldator.Client;
+using System.Threading.Tasks;
+
+namespace Aldator.Modules.Abstractions
+{
+    public abstract class ApiProcessingContext<TSydavanObject>
+    {
+        public abstract string ModuleName { get; }
+        public abstract string ObjectId { get; }
+        public abstract Task SendUIAlertAsync(UIAlertSeverity severity, string message);
+        public abstract GridConnection GridConnection { get; }
+        public abstract Cache<string, TSydavanObject> Cache { get; }
+    }
+}

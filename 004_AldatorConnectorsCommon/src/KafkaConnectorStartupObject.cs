@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Aldator.Connectors.Common
+{
+    public class KafkaConnectorStartupObject
+    {
+        [JsonPropertyName("connectorName")] public string ConnectorName { get; }
+
+        [JsonPropertyName("connectionType")] public int ConnectionType { get; }
+
+        [JsonPropertyName("kafkaProperties")] public Dictionary<string, dynamic> KafkaProperties { get; }
+
+        [JsonPropertyName("moduleNameToConsumeTopicMap")]
+        public Dictionary<string, string> ModuleNameToConsumeTopicMap { get; }
+
+        [JsonPropertyName("moduleNameToSourceTopicMap")]
+        public Dictionary<string, string> ModuleNameToSourceTopicMap { get; }
+
+        [JsonPropertyName("messageFilterDependencyKeys")]
+        public List<string> MessageFilterDependencyKeys { get; }
+
+        public KafkaConnectorStartupObject(string name, int ordinalConnectionType,
+            Dictionary<string, dynamic> properties, Dictionary<string, string> moduleToConsumeTopicMap,
+            Dictionary<string, string> moduleToSourceTopicMap,
+            List<string> messageFilterDependencyKeys)
+        {
+            this.ConnectorName = name;
+            this.ConnectionType = ordinalConnectionType;
+            this.KafkaProperties = properties;
+            this.ModuleNameToConsumeTopicMap = moduleToConsumeTopicMap;
+            this.ModuleNameToSourceTopicMap = moduleToSourceTopicMap;
+            this.MessageFilterDependencyKeys = messageFilterDependencyKeys;
+        }
+
+        public static byte[] ToBytes(KafkaConnectorStartupObject kafkaConnectorStartupObject)
+        {
+            return JsonSerializer.SerializeToUtf8Bytes(kafkaConnectorStartupObject);
+        }
+
+        public static KafkaConnectorStartupObject FromBytes(byte[] serializedStartupObject)
+        {
+            return JsonSerializer.Deserialize<KafkaConnectorStartupObject>(serializedStartupObject);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Aldator.Modules.Common.AlertProviderDefinitions;
+
+public class PagerDutyAlertProviderDefinition
+{
+    public string? IntegrationKey { get; set; }
+}

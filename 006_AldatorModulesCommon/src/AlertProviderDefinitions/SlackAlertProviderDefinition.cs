@@ -1,0 +1,6 @@
+namespace Aldator.Modules.Common.AlertProviderDefinitions;
+
+public class SlackAlertProviderDefinition
+{
+    public string? Url { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Aldator.Modules.Common;
+
+internal enum InvocationGridStatsType
+{
+    Module,
+    Connector,
+    DigitalTwin
+}

@@ -1,0 +1,13 @@
+namespace Aldator.Modules.Common
+{
+    public class ProviderParameter
+    {
+        public string Name { get; set; }
+
+        public string Type { get; set; }
+
+        public bool Required { get; set; }
+
+        public string Description { get; set; }
+    }
+}

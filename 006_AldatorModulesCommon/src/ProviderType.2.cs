@@ -1,0 +1,7 @@
+namespace Aldator.Modules.Common;
+
+public enum ProviderType
+{
+    Alert,
+    Persistence
+}

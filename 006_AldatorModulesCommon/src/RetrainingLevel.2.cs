@@ -1,0 +1,9 @@
+namespace Aldator.Modules.Common;
+
+[Serializable()]
+public enum RetrainingLevel
+{
+    NoRetraining,
+    DataGatheringOnly,
+    AutomatedRetraining
+}

@@ -1,0 +1,8 @@
+namespace Aldator.Client
+{
+    internal enum GatewayMode
+    {
+        Public = 0,
+        Private = 1
+    }
+}

@@ -1,0 +1,46 @@
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Aldator.Client.Net.Messaging
+{
+    internal static class GetClientCacheSizeRequest
+    {
+		public static async Task WriteToStreamAsync(Stream stream, bool isLocalConnection, CancellationToken cancellationToken)
+		{
+            var hdr = new MessageHeader();
+			InitMessageHeader(ref hdr, isLocalConnection);
+			var headerBuffer = new byte[MessageHeader.Size];
+			MessageHeader.Serialize(hdr, headerBuffer);
+
+            await stream.WriteAsync(headerBuffer, 0, MessageHeader.Size, cancellationToken).ConfigureAwait(false);
+            await stream.FlushAsync().ConfigureAwait(false);
+		}
+
+		public static void WriteToStream(Stream stream, bool isLocalConnection)
+		{
+            var hdr = new MessageHeader();
+			InitMessageHeader(ref hdr, isLocalConnection);
+			var headerBuffer = new byte[MessageHeader.Size];
+			MessageHeader.Serialize(hdr, headerBuffer);
+
+			stream.Write(headerBuffer, 0, MessageHeader.Size);
+			stream.Flush();
+        }
+
+        public static void InitMessageHeader(ref MessageHeader hdr, bool isLocalConnection)
+        {
+            if (isLocalConnection)
+            {
+				hdr.MessageFlags = MessageHeaderFlags.LocalClient;
+            }
+
+			hdr.Code = MessageHeaderCode.MessageHeader;
+			hdr.Version = 200;
+			hdr.ProcessId = ClientInfo.ProcessId;
+			hdr.InitCount = 1;
+			hdr.ClientVersion = 328;
+			hdr.MessageType = MessageType.GetMaxClientCacheSizeRequest;
+		}
+    }
+}

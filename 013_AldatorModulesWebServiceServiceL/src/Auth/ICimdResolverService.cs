@@ -1,0 +1,6 @@
+namespace Aldator.Modules.WebService.ServiceLayer.Auth;
+
+public interface ICimdResolverService
+{
+    Task<IdentityClient> ResolveCimdClientAsync(Uri clientIdUri, string requestedRedirectUri);
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Aldator.Modules.WebService.ServiceLayer.Deployment
+{
+    public class DeploymentConnectionStringUpdate
+    {
+        public List<string> IpAddresses { get; set; }
+        public int Port { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Aldator.Modules.WebService.ServiceLayer.MapIcons;
+
+public enum IconFileType
+{
+    png,
+    gif,
+    svg
+}

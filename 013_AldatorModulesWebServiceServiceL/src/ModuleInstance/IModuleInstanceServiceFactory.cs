@@ -1,0 +1,6 @@
+namespace Aldator.Modules.WebService.ServiceLayer.ModuleInstance;
+
+public interface IModuleInstanceServiceFactory
+{
+    IModuleInstanceService GetService(string modelName);
+}

@@ -1,0 +1,9 @@
+namespace Aldator.Modules.WebService.ServiceLayer.Organization
+{
+    public class OrganizationKeys
+    {
+        public string EsriKey { get; set; }
+
+        public string OpenAIKey { get; set; }
+    }
+}

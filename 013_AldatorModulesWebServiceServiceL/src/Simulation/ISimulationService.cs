@@ -1,0 +1,12 @@
+using Aldator.Modules.WebService.DataLayer.EfClasses;
+using System.Threading.Tasks;
+
+namespace Aldator.Modules.WebService.ServiceLayer.Simulation
+{
+    public interface ISimulationService : IDeploymentCrudService<SimulationStateControl>
+    {
+        Task<SimulationParameters> GetSimulationParameters(string userId, ExternalDeploymentKey deploymentKey);
+        Task<string> ProcessSimulationCommand(string userId, ExternalDeploymentKey deploymentKey, SimulationCommand command, SimulationShortParameters simulationParams);
+        Task<SimulationStatus> GetSimulationStatus(string userId, ExternalDeploymentKey deploymentKey, Deployment deployment);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Aldator.Modules.WebService.Api
+{
+    public class ConnectionParameterDetails
+    {
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public bool Required { get; set; }
+        public string Description { get; set; }
+    }
+}

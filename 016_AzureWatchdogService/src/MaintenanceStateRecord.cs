@@ -1,0 +1,14 @@
+namespace AzureWatchdogService
+{
+    /// <summary>
+    /// MaintenanceStateRecord - Status of maintenance process on host
+    /// </summary>
+    class MaintenanceStateRecord
+    {
+        public bool RestartOnMaintenanceCompletion { get; set; }
+
+        public string HostId { get; set; }
+
+        public ScheduledEvent ScheduledEvent { get; set; }
+    }
+}
