@@ -710,12 +710,10 @@ namespace PostgreSQLMigrations.Migrations
                         .IsUnique();
 
                     b.HasIndex("ModuleId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModuleId] IS NOT NULL");
+                        .IsUnique();
 
                     b.HasIndex("ModulePackageId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModulePackageId] IS NOT NULL");
+                        .IsUnique();
 
                     b.ToTable("ResourceFile");
                 });

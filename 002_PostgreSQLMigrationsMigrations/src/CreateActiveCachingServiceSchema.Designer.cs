@@ -12,8 +12,6 @@ using Aldator.Modules.WebService.DataLayer.EfCode;
 namespace PostgreSQLMigrations.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(DataContext))]
-    [Migration("20260827182052_CreateActiveCachingServiceSchema")]
     public partial class CreateActiveCachingServiceSchema : Migration
     {
         /// <inheritdoc />
@@ -652,12 +650,10 @@ namespace PostgreSQLMigrations.Migrations
                         .IsUnique();
 
                     b.HasIndex("ModuleId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModuleId] IS NOT NULL");
+                        .IsUnique();
 
                     b.HasIndex("ModulePackageId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModulePackageId] IS NOT NULL");
+                        .IsUnique();
 
                     b.ToTable("ResourceFile", (string)null);
                 });

@@ -877,16 +877,14 @@ namespace PostgreSQLMigrations.Migrations
                     b.HasIndex("ModulePackageId")
                         .IsUnique();
 
-                    // The filter limits uniqueness to rows that have an owner. Module 7 can hold
+                    // NULL owners never collide, so uniqueness binds only owned rows. Module 7 can hold
                     // one file of type 1 and one of type 2, but a second type-1 file for module 7
                     // is rejected. The package index below applies the same rule per package.
                     b.HasIndex("ModuleId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModuleId] IS NOT NULL");
+                        .IsUnique();
 
                     b.HasIndex("ModulePackageId", "ResourceFileType")
-                        .IsUnique()
-                        .HasFilter("[ModulePackageId] IS NOT NULL");
+                        .IsUnique();
 
                     b.ToTable("ResourceFile", (string)null);
                 });

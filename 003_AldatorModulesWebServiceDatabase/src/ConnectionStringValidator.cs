@@ -17,7 +17,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         private static readonly Dictionary<DatabaseProvider, HashSet<string>> RequiredKeywords = new()
         {
             { 
-                DatabaseProvider.SQLServer, 
+                DatabaseProvider.SqlServer, 
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase) 
                 { 
                     "Server", 
@@ -39,7 +39,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             },
 
             { 
-                DatabaseProvider.SQLite, 
+                DatabaseProvider.Sqlite, 
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase) 
                 { 
                     "Data Source" 
@@ -51,7 +51,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         private static readonly Dictionary<DatabaseProvider, HashSet<string>> OptionalKeywords = new()
         {
             { 
-                DatabaseProvider.SQLServer, 
+                DatabaseProvider.SqlServer, 
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase) 
                 { 
                     "Initial Catalog", 
@@ -77,7 +77,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             },
 
             { 
-                DatabaseProvider.SQLite, 
+                DatabaseProvider.Sqlite, 
                 new HashSet<string>(StringComparer.OrdinalIgnoreCase) 
                 { 
                     "Mode", 
@@ -194,13 +194,13 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         {
             switch (provider)
             {
-                case DatabaseProvider.SQLServer:
+                case DatabaseProvider.SqlServer:
                     return ValidateMSSQLConnectionString(parameters);
 
                 case DatabaseProvider.PostgreSQL:
                     return ValidatePostgreSQLConnectionString(parameters);
 
-                case DatabaseProvider.SQLite:
+                case DatabaseProvider.Sqlite:
                     return ValidateSQLiteConnectionString(parameters);
 
                 default:

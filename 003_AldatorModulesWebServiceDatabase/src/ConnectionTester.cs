@@ -36,7 +36,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             {
                 switch (configuration.Provider)
                 {
-                    case DatabaseProvider.SQLServer:
+                    case DatabaseProvider.SqlServer:
                         (bool ok, string issue) = await TestMSSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString);
                         if (!ok)
                         {
@@ -50,7 +50,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                             return (false, issue);
                         }
                         return await TestPostgreSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString);
-                    case DatabaseProvider.SQLite:
+                    case DatabaseProvider.Sqlite:
                         (ok, issue) = await TestSQLiteConnectivityAsync(configuration.ISDatabase.ConnectionString);
                         if (!ok)
                         {

@@ -156,7 +156,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             {
                 switch (configuration.Provider)
                 {
-                    case DatabaseProvider.MicrosoftSqlServer:
+                    case DatabaseProvider.SqlServer:
                         // AC is checked before IS; if the AC check throws, the IS check never runs
                         // and the catch reports both as missing.
                         result.ac = await TestMSSQLDatabaseExistsAsync(GetACConnectionString(configuration));
@@ -168,7 +168,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                         result.@is = await TestPostgreSQLDatabaseExistsAsync(GetISConnectionString(configuration));
                         break;
 
-                    case DatabaseProvider.SQLite:
+                    case DatabaseProvider.Sqlite:
                          result.ac = await TestSQLiteDatabaseExistsAsync(GetACConnectionString(configuration));
                         result.@is = await TestSQLiteDatabaseExistsAsync(GetISConnectionString(configuration));
                         break;
@@ -286,7 +286,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             {
                 switch (provider)
                 {
-                    case DatabaseProvider.MicrosoftSqlServer:
+                    case DatabaseProvider.SqlServer:
                         var sqlBuilder = new SqlConnectionStringBuilder(connectionString);
                         return sqlBuilder.InitialCatalog;
 
@@ -294,7 +294,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                         var pgBuilder = new NpgsqlConnectionStringBuilder(connectionString);
                         return pgBuilder.Database;
 
-                    case DatabaseProvider.SQLite:
+                    case DatabaseProvider.Sqlite:
                         return ExtractDataSource(connectionString);
 
                     default:

@@ -30,9 +30,9 @@ public sealed class DatabaseConnectionStringResolver : IDatabaseConnectionString
         // An unlisted provider value throws rather than returning a default string.
         return provider switch
         {
-            DatabaseProvider.MicrosoftSqlServer =>ResolveSqlServerConnectionString(settings),
+            DatabaseProvider.SqlServer =>ResolveSqlServerConnectionString(settings),
             DatabaseProvider.PostgreSQL => ResolvePostgreSqlConnectionString(settings),
-            DatabaseProvider.SQLite => settings.ConnectionString,
+            DatabaseProvider.Sqlite => settings.ConnectionString,
             _ => throw new NotSupportedException($"Database provider '{provider}' is not supported.")
         };
     }

@@ -27,6 +27,7 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         AldaTorIdentityService,
         AzureB2C,
         IdentityServer,
+        AzureActiveDirectory,
     }
     public enum ProductName
     {
@@ -39,6 +40,7 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         Unspecified,
         Azure,
         OnPrem,
+        Development,
     }
     [DataContract]
     public enum OrgType
@@ -67,6 +69,12 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         [EnumMember(Value = "Platinum")]
         [System.ComponentModel.Description("Platinum")]
         Platinum = 3,
+        [EnumMember(Value = "Free")]
+        [System.ComponentModel.Description("Free")]
+        Free = 4,
+        [EnumMember(Value = "NotApplicable")]
+        [System.ComponentModel.Description("Not Applicable")]
+        NotApplicable = 5,
     };
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -154,6 +162,8 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         Error = 4,
         [EnumMember(Value = "Unknown")]
         Unknown = 5,
+        [EnumMember(Value = "Initializing")]
+        Initializing = 6,
     }
 
     [DataContract]

@@ -28,6 +28,7 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         /// <summary>
         /// Defaults to an empty string, not null, for new instances.
         /// </summary>
+        [Required]
         [DataMember(Name = "moduleConfig")]
         public string ModuleConfigurationAsJson { get; set; } = string.Empty;
         public ICollection<ResourceFile> ResourceFiles { get; set; } = new List<ResourceFile>();

@@ -146,6 +146,16 @@ namespace Aldator.Modules.WebService.DataLayer.EfCode
                 .HasIndex(rf => new { rf.ModuleId, rf.ResourceFileType })
                 .IsUnique();
 
+            //Configure unique index for resource files by ModulePackageId and ResourceFileType
+            modelBuilder.Entity<ResourceFile>()
+                .HasIndex(rf => new { rf.ModulePackageId, rf.ResourceFileType })
+                .IsUnique();
+
+            //Configure unique index for digital twins by DigitalTwinName and DeploymentId
+            modelBuilder.Entity<DigitalTwinMetadata>()
+                .HasIndex(dt => new { dt.DigitalTwinName, dt.DeploymentId })
+                .IsUnique();
+
             //Configure unique index for deployment resources by DeploymentId and DeploymentResourceId
             modelBuilder.Entity<DeploymentResource>()
                 .HasIndex(dr => new { dr.DeploymentId, dr.DeploymentResourceId })

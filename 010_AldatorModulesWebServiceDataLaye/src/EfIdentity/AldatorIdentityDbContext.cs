@@ -37,6 +37,26 @@ public class AldatorIdentityDbContext : IdentityDbContext<AldatorUser>
         Configuration = configuration;
     }
 
+    /// <summary>
+    /// The seeded admin keeps the placeholder hash until Migrate or EnsureCreated runs with a
+    /// password configured under Security:Authentication:AdminPassword; that password is then
+    /// hashed into the admin row once, so a password changed later is not reset.
+    /// </summary>
+    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+    {
+        optionsBuilder.UseSeeding((context, _) =>
+        {
+            var adminPassword = Configuration["Security:Authentication:AdminPassword"];
+            var admin = context.Set<AldatorUser>().Find(adminUserId);
+
+            if (!string.IsNullOrEmpty(adminPassword) && admin?.PasswordHash == "<ADMIN_PASSWORD_HASH>")
+            {
+                admin.PasswordHash = new PasswordHasher<AldatorUser>().HashPassword(admin, adminPassword);
+                context.SaveChanges();
+            }
+        });
+    }
+
     protected override void OnModelCreating(ModelBuilder builder)
     {
         // Must run first: IdentityDbContext maps the user, role and link tables here, and the seed
@@ -72,7 +92,8 @@ public class AldatorIdentityDbContext : IdentityDbContext<AldatorUser>
             {
                 Id = adminRoleId,
                 Name = adminRoleName,
-                NormalizedName = adminRoleName.ToUpperInvariant()
+                NormalizedName = adminRoleName.ToUpperInvariant(),
+                ConcurrencyStamp = "4e17256c-7537-4bc9-a6e1-016eeac4e34e"
             }
         );
 
@@ -83,7 +104,8 @@ public class AldatorIdentityDbContext : IdentityDbContext<AldatorUser>
             {
                 Id = userRoleId,
                 Name = userRoleName,
-                NormalizedName = userRoleName.ToUpperInvariant()
+                NormalizedName = userRoleName.ToUpperInvariant(),
+                ConcurrencyStamp = "e1b8da85-b608-440b-9291-32f503bf4f99"
             }
         );
         
