@@ -9,7 +9,6 @@
  * and grid events are turned back into typed keys and routed to registered callbacks.
  */
 using Microsoft.Extensions.Logging;
-using Aldator.Client.Expressions;
 using Aldator.Client.GridDeployment;
 using Aldator.Client.InProc;
 using Aldator.Client.KeyEncoding;
@@ -184,7 +183,7 @@ namespace Aldator.Client
             if (useServiceEventForReadThrough && this._keyEncoder.IsStringEncoder)
             {
                 throw new NotSupportedException("Arbitrary length string keys cannot be used with the " +
-                                                    $"{nameof(CacheConfiguration.RaiseServiceEventForReadThrough)} option. " +
+                                                    $"{nameof(CacheBuilder<TKey, TValue>.RaiseServiceEventForReadThrough)} option. " +
                                                     $"If possible, use AldaTor.Client.KeyEncoding.{nameof(ShortStringKeyEncoder)} to encode keys."); 
             }
 
@@ -510,7 +509,7 @@ namespace Aldator.Client
                 // Cache hit within coherency interval. Return without having to contact AldaTor service.
                 Log.AccessObjectStop(ErrorCode.Success);
                 _logger.LogDebug(1001, "Within coherency interval, using locally cached instance.");
-                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.Hit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
+                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
             // If set, see if we are caching by version. If so, and we get a hit here and
             // the version is set and matches the caller's version, return without hitting
@@ -523,7 +522,7 @@ namespace Aldator.Client
                 // This is skipped for locking reads, empty caller versions and local misses.
                 Log.AccessObjectStop(ErrorCode.Success);
                 _logger.LogDebug(1049, "'Fast read' cache hit, using locally cached instance.");
-                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.Hit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
+                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
 
             // inProc.Version is Empty when neither local cache held the key. The lock token is the
@@ -567,7 +566,7 @@ namespace Aldator.Client
             // usages skip it, so what they return never comes from the client cache's stored
             // instance; they fall through to the network cache, whose bytes are deserialized on
             // demand.
-            if (options.ClientCacheUsage == ClientCacheUsage.Default || options.ClientCacheUsage == ClientCacheUsage.OverrideCoherencyInterval)
+            if (options.ClientCacheUsage == ClientCacheUsage.ReturnCachedReference || options.ClientCacheUsage == ClientCacheUsage.OverrideCoherencyInterval)
             {
                 var clientEntry = _clientCache.Get(ref objectKey);
                 if (clientEntry != null)
@@ -664,7 +663,7 @@ namespace Aldator.Client
                         Log.InProcCacheRequest(InProcCacheOutcome.Hit);
                         _logger.LogTrace(1213, "Client cache version was up-to-date.");
                         _clientCache.Touch(ref objectKey);
-                        response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UpToDate, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
+                        response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.CheckedHit, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
                     }
                     else if (inProc.HitType == InProcHitType.NetworkCache && inProc.Version == readResponse.Version)
                     {
@@ -672,7 +671,7 @@ namespace Aldator.Client
                         _logger.LogTrace(1214, "Network cache version was up-to-date.");
                         _netCache.Touch(ref objectKey);
                         (TValue cachedValue, _) = Deserialize(inProc.Bytes);
-                        response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, cachedValue, InProcCacheResult.UpToDate, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
+                        response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, cachedValue, InProcCacheResult.CheckedHit, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
                     }
                     else
                     {
@@ -711,22 +710,21 @@ namespace Aldator.Client
                 case ErrorCode.ObjectLocked:
                     // With no lock token the caller was trying to take a new lock, so the result
                     // is AlreadyLockedError, which the exclusive queue retries. With a token the
-                    // caller was refreshing an existing lock and gets AlreadyLocked, which ends
-                    // that queue's loop.
+                    // caller was refreshing an existing lock, which is never queued.
                     if (lockToken.IsEmpty)
                     {
-                        response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, key, InProcCacheResult.NotInPlace, "read and lock");
+                        response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, key, InProcCacheResult.NotUsed, "read and lock");
                     }
                     else
                     {
-                        response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, key, InProcCacheResult.NotInPlace, "read and refresh lock");
+                        response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, key, InProcCacheResult.NotUsed, "read and refresh lock");
                     }
                     break;
                 case ErrorCode.ObjectReading:
                     // A read-through for this key is in progress elsewhere. ReadOrAdd responds by
                     // polling, and the exclusive queue retries on this result after the retry
                     // interval.
-                    response = new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotInPlace, "read or add");
+                    response = new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotUsed, "read or add");
                     break;
                 default:
                     // Any other code closes the trace span and throws, with the key's ToString in
@@ -1070,7 +1068,7 @@ namespace Aldator.Client
                                 // Object was added by another client, so retry the Read call.
                                 continue;
                             default:
-                                // Any other add result, for example AlreadyLocked, is treated as
+                                // Any other add result, for example AlreadyLockedError, is treated as
                                 // unexpected and throws.
                                 throw new InvalidOperationException($"Unexpected response {addResponse.Result} when adding object during ReadOrAdd operation");
                         }
@@ -1336,7 +1334,7 @@ namespace Aldator.Client
                         // ReadThroughPending is one of the two results the queue retries, so the
                         // whole read-then-add runs again after the retry interval and normally
                         // finds the object the other client added.
-                        return new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotInPlace, "read or add exclusive");
+                        return new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotUsed, "read or add exclusive");
                     }
                     return new CacheResponse<TKey, TValue>(ServerResult.Added, "read or add exclusive", key, factoryResult.ValueToAdd, addResponse.InProcCacheResult, addResponse.Version, addResponse.LockToken, ReadResultFlags.None);
                 }
@@ -1430,7 +1428,7 @@ namespace Aldator.Client
             using var _ = _logger.BeginScope(loggerScope);
 
             // Sending the caller's token with ReadAndLock makes CreateCacheResponse report an
-            // object locked by someone else as AlreadyLocked rather than AlreadyLockedError.
+            // object locked by someone else as AlreadyLockedError for a refresh.
             CacheResponse<TKey, TValue> response = await ReadInternalAsync(key, options, ReadFlags.ReadAndLock, lockToken, AccessOperation.ReadLocked, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation(1267, "ReadLockedAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
@@ -1544,17 +1542,17 @@ namespace Aldator.Client
                 case ErrorCode.ObjectLocked:
                     // Update and Add operations can fail if the object is already locked because
                     // doing so would bypass its exclusivity.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.ObjectNotFound:
                     // Update operations can fail if object does not exist.
                     _clientCache.Remove(ref objKey);
                     return new CacheResponse<TKey, TValue>(ServerResult.NotFound, operation, key, InProcCacheResult.Removed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.ObjectAlreadyExists:
                     // Add operations fail if the object already exists.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyExistsError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyExistsError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.VersionMismatch:
                     // Add operation failed due to a concurrency violation.
-                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 default:
                     // Other codes throw, and the operation label passed in by the caller names the
                     // call in the exception message.
@@ -1689,7 +1687,7 @@ namespace Aldator.Client
                                                                             updatePolicy);
             // The caller's lock token is sent with UpdateLockedObj and UnlockOnUpdate, so a
             // successful update also releases the lock. An ObjectLocked reply comes back as
-            // AlreadyLocked.
+            // AlreadyLockedError.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, putFlags, "update and release lock", policy, tags, 
                 lockToken, VersionToken.Empty, AccessOperation.UpdateAndRelease, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation(1273, "UpdateAndReleaseExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
@@ -1806,10 +1804,10 @@ namespace Aldator.Client
                 case ErrorCode.ObjectLocked:
                     // Remove operations can fail if the object is already locked because
                     // doing so would bypass its exclusivity.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.VersionMismatch:
                     // Remove operation failed due to a concurrency violation.
-                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 default:
                     throw AldatorException.GetException(operation, (int)response.ErrorCode, key.ToString());
             }
@@ -1903,13 +1901,13 @@ namespace Aldator.Client
             {
                 case ErrorCode.Success:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.Locked, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, response.LockToken);
+                    return new CacheResponse<TKey, TValue>(ServerResult.Locked, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, response.LockToken);
                 case ErrorCode.ObjectNotFound:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.NotFound, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.NotFound, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.ObjectLocked:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 default:
                     throw AldatorException.GetException(operation, (int)response.ErrorCode, key.ToString());
             }
@@ -1958,9 +1956,9 @@ namespace Aldator.Client
             // If the object is already locked, we got a new lock token.
             if (response.Result == ServerResult.AlreadyLockedError)
             {
-                // For a token holder, a lock owned by someone else is reported as AlreadyLocked
+                // For a token holder, a lock owned by someone else is reported as AlreadyLockedError
                 // with an empty token, the same code that ReadLocked gives in that situation.
-                response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, "refresh lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "refresh lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
             }
             _logger.LogInformation(1281, "RefreshExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
@@ -2007,15 +2005,15 @@ namespace Aldator.Client
             {
                 case ErrorCode.Success:
                     // Don't touch cached copies.
-                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.Unlocked, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.Unlocked, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                     break;
                 case ErrorCode.ObjectNotFound:
                     // Don't touch cached copies.
-                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.NotFound, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.NotFound, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                     break;
                 case ErrorCode.ObjectLocked:
                     // Don't touch cached copies.
-                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                     break;
                 default:
                     throw AldatorException.GetException("release lock", (int)response.ErrorCode, key.ToString());
@@ -2053,7 +2051,7 @@ namespace Aldator.Client
                     // The metadata object is built from the reply's metadata and any additional
                     // parent keys, and keeps the Store reference passed in here.
                     var metadata = new ObjectMetadata(response.SydavanObjMetadata, response.AdditionalParentKeys, Store);
-                    cacheResponse = new CacheResponse<TKey, ObjectMetadata>(ServerResult.Retrieved, "read metadata", key, metadata, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty, response.ResultFlags);
+                    cacheResponse = new CacheResponse<TKey, ObjectMetadata>(ServerResult.Retrieved, "read metadata", key, metadata, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty, response.ResultFlags);
                     break;
                 case ErrorCode.ObjectNotFound:
                     _clientCache.Remove(ref objKey);
@@ -2208,7 +2206,7 @@ namespace Aldator.Client
         {
             // Runs only when enumeration starts, since this is an iterator. The keys come from the
             // connected server's local holdings for this Id rather than from a grid-wide query.
-            ObjectKeyCollection keys = Store.ReadLocalKeys(this.Id);
+            IEnumerable<ObjectKey> keys = Store.ReadLocalKeys(this.Id);
 
             foreach (var objKey in keys)
             {
@@ -2586,7 +2584,7 @@ namespace Aldator.Client
             ObjectKey objKey = _keyEncoder.ToObjectKey(keyEncodingResult, Id);
             // Returns a tuple whose reply and objData members are fed to the response builder
             // below.
-            var stateObj = Store.SingleObjectInvoke(objKey, paramObj, invokeTimeout ?? TimeSpan.Zero, igID, invokeOp, mergeOp);
+            (InvokeReply reply, byte[] objData) stateObj = Store.SingleObjectInvoke(objKey, paramObj, invokeTimeout ?? TimeSpan.Zero, igID, invokeOp, mergeOp);
             InvokeResponse response = InvokeResponse.FromInvokeReply(Store, stateObj.reply, stateObj.objData, ServerResult.InvokeCompleted);
 
             if (logging)
@@ -2973,7 +2971,7 @@ namespace Aldator.Client
                 // come from the callback, and a null policy falls back to the cache default.
                 CacheResponse<TKey, TValue> putResponse = AddOrUpdate(key, result.ValueToAdd, result.CreatePolicy, result.Tags);
                 // Both Added and Updated count as success. Anything else, for example
-                // AlreadyLocked, becomes an EventHandlerException that names the key and the
+                // AlreadyLockedError, becomes an EventHandlerException that names the key and the
                 // cache.
                 if (putResponse.Result != ServerResult.Added && putResponse.Result != ServerResult.Updated)
                 {
@@ -3250,7 +3248,7 @@ namespace Aldator.Client
                 Log.AccessObjectStop(ErrorCode.Success);
                 _logger.LogDebug(1001, "Within coherency interval, using locally cached instance.");
 
-                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.Hit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
+                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
             // If set, see if we are caching by version. If so, and we get a hit here and
             // the version is set and matches the caller's version, return without hitting
@@ -3261,7 +3259,7 @@ namespace Aldator.Client
                 Log.AccessObjectStop(ErrorCode.Success);
                 _logger.LogDebug(1049, "'Fast read' cache hit, using locally cached instance.");
 
-                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.Hit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
+                return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
 
             // Blocks the calling thread until the server replies. The cached version, which is
@@ -3587,10 +3585,10 @@ namespace Aldator.Client
                 case ErrorCode.ObjectLocked:
                     // Remove operations can fail if the object is already locked because
                     // doing so would bypass its exclusivity.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.VersionMismatch:
                     // Remove operation failed due to a concurrency violation.
-                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.VersionMismatchError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 default:
                     throw AldatorException.GetException(operation, (int)response.ErrorCode, key.ToString());
             }
@@ -4110,7 +4108,7 @@ namespace Aldator.Client
                     {
                         // Reported as pending so the queue repeats the read, which should then
                         // find the other client's object.
-                        return new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotInPlace, "read or add exclusive");
+                        return new CacheResponse<TKey, TValue>(ServerResult.ReadThroughPending, key, InProcCacheResult.NotUsed, "read or add exclusive");
                     }
                     return new CacheResponse<TKey, TValue>(ServerResult.Added, "read or add exclusive", key, factoryResult.ValueToAdd, addResponse.InProcCacheResult, addResponse.Version, addResponse.LockToken, ReadResultFlags.None);
                 }
@@ -4223,7 +4221,7 @@ namespace Aldator.Client
             }
             using (_logger.BeginScope(LoggerScope.Get(_logger, nameof(ReadLocked), Name, key)))
             {
-                // With the caller's token, a lock held by someone else maps to AlreadyLocked.
+                // With the caller's token, a lock held by someone else maps to AlreadyLockedError.
                 CacheResponse<TKey, TValue> response = ReadInternal(key, options, ReadFlags.ReadAndLock, lockToken, AccessOperation.ReadLocked, cancellationToken);
                 _logger.LogInformation(1033, "ReadLocked of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
@@ -4259,13 +4257,13 @@ namespace Aldator.Client
             {
                 case ErrorCode.Success:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.Locked, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, response.LockToken);
+                    return new CacheResponse<TKey, TValue>(ServerResult.Locked, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, response.LockToken);
                 case ErrorCode.ObjectNotFound:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.NotFound, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.NotFound, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 case ErrorCode.ObjectLocked:
                     // Don't touch cached copies.
-                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    return new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, operation, key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 default:
                     throw AldatorException.GetException(operation, (int)response.ErrorCode, key.ToString());
             }
@@ -4316,8 +4314,8 @@ namespace Aldator.Client
                 if (response.Result == ServerResult.AlreadyLockedError)
                 {
                     // A lock owned by another client is reported to the token holder as
-                    // AlreadyLocked with an empty token.
-                    response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, "refresh lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                    // AlreadyLockedError with an empty token.
+                    response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "refresh lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 }
                 _logger.LogInformation(1036, "RefreshExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
@@ -4363,15 +4361,15 @@ namespace Aldator.Client
                 {
                     case ErrorCode.Success:
                         // Don't touch cached copies.
-                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.Unlocked, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.Unlocked, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                         break;
                     case ErrorCode.ObjectNotFound:
                         // Don't touch cached copies.
-                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.NotFound, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.NotFound, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                         break;
                     case ErrorCode.ObjectLocked:
                         // Don't touch cached copies.
-                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLocked, "release lock", key, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty);
+                        cacheResponse = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "release lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                         break;
                     default:
                         throw AldatorException.GetException("release lock", (int)response.ErrorCode, key.ToString());
@@ -4408,7 +4406,7 @@ namespace Aldator.Client
                         // The metadata keeps the Store reference passed in here, as on the async
                         // path.
                         var metadata = new ObjectMetadata(response.SydavanObjMetadata, response.AdditionalParentKeys, Store);
-                        cacheResponse = new CacheResponse<TKey, ObjectMetadata>(ServerResult.Retrieved, "read metadata", key, metadata, InProcCacheResult.NotInPlace, VersionToken.Empty, LockToken.Empty, response.ResultFlags);
+                        cacheResponse = new CacheResponse<TKey, ObjectMetadata>(ServerResult.Retrieved, "read metadata", key, metadata, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty, response.ResultFlags);
                         break;
                     case ErrorCode.ObjectNotFound:
                         _clientCache.Remove(ref objKey);

@@ -375,6 +375,15 @@ namespace Aldator.Client
             return this;
         }
 
+        /// <summary>
+        /// Set the object timeout interval, keeping the current timeout type.
+        /// </summary>
+        /// <param name="timeout">new timeout timespan.</param>
+        public CacheBuilder<TKey, TValue> SetObjectTimeout(TimeSpan timeout)
+        {
+            return SetObjectTimeout(timeout, this.TimeoutType);
+        }
+
         private CacheBuilder<TKey, TValue> SetObjectTimeout(TimeSpan timeout, string timeoutTypeString)
         {
             // An empty or whitespace setting leaves the timeout type at Absolute.

@@ -1,4 +1,3 @@
-using Aldator.Client.Utility;
 using System;
 
 namespace Aldator.Client

@@ -1,6 +1,4 @@
 using Aldator.Client.Net;
-using Aldator.Client.Protocol;
-using Aldator.Client.Utility;
 using System;
 
 namespace Aldator.Client

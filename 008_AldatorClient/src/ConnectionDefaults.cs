@@ -19,5 +19,6 @@ static class ConnectionDefaults
     public static readonly int GatewayRecoveryDelay = 0;
     public static readonly int MaxBootstrapRetries = 0;
     public static readonly int BootstrapRetryDelay = 100;
+    public static readonly System.Net.IPAddress LocalIP = System.Net.IPAddress.None;
 }
 }

@@ -397,6 +397,7 @@ namespace Aldator.Client
         }
     }
 
+#pragma warning disable SYSLIB0011 // kept as written; no caller uses it
     internal static class BinaryFormatterSerialization<T>
     {
         public static (T, int) Deserialize(Stream stream)

@@ -78,8 +78,8 @@ namespace Aldator.Client
             }
 
             // Copy the remaining bytes into the buffer that users will process.
-            _bytes = new byte[_invokeParam.Length - sizeof(int) - infoLen];
-            Buffer.BlockCopy(_invokeParam, sizeof(int) + infoLen, _bytes, 0, _bytes.Length);
+            _bytes = new byte[_invokeParam.Length - sizeof(int) - Math.Max(infoLen, 0)];
+            Buffer.BlockCopy(_invokeParam, sizeof(int) + Math.Max(infoLen, 0), _bytes, 0, _bytes.Length);
             _invokeParam = null;
             _paramDecoded = true;
         }

@@ -10,18 +10,14 @@
  */
 using Aldator.Client.Config;
 using Aldator.Client.MethodInvocation;
-using Aldator.Client.Metadata;
-using Aldator.Client.Exceptions;
 using Aldator.Client.Net;
 using Aldator.Client.Net.Messaging;
-using Aldator.CloudBootstrap;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
-using static Aldator.Client.DebugUtility;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -519,10 +515,10 @@ namespace Aldator.Client
                             userSpecifiedHosts = true;
 
                             var installedParams = InstalledParams.GetGateways();
-                            var gws = installedParams.gateways;
-                            bool secure = installedParams.useSecureConn;
-                            bool localClient = installedParams.isLocalClient;
-                            bool ignorekeyappid = installedParams.ignoreKeyAppId;
+                            var gws = installedParams.GatewayConfigs;
+                            bool secure = installedParams.IsSecureClientAccess;
+                            bool localClient = installedParams.IsLocalAccess;
+                            bool ignorekeyappid = ConnectionDefaults.IgnoreKeyAppId;
 
                             // Gateways from the params are appended after any added by earlier
                             // hosts entries.
@@ -587,9 +583,8 @@ namespace Aldator.Client
                                     if (string.Equals(hostPair[0], "localhost", StringComparison.OrdinalIgnoreCase) ||
                                         string.Equals(hostPair[0], "127.0.0.1", StringComparison.Ordinal))
                                     {
-                                        var localServerInfo = InstalledParams.GetLocalServerParams(InstalledParams.GetParamsDir());
-                                        var localPort = localServerInfo.gatewayClientPort;
-                                        bool ignorekeyappid = localServerInfo.ignoreKeyAppId;
+                                        var localPort = InstalledParams.GetLocalServerPort(InstalledParams.GetParamsDir());
+                                        bool ignorekeyappid = ConnectionDefaults.IgnoreKeyAppId;
                                         // Local connection
              
                                         checkedConnString.BootstrapGateways.Add(
@@ -923,7 +918,7 @@ namespace Aldator.Client
 
             // Looks the gateway up in the multiplexer by address; its PartitionMap bit array is
             // returned as is.
-            var reply = GatewayMultiplexer.GetGateway(gatewayIp);
+            var reply = GatewayMultiplexer.GetGateway(gatewayIp, false);
 
             return reply.PartitionMap;
         }
@@ -1083,7 +1078,7 @@ namespace Aldator.Client
 
         /// <summary>EDITOR BROWSABLE NEVER: Query the client cache params managed by the local client instance.</summary>
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public Task<ClientCacheParams> CheckClientCacheSizeAsync()
+        public Task<uint> CheckClientCacheSizeAsync()
         {
             // Returns the Store's task without awaiting it, so its exceptions surface to whoever
             // awaits the result.

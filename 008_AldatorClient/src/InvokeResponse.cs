@@ -63,11 +63,11 @@ namespace Aldator.Client
                 {
                     // reference an error object
                     var readResponse = store.Read(invokeReply.ExceptionsKey,
-                        LockToken.Empty, VersionToken.Empty);
+                        LockToken.Empty, VersionToken.Empty, ReadFlags.None);
                     if (readResponse.ErrorCode == ErrorCode.Success)
                     {
                         errorBytes = readResponse.ObjectData;
-                        store.Remove(invokeReply.ExceptionsKey, VersionToken.Empty, LockToken.Empty);
+                        store.Remove(invokeReply.ExceptionsKey, VersionToken.Empty, LockToken.Empty, RemoveFlags.None);
                     }
                 }
 
@@ -97,12 +97,12 @@ namespace Aldator.Client
                 {
                     // reference an error object
                     var readResponse = await store.ReadAsync(invokeReply.ExceptionsKey,
-                        LockToken.Empty, VersionToken.Empty).ConfigureAwait(false);
+                        LockToken.Empty, VersionToken.Empty, ReadFlags.None).ConfigureAwait(false);
                     if (readResponse.ErrorCode == ErrorCode.Success)
                     {
                         errorBytes = readResponse.ObjectData;
                         await store.RemoveAsync(invokeReply.ExceptionsKey, 
-                            VersionToken.Empty, LockToken.Empty).ConfigureAwait(false);
+                            VersionToken.Empty, LockToken.Empty, RemoveFlags.None).ConfigureAwait(false);
                     }
                 }
 

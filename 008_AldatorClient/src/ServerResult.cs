@@ -83,6 +83,21 @@ namespace Aldator.Client
         /// <summary>
         /// Object retrieved from Grid is stale. The IsStale parameter when available.
         /// </summary>
-        RetrievedStale = 15
+        RetrievedStale = 15,
+
+        /// <summary>
+        /// The invoked handler's entry point threw; the result object holds the handler's response.
+        /// </summary>
+        InvokeEntryPointException = 16,
+
+        /// <summary>
+        /// An invocation could not be delivered to a handler; ErrorData may describe why.
+        /// </summary>
+        InvokeDeliveryFailed = 17,
+
+        /// <summary>
+        /// No loaded module handles the posted event's target.
+        /// </summary>
+        NoSuchLoadedModule = 18
     }
 }

@@ -319,7 +319,7 @@ namespace Aldator.Client
                         switch (invokeEventContext.InvokeParamType)
                         {
                             case InvokeParamType.Object:
-                                rawParamData = cache.Store.ReadInvokeParamObject(invokeEventContext);
+                                rawParamData = cache.Store.ReadInvokeParamObject(invokeEventContext, invokeEventContext.CancellationToken);
                                 break;
                             case InvokeParamType.Inline:
                                 rawParamData = invokeEventContext.InlineParamsData;
@@ -443,7 +443,7 @@ namespace Aldator.Client
                     switch (invokeEventContext.InvokeParamType)
                     {
                         case InvokeParamType.Object:
-                            rawParamData = cache.Store.ReadInvokeParamObject(invokeEventContext);
+                            rawParamData = conn.Store.ReadInvokeParamObject(invokeEventContext, invokeEventContext.CancellationToken);
                             break;
                         case InvokeParamType.Inline:
                             rawParamData = invokeEventContext.InlineParamsData;

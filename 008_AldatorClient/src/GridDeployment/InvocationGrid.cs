@@ -4,7 +4,6 @@
  * ID through the name extension, which rejects names of 256 or more UTF-8 bytes. Deserialize skips
  * the header and rebuilds the object from the JSON alone.
  */
-using Aldator.Client.Attributes;
 
 using System;
 using System.ComponentModel;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Aldator.Client.Net;
-using Aldator.Client.Utilities;
 
 namespace Aldator.Client.GridDeployment
 {

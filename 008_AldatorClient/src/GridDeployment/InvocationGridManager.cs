@@ -8,10 +8,8 @@
  * StopIG and RetrieveZipFile decode it back. Listing and signalling both go through one stored
  * list of keys, which GetIgObjectKeys reads.
  */
-using Aldator.Client.ConfigurationModel;
 using Aldator.Client.Net;
 using Aldator.Client.Net.Messaging;
-using Aldator.Client.Net.Storage;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -119,8 +117,8 @@ namespace Aldator.Client.GridDeployment
 
             // Check to see if invocation grid already exists
             var response = conn.Store.Read(igKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                metadataFlags: null,
-                etag: null);
+                keyList: null,
+                mmfKey: null);
 
             // Any read result other than Success, whether not found or an error code, skips StopIG
             // here and goes straight to a fresh Put.
@@ -425,8 +423,8 @@ namespace Aldator.Client.GridDeployment
 
             // Read the IG to see if it exists and how it was deployed.
             var readResponse = conn.Store.Read(igKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                metadataFlags: null,
-                etag: null);
+                keyList: null,
+                mmfKey: null);
             if (readResponse.ErrorCode == ErrorCode.Success)
             {
                 // The stored descriptor, not the caller, decides the cleanup: only a zip
@@ -543,8 +541,8 @@ namespace Aldator.Client.GridDeployment
                     continue;
 
                 var response = conn.Store.Read(igDescriptorKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                    metadataFlags: null,
-                    etag: null);
+                    keyList: null,
+                    mmfKey: null);
 
                 switch (response.ErrorCode)
                 {
@@ -575,8 +573,8 @@ namespace Aldator.Client.GridDeployment
             var readKey = new ObjectKey(805306368, value, ObjectKeyFlags.None, 0);
 
             var response = conn.Store.Read(readKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                metadataFlags: null,
-                etag: null);
+                keyList: null,
+                mmfKey: null);
 
             switch (response.ErrorCode)
             {
@@ -654,8 +652,8 @@ namespace Aldator.Client.GridDeployment
             ObjectKey zipFileKey = new ObjectKey(codeLocationKey, 0, 40);
 
             var readFileResponse = conn.Store.Read(zipFileKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                    metadataFlags: null,
-                    etag: null);
+                    keyList: null,
+                    mmfKey: null);
             // Every failure, not found included, becomes an exception; there is no empty result.
             if (readFileResponse.ErrorCode == ErrorCode.Success)
             {
@@ -699,8 +697,8 @@ namespace Aldator.Client.GridDeployment
 
             var igKey = new ObjectKey(igId, IgWorkerType.BootstrappedDelegates);
             var readResponse = conn.Store.Read(igKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
-                    metadataFlags: null,
-                    etag: null);
+                    keyList: null,
+                    mmfKey: null);
 
             switch (readResponse.ErrorCode)
             {

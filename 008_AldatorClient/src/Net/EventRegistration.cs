@@ -9,6 +9,7 @@ namespace Aldator.Client.Net
     using System.IO;
     using System.Threading;
     using System.Threading.Tasks;
+    using Trace = Aldator.Client.Trace;
 
     class RegistrationRecord
     {
@@ -196,7 +197,7 @@ namespace Aldator.Client.Net
                             var stream = await conn.GetStreamAsync().ConfigureAwait(false);
 
                             await RegisterEventHandlingRequest.WriteToStreamAsync(
-                                stream, _store.IsLocalClient, false, 0, 0).ConfigureAwait(false);
+                                stream, _store.IsLocalClient, false, 0, 0, CancellationToken.None).ConfigureAwait(false);
 
                             var response = await RegisterEventHandlingResponse
                                 .ReadResponseAsync(stream).ConfigureAwait(false);
@@ -320,7 +321,7 @@ namespace Aldator.Client.Net
 
             Trace.Log.GetConnectionFromPoolStart(gw.IP.ToString());
 
-            using (var conn = await gw.GetConnectionAsync().ConfigureAwait(false))
+            using (var conn = await gw.GetConnectionAsync(CancellationToken.None).ConfigureAwait(false))
             {
                 Trace.Log.GetConnectionFromPoolStop();
 
@@ -330,11 +331,11 @@ namespace Aldator.Client.Net
                 {
                     case EventRegistrationType.AppID:
                         await StartAppEventHandlingRequest.WriteToStreamAsync(stream, registrationRecord.Id, serverEpoch, eventCookie,
-                                _store.IsLocalClient).ConfigureAwait(false);
+                                _store.IsLocalClient, CancellationToken.None).ConfigureAwait(false);
                         break;
                     case EventRegistrationType.InvocationGrid:
                         await StartIgEventHandlingRequest.WriteToStreamAsync(stream, registrationRecord.Id, serverEpoch, eventCookie,
-                                _store.IsLocalClient).ConfigureAwait(false);
+                                _store.IsLocalClient, CancellationToken.None).ConfigureAwait(false);
                         break;
                     default:
                         throw new NotImplementedException(string.Format("Unknown event registration type {0}", registrationRecord.RegistrationType));
@@ -411,14 +412,14 @@ namespace Aldator.Client.Net
 
             Trace.Log.GetConnectionFromPoolStart(gw.IP.ToString());
 
-            using (var conn = await gw.GetConnectionAsync().ConfigureAwait(false))
+            using (var conn = await gw.GetConnectionAsync(CancellationToken.None).ConfigureAwait(false))
             {
                 Trace.Log.GetConnectionFromPoolStop();
 
                 var stream = await conn.GetStreamAsync().ConfigureAwait(false);
 
                 await StartIgEventHandlingRequest.WriteToStreamAsync(stream, registrationRecord.Id, serverEpoch, eventCookie,
-                        _store.IsLocalClient).ConfigureAwait(false);
+                        _store.IsLocalClient, CancellationToken.None).ConfigureAwait(false);
 
                 var result = await StartAppEventHandlingResponse.ReadResponseAsync(stream, serverEpoch).ConfigureAwait(false);
 
@@ -443,13 +444,13 @@ namespace Aldator.Client.Net
             {
                 Trace.Log.GetConnectionFromPoolStart(gw.IP.ToString());
 
-                using (var conn = await gw.GetConnectionAsync().ConfigureAwait(false))
+                using (var conn = await gw.GetConnectionAsync(CancellationToken.None).ConfigureAwait(false))
                 {
                     Trace.Log.GetConnectionFromPoolStop();
 
                     var stream = await conn.GetStreamAsync().ConfigureAwait(false);
 
-                    await StopAppEventHandlingRequest.WriteToStreamAsync(stream, appId, _store.IsLocalClient).ConfigureAwait(false);
+                    await StopAppEventHandlingRequest.WriteToStreamAsync(stream, appId, _store.IsLocalClient, CancellationToken.None).ConfigureAwait(false);
 
                     var result = await StopAppEventHandlingResponse.ReadResponseAsync(stream, serverEpoch).ConfigureAwait(false);
 
@@ -476,7 +477,7 @@ namespace Aldator.Client.Net
                     var stream = await conn.GetStreamAsync().ConfigureAwait(false);
 
                     await RegisterEventHandlingRequest.WriteToStreamAsync(
-                        stream, _store.IsLocalClient, true, serverEpoch, eventCookie).ConfigureAwait(false);
+                        stream, _store.IsLocalClient, true, serverEpoch, eventCookie, CancellationToken.None).ConfigureAwait(false);
 
                     var response = await RegisterEventHandlingResponse
                         .ReadResponseAsync(stream).ConfigureAwait(false);

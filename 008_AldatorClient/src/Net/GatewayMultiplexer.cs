@@ -946,7 +946,7 @@ namespace Aldator.Client.Net
             var gw = new Gateway(gwConfig,
                 _connectionConfig.MaxPoolSize,
                 _connectionConfig.UseSecure,
-                isLocalGateway: true, /* assume we're running this on the state server*/
+                allowUntrusted: true, /* assume we're running this on the state server*/
                 string.Empty,
                 _connectionConfig.KeepaliveIdleTime,
                 _connectionConfig.LocalIP,
@@ -972,7 +972,7 @@ namespace Aldator.Client.Net
             var gw = new Gateway(gwConfig, 
                 _connectionConfig.MaxPoolSize, 
                 _connectionConfig.UseSecure, 
-                isLocalGateway: true, /* assume we're running this on the state server*/
+                allowUntrusted: true, /* assume we're running this on the state server*/
                 string.Empty,
                 _connectionConfig.KeepaliveIdleTime,
                 _connectionConfig.LocalIP,

@@ -15,6 +15,13 @@ namespace Aldator.Client.Net
     [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
     unsafe struct InvokeContext
     {
+        // Index operation an InvokeReply echoes in its Reserved field.
+        internal enum InvokeOp : uint
+        {
+            BulkInvoke = 2,     // SOSSLIB_INDEX_OP_INVOKE
+            SimpleInvoke = 3    // SOSSLIB_INDEX_OP_INVOKE_ONE_KEY
+        }
+
         public static readonly int Size = Marshal.SizeOf(typeof(InvokeContext));
         public Messaging.MessageHeaderCode Code;      // All nodes
         public uint HostIndex;                        // Store → Host

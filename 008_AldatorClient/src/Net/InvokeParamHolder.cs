@@ -1,4 +1,3 @@
-using Aldator.Streaming;
 using System;
 using System.IO;
 using System.Threading;

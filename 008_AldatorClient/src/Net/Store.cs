@@ -156,7 +156,7 @@ namespace Aldator.Client.Net
                     }
                     else
                     {
-                        gw = _gateways.GetGateway(preferredHost, withFallback: true);
+                        gw = _gateways.GetGateway(preferredHost, forceReconnect: false) ?? _gateways.GetRandomGateway();
                     }
                 }
                 else
@@ -264,7 +264,7 @@ namespace Aldator.Client.Net
                     }
                     else
                     {
-                        gw = _gateways.GetGateway(preferredHost, withFallback: true);
+                        gw = _gateways.GetGateway(preferredHost, forceReconnect: false) ?? _gateways.GetRandomGateway();
                     }
                 }
                 else
@@ -760,7 +760,7 @@ namespace Aldator.Client.Net
                 // type to determine object placement. Parameter objects are always
                 // placed in the grid, but other types may be passed by value in the
                 // ObjectKey.
-                if (invokeParam.InvokeParamType == InvokeParamType.ParamObject &&
+                if (invokeParam.InvokeParamType == InvokeParamType.Object &&
                     invokeParam.Length > 0)
                 {
                     await CreateInvokeParamObjectAsync(invokeParam, timeout, ct).ConfigureAwait(false);
@@ -783,7 +783,7 @@ namespace Aldator.Client.Net
                     // Remove in-grid object for invoke param, if present.
                     try
                     {
-                        if (invokeParam.InvokeParamType == InvokeParamType.ParamObject
+                        if (invokeParam.InvokeParamType == InvokeParamType.Object
                             && invokeParam.Length > 0)
                         {
                             await RemoveInvokeParamObjectAsync(invokeParam, ct).ConfigureAwait(false);
@@ -838,7 +838,7 @@ namespace Aldator.Client.Net
                 // type to determine object placement. Parameter objects are always
                 // placed in the grid, but other types may be passed by value in the
                 // ObjectKey.
-                if (invokeParam.InvokeParamType == InvokeParamType.ParamObject
+                if (invokeParam.InvokeParamType == InvokeParamType.Object
                     && invokeParam.Length > 0)
                 {
                     CreateInvokeParamObject(invokeParam, timeout, ct);
@@ -859,7 +859,7 @@ namespace Aldator.Client.Net
                     // Remove in-grid object for invoke param, if present.
                     try
                     {
-                        if (invokeParam.InvokeParamType == InvokeParamType.ParamObject
+                        if (invokeParam.InvokeParamType == InvokeParamType.Object
                             && invokeParam.Length > 0)
                         {
                             RemoveInvokeParamObject(invokeParam, ct);

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
-using Aldator.Client.Attributes;
+using Aldator.Client.QuerySupport.Compiler;
 using Aldator.Client.QuerySupport.TypeSystem;
 
 namespace Aldator.Client.QuerySupport

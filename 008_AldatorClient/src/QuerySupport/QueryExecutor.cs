@@ -283,7 +283,7 @@ namespace Aldator.Client.QuerySupport
 
                 foreach (var objectKey in objectKeyCollection)
                 {
-                    var response = Cache.ReadInternal(objectKey, default, Net.ReadFlags.None, LockToken.Empty, Trace.AccessOperation.QueryRead);
+                    var response = Cache.ReadInternal(objectKey, default, Net.ReadFlags.None, LockToken.Empty, Trace.AccessOperation.QueryRead, default(TKey), default);
 
                     if (response.Result != ServerResult.NotFound)
                     {
@@ -302,7 +302,7 @@ namespace Aldator.Client.QuerySupport
                         cancellationToken)
                     .Where(cr => cr.Result != ServerResult.NotFound)
                     .Select(cr => (TFiltered) cr.Value)
-                    .ToEnumerable();
+                    .ToBlockingEnumerable();
 
                 return filteredValues;
             }
@@ -337,7 +337,7 @@ namespace Aldator.Client.QuerySupport
                             cancellationToken)
                         .Where(k => k != null)
                         .Select(k => (TKey) (object) k)
-                        .ToEnumerable();
+                        .ToBlockingEnumerable();
                 }
 
                 return objectKeyCollection.Select(ssk => Cache.KeyEncoder.FromBytes(ssk.ManagedKeyBytes));

@@ -161,6 +161,7 @@ namespace Aldator.Client.QuerySupport {
 
       _tagDictionaryCache = new CacheBuilder<uint, TagToIndexMap>($"TagDictionary {NameUniquifier}", cache.Store.GridConnection)
         .SetClientCache("LRU", 0)
+        .UseJsonSerialization() // no default serializer serves TagToIndexMap, so Build would throw
         .Build();
     }
 
@@ -193,7 +194,7 @@ namespace Aldator.Client.QuerySupport {
         if (response.Result == ServerResult.Added) {
           _versionToken = response.Version;
           return (response.Value, indexes);
-        } else if (response.Result == ServerResult.ReadLocked) {
+        } else if (response.Result == ServerResult.Retrieved) {
           // Update and release
           var (updatedMap, i) = AddTags(response.Value, newTags);
 
@@ -221,7 +222,7 @@ namespace Aldator.Client.QuerySupport {
           CacheResponse<uint, TagToIndexMap> readResponse =
             await _tagDictionaryCache.ReadExclusiveAsync(_hostCacheId).ConfigureAwait(false);
 
-          if (readResponse.Result == ServerResult.ReadLocked) {
+          if (readResponse.Result == ServerResult.Retrieved) {
             (updatedMap, indexes) = AddTags(readResponse.Value, newTags);
 
             // Update and release (no version check required)
@@ -251,7 +252,7 @@ namespace Aldator.Client.QuerySupport {
         if (response.Result == ServerResult.Added) {
           _versionToken = response.Version;
           return (response.Value, indexes);
-        } else if (response.Result == ServerResult.ReadLocked) {
+        } else if (response.Result == ServerResult.Retrieved) {
           // Update and release
           var (updatedMap, i) = AddTags(response.Value, newTags);
 
@@ -279,7 +280,7 @@ namespace Aldator.Client.QuerySupport {
           CacheResponse<uint, TagToIndexMap> readResponse =
             _tagDictionaryCache.ReadExclusive(_hostCacheId);
 
-          if (readResponse.Result == ServerResult.ReadLocked) {
+          if (readResponse.Result == ServerResult.Retrieved) {
             (updatedMap, indexes) = AddTags(readResponse.Value, newTags);
             // Update and release (no version check required)
             var finalResponse =

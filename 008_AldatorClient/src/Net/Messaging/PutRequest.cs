@@ -312,7 +312,7 @@ namespace Aldator.Client.Net.Messaging
 
                 hdr.Param4 = (uint)policy.GeoServerCoherencyInterval.TotalSeconds;
 
-                hdr.ReturnCode = TimeoutEncoding.ToAldatorTimeout(policy.Timeout);
+                hdr.ReturnCode = TimeoutEncoding.ToScaleoutTimeout(policy.Timeout);
 
                 // object links
                 var deps = policy.Dependencies;

@@ -1,4 +1,5 @@
 using System;
+using Aldator.Client.GridDeployment;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;

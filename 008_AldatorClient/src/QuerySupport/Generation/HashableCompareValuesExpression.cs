@@ -1,4 +1,5 @@
 using System;
+using Aldator.Client.QuerySupport.Compiler;
 using Aldator.Client.QuerySupport.TypeSystem;
 
 namespace Aldator.Client.QuerySupport.Generation

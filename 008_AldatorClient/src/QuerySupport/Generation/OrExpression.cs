@@ -1,3 +1,5 @@
+using Aldator.Client.QuerySupport.Compiler;
+
 namespace Aldator.Client.QuerySupport.Generation
 {
     internal class OrExpression : QueryExpression

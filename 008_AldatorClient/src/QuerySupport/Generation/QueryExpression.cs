@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Aldator.Client.QuerySupport.Compiler;
 using Aldator.Client.QuerySupport.TypeSystem;
 
 namespace Aldator.Client.QuerySupport.Generation

@@ -15,6 +15,17 @@ namespace Aldator.Client.QuerySupport.Parsing
         public bool IsCount { get; internal set; }
         public bool IsKeys { get; internal set; }
 
+        /// <summary>
+        /// Kind of sequence the filtered values form; NotApplicable for key and count queries.
+        /// </summary>
+        public FilteredEnumerableType EnumerableType { get; set; }
+
+        public enum FilteredEnumerableType
+        {
+            Values,
+            NotApplicable
+        }
+
         public TimeSpan InvokeTimeout { get; set; }
         public object InvokeParam { get; set; }
         public Delegate InvokeEvalMethod { get; set; }

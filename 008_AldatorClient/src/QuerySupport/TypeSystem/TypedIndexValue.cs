@@ -139,6 +139,7 @@ namespace Aldator.Client.QuerySupport.TypeSystem
 
                     var key = (typedIndexValue.TypeCode, typedIndexValue.BlobValueFlags.HasFlag(BlobValueFlags.IsNullable));
                     var constructorInfo = kvp.Value.Constructor.DeclaringType.GetConstructor(new[] { typeof(Byte[]), typeof(Int32), typeof(Int32), typeof(Boolean) });
+                    if (constructorInfo == null) continue; // nullable value types have no from-bytes constructor
 
                     var bytesParameter = Expression.Parameter(typeof(byte[]), "bytes");
                     var offsetParameter = Expression.Parameter(typeof(int), "offset");

@@ -6,7 +6,6 @@ using Remotion.Linq.Clauses;
 using Remotion.Linq.Clauses.ExpressionVisitors;
 using Remotion.Linq.Clauses.ResultOperators;
 using Aldator.Client.QuerySupport.Generation;
-using Aldator.Client.QuerySupport.Tags;
 using Aldator.Client.QuerySupport.TypeSystem;
 
 namespace Aldator.Client.QuerySupport.Parsing.Visitors

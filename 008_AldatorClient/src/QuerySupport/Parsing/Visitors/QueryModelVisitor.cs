@@ -9,9 +9,7 @@ using Remotion.Linq.Clauses.Expressions;
 using Remotion.Linq.Clauses.ExpressionVisitors;
 using Remotion.Linq.Clauses.ResultOperators;
 using Aldator.Client.QuerySupport.Generation;
-using Aldator.Client.QuerySupport.MotorShim;
 using Aldator.Client.QuerySupport.Parsing.ResultOperators;
-using Aldator.Client.QuerySupport.Tags;
 using Aldator.Client.QuerySupport.TypeSystem;
 
 namespace Aldator.Client.QuerySupport.Parsing.Visitors
