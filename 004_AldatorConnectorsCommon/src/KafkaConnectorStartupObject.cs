@@ -23,8 +23,8 @@ namespace Aldator.Connectors.Common
 
         public KafkaConnectorStartupObject(string name, int ordinalConnectionType,
             Dictionary<string, dynamic> properties, Dictionary<string, string> moduleToConsumeTopicMap,
-            Dictionary<string, string> moduleToSourceTopicMap,
-            List<string> messageFilterDependencyKeys)
+            Dictionary<string, string> moduleToSourceTopicMap = null,
+            List<string> messageFilterDependencyKeys = null)
         {
             this.ConnectorName = name;
             this.ConnectionType = ordinalConnectionType;

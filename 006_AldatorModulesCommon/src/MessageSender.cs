@@ -96,10 +96,10 @@ namespace Aldator.Modules.Common
             // Handle response.
             switch (irsp.Result)
             {
-                // Ok means the handler ran without throwing; nothing is returned to the caller.
-                case ServerResult.Ok:
+                // Posted means the handler ran without throwing; nothing is returned to the caller.
+                case ServerResult.Posted:
                     return;
-                case ServerResult.EventHandlerException:
+                case ServerResult.UnhandledExceptionInCallback:
                     // The handler's exception text arrives as UTF-8 bytes in ErrorData; an absent
                     // or empty buffer still raises a AldatorModuleException, just without the
                     // remote text.
@@ -349,9 +349,9 @@ namespace Aldator.Modules.Common
             // Handle response.
             switch (irsp.Result)
             {
-                case ServerResult.Ok:
+                case ServerResult.Posted:
                     return;
-                case ServerResult.EventHandlerException:
+                case ServerResult.UnhandledExceptionInCallback:
                     if (irsp.ErrorData == null || irsp.ErrorData.Length == 0)
                     {
                         // Errors name the cache by its Name and fall back to its numeric Id when
@@ -432,11 +432,11 @@ namespace Aldator.Modules.Common
                 // completes only after the server has answered.
                 var crspNotif = cache.AddOrUpdate(modelName + "__" + instanceId, msgData,
                     createPolicy: null,
-                    notifyTags: null, CancellationToken.None);
+                    tags: null, CancellationToken.None);
 
                 // Response needs to be accepted or added (GenAI Module 
                 // where don't know want to know if prev payload same and need replacing).
-                if ((crspNotif.Result != ServerResult.Accepted)
+                if ((crspNotif.Result != ServerResult.Updated)
                     && (crspNotif.Result != ServerResult.Added))
                 {
                     throw new InvalidOperationException($"Unexpected response sending message to Messaging REST service: {crspNotif.Result} for object ID '{instanceId}'.");
@@ -509,16 +509,16 @@ namespace Aldator.Modules.Common
             // The single-object invoke returns a result object, and that object is where the
             // model's response status comes from.
             InvokeResponse irsp = await cache.SingleObjectInvokeAsync(objectId, verb,
-                payload: smiPayload.ToBytes(), timeout: timeout);
+                payload: smiPayload.ToBytes(), invokeTimeout: timeout);
 
             SmiResponsePayload ssrsp;
 
             // Handle error cases.
             switch (irsp.Result)
             {
-                // An EventHandlerException always throws, with the remote text decoded as UTF-8
+                // An UnhandledExceptionInCallback always throws, with the remote text decoded as UTF-8
                 // when it is present.
-                case ServerResult.EventHandlerException:
+                case ServerResult.UnhandledExceptionInCallback:
                     if (irsp.ErrorData == null || irsp.ErrorData.Length == 0)
                     {
                         throw new AldatorModuleException($"The API module '{modelName}' and object ID '{objectId}' encountered an error but did not return error data.");
@@ -528,7 +528,7 @@ namespace Aldator.Modules.Common
                     // For an entry-point exception, the result object is parsed as a response
                     // payload and its status decides the outcome: three statuses throw and every
                     // other status is returned. This is the only branch that returns, so any other
-                    // server result, Ok included, reaches the throw at the end.
+                    // server result, Posted included, reaches the throw at the end.
                     ssrsp = SmiResponsePayload.ParseSmiResponsePayload(irsp.ResultObject);
                     switch (ssrsp.ResponseStatus)
                     {

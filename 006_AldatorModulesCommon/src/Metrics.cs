@@ -46,7 +46,7 @@ namespace Aldator.Modules.Common
                 SetSerialization(IgWorkerStats.Serialize, IgWorkerStats.Deserialize).
                 SetClientCache("none", 0).
                 SetObjectTimeout(TimeSpan.FromSeconds(20),
-                    TimeoutType.AccessExpiration).
+                    TimeoutType.Sliding).
                 Build();
         }
 

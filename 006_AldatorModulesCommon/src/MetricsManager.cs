@@ -178,10 +178,10 @@ namespace Aldator.Modules.Common
                         CacheResponse<string, IgWorkerStats> crsp = currMetrics.Cache.AddOrUpdate(
                             _objKey, tmpStats,
                             createPolicy: null,
-                            notifyTags: null, CancellationToken.None);
+                            tags: null, CancellationToken.None);
 
                         if (crsp.Result != ServerResult.Added &&
-                            crsp.Result != ServerResult.Accepted)
+                            crsp.Result != ServerResult.Updated)
                         {
                             Logger.LogWarning("Failed to update metrics for module {ModuleName}, result {ServerResult}",
                                 friendlyName, crsp.Result);
@@ -232,7 +232,7 @@ namespace Aldator.Modules.Common
                         currMetrics.Cache.AddOrUpdate(
                             _objKey, tmpStats,
                             createPolicy: null,
-                            notifyTags: null, CancellationToken.None);
+                            tags: null, CancellationToken.None);
                     }
                 }
             }

@@ -87,7 +87,7 @@ namespace Aldator.Modules.Common
             // settings may be answered without a trip to the grid.
             return _moduleConfigCachesByConn.GetOrAdd(conn.ConnectionString,
                 new CacheBuilder<string, ModuleConfig>(Constants.ModuleConfigNamespace, conn).
-                SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize).
+                SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<ModuleConfig>).
                 SetClientCache("LRU", 10).Build());
         }
     }

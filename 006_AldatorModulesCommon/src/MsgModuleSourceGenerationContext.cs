@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Converters;
 using System.Text.Json.Serialization.Metadata;
 
 namespace Aldator.Modules.Common
@@ -243,13 +242,6 @@ namespace Aldator.Modules.Common
             return jsonTypeInfo;
         }
 
-        protected override global::System.Text.Json.JsonSerializerOptions GeneratedSerializerOptions { get; } = s_defaultOptions;
-
-        /// <summary>
-        /// Default <see cref="global::System.Text.Json.JsonSerializerOptions"/> for the context.
-        /// </summary>
-        public static MsgModuleSourceGenerationContext Default { get; } = new(new global::System.Text.Json.JsonSerializerOptions(s_defaultOptions));
-
         /// <summary>
         /// The source-generated options associated with this context.
         /// </summary>
@@ -259,6 +251,13 @@ namespace Aldator.Modules.Common
             ReadCommentHandling = global::System.Text.Json.JsonCommentHandling.Skip,
             PropertyNamingPolicy = global::System.Text.Json.JsonNamingPolicy.CamelCase,
         };
+
+        protected override global::System.Text.Json.JsonSerializerOptions GeneratedSerializerOptions { get; } = s_defaultOptions;
+
+        /// <summary>
+        /// Default <see cref="global::System.Text.Json.JsonSerializerOptions"/> for the context.
+        /// </summary>
+        public static MsgModuleSourceGenerationContext Default { get; } = new(new global::System.Text.Json.JsonSerializerOptions(s_defaultOptions));
 
         private static readonly global::System.Text.Json.JsonEncodedText PropName_targetModuleName = global::System.Text.Json.JsonEncodedText.Encode("targetModuleName");
         private static readonly global::System.Text.Json.JsonEncodedText PropName_targetId = global::System.Text.Json.JsonEncodedText.Encode("targetId");

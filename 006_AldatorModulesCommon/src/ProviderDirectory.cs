@@ -24,7 +24,7 @@ namespace Aldator.Modules.Common
             // present, the stored cache is returned and the new one is dropped.
             return _dirCachesByConn.GetOrAdd(conn.ConnectionString,
                 new CacheBuilder<string, List<ProviderDirectoryItem>>(Constants.ProviderDirectoryNamespace, conn)
-                    .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                    .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<List<ProviderDirectoryItem>>)
                     .SetClientCache("LRU", 1)
                     .Build());
         }

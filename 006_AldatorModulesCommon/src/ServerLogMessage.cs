@@ -26,13 +26,19 @@ namespace Aldator.Modules.Common
             bw.Write(MessageVersion);
             bw.Write(this.Severity);
             bw.Write(MessageCode);
+            bw.Write((uint)(this.Timestamp - Epoch).TotalSeconds);
 
             if (string.IsNullOrEmpty(this.Text) == false)
             {
                 var encoding = new UTF8Encoding(false, true);
                 var raw      = encoding.GetBytes(this.Text);
 
+                bw.Write((uint)raw.Length);
                 bw.Write(raw);
+            }
+            else
+            {
+                bw.Write(0u);
             }
         }
 

@@ -8,6 +8,7 @@ public enum SmiResponseStatus
     CreateAborted,
     ObjectNotFound,
     ObjectAlreadyExists,
+    CreationNotAllowed,
 }
 
 /// <summary>

@@ -31,7 +31,7 @@ public static class EventListenerManager
     #region Internal Utility Functions
     internal static void SignalIgOfStateChange(string connectorIdChecked, GridConnection conn, AzureIoTConnectorCommand command, ILogger logger)
     {
-        string igName = Helper.CreateConnectorIGName(connectorIdChecked, ConnectionType.IoTConnector.ToString());
+        string igName = Helper.CreateConnectorIGName(connectorIdChecked, ConnectionType.AzureIoTHub.ToString());
         AzureIoTConnectorParameter iotParams = new()
         {
             CommandId = command
@@ -55,7 +55,7 @@ public static class EventListenerManager
                     failedMsg = "Unhandled exception during the message player command invocation.";
                 }
                 throw new Exception(failedMsg);
-            case ServerResult.InvokeOnceEvalCompleted:
+            case ServerResult.InvokeCompleted:
                 if (resp.ResultObject == null)
                 {
                     throw new Exception("The 'signalIg' invoke operation unexpectedly returned a null result.");
@@ -94,7 +94,7 @@ public static class EventListenerManager
 
         var readResp = cache.ReadExclusiveOrAdd(objKey, () => 
         {
-            ConnectorMetadata connectorMetadata = new (connectorId, ConnectionType.IoTConnector, ConnectorState.Disabled);
+            ConnectorMetadata connectorMetadata = new (connectorId, ConnectionType.AzureIoTHub, ConnectorState.Disabled);
             ConnectorMetadata.ModifyConnectorState(eControlCommand, connectorMetadata);
             return connectorMetadata;
         });
@@ -141,7 +141,7 @@ public static class EventListenerManager
     {
         string connectorIdChecked = Helper.RemoveWhitespaces(connectorId);
 
-        ConnectionType eConnectionType = ConnectionType.IoTConnector;
+        ConnectionType eConnectionType = ConnectionType.AzureIoTHub;
         string igName = Helper.CreateConnectorIGName(connectorIdChecked, eConnectionType.ToString());
 
         if (loggerFactory != null)
@@ -167,16 +167,16 @@ public static class EventListenerManager
 
         try
         {
-            ConnectorControlCommand eControlCommand = ConnectorControlCommand.SetEnabled;
+            ConnectorControlCommand eControlCommand = ConnectorControlCommand.StartAsEnabled;
             if (initialState == InitialConnectorState.Disabled)
             {
-                eControlCommand = ConnectorControlCommand.SetDisabled;
+                eControlCommand = ConnectorControlCommand.StartAsDisabled;
             }
 
             UpdateConnectorStateObject(Helper.CreateConnectorStateObjectKey(eConnectionType.ToString()), connectorId, eControlCommand, aldatorGridConnection, param);
 
             InvocationGridManager.StartPreinstalledIG(aldatorGridConnection, igName: igName, 
-                exeName: IG_EXE_NAME, workerDirName: IG_WORKER_DIR, args: args);
+                executableName: IG_EXE_NAME, cmdLineParams: null, workingDir: IG_WORKER_DIR, startupParam: args);
             
             // Call the igworker to do the start up stuff.
             SignalIgOfStateChange(connectorIdChecked, aldatorGridConnection, AzureIoTConnectorCommand.Start, _logger);
@@ -205,7 +205,7 @@ public static class EventListenerManager
 
         try
         {
-            string igName = Helper.CreateConnectorIGName(connectorIdChecked, ConnectionType.IoTConnector.ToString());
+            string igName = Helper.CreateConnectorIGName(connectorIdChecked, ConnectionType.AzureIoTHub.ToString());
             bool connectorIGExist = true;
 
             try
@@ -223,7 +223,7 @@ public static class EventListenerManager
             {
                 InvocationGridManager.StopIG(aldatorGridConnection, igName);
             }
-            RemoveConnectorStateObject(Helper.CreateConnectorStateObjectKey(ConnectionType.IoTConnector.ToString()), aldatorGridConnection);
+            RemoveConnectorStateObject(Helper.CreateConnectorStateObjectKey(ConnectionType.AzureIoTHub.ToString()), aldatorGridConnection);
         }
         catch (Exception ex)
         {

@@ -76,7 +76,7 @@ public class ApiModuleClient
         var smiRequest = new SmiRequestPayload { StringKey = objectId, Payload = args };
         // The null last argument is passed as-is to SingleObjectInvoke; the response is decoded by
         // HandleCompletedSMI.
-        return HandleCompletedSMI(_cache.SingleObjectInvoke(objectId, operationId, smiRequest.ToBytes(), null), _cache.Name, objectId);
+        return HandleCompletedSMI(_cache.SingleObjectInvoke(objectId, operationId, smiRequest.ToBytes(), invokeTimeout: null), _cache.Name, objectId);
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public class ApiModuleClient
         var smiRequest = new SmiRequestPayload { StringKey = objectId, Payload = args };
         // Same path as Invoke, with the response awaited before it is decoded, so errors surface
         // when the task is awaited.
-        return HandleCompletedSMI(await _cache.SingleObjectInvokeAsync(objectId, operationId, smiRequest.ToBytes(), null), _cache.Name, objectId);
+        return HandleCompletedSMI(await _cache.SingleObjectInvokeAsync(objectId, operationId, smiRequest.ToBytes(), invokeTimeout: null), _cache.Name, objectId);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public class ApiModuleClient
     {
         // Unlike Invoke, args are not wrapped in an SmiRequestPayload and no object ID is sent;
         // the result is decoded by HandleCompletedInvokeAll.
-        return HandleCompletedInvokeAll(_cache.Invoke(operationId, args, null), _cache.Name, operationId);
+        return HandleCompletedInvokeAll(_cache.Invoke(operationId, args, invokeTimeout: null), _cache.Name, operationId);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public class ApiModuleClient
     public virtual async Task<byte[]> InvokeAllAsync(string operationId, byte[] args)
     {
         // Async form of InvokeAll; the response is handled the same way once awaited.
-        return HandleCompletedInvokeAll(await _cache.InvokeAsync(operationId, args, null), _cache.Name, operationId);
+        return HandleCompletedInvokeAll(await _cache.InvokeAsync(operationId, args, invokeTimeout: null), _cache.Name, operationId);
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public class ApiModuleClient
     {
         switch (response.Result)
         {
-            case ServerResult.Completed:
+            case ServerResult.InvokeCompleted:
                 // Only a Completed server result carries an SMI response, so ResultObject is
                 // parsed only here.
                 var smiResponse = SmiResponsePayload.ParseSmiResponsePayload(response.ResultObject);
@@ -140,7 +140,7 @@ public class ApiModuleClient
                     // The payload is returned as parsed, with no copy or further check.
                     case SmiResponseStatus.Success: return smiResponse.Payload;
 
-                    case SmiResponseStatus.ApiProcessorException:
+                    case SmiResponseStatus.UnhandledExceptionInModuleCallback:
                         // Null and empty error data get the same message, so callers never see a
                         // trailing blank line.
                         if (smiResponse.Payload == null || smiResponse.Payload.Length == 0)
@@ -157,7 +157,7 @@ public class ApiModuleClient
                     // Status codes map to framework exceptions rather than
                     // AldatorModuleException, so callers can tell a bad operation ID from a
                     // missing object.
-                    case SmiResponseStatus.OperationIdNotDefined:
+                    case SmiResponseStatus.OperationIdNotFound:
                         throw new InvalidOperationException("The specified operationId was not defined in the API module. Verify [SydavanApiMethod] OperationIds in the module's ApiProcessor.");
 
                     case SmiResponseStatus.ObjectNotFound:
@@ -176,7 +176,7 @@ public class ApiModuleClient
 
             // A server-level exception comes with ErrorData on the response itself, not inside an
             // SMI payload.
-            case ServerResult.Exception:
+            case ServerResult.UnhandledExceptionInCallback:
                 if (response.ErrorData == null || response.ErrorData.Length == 0)
                 {
                     throw new AldatorModuleException($"The API module '{moduleName}' and object ID '{objectId}' encountered an error but did not return error data.");
@@ -199,12 +199,12 @@ public class ApiModuleClient
     {
         switch (response.Result)
         {
-            case ServerResult.Completed:
+            case ServerResult.InvokeCompleted:
                 // The bytes come back exactly as the server returned them.
                 return response.ResultObject;
 
             // Error messages name the operation ID here, since no object ID is involved.
-            case ServerResult.Exception:
+            case ServerResult.UnhandledExceptionInCallback:
                 if (response.ErrorData == null || response.ErrorData.Length == 0)
                 {
                     throw new AldatorModuleException($"The API module '{moduleName}' encountered an error running operation {operationId} but did not return error data.");
@@ -255,7 +255,7 @@ public class ApiModuleClient<TSydavanObject>
         var smiRequest = new SmiRequestPayload { StringKey = objectId, Payload = args };
         // Passes default for the last argument instead of null, because the cache is typed by
         // TSydavanObject; decoding reuses the non-generic handler.
-        return ApiModuleClient.HandleCompletedSMI(_cache.SingleObjectInvoke(objectId, operationId, smiRequest.ToBytes(), default), _cache.Name, objectId);
+        return ApiModuleClient.HandleCompletedSMI(_cache.SingleObjectInvoke(objectId, operationId, smiRequest.ToBytes(), invokeTimeout: default), _cache.Name, objectId);
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ public class ApiModuleClient<TSydavanObject>
     {
         var smiRequest = new SmiRequestPayload { StringKey = objectId, Payload = args };
         // Async form of Invoke; the same shared handler decodes the awaited response.
-        return ApiModuleClient.HandleCompletedSMI(await _cache.SingleObjectInvokeAsync(objectId, operationId, smiRequest.ToBytes(), default), _cache.Name, objectId);
+        return ApiModuleClient.HandleCompletedSMI(await _cache.SingleObjectInvokeAsync(objectId, operationId, smiRequest.ToBytes(), invokeTimeout: default), _cache.Name, objectId);
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ public class ApiModuleClient<TSydavanObject>
     {
         // Args go unwrapped, as in the non-generic InvokeAll, and the same handler decodes the
         // result.
-        return ApiModuleClient.HandleCompletedInvokeAll(_cache.Invoke(operationId, args, default), _cache.Name, operationId);
+        return ApiModuleClient.HandleCompletedInvokeAll(_cache.Invoke(operationId, args, invokeTimeout: default), _cache.Name, operationId);
     }
 
     /// <summary>
@@ -297,6 +297,6 @@ public class ApiModuleClient<TSydavanObject>
     public virtual async Task<byte[]> InvokeAllAsync(string operationId, byte[] args)
     {
         // Async form of InvokeAll with default as the last argument.
-        return ApiModuleClient.HandleCompletedInvokeAll(await _cache.InvokeAsync(operationId, args, default), _cache.Name, operationId);
+        return ApiModuleClient.HandleCompletedInvokeAll(await _cache.InvokeAsync(operationId, args, invokeTimeout: default), _cache.Name, operationId);
     }
 }

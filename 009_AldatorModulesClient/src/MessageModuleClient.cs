@@ -130,7 +130,7 @@ public class MessageModuleClient
             // Posted is the only success result; the task completes without a value.
             case ServerResult.Posted:
                 return;
-            case ServerResult.Exception:
+            case ServerResult.UnhandledExceptionInCallback:
                 // Null and empty error data give the same "no error data" message.
                 if (responseFuture.ErrorData == null || responseFuture.ErrorData.Length == 0)
                 {

@@ -128,7 +128,7 @@ public abstract class DeploymentCrudService<T>: IDeploymentCrudService<T> where 
 
         var addResponse = cache.Add(GetKeyForItem(item), item);
 
-        if (addResponse.Result == ServerResult.AlreadyExists)
+        if (addResponse.Result == ServerResult.AlreadyExistsError)
             return false;
 
         if (addResponse.Result == ServerResult.Added)
@@ -187,7 +187,7 @@ public abstract class DeploymentCrudService<T>: IDeploymentCrudService<T> where 
 
         var addResponse = await cache.AddAsync(GetKeyForItem(item), item);
 
-        if (addResponse.Result == ServerResult.AlreadyExists)
+        if (addResponse.Result == ServerResult.AlreadyExistsError)
             return false;
 
         if (addResponse.Result == ServerResult.Added)
@@ -454,6 +454,30 @@ public abstract class DeploymentCrudService<T>: IDeploymentCrudService<T> where 
             throw new ArgumentNullException(nameof(item));
 
         var cache = await CacheFactory<string, T>.GetCacheAsync(deployment.AldatorConnectionString, CacheName, BuildCache);
+
+        var addOrUpdateResponse = await cache.AddOrUpdateAsync(GetKeyForItem(item), item);
+
+        if (addOrUpdateResponse.Result == ServerResult.Updated || addOrUpdateResponse.Result == ServerResult.Added)
+            return true;
+
+        throw new ApplicationException($"unexpected response from AldaTor service for add/update operation: {addOrUpdateResponse.Result}");
+    }
+
+    /// <summary>
+    /// Add or update object in cache. Always succeeds if the object is already in the cache.
+    /// </summary>
+    /// <param name="connectionString"></param>
+    /// <param name="item"></param>
+    /// <returns></returns>
+    public async Task<bool> AddOrUpdateAsync(string connectionString, T item)
+    {
+        if (string.IsNullOrEmpty(connectionString))
+            throw new ArgumentNullException(nameof(connectionString));
+
+        if (item == null)
+            throw new ArgumentNullException(nameof(item));
+
+        var cache = await CacheFactory<string, T>.GetCacheAsync(connectionString, CacheName, BuildCache);
 
         var addOrUpdateResponse = await cache.AddOrUpdateAsync(GetKeyForItem(item), item);
 

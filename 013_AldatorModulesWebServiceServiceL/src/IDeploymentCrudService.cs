@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 
 namespace Aldator.Modules.WebService.ServiceLayer
 {
+    using DeploymentEntity = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+
     /// <summary>
     /// Interface for crud services.
     /// </summary>
@@ -16,7 +18,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The Deployment instance to which to add the item.</param>
         /// <param name="item">The item being added.</param>
         /// <returns>bool value indicating whether the introduction of item to the deployment was successful or Not</returns>
-        bool Add(Deployment deployment, T item);
+        bool Add(DeploymentEntity deployment, T item);
 
         /// <summary>
         /// Add a item to the deployment
@@ -43,7 +45,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment.</param>
         /// <param name="item">The item being added.</param>
         /// <returns> a boolean value <see langword="true"/> if the item was added successfully otherwise <see langword="false"/>.</returns>
-        Task<bool> AddAsync(Deployment deployment, T item);
+        Task<bool> AddAsync(DeploymentEntity deployment, T item);
 
         /// <summary>
         /// Add a item to the deployment
@@ -69,7 +71,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment instance to which the item will add or update.</param>
         /// <param name="item">The item being added or updated.</param>
         /// <returns> a boolean value <see langword="true"/> if the item was added or updated successfully otherwise <see langword="false"/>.</returns>
-        bool AddOrUpdate(Deployment deployment, T item);
+        bool AddOrUpdate(DeploymentEntity deployment, T item);
 
         /// <summary>
         /// Asynchronously adds or updates an item in the database.
@@ -87,7 +89,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment instance to which the item will add or update.</param>
         /// <param name="item">The item being added or updated.</param>
         /// <returns> a boolean value <see langword="true"/> if the item was added or updated successfully otherwise <see langword="false"/>.</returns>
-        Task<bool> AddOrUpdateAsync(Deployment deployment, T item);
+        Task<bool> AddOrUpdateAsync(DeploymentEntity deployment, T item);
 
         /// <summary>
         /// Removes the specified item.
@@ -95,7 +97,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment instance from which to remove the item.</param>
         /// <param name="itemName">Name of the item.</param>
         /// <returns>a boolean value <see langword="true"/> if the item was removed successfully otherwise <see langword="false"/>.</returns>
-        Task<bool> RemoveAsync(Deployment deployment, string itemName);
+        Task<bool> RemoveAsync(DeploymentEntity deployment, string itemName);
 
         /// <summary>
         /// Removes the specified item.
@@ -122,7 +124,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment instance.</param>
         /// <param name="itemName">Name of the item.</param>
         /// <returns>Returns the item that matches the item name</returns>
-        Task<T> GetAsync(Deployment deployment, string itemName);
+        Task<T> GetAsync(DeploymentEntity deployment, string itemName);
 
         /// <summary>
         /// Gets the specified item.
@@ -148,7 +150,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// </summary>
         /// <param name="deployment">The deployment instance.</param>
         /// <returns>a list of items</returns>
-        Task<IEnumerable<T>> GetAllAsync(Deployment deployment);
+        Task<IEnumerable<T>> GetAllAsync(DeploymentEntity deployment);
 
         /// <summary>
         /// Asynchronously gets all items from the database and returns them.
@@ -179,7 +181,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// </summary>
         /// <param name="deployment">The deployment instance.</param>
         /// <returns>a list of item names</returns>
-        Task<IEnumerable<string>> GetKeysAsync(Deployment deployment);
+        Task<IEnumerable<string>> GetKeysAsync(DeploymentEntity deployment);
 
         /// <summary>
         /// Gets all keys for the specified deployment.
@@ -204,7 +206,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// <param name="deployment">The deployment instance to which the item will be updated.</param>
         /// <param name="item">The new item</param>
         /// <returns> a boolean value <see langword="true"/> if the item was updated successfully otherwise <see langword="false"/></returns>
-        Task<bool> UpdateAsync(Deployment deployment, T item);
+        Task<bool> UpdateAsync(DeploymentEntity deployment, T item);
 
         /// <summary>
         /// Updates an item in the deployment.

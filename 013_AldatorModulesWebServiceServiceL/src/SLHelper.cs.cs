@@ -10,6 +10,13 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Data.Common;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
 
 namespace Aldator.Modules.WebService.ServiceLayer
 {
@@ -24,7 +31,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
         /// </summary>
         /// <param name="e">The exception to check.</param>
         /// <returns><c>true</c> if the specified exception indicates a communication error, <c>false</c> otherwise.</returns>
-        public static bool AldaTorUnavailableCatchFilter(Exception e)
+        public static bool AldaTorUnavailableCatchFilter(this Exception e)
         {
             if (e is null)
             {
@@ -57,16 +64,16 @@ namespace Aldator.Modules.WebService.ServiceLayer
 
         static readonly JsonSerializer _serializer = new JsonSerializer();
 
-        public static DeploymentType DeploymentType = DeploymentType.Cloud;
+        public static DeploymentType DeploymentType = DeploymentType.Azure;
         public static IdentityServiceProviderType IdentityServiceProvider = IdentityServiceProviderType.AldaTorIdentityService;
 
-        public static ModuleInstance JsonDeserializeWithEventInfoHeader(Stream stream)
+        public static DataLayer.GridModels.ModuleInstance JsonDeserializeWithEventInfoHeader(Stream stream)
         {
             /* Read json with following structure:
              * header: 4 bytes for the connector module namespace app ID, 4 bytes for the payload length
              * payload: json describing the module
              */
-            var moduleInstance = new ModuleInstance();
+            var moduleInstance = new DataLayer.GridModels.ModuleInstance();
             using (var binReader = new BinaryReader(stream, System.Text.Encoding.UTF8, true))
             {
                 moduleInstance.SourceNamespaceAppId = binReader.ReadUInt32();
@@ -82,7 +89,90 @@ namespace Aldator.Modules.WebService.ServiceLayer
             return moduleInstance;
         }
 
-        public static void JsonSerializeWithEventInfoHeader(ModuleInstance obj, Stream stream)
+        public static DataLayer.GridModels.ModuleInstance JsonDeserializeWithoutInfoHeader(Stream stream)
+        {
+            // Read json only: the stream holds the module's json with no event info header.
+            var moduleInstance = new DataLayer.GridModels.ModuleInstance();
+            using (var streamReader = new StreamReader(stream, Encoding.UTF8, false, 1024, true))
+            {
+                using (var jsonReader = new JsonTextReader(streamReader))
+                {
+                    moduleInstance.Module = _serializer.Deserialize<JObject>(jsonReader);
+                }
+            }
+            return moduleInstance;
+        }
+
+        /// <summary>
+        /// Returns the IPv4 address of the first active network adapter that has a default gateway, or null if there is none.
+        /// </summary>
+        public static IPAddress? GetActiveAdapterWithGateway(ILogger? logger = null)
+        {
+            foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (adapter.OperationalStatus != OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                    continue;
+
+                var properties = adapter.GetIPProperties();
+                if (!properties.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)))
+                    continue;
+
+                var address = properties.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                if (address != null)
+                    return address.Address;
+            }
+
+            logger?.LogWarning("No active network adapter with a gateway was found.");
+            return null;
+        }
+
+        /// <summary>
+        /// Returns the IP address of the database server named in a connection string. A local server (or a SQLite file) gives
+        /// this host's adapter address, a host name is resolved through DNS; null if it can't be found.
+        /// </summary>
+        public static async Task<IPAddress?> GetDatabaseServerIPAsync(string connectionString, ILogger? logger, CancellationToken cancellationToken)
+        {
+            var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            string? host = null;
+            foreach (var keyword in new[] { "Host", "Server", "Address", "Addr", "Network Address", "Data Source" })
+            {
+                if (builder.TryGetValue(keyword, out var value) && !string.IsNullOrWhiteSpace(value?.ToString()))
+                {
+                    host = value.ToString()!;
+                    break;
+                }
+            }
+
+            // A SQLite data source is a file on this host.
+            bool isFile = host != null && (host.EndsWith(".db", StringComparison.OrdinalIgnoreCase) || host.Contains('/'));
+
+            // SQL Server forms: tcp:host,port and host\instance; PostgreSQL may list several hosts.
+            host = host?.Split(',', ';')[0].Split('\\')[0].Trim();
+            if (host != null && host.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase))
+                host = host.Substring(4);
+
+            if (isFile || string.IsNullOrEmpty(host) || host == "." || host.Equals("(local)", StringComparison.OrdinalIgnoreCase) ||
+                host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || (IPAddress.TryParse(host, out var parsed) && IPAddress.IsLoopback(parsed)))
+            {
+                return GetActiveAdapterWithGateway(logger);
+            }
+
+            if (IPAddress.TryParse(host, out var address))
+                return address;
+
+            try
+            {
+                var addresses = await Dns.GetHostAddressesAsync(host, cancellationToken);
+                return addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.FirstOrDefault();
+            }
+            catch (SocketException ex)
+            {
+                logger?.LogWarning(ex, "The database server '{Host}' could not be resolved.", host);
+                return null;
+            }
+        }
+
+        public static void JsonSerializeWithEventInfoHeader(DataLayer.GridModels.ModuleInstance obj, Stream stream)
         {
             /* Write json with following structure:
              * header: 4 bytes for the connector module namespace app ID, 4 bytes for the payload length
@@ -105,7 +195,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
 
             if (string.IsNullOrEmpty(sDeploymentType))
             {
-                DeploymentType = DeploymentType.Cloud;
+                DeploymentType = DeploymentType.Azure;
                 return DeploymentType;
             }
 
@@ -115,7 +205,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
             }
             else
             {
-                DeploymentType = DeploymentType.Cloud;
+                DeploymentType = DeploymentType.Azure;
             }
 
             return DeploymentType;
@@ -143,7 +233,7 @@ namespace Aldator.Modules.WebService.ServiceLayer
                     IdentityServiceProvider = IdentityServiceProviderType.IdentityServer;
                     break;
                 default:
-                    IdentityServiceProvider = IdentityServiceProviderType.None;
+                    IdentityServiceProvider = IdentityServiceProviderType.Unspecified;
                     break;
             }
 

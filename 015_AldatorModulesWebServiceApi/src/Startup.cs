@@ -79,6 +79,17 @@ using System.Reflection;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.IdentityModel.Logging;
 using Microsoft.AspNetCore.Routing;
+using Aldator.Client;
+using Aldator.Modules.WebService.DatabaseConfiguration;
+using Aldator.Modules.WebService.ServiceLayer.Database;
+using Aldator.Modules.WebService.ServiceLayer.DigitalTwinMetadata;
+using Aldator.Modules.WebService.ServiceLayer.Simulation;
+using Aldator.Modules.WebService.ServiceLayer.Recording;
+using Aldator.Modules.WebService.ServiceLayer.IGLiveTracking;
+using Aldator.Modules.WebService.ServiceLayer.ContinuousMachineLearning;
+using Aldator.Modules.WebService.ServiceLayer.DataExporter;
+using Aldator.Modules.WebService.ServiceLayer.RulesEngine;
+using Aldator.Modules.WebService.ServiceLayer.Mcp;
 
 namespace Aldator.Modules.WebService.Api
 {
@@ -129,8 +140,9 @@ namespace Aldator.Modules.WebService.Api
                 .AddEntityFrameworkStores<AldatorIdentityDbContext>();
                 
             ConfigureAuthentication(services);
+            AddAuthorizationPolicies(services);
 
-            if (DeploymentType == DeploymentType.AzureMarketplace)
+            if (DeploymentType == DeploymentType.Azure)
             {
                 services.AddApplicationInsightsTelemetry();
             }
@@ -222,6 +234,19 @@ namespace Aldator.Modules.WebService.Api
                             identityDBConnString,
                             b => b.MigrationsAssembly("IdentityService.SqliteMigrations")));
                     break;
+                case "postgres":
+                case "postgresql":
+                    Console.WriteLine("Configuring database for use with PostgreSQL");
+                    services.AddDbContext<DataContext>(options =>
+                        options.UseNpgsql(
+                            connString,
+                            b => b.MigrationsAssembly("PostgreSQLMigrations")));
+
+                    services.AddDbContext<AldatorIdentityDbContext>(options =>
+                        options.UseNpgsql(
+                            identityDBConnString,
+                            b => b.MigrationsAssembly("PostgreSQLMigrations")));
+                    break;
                 case "inmemory":
                     Console.WriteLine("Configuring database for use with an in-memory store");
                     services.AddDbContext<DataContext>(options =>
@@ -261,6 +286,34 @@ namespace Aldator.Modules.WebService.Api
             services.TryAddTransient<ISharedDataService, SharedDataService>();
             services.TryAddSingleton<IStoreCheckerService, StoreCheckerService>();
             services.AddHostedService<StoreCheckerInitializer>();
+
+            /// Services of the present controllers and MCP tools
+            services.TryAddTransient<IDigitalTwinMetadataService, DigitalTwinMetadataService>();
+            services.TryAddTransient<ISimulationService, SimulationService>();
+            services.TryAddTransient<IMessageRecordingService, MessageRecordingService>();
+            services.TryAddTransient<IMessageRecordingConnectorService, MessageRecordingConnectorService>();
+            services.TryAddTransient<IIGLiveTrackingService, IGLiveTrackingService>();
+            services.TryAddTransient<IProviderService, PersistenceProviderService>();
+            services.TryAddTransient<IContinuousMachineLearningSettingsService, ContinuousMachineLearningSettingsService>();
+            services.TryAddTransient<IContinuousMachineLearningDataService, ContinuousMachineLearningDataService>();
+            services.TryAddTransient<IDataExporterService, DataExporterService>();
+            services.TryAddTransient<IRulesEngineService, RulesEngineService>();
+            services.TryAddTransient<IMcpService, McpService>();
+            services.AddMcpServer().WithHttpTransport().AddAuthorizationFilters().WithTools<Aldator.Modules.WebService.Api.MCP.McpTools>();
+
+            /// Database configuration: the local copy in the OS settings file of the content root, the grid copy, their polling and key exchange
+            services.TryAddSingleton(resolver => GridConnection.Connect(Configuration["Security:Authentication:DefaultAldatorConnectionString"]));
+            services.TryAddSingleton<IDatabaseConfigurationStore>(new DatabaseConfigurationStore(Path.Combine(_hostingEnv.ContentRootPath,
+                OperatingSystem.IsWindows() ? "appsettings.windows.json" : "appsettings.linux.json")));
+            services.TryAddSingleton<IDatabaseEncryptionKeyProvider, DatabaseEncryptionKeyProvider>();
+            services.TryAddSingleton<IDatabaseConnectionStringResolver, DatabaseConnectionStringResolver>();
+            services.TryAddTransient<ConnectionStringValidator>();
+            services.TryAddTransient<ConnectionTester>();
+            services.TryAddTransient<IDatabaseConnectionService, DatabaseConnectionService>();
+            services.TryAddSingleton<IDatabaseEncryptionKeyExchangeService, DatabaseEncryptionKeyExchangeService>();
+            services.TryAddTransient<IDatabaseSetupService, DatabaseSetupService>();
+            services.TryAddSingleton<IApplicationRestartCoordinator, ApplicationRestartCoordinator>();
+            services.AddHostedService<DBConfigPollingService>();
 
             services.Configure<EmailNotifierConfig>(Configuration.GetSection("EmailNotifier"));
             services.TryAddSingleton<EmailNotifierConfig>(resolver =>
@@ -343,7 +396,7 @@ namespace Aldator.Modules.WebService.Api
 
 
             // Cookie auth for on-prem only
-            if (SLHelper.IdentityServiceProvider == IdentityServiceProviderType.InternalIdentityService)
+            if (SLHelper.IdentityServiceProvider == IdentityServiceProviderType.AldaTorIdentityService)
             {
                 var clientId = Configuration.GetValue<string>("Security:Authentication:ClientId") ?? "ACService";
                 var cookieAuthScheme = Configuration.GetValue<string>("Security:Authentication:AuthScheme") ?? "SISAuth";
@@ -398,7 +451,7 @@ namespace Aldator.Modules.WebService.Api
                     ValidateAudience = false
                 };
             }
-            else if (identityProvider == IdentityServiceProviderType.InternalIdentityService)
+            else if (identityProvider == IdentityServiceProviderType.AldaTorIdentityService)
             {
 
                 jwtOptions.Authority = Configuration["Security:Authentication:ValidIssuer"]; // For internal IdentityService
@@ -425,7 +478,7 @@ namespace Aldator.Modules.WebService.Api
                 SLHelper.SupportDestination = "your administrator";
             }
 
-            else if (identityProvider == IdentityServiceProviderType.B2CIdentityService)
+            else if (identityProvider == IdentityServiceProviderType.AzureB2C)
             {
                 jwtOptions.Authority = Configuration["Security:Authentication:AuthURL"];
                 jwtOptions.Audience = Configuration["Security:Authentication:ClientId"];
@@ -450,7 +503,7 @@ namespace Aldator.Modules.WebService.Api
 
         private void AddAuthorizationPolicies(IServiceCollection services)
         {
-            if (SLHelper.IdentityServiceProvider == IdentityServiceProviderType.InternalIdentityService)
+            if (SLHelper.IdentityServiceProvider == IdentityServiceProviderType.AldaTorIdentityService)
             {
                 services.AddAuthorization(options =>
                 {
@@ -550,6 +603,10 @@ namespace Aldator.Modules.WebService.Api
                 app.UseHsts();
             }
 
+            // Answer the database encryption key requests of the other hosts
+            var keyExchangeService = app.ApplicationServices.GetRequiredService<IDatabaseEncryptionKeyExchangeService>();
+            ServiceEvents.SetSingleObjectInvokeAsyncHandler(keyExchangeService.KeyExchangeCache, keyExchangeService.SMIOperationHandler);
+
             // Configure database for on-prem deployments
             CheckAndConfigureDatabaseIfOnPrem(app);
             Utilities.EnsureDatabaseMigration<AldatorIdentityDbContext>(app);
@@ -584,7 +641,7 @@ namespace Aldator.Modules.WebService.Api
                     {
                         swaggerDoc.Servers = new List<OpenApiServer> { new OpenApiServer { Url = $"{httpReq.Scheme}://{httpReq.Host.Value}" } };
 
-                        if (DeploymentType == DeploymentType.AzureMarketplace)
+                        if (DeploymentType == DeploymentType.Azure)
                         {
                             var tenant = Configuration["Security:Authentication:Tenant"];
                             var scopeRead = Configuration["Security:Authentication:ScopeRead"];
@@ -603,7 +660,7 @@ namespace Aldator.Modules.WebService.Api
                 })
                .UseSwaggerUI(c =>
                {
-                   if (DeploymentType == DeploymentType.AzureMarketplace)
+                   if (DeploymentType == DeploymentType.Azure)
                    {
                        // Configure the Swagger UI to display a link to login if b2c
 
@@ -617,6 +674,8 @@ namespace Aldator.Modules.WebService.Api
                 endpoints.MapControllerRoute(
                     name: "default",
                     pattern: "api/{controller=Home}/{action=Index}/{id?}");
+
+                endpoints.MapMcp("api/mcp");
 
                 endpoints.MapGet("/", async context =>
                 {
@@ -636,7 +695,7 @@ namespace Aldator.Modules.WebService.Api
 
         private void CheckAndConfigureDatabaseIfOnPrem(IApplicationBuilder app)
         {
-            if (DeploymentType == DeploymentType.OnPremises)
+            if (DeploymentType == DeploymentType.OnPrem)
             {
                 // Migrate the database to the latest version
                 Utilities.EnsureDatabaseMigration<DataContext>(app);
@@ -678,7 +737,7 @@ namespace Aldator.Modules.WebService.Api
                                 PendingOrgInvitations = new List<string>()
                             },
                             onPremOrgName,
-                            DeploymentType.OnPremises);
+                            DeploymentType.OnPrem);
                         }
                         catch (DuplicateNameException ex)
                         {

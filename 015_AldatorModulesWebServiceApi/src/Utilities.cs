@@ -97,7 +97,7 @@ namespace Aldator.Modules.WebService.Api
         {
             switch (connectionType)
             {
-                case ConnectionType.EventHub:
+                case ConnectionType.AzureIoTHub:
                     return new ConnectionParameterDetails[]
                              {
                                  new ConnectionParameterDetails { Name = "Event Hub Name",
@@ -119,7 +119,7 @@ namespace Aldator.Modules.WebService.Api
                                                                   Type = "text", Required = false,
                                                                   Description = "The maximum number of events (messages) that can be processed at once as one dataset" },
                              };
-                case ConnectionType.Kafka:
+                case ConnectionType.AzureKafka:
                     return new ConnectionParameterDetails[]
                              {
                                  new ConnectionParameterDetails { Name = "Azure Connection String",
@@ -129,7 +129,7 @@ namespace Aldator.Modules.WebService.Api
                                                                   Type = "textarea", Required = true,
                                                                   Description = "Comma-separated list of MSG module names and consumer topics in the order: moduleName,topic. One module name and consumer topic pair per line." }
                              };
-                case ConnectionType.CustomKafka:
+                case ConnectionType.OnPremKafka:
                     return new ConnectionParameterDetails[]
                                  {
                                      new ConnectionParameterDetails { Name = "On-premises Kafka connect properties",
@@ -139,7 +139,7 @@ namespace Aldator.Modules.WebService.Api
                                                                   Type = "textarea", Required = true,
                                                                   Description = "Comma-separated list of MSG module names and consumer topics in the order: moduleName,topic. One module name and consumer topic pair per line." }
                                  };
-                case ConnectionType.Sqs:
+                case ConnectionType.SimpleQueueService:
                     return new ConnectionParameterDetails[]
                                  {
                                      new ConnectionParameterDetails { Name = "AWS Access key",

@@ -26,7 +26,7 @@ namespace AzureWatchdogService
         {
             var connection = GridConnection.Connect("bootstrapGateways=127.0.0.1;gatewayMode=private");
             var builder = new CacheBuilder<string, string>(CACHE_NAME, connection);
-            builder.SetObjectTimeout(TimeSpan.FromMinutes(MaintenanceLockTimeoutMins), TimeoutType.Inactivity);
+            builder.SetObjectTimeout(TimeSpan.FromMinutes(MaintenanceLockTimeoutMins), TimeoutType.Sliding);
             return builder.Build();
         }
 
@@ -41,7 +41,7 @@ namespace AzureWatchdogService
             {
                 case ServerResult.Added:
                     return true;
-                case ServerResult.AlreadyExists:
+                case ServerResult.AlreadyExistsError:
                     return false;
                 default:
                     throw new System.ApplicationException($"Unexpected response {result.Result} returned from service when trying to add maintenance lock object.");

@@ -100,21 +100,21 @@ namespace AzureWatchdogService
                     {
                         try
                         {
-                            AldatorMgtRest.LocalStatus status_object = await _mgtRestClient.GetLocalHostStatusAsync(ct);
+                            AldatorMgtRest.HostStatusRecord status_object = await _mgtRestClient.GetLocalHostStatusAsync(ct);
 
                             switch (status_object.Status)
                             {
-                                case AldatorMgtRest.HostStatus.Inactive:
-                                case AldatorMgtRest.HostStatus.Joining:
-                                case AldatorMgtRest.HostStatus.Active:
-                                case AldatorMgtRest.HostStatus.Leaving:
+                                case HostStatus.Inactive:
+                                case HostStatus.Joining:
+                                case HostStatus.Active:
+                                case HostStatus.Leaving:
                                     status = "Healthy";
                                     break;
 
-                                case AldatorMgtRest.HostStatus.Unknown:
-                                case AldatorMgtRest.HostStatus.Isolated:
-                                case AldatorMgtRest.HostStatus.NotReady:
-                                case AldatorMgtRest.HostStatus.Disconnected:
+                                case HostStatus.Unknown:
+                                case HostStatus.Isolated:
+                                case HostStatus.NotReady:
+                                case HostStatus.Disconnected:
                                 default:
                                     status = "Unhealthy";
                                     break;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -57,7 +58,7 @@ namespace AzureWatchdogService
                     {
                         throw new IOException("Azure metadata service not found.");
                     }
-                    var scheduledEventsClient = new ScheduledEventsClient(metadataServiceAddress);
+                    var scheduledEventsClient = new ScheduledEventsClient(metadataServiceAddress.ToString());
                     await scheduledEventsClient.GetScheduledEventsAsync();
                     return (scheduledEventsClient, null);
                 }
@@ -78,7 +79,7 @@ namespace AzureWatchdogService
         /// ScheduledEventsClient - construct an API instance at the specified address
         /// </summary>
         /// <param name="metadataServiceAddress">Address of Azure metadata service</param>
-        public ScheduledEventsClient(IPAddress metadataServiceAddress)
+        public ScheduledEventsClient(string metadataServiceAddress)
         {
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Add("Metadata", "true");
@@ -148,7 +149,7 @@ namespace AzureWatchdogService
 
         // end of instance methods
 
-        static private readonly IPAddress _defaultMetadataAddress = IPAddress.Parse("169.254.169.254");
+        static private readonly string _defaultMetadataAddress = ConfigurationManager.AppSettings["metadataServiceAddress"] ?? "169.254.169.254";
 
         static private readonly string _scheduledEventsEndpointPath =
                    "/metadata/scheduledevents?api-version=2019-08-01";

@@ -141,6 +141,20 @@ namespace Aldator.Connectors.Common.MessageRecording
         /// </summary>
         [EnumMember(Value = "DeleteAllPersistedMessageRecordings")]
         [Display(Name = "Delete All Persisted Message Recordings")]
-        DeleteAllPersistedMessageRecordings
+        DeleteAllPersistedMessageRecordings,
+
+        /// <summary>
+        /// Forwards a recording's messages to the models that consumed them.
+        /// </summary>
+        [EnumMember(Value = "Forward")]
+        [Display(Name = "Forward")]
+        Forward,
+
+        /// <summary>
+        /// Gets all messages of a staged message recording.
+        /// </summary>
+        [EnumMember(Value = "StagedMessageRecordingGetAllMessages")]
+        [Display(Name = "Get All Messages of Staged Message Recording")]
+        StagedMessageRecordingGetAllMessages
     }
 }

@@ -1,11 +1,5 @@
 namespace Aldator.Modules.Common.PersistenceProviderDefinitions;
 
-public enum DynamoDbBillingMode
-{
-    OnDemand,
-    Provisioned,
-}
-
 /// <summary>
 /// Information required to initialize a DynamoDB endpoint for a module.
 /// </summary>

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Security.Authentication;
-using ResourceTier = Aldator.Modules.WebService.DataLayer.EfClasses.ResourceTier;
 using ActivationStatus = Aldator.Modules.WebService.DataLayer.EfClasses.ActivationStatus;
 using MembershipRole = Aldator.Modules.WebService.DataLayer.EfClasses.MembershipRole;
 using InvitationStatus = Aldator.Modules.WebService.DataLayer.EfClasses.InvitationStatus;
@@ -118,7 +117,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             // We do need to know their pending orgs
             var pendingOrgInvitations = _context.AccountOrganizations
                 .AsNoTracking()
-                .Where(ao => ao.AccountId == account.AccountId && ao.InvitationStatus == InvitationStatus.Pending)
+                .Where(ao => ao.AccountId == account.AccountId && ao.InvitationStatus == InvitationStatus.Invited)
                 .Include(ao => ao.Organization);
             // The invitation query is deferred and runs when the loop enumerates it; Include loads
             // each Organization so OrgName is read without a second query per row.
@@ -149,7 +148,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
         /// </summary>
         public void AddNewAccount(AccountDetails account)
         {
-            AddNewAccount(account, null, DataLayer.EfClasses.DeploymentType.Cloud);
+            AddNewAccount(account, null, DataLayer.EfClasses.DeploymentType.Azure);
         }
 
         /// <summary>
@@ -191,10 +190,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             {
                 // The new organization takes its tier and activation status from the
                 // AccountDetails passed in, which is where GetAccountDetails later reads them.
-                // OnPremised maps to OrgType.OnPrem and every other deployment type to Cloud.
+                // OnPrem maps to OrgType.Group and every other deployment type to Personal.
                 org = new Organization
                 {
-                    OrgType = deploymentType == DataLayer.EfClasses.DeploymentType.OnPremised ? OrgType.OnPrem : OrgType.Cloud,
+                    OrgType = deploymentType == DataLayer.EfClasses.DeploymentType.OnPrem ? OrgType.Group : OrgType.Personal,
                     OrgName = orgToAddIn != null ? orgToAddIn : account.Name,
                     ActivationStatus = account.Status,
                     ResourceTier = account.ResourceTier,
@@ -205,7 +204,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
                         {
                             // External IDs for the organization and its deployment are generated
                             // against the same context before anything is saved.
-                            Name = deploymentType == DataLayer.EfClasses.DeploymentType.OnPremised ? DeploymentService.OnPremDeploymentName : DeploymentService.DefaultDeploymentName,
+                            Name = deploymentType == DataLayer.EfClasses.DeploymentType.OnPrem ? DeploymentService.OnPremDeploymentName : DeploymentService.DefaultDeploymentName,
                             ExternalId = DeploymentService.GenerateExternalId(_context)
                         }
                     },
@@ -218,7 +217,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
                             // inserted as part of that graph.
                             Account = newAccount, // To be normalized
                             Organization = null, // To be normalized
-                            MembershipRole = MembershipRole.Owner,
+                            MembershipRole = MembershipRole.Administrator,
                             InvitationStatus = InvitationStatus.Accepted
                         }
                     }
@@ -237,7 +236,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
                 {
                     Account = newAccount, // To be normalized
                     Organization = org, // To be normalized
-                    MembershipRole = MembershipRole.Member,
+                    MembershipRole = MembershipRole.User,
                     InvitationStatus = InvitationStatus.Accepted
                 });
             }
@@ -278,10 +277,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             Account account = GetAccountEntityWithOrgsAsTracking(userName);
 
             // Get the groups that the user belongs to
-            var groupOrgs = account.AccountOrganizations.Where(ao => ao.Organization.OrgType == OrgType.OnPrem && ao.InvitationStatus == InvitationStatus.Accepted);
+            var groupOrgs = account.AccountOrganizations.Where(ao => ao.Organization.OrgType == OrgType.Group && ao.InvitationStatus == InvitationStatus.Accepted);
 
             // Get the default user org
-            var defaultUserOrg = account.AccountOrganizations.SingleOrDefault(ao => ao.Organization.OrgType == OrgType.Cloud);
+            var defaultUserOrg = account.AccountOrganizations.SingleOrDefault(ao => ao.Organization.OrgType == OrgType.Personal);
 
             // Exactly one accepted OnPrem membership wins even when a Cloud organization exists;
             // none falls back to the Cloud organization; two or more throw. Pending OnPrem

@@ -14,7 +14,6 @@ using System.Text;
 using System.Threading;
 using Microsoft.EntityFrameworkCore;
 using Aldator.Client;
-using Aldator.Client.ContainerKeys;
 using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
@@ -237,6 +236,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.ApiKey
             }
 
             return _apiKeysCache.Value.Read(apiKey).Result == ServerResult.Retrieved;
+        }
+
+        public string GetConnectionString(string apiKey)
+        {
+            var key = _context.ApiKeys.Include(k => k.Deployment).SingleOrDefault(k => k.KeyValue == apiKey);
+            if (key == null) { throw new KeyNotFoundException("API key does not exist"); }
+
+            return key.Deployment.AldatorConnectionString;
         }
 
         public void UpdateDescription(string userName, string orgName, string deploymentName, int apiKeyId, string newDescription)

@@ -70,6 +70,12 @@ namespace Aldator.Modules.WebService.ServiceLayer.ApiKey
         bool ValidateApiKey(string apiKey);
 
         /// <summary>
+        /// Grid connection string of the deployment the key belongs to; throws KeyNotFoundException
+        /// for an unknown key.
+        /// </summary>
+        string GetConnectionString(string apiKey);
+
+        /// <summary>
         /// Name-based description change; the apiKeyId and newDescription parameters match the key
         /// form below.
         /// </summary>

@@ -105,7 +105,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             policy.Timeout = ttl ?? DefaultTtl;
             policy.TimeoutType = TimeoutType.Sliding;
             var response =  await _sydavanCache.Value.AddOrUpdateAsync(state, request,policy.Build());
-            return response.Result == ServerResult.Inserted || response.Result == ServerResult.Updated;
+            return response.Result == ServerResult.Added || response.Result == ServerResult.Updated;
 
         }
 
@@ -122,7 +122,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             policy.Timeout = ttl ?? DefaultTtl;
             policy.TimeoutType = TimeoutType.Sliding;
             var response = await _sydavan64encodedCache.Value.AddOrUpdateAsync(state, request, policy.Build());
-            return response.Result == ServerResult.Inserted || response.Result == ServerResult.Updated;
+            return response.Result == ServerResult.Added || response.Result == ServerResult.Updated;
         }
 
         public async Task<AuthorizationRequest?> GetAsync(string state)
@@ -139,7 +139,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             else
             {
                 var response = await _sydavanCache.Value.ReadAsync(state);
-                if (response.Result == SOS.ServerResult.Found)
+                if (response.Result == SOS.ServerResult.Retrieved)
                 {
                     _logger.LogDebug("Retrieved and removed auth request with state {State}", state);
                     await _sydavanCache.Value.RemoveAsync(state); // One-time use
@@ -165,7 +165,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             else
             {
                 var response = await _sydavan64encodedCache.Value.ReadAsync(state);
-                if (response.Result == ServerResult.Found)
+                if (response.Result == ServerResult.Retrieved)
                 {
                     _logger.LogDebug("Retrieved and removed auth request with state {State}", state);
                     _ = _sydavan64encodedCache.Value.Remove(state); // One-time use

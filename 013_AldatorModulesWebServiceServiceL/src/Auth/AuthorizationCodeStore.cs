@@ -63,7 +63,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
                 return true;
             }
             var response = _sydavanCache.Value.AddOrUpdate(code, info);
-            return response.Result == ServerResult.Inserted || response.Result == ServerResult.Updated;
+            return response.Result == ServerResult.Added || response.Result == ServerResult.Updated;
         }
 
         public void UseMemory()
@@ -88,7 +88,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             else
             {
                 var response = _sydavanCache.Value.Read(code);
-                if (response.Result == ServerResult.Found)
+                if (response.Result == ServerResult.Retrieved)
                 {
                     var info = response.Value;
                     if (info.ExpiresAtUtc < DateTime.UtcNow)
@@ -114,7 +114,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             }
 
             var result = _sydavanCache.Value.Remove(code);
-            return result.Result == ServerResult.Deleted || result.Result == ServerResult.NotFound;
+            return result.Result == ServerResult.Removed || result.Result == ServerResult.NotFound;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
 {
     public interface IJwtService
     {
-        (string token, long exp) GenerateAccessToken(string userId, string userName, IList<string> roles, string[] scopes, string sessionId, DateTime authTimeUtc);
+        (string token, long expiresIn) GenerateAccessToken(string userId, string userName, IList<string> roles, string[] scopes, string sessionId, DateTime authTimeUtc);
         string GenerateIdToken(
             string userId,
             string clientId,

@@ -165,12 +165,4 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             return claims;
         }
     }
-
-    public interface IJwtService
-    {
-        (string token, long expiresIn) GenerateAccessToken(string userId, string userName, IList<string> roles, string[] scopes, string sessionId, DateTime authTimeUtc);
-        string GenerateIdToken(string userId, string? clientId, string? userName, string sessionId, DateTime authTimeUtc, string? nonce);
-        ClaimsPrincipal? ValidateIdToken(string idToken);
-        List<Claim> CreateClaimsForOPSessionCookie(string userId, string userName, IList<string> roles, string sessionId, DateTime authTimeUtc);
-    }
 }

@@ -59,7 +59,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             {
                 var updatePolicyBuilder = _sydavanCache.Value.GetPolicyBuilder();
                 updatePolicyBuilder.Timeout = sessionTimeout;
-                updatePolicyBuilder.TimeoutType = TimeoutType.AbsoluteFromCreation;
+                updatePolicyBuilder.TimeoutType = TimeoutType.Absolute;
                 var updateResponse = await _sydavanCache.Value.AddOrUpdateAsync(sid, opSession, updatePolicyBuilder.Build());
                 return updateResponse.Result == ServerResult.Updated || updateResponse.Result == ServerResult.Added;
             }
@@ -82,7 +82,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             if (!_useMemory)
             {
                 var readResponse = await _sydavanCache.Value.ReadAsync(sid);
-                if (readResponse.Result == ServerResult.Read)
+                if (readResponse.Result == ServerResult.Retrieved)
                 {
                     var opSession = readResponse.Value;
                     if (opSession != null && !string.IsNullOrWhiteSpace(frontChannelLogoutUri))
@@ -111,7 +111,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             if (!_useMemory)
             {
                 var readResponse = await _sydavanCache.Value.ReadAsync(sid);
-                if (readResponse.Result == ServerResult.Read)
+                if (readResponse.Result == ServerResult.Retrieved)
                 {
                     return readResponse.Value;
                 }

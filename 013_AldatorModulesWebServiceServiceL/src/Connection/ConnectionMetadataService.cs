@@ -1,4 +1,5 @@
 using Aldator.Connectors.Common;
+using Aldator.Modules.Common;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 using System;
 

@@ -85,9 +85,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             GridConnection gridConnection = GridConnection.Connect(deployment.AldatorConnectionString);
 
-            ConnectionType connType = ConnectionType.Undefined;
+            ConnectionType connType = ConnectionType.Unspecified;
             connType = connType.FromUiFriendlyString(connection.Type);
-            if (connType == ConnectionType.Undefined)
+            if (connType == ConnectionType.Unspecified)
             {
                 throw new Exception($"Connector type undefined: {connection.Type}");
             }
@@ -102,7 +102,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             //clear the results
             await _moduleOrConnectionStatsService.ClearConnectionStatsResultsAsync(deployment, connection.ConnectionName);
-            connection.Status = ConnectionStatus.Stopped;
+            connection.Status = ConnectionStatus.NotDeployed;
         }
 
         private async Task StartConnection(WebService.DataLayer.EfClasses.Deployment deployment, WebService.DataLayer.EfClasses.Connection connection)
@@ -112,23 +112,23 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                 await _context.Entry(connection).Collection(c => c.ConnectionParameters).LoadAsync();
             }
 
-            ConnectionType connType = ConnectionType.Undefined;
+            ConnectionType connType = ConnectionType.Unspecified;
             connType = connType.FromUiFriendlyString(connection.Type);
-            if (connType == ConnectionType.Undefined)
+            if (connType == ConnectionType.Unspecified)
             {
                 throw new Exception("Undefined connection type: " + connection.Type);
             }
 
             GridConnection gridConnection = GridConnection.Connect(deployment.AldatorConnectionString);
             Cache<string, ConnectorMetadata> cache = new CacheBuilder<string, ConnectorMetadata>(Constants.ConnectorMetadataNamespace, gridConnection)
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<ConnectorMetadata>)
                 .Build();
 
             string metadataKey = string.Format("{0}Connector", connType.ToString());
-            ConnectorMetadata value = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Started);
+            ConnectorMetadata value = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Enabled);
 
             var response = cache.AddOrUpdate(metadataKey, value);
-            if (response != null && response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+            if (response != null && response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
             {
                 throw new Exception("Invalid request; improper properties or topic configuration.");
             }
@@ -137,7 +137,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             switch (connType)
             {
-                case ConnectionType.AzureIotHub:
+                case ConnectionType.AzureIoTHub:
                     {
                         String urlDecodedConnName = System.Web.HttpUtility.UrlDecode(connection.ConnectionName);
                         string eventHubName = string.Empty;
@@ -189,7 +189,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                                 storageConnectionString,
                                 consumerGroupName,
                                 maxBatchSize,
-                                gridConnection, loggerFactory: null);
+                                gridConnection, InitialConnectorState.Enabled, loggerFactory: null);
                         }
                         catch (Exception ioiEx)
                         {
@@ -201,8 +201,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         }
                         break;
                     }
-                case ConnectionType.Kafka:
-                case ConnectionType.EventHub:
+                case ConnectionType.AzureKafka:
+                case ConnectionType.OnPremKafka:
                     {
                         string preinstalledIGName = "Aldator.Modules.KafkaConnector";
                         string runArgsPredecor = "-classpath *";
@@ -251,7 +251,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         UpdateKafkaConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
                         break;
                     }
-                case ConnectionType.Sqs:
+                case ConnectionType.SimpleQueueService:
                     {
                         string preinstalledIGName = "Aldator.Modules.SqsConnector";
                         string runArgsPredecor = "-classpath *";
@@ -308,7 +308,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             //create pmi/live stats for selected error counters
             await _moduleOrConnectionStatsService.StartServerPMIForConnectorStatsAsync(deployment, connection.ConnectionName);
 
-            connection.Status = ConnectionStatus.Started;
+            connection.Status = ConnectionStatus.Running;
         }
 
         private async Task DisableConnection(WebService.DataLayer.EfClasses.Deployment deployment, WebService.DataLayer.EfClasses.Connection connection)
@@ -320,21 +320,21 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             GridConnection gridConnection = GridConnection.Connect(deployment.AldatorConnectionString);
             Cache<string, ConnectorMetadata> cache = new CacheBuilder<string, ConnectorMetadata>(Constants.ConnectorMetadataNamespace, gridConnection)
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<ConnectorMetadata>)
                 .Build();
 
-            ConnectionType connType = ConnectionType.Undefined;
+            ConnectionType connType = ConnectionType.Unspecified;
             connType = connType.FromUiFriendlyString(connection.Type);
-            if (connType == ConnectionType.Undefined)
+            if (connType == ConnectionType.Unspecified)
             {
                 throw new Exception("Undefined connection type: " + connection.Type);
             }
 
             string metadataKey = string.Format("{0}Connector", connType.ToString());
-            ConnectorMetadata cm = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Stopped);
+            ConnectorMetadata cm = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Disabled);
 
             var result = cache.AddOrUpdate(metadataKey, cm);
-            if (result != null && result.Result != ServerResult.Created && result.Result != ServerResult.Updated)
+            if (result != null && result.Result != ServerResult.Added && result.Result != ServerResult.Updated)
             {
                 throw new Exception("Invalid request; improper properties or topic configuration.");
             }
@@ -343,9 +343,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             switch (connType)
             {
-                case ConnectionType.Undefined:
+                case ConnectionType.Unspecified:
                     throw new Exception("Connector type unspecified (e).");
-                case ConnectionType.AzureIotHub:
+                case ConnectionType.AzureIoTHub:
                     {
                         String urlDecodedConnName = System.Web.HttpUtility.UrlDecode(connection.ConnectionName);
                         try
@@ -361,14 +361,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         }
                         break;
                     }
-                case ConnectionType.EventHub:
-                case ConnectionType.Kafka:
+                case ConnectionType.OnPremKafka:
+                case ConnectionType.AzureKafka:
                     {
                         byte[] connectorTypeAsByteArr = BitConverter.GetBytes((int)connType);
                         UpdateKafkaConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
                         break;
                     }
-                case ConnectionType.Sqs:
+                case ConnectionType.SimpleQueueService:
                     {
                         byte[] connectorTypeAsByteArr = BitConverter.GetBytes((int)connType);
                         UpdateSqsConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
@@ -390,21 +390,21 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             GridConnection gridConnection = GridConnection.Connect(deployment.AldatorConnectionString);
             Cache<string, ConnectorMetadata> cache = new CacheBuilder<string, ConnectorMetadata>(Constants.ConnectorMetadataNamespace, gridConnection)
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<ConnectorMetadata>)
                 .Build();
 
-            ConnectionType connType = ConnectionType.Undefined;
+            ConnectionType connType = ConnectionType.Unspecified;
             connType = connType.FromUiFriendlyString(connection.Type);
-            if (connType == ConnectionType.Undefined)
+            if (connType == ConnectionType.Unspecified)
             {
                 throw new Exception("Undefined connection type: " + connection.Type);
             }
 
             string metadataKey = string.Format("{0}Connector", connType.ToString());
-            ConnectorMetadata cm = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Started);
+            ConnectorMetadata cm = new ConnectorMetadata(connection.ConnectionName, connType, ConnectorState.Enabled);
 
             var result = cache.AddOrUpdate(metadataKey, cm);
-            if (result != null && result.Result != ServerResult.Created && result.Result != ServerResult.Updated)
+            if (result != null && result.Result != ServerResult.Added && result.Result != ServerResult.Updated)
             {
                 throw new Exception("Invalid request; improper properties or topic configuration.");
             }
@@ -413,9 +413,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             switch (connType)
             {
-                case ConnectionType.Undefined:
+                case ConnectionType.Unspecified:
                     throw new Exception("Connector type unspecified (e).");
-                case ConnectionType.AzureIotHub:
+                case ConnectionType.AzureIoTHub:
                     {
                         String urlDecodedConnName = System.Web.HttpUtility.UrlDecode(connection.ConnectionName);
                         try
@@ -431,14 +431,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         }
                         break;
                     }
-                case ConnectionType.EventHub:
-                case ConnectionType.Kafka:
+                case ConnectionType.OnPremKafka:
+                case ConnectionType.AzureKafka:
                     {
                         byte[] connectorTypeAsByteArr = BitConverter.GetBytes((int)connType);
                         UpdateKafkaConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
                         break;
                     }
-                case ConnectionType.Sqs:
+                case ConnectionType.SimpleQueueService:
                     {
                         byte[] connectorTypeAsByteArr = BitConverter.GetBytes((int)connType);
                         UpdateSqsConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
@@ -448,7 +448,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                     throw new Exception("Connector type unspecified.");
             }
 
-            connection.Status = ConnectionStatus.Started;
+            connection.Status = ConnectionStatus.Running;
         }
 
         private async Task RestartConnection(WebService.DataLayer.EfClasses.Deployment deployment, WebService.DataLayer.EfClasses.Connection connection)
@@ -460,9 +460,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             GridConnection gridConnection = GridConnection.Connect(deployment.AldatorConnectionString);
 
-            ConnectionType connType = ConnectionType.Undefined;
+            ConnectionType connType = ConnectionType.Unspecified;
             connType = connType.FromUiFriendlyString(connection.Type);
-            if (connType == ConnectionType.Undefined)
+            if (connType == ConnectionType.Unspecified)
             {
                 throw new Exception("Undefined connection type: " + connection.Type);
             }
@@ -476,7 +476,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             //start connector
             switch (connType)
             {
-                case ConnectionType.AzureIotHub:
+                case ConnectionType.AzureIoTHub:
                     {
                         String urlDecodedConnName = System.Web.HttpUtility.UrlDecode(connection.ConnectionName);
                         string eventHubName = string.Empty;
@@ -528,7 +528,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                                 storageConnectionString,
                                 consumerGroupName,
                                 maxBatchSize,
-                                gridConnection, loggerFactory: null);
+                                gridConnection, InitialConnectorState.Enabled, loggerFactory: null);
                         }
                         catch (Exception ioiEx)
                         {
@@ -539,8 +539,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         }
                         break;
                     }
-                case ConnectionType.Kafka:
-                case ConnectionType.EventHub:
+                case ConnectionType.AzureKafka:
+                case ConnectionType.OnPremKafka:
                     {
                         string preinstalledIGName = "Aldator.Modules.KafkaConnector";
                         string runArgsPredecor = "-classpath *";
@@ -587,7 +587,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                         UpdateKafkaConnectorStatus(gridConnection, igName, metadataKey, connectorTypeAsByteArr);
                         break;
                     }
-                case ConnectionType.Sqs:
+                case ConnectionType.SimpleQueueService:
                     {
                         string preinstalledIGName = "Aldator.Modules.SqsConnector";
                         string runArgsPredecor = "-classpath *";
@@ -643,7 +643,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             //create pmi/live stats for selected error counters
             await _moduleOrConnectionStatsService.StartServerPMIForConnectorStatsAsync(deployment, connection.ConnectionName);
 
-            connection.Status = ConnectionStatus.Started;
+            connection.Status = ConnectionStatus.Running;
         }
 
         public Task AddNewConnection(string userName, string orgName, string deploymentName, ConnectionDetails newConnection)
@@ -687,7 +687,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                 c.ConnectionParameters.Add(param);
             }
 
-            if (c.Status == ConnectionStatus.Started)
+            if (c.Status == ConnectionStatus.Running)
             {
                 try
                 {
@@ -695,7 +695,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                 }
                 catch (ApplicationException)
                 {
-                    c.Status = ConnectionStatus.Stopped;
+                    c.Status = ConnectionStatus.NotDeployed;
                     throw;
                 }
             }
@@ -745,7 +745,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
         private async Task<IEnumerable<string>> DeployAllConnections(WebService.DataLayer.EfClasses.Deployment deployment)
         {
-            IEnumerable<Connection> stoppedConns = deployment.Connections.Where(c => c.Status == ConnectionStatus.Stopped && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
+            IEnumerable<Connection> stoppedConns = deployment.Connections.Where(c => c.Status == ConnectionStatus.NotDeployed && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
             if (!stoppedConns.Any())
             {
                 return Enumerable.Empty<string>();
@@ -808,7 +808,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             {
                 throw new ArgumentException("A persistence provider cannot be enabled or disabled.");
             }
-            if (conn.Status == ConnectionStatus.Started)
+            if (conn.Status == ConnectionStatus.Running)
             {
                 throw new InvalidOperationException($"{connectionName} is already deployed within this deployment.");
             }
@@ -835,7 +835,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
         private async Task<IEnumerable<string>> DisableAllConnections(WebService.DataLayer.EfClasses.Deployment deployment)
         {
-            IEnumerable<Connection> startedConns = deployment.Connections.Where(c => c.Status == ConnectionStatus.Started && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
+            IEnumerable<Connection> startedConns = deployment.Connections.Where(c => c.Status == ConnectionStatus.Running && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
             if (!startedConns.Any())
             {
                 return Enumerable.Empty<string>();
@@ -906,7 +906,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             {
                 throw new InvalidOperationException($"{conn.ConnectionName} is already disabled within this deployment.");
             }
-            if (conn.Status == ConnectionStatus.Stopped)
+            if (conn.Status == ConnectionStatus.NotDeployed)
             {
                 throw new InvalidOperationException($"{conn.ConnectionName} is not yet deployed within this deployment.");
             }
@@ -996,11 +996,11 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             {
                 throw new ArgumentException("A persistence provider cannot be enabled or disabled.");
             }
-            if (conn.Status == ConnectionStatus.Started)
+            if (conn.Status == ConnectionStatus.Running)
             {
                 throw new InvalidOperationException($"{connectionName} is already deployed and running within this deployment.");
             }
-            if (conn.Status == ConnectionStatus.Stopped)
+            if (conn.Status == ConnectionStatus.NotDeployed)
             {
                 throw new InvalidOperationException($"{connectionName} is not yet deployed within this deployment.");
             }
@@ -1088,7 +1088,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             List<ConnectorMetadata>? connectorMetadatas = _connectionMetadataService.GetAllAsync(deployment).GetAwaiter().GetResult().ToList();
             if (connectorMetadatas != null)
             {
-                activeConnections = connectorMetadatas.Where(x => x.ConnectorState.HasFlag(ConnectorState.Started)).Select(c => c.Id).ToList();
+                activeConnections = connectorMetadatas.Where(x => x.ConnectorState.HasFlag(ConnectorState.Enabled)).Select(c => c.Id).ToList();
             }
 
             return deployment.Connections.Where(c => PersistenceProviderStatics.IsPersistenceProvider(c.Type) || activeConnections.Contains(c.ConnectionName)).Select(c => c.ConnectionName);
@@ -1101,7 +1101,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
             if (connectorMetadatas != null)
             {
-                return connectorMetadatas.Where(x => string.CompareOrdinal(x.Id, connectionName) == 0).Where(x => x.ConnectorState.HasFlag(ConnectorState.Started)).SingleOrDefault(); ;
+                return connectorMetadatas.Where(x => string.CompareOrdinal(x.Id, connectionName) == 0).Where(x => x.ConnectorState.HasFlag(ConnectorState.Enabled)).SingleOrDefault(); ;
             }
             return null;
         }
@@ -1133,7 +1133,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
             {
                 throw new InvalidOperationException($"{connectionName} is deployed but disabled within this deployment. Please re-enable the connection.");
             }
-            if (conn.Status == ConnectionStatus.Stopped)
+            if (conn.Status == ConnectionStatus.NotDeployed)
             {
                 throw new InvalidOperationException($"{connectionName} is not yet deployed within this deployment.");
             }
@@ -1155,7 +1155,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
 
         private async Task<IEnumerable<string>> RestartAllConnections(WebService.DataLayer.EfClasses.Deployment deployment)
         {
-            IEnumerable<Connection> restartableConns = deployment.Connections.Where(c => (c.Status is ConnectionStatus.Started or ConnectionStatus.Error) && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
+            IEnumerable<Connection> restartableConns = deployment.Connections.Where(c => (c.Status is ConnectionStatus.Running or ConnectionStatus.Error) && !PersistenceProviderStatics.IsPersistenceProvider(c.Type));
             if (!restartableConns.Any())
             {
                 return Enumerable.Empty<string>();
@@ -1428,7 +1428,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
         private void DeleteInvocationGridMetadata(GridConnection gridConnection, string metadataKey)
         {
             CacheBuilder<string, ConnectorMetadata> cl = new CacheBuilder<string, ConnectorMetadata>(Constants.ConnectorMetadataNamespace, gridConnection);
-            cl.SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize);
+            cl.SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<ConnectorMetadata>);
             Cache<string, ConnectorMetadata> cache = cl.Build();
             cache.Remove(metadataKey);
         }

@@ -1,5 +1,4 @@
 using Aldator.Modules.Common;
-using Aldator.Modules.WebService.ServiceLayer.DigitalTwinModel;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 
 namespace Aldator.Modules.WebService.ServiceLayer.ContinuousMachineLearning;

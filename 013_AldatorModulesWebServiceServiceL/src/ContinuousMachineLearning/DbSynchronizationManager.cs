@@ -6,8 +6,6 @@ using Aldator.Modules.MachineLearning;
 using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
-using Aldator.Modules.WebService.ServiceLayer.DigitalTwinModel;
-using Aldator.Modules.WebService.ServiceLayer.Settings;
 
 namespace Aldator.Modules.WebService.ServiceLayer.ContinuousMachineLearning;
 
@@ -43,7 +41,7 @@ public class DbSynchronizationManager
                 .Collection(m => m.ResourceFiles!)
                 .LoadAsync();
 
-            var algorithmFiles = model.ResourceFiles!.Where(f => f.ResourceFileType == ResourceFileType.MachineLearningAlgorithm);
+            var algorithmFiles = model.ResourceFiles!.Where(f => f.ResourceFileType == ResourceFileType.TrainedMLAlgorithmZip);
             if (algorithmFiles is null || !algorithmFiles.Any())
                 continue;
 

@@ -21,5 +21,5 @@ public class DataExporterDetails
 
     [Required]
     [DataMember(Name = "status")]
-    public DataExporterStatus Status { get; set; } = DataExporterStatus.Stopped;
+    public DataExporterStatus Status { get; set; } = DataExporterStatus.Inactive;
 }

@@ -99,7 +99,7 @@ public class DataExporterService : IDataExporterService
         
         try
         {
-            await DataExporterManager.StartExporterAsync(conn, dataExporter.Type, namedParameters);
+            await DataExporterManager.StartExporterAsync(conn, dataExporter.DataExporterName, dataExporter.Type, namedParameters);
         }
         catch (Exception e)
         {
@@ -107,7 +107,7 @@ public class DataExporterService : IDataExporterService
             throw new ApplicationException($"Could not start {dataExporter.DataExporterName} data exporter. {e.Message}", e);
         }
 
-        dataExporter.Status = DataExporterStatus.Running;
+        dataExporter.Status = DataExporterStatus.Active;
         await _context.SaveChangesAsync();
     }
     
@@ -130,7 +130,7 @@ public class DataExporterService : IDataExporterService
             throw new ApplicationException($"Could not stop {dataExporter.DataExporterName} data exporter. {e.Message}", e);
         }
 
-        dataExporter.Status = DataExporterStatus.Stopped;
+        dataExporter.Status = DataExporterStatus.Inactive;
         await _context.SaveChangesAsync();
     }
 
@@ -174,7 +174,7 @@ public class DataExporterService : IDataExporterService
             widgetExporter.DataExporterParameters.Add(parameter);
         }
         
-        if (widgetExporter.Status == DataExporterStatus.Running)
+        if (widgetExporter.Status == DataExporterStatus.Active)
         {
             try
             {
@@ -183,7 +183,7 @@ public class DataExporterService : IDataExporterService
             catch (System.ApplicationException)
             {
                 // Failed to upload data exporter to AldaTor, therefore it should remain in a stopped state in the database.
-                widgetExporter.Status = DataExporterStatus.Stopped;
+                widgetExporter.Status = DataExporterStatus.Inactive;
                 throw;
             }
         }
@@ -218,7 +218,7 @@ public class DataExporterService : IDataExporterService
             throw new KeyNotFoundException("Data exporter '" + dataExporterName + "' does not exist");
         }
 
-        if (exporterToDelete.Status == DataExporterStatus.Running)
+        if (exporterToDelete.Status == DataExporterStatus.Active)
         {
             await StopDataExporter(deployment, exporterToDelete);
         }
@@ -339,7 +339,7 @@ public class DataExporterService : IDataExporterService
         var deployment = GetDeploymentWithDataExporterEntities(userName, orgName, deploymentName);
         var dataExporter = GetDataExporterEntity(deployment, dataExporterName);
 
-        if (dataExporter.Status == DataExporterStatus.Running)
+        if (dataExporter.Status == DataExporterStatus.Active)
         {
             throw new InvalidOperationException($"{dataExporter.DataExporterName} is already started within this deployment.");
         }
@@ -352,7 +352,7 @@ public class DataExporterService : IDataExporterService
         var deployment = GetDeploymentWithDataExporterEntities(userName, externalDeploymentKey);
         var dataExporter = GetDataExporterEntity(deployment, dataExporterName);
 
-        if (dataExporter.Status == DataExporterStatus.Running)
+        if (dataExporter.Status == DataExporterStatus.Active)
         {
             throw new InvalidOperationException($"{dataExporter.DataExporterName} is already started within this deployment.");
         }
@@ -389,10 +389,10 @@ public class DataExporterService : IDataExporterService
         {
             switch (dataExporter.Status)
             {
-                case DataExporterStatus.Stopped:
+                case DataExporterStatus.Inactive:
                     await StopDataExporter(deployment, dataExporter);
                     break;
-                case DataExporterStatus.Running:
+                case DataExporterStatus.Active:
                     // Check if data exporter is actually running in the AldaTor layer.
                     var invocationGridName = "__aldator_export_" + dataExporter.DataExporterName;
 
@@ -418,7 +418,7 @@ public class DataExporterService : IDataExporterService
     {
         var dataExporter = GetDataExporterEntity(deployment, dataExporterName);
 
-        if (dataExporter.Status == DataExporterStatus.Stopped)
+        if (dataExporter.Status == DataExporterStatus.Inactive)
         {
             throw new InvalidOperationException($"{dataExporterName} is not running within this deployment.");
         }
@@ -440,7 +440,7 @@ public class DataExporterService : IDataExporterService
             throw new ApplicationException($"Could not stop {dataExporter.DataExporterName} data exporter. {e.Message}", e);
         }
 
-        dataExporter.Status = DataExporterStatus.Stopped;
+        dataExporter.Status = DataExporterStatus.Inactive;
         await _context.SaveChangesAsync();
     }
 
@@ -448,7 +448,7 @@ public class DataExporterService : IDataExporterService
     {
         var nameSpaceName = "__aldator_export_data_" + dataExportName;
         GridConnection conn = GridConnection.Connect(aldatorConnectionString);
-        var cache = new CacheBuilder<string, object>(nameSpaceName, conn).SetKeyEncoder(new LegacyStringKeyEncoder()).Build();
+        var cache = new CacheBuilder<string, byte[]>(nameSpaceName, conn).SetKeyEncoder(new LegacyStringKeyEncoder()).Build();
         await cache.ClearAsync();
     }
 

@@ -8,7 +8,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Database;
 public class DatabaseConfigurationStore : IDatabaseConfigurationStore
 {
     public DatabaseConfigurationState LocalDatabaseConfigurationStatus { get; set; } =
-        new() { Provider = Aldator.Modules.Common.DatabaseProvider.SQLite, Status = LocalDatabaseConfigurationStatusEnum.Configured };
+        new() { Provider = Aldator.Modules.Common.DatabaseProvider.Sqlite, Status = LocalDatabaseConfigurationStatusEnum.Configured };
 
     //All access to appsettings file is synchronized with this semaphore.
     private readonly SemaphoreSlim _fileLock = new(1, 1);

@@ -149,7 +149,7 @@ public sealed class DatabaseEncryptionKeyExchangeService : IDatabaseEncryptionKe
 
                     switch (response.Result)
                     {
-                        case ServerResult.Success:
+                        case ServerResult.InvokeCompleted:
                             if (response.ResultObject == null)
                             {
                                 _logger.LogWarning("The key request SMI call to target host {HostIP} returned a null result.", targetIP);
@@ -179,7 +179,7 @@ public sealed class DatabaseEncryptionKeyExchangeService : IDatabaseEncryptionKe
                             }
                             break;
 
-                        case ServerResult.Exception:
+                        case ServerResult.UnhandledExceptionInCallback:
                             {
                                 string errorText = response.ErrorData != null
                                     ? Encoding.UTF8.GetString(response.ErrorData)

@@ -29,7 +29,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Database
             var dbConfig = new ActiveCachingDBConfig
             {
                 State = DatabaseConfigurationStatus.WaitingForServer,
-                Provider = DatabaseProvider.SQLite,
+                Provider = DatabaseProvider.Sqlite,
                 Stamp = Guid.NewGuid().ToString("N"),
                 DatabaseServerIP = null,
                 LastModifiedByHostIP = SLHelper.GetActiveAdapterWithGateway()?.ToString(),
@@ -56,7 +56,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Database
             // The flag is set on the store before SaveAsync runs.
             _databaseConfigurationStore.LocalDatabaseConfigurationStatus.Status = LocalDatabaseConfigurationStatusEnum.EncryptionKeyUnavailable;
 
-            await _databaseConfigurationStore.SaveAsync(dbConfig);
+            await _databaseConfigurationStore.SaveAsync(dbConfig, CancellationToken.None);
         }
     }
 }

@@ -22,7 +22,6 @@ using Aldator.Modules.WebService.DatabaseConfiguration;
 using Aldator.Modules.WebService.DatabaseConfiguration.DTO;
 using Aldator.Modules.WebService.DatabaseConfiguration.DataProtection;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
-using Aldator.Modules.WebService.ServiceLayer.Settings.DTO;
 using logging = Microsoft.Extensions.Logging;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Database
@@ -150,7 +149,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Database
             },
             new DatabaseProviderInfo
             {
-                Provider = DatabaseProvider.PostgreSql,
+                Provider = DatabaseProvider.PostgreSQL,
                 DisplayName = "PostgreSQL provider",
                 RequiresServerCredentials = true,
                 SupportsDatabaseCreation = true,
@@ -206,10 +205,10 @@ public DatabaseProviderInfo? GetDatabaseProviderInfo(
             };
             break;
 
-        case DatabaseProvider.PostgreSql:
+        case DatabaseProvider.PostgreSQL:
             databaseProviderInfo = new()
             {
-                Provider = DatabaseProvider.PostgreSql,
+                Provider = DatabaseProvider.PostgreSQL,
                 DisplayName = "PostgreSQL provider",
                 RequiresServerCredentials = true,
                 SupportsDatabaseCreation = true,
@@ -485,7 +484,7 @@ public DatabaseProviderInfo? GetDatabaseProviderInfo(
             var result = new DatabaseConfigurationSyncResult
             {
                 State = restartRequiredInCaseOfMismatch
-                    ? DatabaseConfigurationSyncState.LocalStoreUpdateRequiresRestart
+                    ? DatabaseConfigurationSyncState.LocalConfigurationUpdatedRestartRequired
                     : DatabaseConfigurationSyncState.LocalStoreUpdate,
                 Message = $"The local '{localConfiguration.Provider.GetDisplayName()}' database configuration was updated with the '{aldaTorConfiguration.Provider.GetDisplayName()}' configuration from AldaTor store."
             };
@@ -806,7 +805,7 @@ public DatabaseProviderInfo? GetDatabaseProviderInfo(
                     break;
                 }
 
-                case DatabaseProvider.PostgreSql:
+                case DatabaseProvider.PostgreSQL:
 
                 {
                     NpgsqlConnectionStringBuilder builder =

@@ -36,7 +36,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Deployment
 
         public async Task ValidateAndResyncDeploymentComponents(string userName, ExternalDeploymentKey externalDeploymentKey)
         {
-            var deploymentId = GetDeploymentEntity(userName, externalDeploymentKey)?.DeploymentId;
+            var deploymentId = new DeploymentService(_context).GetDeploymentEntity(userName, externalDeploymentKey)?.DeploymentId;
             _logger.LogInformation($"[DeploymentService] Re-syncing the current deployment's components (deploymentId = {deploymentId}) with the data grid (initiated by user {userName})");
 
             var progressTracker = string.Empty;

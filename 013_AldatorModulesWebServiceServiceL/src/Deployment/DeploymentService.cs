@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Deployment
 {
+    using Organization = Aldator.Modules.WebService.DataLayer.EfClasses.Organization;
+
     public partial class DeploymentService
     {
         public static readonly string DefaultDeploymentName = "Default";

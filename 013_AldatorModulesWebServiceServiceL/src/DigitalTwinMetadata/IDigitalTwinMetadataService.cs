@@ -9,6 +9,8 @@ using Aldator.Modules.WebService.DataLayer.EfClasses;
 
 namespace Aldator.Modules.WebService.ServiceLayer.DigitalTwinMetadata;
 
+using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+
 public interface IDigitalTwinMetadataService
 {
     Task AddDigitalTwinMetadataAsync(string userName, ExternalDeploymentKey externalDeploymentKey, string digitalTwinName, string description);

@@ -61,7 +61,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.IGLiveTracking
             _gridConnection = gridConnection;
 
             var cache = new CacheBuilder<string, IGLiveTracker>(cacheName, _gridConnection)
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<IGLiveTracker>)
                 .SetObjectTimeout(TimeSpan.FromSeconds(_igLiveTrackerObjectTimeoutSecs))
                 .Build();
 

@@ -9,7 +9,6 @@ using Aldator.Modules.Common;
 using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.WebService.DataLayer.GridModels;
-using Aldator.Modules.WebService.ServiceLayer.Bundle;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 using Aldator.Modules.WebService.ServiceLayer.MapIcons;
 

@@ -26,6 +26,9 @@ using System.Text;
 using System.Text.Json;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Mcp;
+
+using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+using WidgetData = Aldator.Modules.WebService.DataLayer.GridModels.WidgetData;
 /// <summary>
 /// Holds no per-call state in fields: each call looks up the deployment again and builds its
 /// response from scratch.
@@ -85,7 +88,7 @@ public class McpService : IMcpService
         // Keeps only modules whose ModuleType is Object. The result is a deferred query over the
         // loaded list, so the Any check below and any later reading of Data each enumerate it
         // again.
-        var modelNames = deployment.Modules.Where(m => m.ModuleType == ModuleType.Object).Select(m => m.Name);
+        var modelNames = deployment.Modules.Where(m => m.ModuleType == ModuleType.Dt).Select(m => m.Name);
         if (modelNames.Any())
             response.Data = modelNames;
         else

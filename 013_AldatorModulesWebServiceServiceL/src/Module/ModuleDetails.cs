@@ -18,6 +18,6 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         public ModuleType ModuleType { get; set; }
 
         [DataMember(Name = "status")]
-        public ModuleStatus Status { get; set; } = ModuleStatus.Enabled;
+        public ModuleStatus Status { get; set; } = ModuleStatus.NotDeployed;
     }
 }

@@ -78,7 +78,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             {
                 await _context.Entry(module).Collection(t => t.ResourceFiles).LoadAsync();
             }
-            var modelFile = module.ResourceFiles.FirstOrDefault(f => f.ResourceFileType == ResourceFileType.ModuleZipFile);
+            var modelFile = module.ResourceFiles.FirstOrDefault(f => f.ResourceFileType == ResourceFileType.ModelZip);
             if (modelFile == null) {
                 throw new ArgumentException("The model needs a resource file.");
             }
@@ -96,7 +96,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                     var conn = GridConnection.Connect(deployment.AldatorConnectionString);
                     var igName = this.CreateModuleIGName(moduleDescriptor.ModuleName);
                     // Create or update config object in the DB if there's any configuration info
-                    await CreateModuleConfigObjectAsync(deployment, moduleDescriptor, module.ModuleConfigurationAsJson.Deserialize<ModuleConfig>());
+                    await CreateModuleConfigObjectAsync(deployment, moduleDescriptor, CamelCaseJsonSerialization.Deserialize<ModuleConfig>(module.ModuleConfigurationAsJson));
                     removeConfigObject = true;
                     string? runtime = moduleDescriptor.Runtime;
                     string? assembliesStr = packageDescriptorCmdLineParams;
@@ -105,13 +105,13 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                     {
                         assembliesStr = "-classpath * " + assembliesStr;
                     }
-                    InvocationGridManager.DeployZipThroughService(conn, igName, pathToZip, runtime, assembliesStr);
+                    InvocationGridManager.DeployZipThroughService(conn, igName, pathToZip, runtime, assembliesStr, null);
                     removeModuleSchema = true;
                     var targetRuntime = (string.Compare(moduleDescriptor.Runtime, "Java", StringComparison.OrdinalIgnoreCase) == 0) ? "Java" : "DotNetCore";
                     var statsMetadata = new StatsMetadata(moduleDescriptor.ModuleName, "Model", targetRuntime);
                     await StatsMetadata.AddStatsMetadataAsync(conn, statsMetadata);
 
-                    module.Status = ModuleStatus.Deployed;
+                    GetModulePackage(module).Status = ModuleStatus.Running;
 
                     await _moduleStatisticsService.StartServerPMIForModuleStatsAsync(deployment, module.Name);
                     removePmiObject = true;
@@ -227,14 +227,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 }
 
                 // Remove the stats metadata
-                var targetRuntime = (module.TargetRuntime == TargetRuntime.Java) ? "Java" : "DotNetCore";
+                var targetRuntime = (GetModulePackage(module).TargetRuntime == TargetRuntime.Java) ? "Java" : "DotNetCore";
                 var statsMetadata = new StatsMetadata(module.Name, "Model", targetRuntime);
                 await StatsMetadata.RemoveStatsMetadata(conn, statsMetadata);
 
                 // Removed the extra objects associated with the module.
                 await CleanupModuleInstallation(deployment, module.Name, true, true, true, true);
 
-                module.Status = ModuleStatus.NotDeployed;
+                GetModulePackage(module).Status = ModuleStatus.NotDeployed;
                 _context.SaveChanges();
             }
             catch (Exception e)
@@ -321,7 +321,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                     await Task.Delay(5000);
                 }
 
-                var modelFile = module.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.ModuleZipFile);
+                var modelFile = module.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.ModelZip);
                 if (modelFile == null)
                 {
                     throw new Exception("Unable to find the module zip file for module " + module.Name + ".");
@@ -336,10 +336,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             }
             catch (Exception)
             {
-                module.Status = ModuleStatus.NotDeployed;
+                GetModulePackage(module).Status = ModuleStatus.NotDeployed;
                 throw;
             }
-            module.Status = ModuleStatus.Deployed;
+            GetModulePackage(module).Status = ModuleStatus.Running;
         }
 
         /// <summary>
@@ -368,6 +368,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         {
             var moduleEntities = new List<Aldator.Modules.WebService.DataLayer.EfClasses.Module>();
             var packageDescriptor = ExtractPackageDescriptorFromResourceFile(moduleResourceFile);
+            // The package holds the status and target runtime of the modules it brings.
+            var modulePackage = new ModulePackage { DeploymentId = deployment.DeploymentId, Name = moduleResourceFile.Filename, Status = status, ModulePackageFile = moduleResourceFile, Modules = new List<DlModule>() };
+            _context.Add(modulePackage);
             foreach (var module in packageDescriptor.Modules)
             {
                 var targetRuntime = (EfGem.TargetRuntime)Enum.Parse(typeof(EfGem.TargetRuntime), module.Runtime, true);
@@ -381,12 +384,12 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 var moduleEntity = new Aldator.Modules.WebService.DataLayer.EfClasses.Module
                 {
                     Name = module.ModuleName,
-                    Status = status,
-                    TargetRuntime = targetRuntime,
                     ResourceFiles = new List<ResourceFile> { moduleResourceFile },
                     ModuleType = moduleType,
                     ModuleConfigurationAsJson = config.Serialize()
                 };
+                modulePackage.TargetRuntime = targetRuntime;
+                modulePackage.Modules.Add(moduleEntity);
                 // See if one already exists with this name
                 var existingModuleEntity = deployment.Modules.SingleOrDefault(t => t.Name == moduleEntity.Name);
                 if (existingModuleEntity != null)
@@ -394,7 +397,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                     throw new DuplicateNameException("A Module named " + moduleEntity.Name + " already exists within this deployment.");
                 }
                 // If the deployment is active, start the module
-                if (moduleEntity.Status == ModuleStatus.Deployed)
+                if (modulePackage.Status == ModuleStatus.Running)
                 {
                     try
                     {
@@ -402,7 +405,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                     }
                     catch (ApplicationException)
                     {
-                        moduleEntity.Status = ModuleStatus.NotDeployed;
+                        modulePackage.Status = ModuleStatus.NotDeployed;
                         throw;
                     }
                 }
@@ -451,17 +454,17 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         private async Task DeployModule(Aldator.Modules.WebService.DataLayer.EfClasses.Deployment deployment, string moduleName)
         {
             var module = GetModuleEntity(deployment, moduleName);
-            if (module.Status == ModuleStatus.Deployed)
+            if (GetModulePackage(module).Status == ModuleStatus.Running)
             {
                 throw new InvalidOperationException(moduleName + " is already deployed within this deployment.");
             }
-            if (module.Status == ModuleStatus.Aborted)
+            if (GetModulePackage(module).Status == ModuleStatus.Error)
             {
                 throw new InvalidOperationException(moduleName + " is already deployed but in an error condition within this deployment. Please restart the Module instead.");
             }
 
             // Get the PackageDescriptor
-            var modelFile = module.ResourceFiles.FirstOrDefault(f => f.ResourceFileType == ResourceFileType.ModuleZipFile);
+            var modelFile = module.ResourceFiles.FirstOrDefault(f => f.ResourceFileType == ResourceFileType.ModelZip);
             if (modelFile == null)
             {
                 throw new ArgumentException("The module does not have an associated Module zip file.");
@@ -504,7 +507,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             {
                 throw new KeyNotFoundException("Module '" + moduleName + "' does not exist");
             }
-            if (moduleToDelete.Status == ModuleStatus.Deployed)
+            if (GetModulePackage(moduleToDelete).Status == ModuleStatus.Running)
             {
                 await DeleteModule(deployment, moduleToDelete, removeExistingInstances);
             }
@@ -587,7 +590,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         }
         private async Task<IEnumerable<string>> RestartAllModules(DlDeployment deployment)
         {
-            var modulesToRestart = deployment.Modules.Where(c => c.Status == ModuleStatus.Deployed || c.Status == ModuleStatus.Aborted);
+            var modulesToRestart = deployment.Modules.Where(c => GetModulePackage(c).Status == ModuleStatus.Running || GetModulePackage(c).Status == ModuleStatus.Error);
             if (!modulesToRestart.Any())
             {
                 return Enumerable.Empty<string>();
@@ -644,7 +647,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             {
                 throw new KeyNotFoundException("Module '" + moduleName + "' does not exist");
             }
-            if (moduleToRestart.Status == ModuleStatus.NotDeployed)
+            if (GetModulePackage(moduleToRestart).Status == ModuleStatus.NotDeployed)
             {
                 throw new InvalidOperationException(moduleName + " is not yet deployed within this deployment.");
             }
@@ -673,7 +676,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 throw new KeyNotFoundException("Module '" + moduleName + "' does not exist");
             }
 
-            module.Status = newStatus;
+            GetModulePackage(module).Status = newStatus;
             _context.SaveChanges();
         }
 
@@ -701,8 +704,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 yield return new ModuleDetails
                 {
                     ModuleName = module.Name,
-                    Status = module.Status,
-                    TargetRuntime = module.TargetRuntime,
+                    Status = GetModulePackage(module).Status,
+                    TargetRuntime = GetModulePackage(module).TargetRuntime,
                     ModuleType = module.ModuleType,
                 };
             }
@@ -723,7 +726,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         }
         private async Task<IEnumerable<string>> DeployAllModules(DlDeployment deployment)
         {
-            var modulesToDeploy = deployment.Modules.Where(c => c.Status == ModuleStatus.NotDeployed);
+            var modulesToDeploy = deployment.Modules.Where(c => GetModulePackage(c).Status == ModuleStatus.NotDeployed);
             if (!modulesToDeploy.Any())
             {
                 return Enumerable.Empty<string>();
@@ -788,8 +791,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             return new ModuleDetails
             {
                 ModuleName = module.Name,
-                Status = module.Status,
-                TargetRuntime = module.TargetRuntime,
+                Status = GetModulePackage(module).Status,
+                TargetRuntime = GetModulePackage(module).TargetRuntime,
                 ModuleType = module.ModuleType,
             };
         }
@@ -835,9 +838,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 yield return new ModuleDetails
                 {
                     ModuleName = module.Name,
-                    Status = module.Status,
+                    Status = GetModulePackage(module).Status,
                     ModuleType = module.ModuleType,
-                    TargetRuntime = module.TargetRuntime,
+                    TargetRuntime = GetModulePackage(module).TargetRuntime,
                 };
             }
         }
@@ -849,9 +852,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                 yield return new ModuleDetails
                 {
                     ModuleName = module.Name,
-                    Status = module.Status,
+                    Status = GetModulePackage(module).Status,
                     ModuleType = module.ModuleType,
-                    TargetRuntime = module.TargetRuntime,
+                    TargetRuntime = GetModulePackage(module).TargetRuntime,
                 };
             }
         }
@@ -885,12 +888,12 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
 
             foreach (var module in deployment.Modules)
             {
-                switch (module.Status)
+                switch (GetModulePackage(module).Status)
                 {
                     case ModuleStatus.NotDeployed:
                         await DeleteModule(deployment, module, false);
                         break;
-                    case ModuleStatus.Deployed:
+                    case ModuleStatus.Running:
                         try
                         {
                             var igId = this.CreateModuleIGName(module.Name).ToInvocationGridId();
@@ -899,7 +902,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                         catch (ObjectNotFoundException)
                         {
                             // need to restart the model
-                            var modelFile = module.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.ModuleZipFile);
+                            var modelFile = module.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.ModelZip);
                             if (modelFile == null)
                             {
                                 throw new Exception("Unable to find the module zip file for module " + module.Name + ".");
@@ -913,16 +916,25 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
                             await StartModule(deployment, module, packageDescriptor.Modules.FirstOrDefault(m => m.ModuleName == module.Name), packageDescriptor.CmdLineParams);
                         }
                         break;
-                    case ModuleStatus.Aborted:
+                    case ModuleStatus.Error:
                         await RestartModule(deployment, module);
                         break;
                     default:
-                        throw new ApplicationException($"Unrecognized Module status: {module.Status}");
+                        throw new ApplicationException($"Unrecognized Module status: {GetModulePackage(module).Status}");
                 }
                 await _context.SaveChangesAsync(); // commit updated module status
             }
 
             return deployment.Modules.ToArray();
+        }
+
+        /// <summary>
+        /// The package a module came in, which holds the module's status and target runtime.
+        /// </summary>
+        private ModulePackage GetModulePackage(DlModule module)
+        {
+            return _context.Set<ModulePackage>().Local.FirstOrDefault(p => p.Modules != null && p.Modules.Contains(module))
+                ?? _context.Set<ModulePackage>().Include(p => p.Modules).Single(p => p.Modules.Any(m => m.ModuleId == module.ModuleId));
         }
 
         /// <summary>

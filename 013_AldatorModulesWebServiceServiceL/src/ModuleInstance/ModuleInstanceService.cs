@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json.Linq;
 using Aldator.Client;
 using Aldator.Modules.WebService.DataLayer.GridModels;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;

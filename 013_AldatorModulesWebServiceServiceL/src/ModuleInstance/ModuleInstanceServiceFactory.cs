@@ -1,7 +1,6 @@
 using System;
 using Aldator.Client;
 using Aldator.Modules.WebService.DataLayer.GridModels;
-using Aldator.Modules.WebService.ServiceLayer.Configuration;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 using Aldator.Modules.WebService.ServiceLayer.ModuleSchema;
 using Aldator.Modules.WebService.ServiceLayer.Query;

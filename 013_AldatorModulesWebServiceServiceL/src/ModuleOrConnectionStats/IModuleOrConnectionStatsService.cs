@@ -5,6 +5,8 @@ using Aldator.Modules.WebService.DataLayer.GridModels;
 
 namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats;
 
+using ConnectionStatistics = Aldator.Modules.WebService.DataLayer.GridModels.ConnectionStatistics;
+
 public interface IModuleOrConnectionStatsService
 {
     Task<ModuleStatistics> GetModuleStatisticsAsync(string userId, ExternalDeploymentKey deploymentKey, string moduleName);

@@ -17,6 +17,9 @@ using System.Threading.Tasks;
 namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
 {
   using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+  using ConnectionStatistics = Aldator.Modules.WebService.DataLayer.GridModels.ConnectionStatistics;
+  using Connection = Aldator.Modules.WebService.DataLayer.EfClasses.Connection;
+  using Module = Aldator.Modules.WebService.DataLayer.EfClasses.Module;
 
   public class ModuleOrConnectionStatsService : IModuleOrConnectionStatsService
   {
@@ -89,14 +92,15 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
 
     private async Task<ModuleStatistics> GetModuleStatsAsync(Deployment deployment, Module module)
     {
-      if (module.Status == ModuleStatus.Stopped)
+      // A module's status is the status of the module package that holds it.
+      if (_dataContext.Set<ModulePackage>().Where(p => p.Modules.Any(m => m.ModuleId == module.ModuleId)).Select(p => p.Status).FirstOrDefault() == ModuleStatus.NotDeployed)
       {
         return new ModuleStatistics
         {
           Name = module.Name,
           AverageMessageSize = default,
           MessagesPerSecond = default,
-          Status = ModuleStatus.Stopped,
+          Status = ModuleStatus.NotDeployed,
         };
       }
 
@@ -153,7 +157,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
         throw new KeyNotFoundException($"No module with the name {connectionName} could be found.");
       }
 
-      if (connection.Type.IsPersistenceProvider())
+      if (PersistenceProviderStatics.IsPersistenceProvider(connection.Type))
       {
         throw new ArgumentException("Cannot get statistics for a persistence provider.");
       }
@@ -175,7 +179,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
       if (connections != null && connections.Any())
       {
         // Filter out persistence providers
-        foreach (var module in connections.Where(c => !c.Type.IsPersistenceProvider()))
+        foreach (var module in connections.Where(c => !PersistenceProviderStatics.IsPersistenceProvider(c.Type)))
         {
           connectionStatistics.Add(await GetConnectionStatsAsync(deployment, module));
         }
@@ -186,14 +190,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
 
     private async Task<ConnectionStatistics> GetConnectionStatsAsync(Deployment deployment, Connection connection)
     {
-      if (connection.Status == ConnectionStatus.Stopped)
+      if (connection.Status == ConnectionStatus.NotDeployed)
       {
         return new ConnectionStatistics
         {
           Name = connection.ConnectionName,
           AverageMessageSize = default,
           MessagesPerSecond = default,
-          Status = ConnectionStatus.Stopped,
+          Status = ConnectionStatus.NotDeployed,
         };
       }
 
@@ -273,7 +277,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
 
       var response = await cache.AddAsync($"__module_stats_{moduleName}", stats);
 
-      if (response.Result == ServerResult.AlreadyExistsInCache)
+      if (response.Result == ServerResult.AlreadyExistsError)
       {
         // We'll remove it and try again - the module is now re-running
         response = await cache.RemoveAsync($"__module_stats_{moduleName}");
@@ -310,7 +314,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
 
       var response = await cache.AddAsync($"__connector_stats_{connectionName}", stats);
 
-      if (response.Result == ServerResult.AlreadyExistsInCache)
+      if (response.Result == ServerResult.AlreadyExistsError)
       {
         // We'll remove it and try again - the module is now re-running
         response = await cache.RemoveAsync($"__connector_stats_{connectionName}");

@@ -7,26 +7,10 @@ using Aldator.Modules.WebService.DataLayer;
 using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 using Aldator.Modules.WebService.ServiceLayer.Account;
-using Aldator.Modules.WebService.ServiceLayer.ModuleSchema.Exceptions;
 
 namespace Aldator.Modules.WebService.ServiceLayer.ModuleSchema
 {
     using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
-
-    #region interface
-    public interface IModuleSchemaService
-    {
-        /// <summary>
-        /// Get the output schema properties for a model
-        /// </summary>
-        /// <param name="userId">userId</param>
-        /// <param name="orgName">organization name</param>
-        /// <param name="deploymentName">deployment name</param>
-        /// <param name="modelName">name of the runner module that has the property documentation</param>
-        /// <returns></returns>
-        Task<IDictionary<string, string>> GetPropertiesAsync(string userId, string orgName, string deploymentName, string modelName);
-    }
-    #endregion
 
     #region class
     /// <summary>

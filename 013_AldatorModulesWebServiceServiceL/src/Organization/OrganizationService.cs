@@ -302,7 +302,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
                 {
                     Name = memberName, DisplayName = memberName,
                     ResourceTier = AccountTier.Free,
-                    Status = deploymentType == DeploymentType.CloudHostedMultitenant ? ActivationStatus.Active : ActivationStatus.Inactive,
+                    Status = deploymentType == DeploymentType.Azure ? ActivationStatus.Active : ActivationStatus.Suspended,
                 });
             }
         }
@@ -323,14 +323,14 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
                 _emailService.SendEmailToEndUserAsync($"New member invited to join {org.OrgName}",
                     $"{memberName} has been invited to join the {org.OrgName} AldaTor Active Caching Service (TM) organization.", orgAdmins.ToArray());
 
-                var invitationCode = _invitationService.SendInvitation(org.OrgName, memberName, deploymentType != DeploymentType.CloudHostedMultitenant);
+                var invitationCode = _invitationService.SendInvitation(org.OrgName, memberName, deploymentType != DeploymentType.Azure);
 
                 var orgMembership = new AccountOrganization
                 {
                     Account = account,
                     Organization = org,
-                    MembershipRole = MembershipRole.Member,
-                    InvitationStatus = deploymentType == DeploymentType.CloudHostedMultitenant ? InvitationStatus.Accepted : InvitationStatus.Invited,
+                    MembershipRole = MembershipRole.User,
+                    InvitationStatus = deploymentType == DeploymentType.Azure ? InvitationStatus.Accepted : InvitationStatus.Invited,
                     InvitationCode = invitationCode,
                     InviteSent = DateTime.UtcNow,
                 };
@@ -409,7 +409,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
 
         foreach (var ao in account.AccountOrganizations)
         {
-            if (ao.Organization.OrgType == OrgType.Project)
+            if (ao.Organization.OrgType == OrgType.Group)
             {
                 throw new InvalidOperationException($"User {initialAdminAccount} is already part of an organization.");
             }
@@ -417,7 +417,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
 
         // turn the personal org into the new project organization
         var personalOrg = account.AccountOrganizations.Single().Organization;
-        personalOrg.OrgType = OrgType.Project;
+        personalOrg.OrgType = OrgType.Group;
 
         personalOrg.OrgName = orgName;
         personalOrg.ResourceTier = resourceTier;
@@ -632,7 +632,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
         var orgAdmins = org.OrganizationAccounts.Where(ao => ao.MembershipRole == MembershipRole.Administrator).Select(ao => ao.Account.AccountName);
         foreach (var memberName in memberNames)
         {
-            if (deploymentType != DeploymentType.CloudHostedMultitenant)
+            if (deploymentType != DeploymentType.Azure)
             {
                 _emailService.SendEmailToEndUserAsync($"Member removed from {org.OrgName}",
                     $"{memberName} was removed from the {org.OrgName} AldaTor Active Caching Service (TM) organization.",
@@ -645,7 +645,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
                         ao.AccountId == member.AccountId && ao.Organization.OrgType == OrgType.Personal);
                     if (personalOrgToDeactivate != null)
                     {
-                        personalOrgToDeactivate.Organization.ActivationStatus = ActivationStatus.Inactive;
+                        personalOrgToDeactivate.Organization.ActivationStatus = ActivationStatus.Suspended;
                     }
 
                     _context.Remove(member);
@@ -704,7 +704,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
         {
             if (newMembershipRole.HasValue)
             {
-                if (member.MembershipRole == MembershipRole.Administrator && newMembershipRole.Value == MembershipRole.Member)
+                if (member.MembershipRole == MembershipRole.Administrator && newMembershipRole.Value == MembershipRole.User)
                 {
                     if (org.OrganizationAccounts.Where(ao => ao.MembershipRole == MembershipRole.Administrator).Count() == 1)
                     {

@@ -7,7 +7,7 @@ using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.WebService.ServiceLayer.Connection;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
-using Aldator.Modules.WebService.ServiceLayer.Extensions;
+using Aldator.Modules.Common.AlertProviderDefinitions;
 using System.Collections.Concurrent;
 using System.Data;
 
@@ -17,7 +17,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
     // IMPORTANT NOTE: The current implementation depends on a limitation that makes this service only work
     // in single-server mode. Multi-instance support will be added as part of a web service redesign. 
 
-    public class PersistenceProviderService : IPersistenceProviderService
+    public class PersistenceProviderService : IPersistenceProviderService, IProviderService
     {        
         private Dictionary<string, GridConnection> _connections;
         private Dictionary<string, Cache<string, List<ProviderDirectoryItem>>> _providerDirectoryCaches;
@@ -72,6 +72,46 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
             await DeletePersistenceProviderAsync(deployment, connection);
         }
                 
+        #region IProviderService
+
+        /// <summary>
+        /// Adds a provider connection; only persistence providers are supported.
+        /// </summary>
+        public Task AddProviderAsync(string userId, ExternalDeploymentKey deploymentKey, ConnectionDetails connection)
+            => AddPersistenceProviderAsync(userId, deploymentKey, connection);
+
+        public Task DeleteProviderAsync(string userId, ExternalDeploymentKey deploymentKey, DataLayer.EfClasses.Connection connection)
+            => DeletePersistenceProviderAsync(userId, deploymentKey, connection.ConnectionName);
+
+        public bool IsPersistenceProviderByType(string connectionType) => PersistenceProviderStatics.IsPersistenceProvider(connectionType);
+
+        public bool IsAlertProviderByType(string connectionType) => AlertProviderStatics.IsAlertProvider(connectionType);
+
+        /// <summary>
+        /// Returns the deployment's provider connection with the given name, or null if there is none.
+        /// </summary>
+        public DataLayer.EfClasses.Connection GetProviderByName(string userId, ExternalDeploymentKey deploymentKey, string connectionName)
+        {
+            var deployment = _deploymentService.GetDeploymentEntity(userId, deploymentKey);
+
+            _dataContext.Entry(deployment).Collection(d => d.Connections).Load();
+
+            return deployment.Connections.FirstOrDefault(c => c.ConnectionName == connectionName
+                && (IsPersistenceProviderByType(c.Type) || IsAlertProviderByType(c.Type)));
+        }
+
+        /// <summary>
+        /// Returns the deployment's provider connections, as ConnectionService does for its connections.
+        /// </summary>
+        public Task<DataLayer.EfClasses.Connection[]> SynchronizeDatagridAsync(DataLayer.EfClasses.Deployment deployment)
+        {
+            _dataContext.Entry(deployment).Collection(d => d.Connections).Load();
+
+            return Task.FromResult(deployment.Connections.Where(c => IsPersistenceProviderByType(c.Type) || IsAlertProviderByType(c.Type)).ToArray());
+        }
+
+        #endregion
+
         #region PersistenceProviderMethods
 
         private async Task AddPersistenceProviderAsync(DataLayer.EfClasses.Deployment deployment, ConnectionDetails connection)
@@ -171,7 +211,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
             directory.Add(new ProviderDirectoryItem(connection.ConnectionName, connection.Type));
 
             var response = await cache.AddOrUpdateAsync(Constants.PersistenceProviderDirectoryKey, directory);
-            if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+            if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
             {
                 throw new ApplicationException($"The persistence provider directory failed to update: {response.Result}");
             }
@@ -195,7 +235,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
                 .AddOrUpdateAsync(Constants.PersistenceProviderDirectoryKey, 
                 directory);
 
-            if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+            if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
             {
                 errors.Add($"The persistence provider directory failed to update: {response.Result}");
             }
@@ -242,7 +282,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
                     _connections[deployment.Name] = await GridConnection.ConnectAsync(deployment.AldatorConnectionString);
                 }
 
-                _providerDefinitionCaches[deployment.Name] = ProviderDefinitions.GetCache(_connections[deployment.Name]);
+                _providerDefinitionCaches[deployment.Name] = ProviderDefinitions.GetCache(_connections[deployment.Name], ProviderType.Persistence);
             }
 
             return _providerDefinitionCaches[deployment.Name];
@@ -284,7 +324,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
 
                     var response = await cache.AddOrUpdateAsync(connection.ConnectionName, mssqlDefinition.Serialize());
 
-                    if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+                    if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
                     {
                         throw new ApplicationException($"Failed to add persistence provider definition for {connection.ConnectionName}: {response.Result}");
                     }
@@ -314,7 +354,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
 
                     response = await cache.AddOrUpdateAsync(connection.ConnectionName, sqliteDefinition.Serialize());
 
-                    if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+                    if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
                     {
                         throw new ApplicationException($"Failed to add persistence provider definition for {connection.ConnectionName}: {response.Result}");
                     }
@@ -345,7 +385,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
 
                     response = await cache.AddOrUpdateAsync(connection.ConnectionName, cosmosDbDef.Serialize());
 
-                    if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+                    if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
                     {
                         throw new ApplicationException($"Failed to add persistence provider definition for {connection.ConnectionName}: {response.Result}");
                     }
@@ -386,7 +426,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
 
                     response = await cache.AddOrUpdateAsync(connection.ConnectionName, dynamoDbDef.Serialize());
 
-                    if (response.Result != ServerResult.Created && response.Result != ServerResult.Updated)
+                    if (response.Result != ServerResult.Added && response.Result != ServerResult.Updated)
                     {
                         throw new ApplicationException($"Failed to add persistence provider definition for {connection.ConnectionName}: {response.Result}");
                     }

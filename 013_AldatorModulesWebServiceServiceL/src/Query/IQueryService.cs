@@ -36,7 +36,7 @@ Task DeleteContinuousQuery(string userName, string orgName, string deploymentNam
     Task SynchronizeDatagridAsync(string userName, ExternalDeploymentKey externalDeploymentKey);
     Task SynchronizeDatagridAsync(DataLayer.EfClasses.Deployment deployment);
 
-    Task<(QuerySpec querySpec, List<string> warningMessages)> EnsureQueryIsValid(string userName,
+    Task<(QuerySpec ValidQuerySpec, List<string> Errors)> EnsureQueryIsValid(string userName,
         ExternalDeploymentKey externalDeploymentKey, QuerySpec querySpec);
     
     Task<bool> AddQueryToDb(DataLayer.EfClasses.Deployment deployment, QuerySpec querySpec);

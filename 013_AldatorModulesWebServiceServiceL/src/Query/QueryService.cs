@@ -15,6 +15,8 @@ using Aldator.Modules.WebService.ServiceLayer.ModuleSchema;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Query
 {
+    using ModuleInstance = Aldator.Modules.WebService.DataLayer.GridModels.ModuleInstance;
+
     public class QueryService : IQueryService
     {
         private readonly DataContext _context;
@@ -748,7 +750,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
             var querySpecBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(querySpec));
 
             // Call the grid service
-            var response = await CacheFactory<string, ModuleInstance>.GetCacheAsync(deployment.AldatorConnectionString, querySpec.ModelName, BuildCache)
+            var response = (await CacheFactory<string, ModuleInstance>.GetCacheAsync(deployment.AldatorConnectionString, querySpec.ModelName, BuildCache))
                 .ServerInvoke(querySpecBytes, "__aldator_svr_inv_IG", new TimeSpan(0, 0, 20));
 
             if (response.Result != ServerResult.InvokeCompleted)
@@ -820,7 +822,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
             var querySpecBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(querySpec));
 
             // Call the gridservice
-            var response = await CacheFactory<string, ModuleInstance>.GetCacheAsync(deployment.AldatorConnectionString, querySpec.ModelName, BuildCache)
+            var response = (await CacheFactory<string, ModuleInstance>.GetCacheAsync(deployment.AldatorConnectionString, querySpec.ModelName, BuildCache))
                 .ServerInvoke(querySpecBytes, "__aldator_svr_inv_IG", new TimeSpan(0, 0, 20));
 
             if (response.Result != ServerResult.InvokeCompleted)

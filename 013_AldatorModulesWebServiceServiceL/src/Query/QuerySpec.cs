@@ -89,6 +89,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
 
         [DataMember(Name = "anomalyPrompt")]
         public string AnomalyPrompt { get; set; }
+
+        [DataMember(Name = "relatesToDigitalTwin")]
+        public bool RelatesToDigitalTwin { get; set; }
     }
 
     /// <summary>

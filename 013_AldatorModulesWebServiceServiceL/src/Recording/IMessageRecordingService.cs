@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Recording
 {
+    using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+
     public interface IMessageRecordingService
     {
         Task RegisterForLifeCycleTracking(string connectionString);

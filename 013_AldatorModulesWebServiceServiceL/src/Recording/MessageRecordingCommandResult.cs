@@ -1,5 +1,3 @@
-using Aldator.Client.Attributes;
-
 namespace Aldator.Modules.WebService.ServiceLayer.Recording
 {
     public class MessageRecordingCommandResult

@@ -96,7 +96,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             _gridConnection = gridConnection;
 
             var cache = new CacheBuilder<string, MessageRecordingStateControl>(cacheName, _gridConnection)
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<MessageRecordingStateControl>)
                 .SetObjectTimeout(TimeSpan.FromSeconds(_msgRecDurationSeconds), TimeoutType.Absolute)
                 .Build();
 
@@ -143,7 +143,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
 
         public async Task<MessageRecordingCommandResult> StartMessageRecordingConnector(string connectorId, string recordingId, string recordingName, int maxRecordingSizeMB)
         {
-            InitialConnectorState initialState = InitialConnectorState.CaughtUp; 
+            InitialConnectorState initialState = InitialConnectorState.Enabled; 
             MessageRecordingCommandResult result = new MessageRecordingCommandResult(true, string.Empty, MessageRecordingActionReturnCode.CommandCompletedSuccessfully);
             var connId = HttpUtility.UrlDecode(connectorId);
             var timestamp = DateTimeOffset.ParseExact(recordingId, "yyyy-MM-ddTHH-mm-ss", CultureInfo.InvariantCulture,

@@ -22,6 +22,7 @@ using System.Threading.Tasks;
 namespace Aldator.Modules.WebService.ServiceLayer.Recording
 {
     using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+    using MessageRecording = Aldator.Modules.WebService.DataLayer.EfClasses.MessageRecording;
 
     /// <summary>
     /// Class for processing message recording service calls
@@ -163,7 +164,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             {
                 ConnectionName = newMessageRecording.Name,
                 Type = ConnectionType.MessageRecording.GetDisplayName(),
-                Status = ConnectionStatus.Stopped,
+                Status = ConnectionStatus.NotDeployed,
                 Parameters = new()
             };
             newMsgRecConnection.Parameters.Add("Recording Id", newMessageRecording.Id);
@@ -211,7 +212,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
 
                 var msgRecLiveTrackerItem = new MessageRecordingStateControl()
                 {
-                    Operation = MessagePlayerCommand.Init,
+                    Operation = MessagePlayerCommand.Record,
                     Id = newMessageRecording.Id,
                     Name = newMessageRecording.Name,
                     Status = MessageRecordingStatus.Starting,
@@ -448,17 +449,17 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                 throw new ApplicationException(errorMsg);
             }
 
-            var resultMsg = await RunMessageRecordingPlayerCommand(messageRecording.RecordingId, MessagePlayerCommand.DeletePersisted, string.Empty, deployment.AldatorConnectionString);
+            var resultMsg = await RunMessageRecordingPlayerCommand(messageRecording.RecordingId, MessagePlayerCommand.DeletePersistedMessageRecording, string.Empty, deployment.AldatorConnectionString);
             if (!string.IsNullOrEmpty(resultMsg))
             {
                 if (resultMsg.Contains($"The message recording {recordingId} was not found in the base message recording folder"))
                 {
-                    _logger.LogWarning("The '{0}' action requested by user {1} for the message recording {2} completed with warning: {3}", MessagePlayerCommand.DeletePersisted, userName, recordingId, resultMsg);
+                    _logger.LogWarning("The '{0}' action requested by user {1} for the message recording {2} completed with warning: {3}", MessagePlayerCommand.DeletePersistedMessageRecording, userName, recordingId, resultMsg);
                     _gridLogger.LogWarning(userName, externalDeploymentKey, $"The message recording '{recordingId}' was deleted with warning: {resultMsg}");
                 }
                 else
                 {
-                    _logger.LogError("The '{0}' action requested by user {1} for the message recording {2} failed: {3}", MessagePlayerCommand.DeletePersisted, userName, recordingId, resultMsg);
+                    _logger.LogError("The '{0}' action requested by user {1} for the message recording {2} failed: {3}", MessagePlayerCommand.DeletePersistedMessageRecording, userName, recordingId, resultMsg);
                     messageRecording.Status = MessageRecordingStatus.Cancelled;
                     await _context.SaveChangesAsync();
 
@@ -512,7 +513,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                 var msgRecIdListToDelete = messageRecordingsToDelete.Select(item => item.RecordingId).ToList();
                 msgRecIdsToDelete = string.Join(",", msgRecIdListToDelete.ToArray());
 
-                var resultMsg = await RunMessageRecordingPlayerCommand(msgRecIdsToDelete, MessagePlayerCommand.DeleteAllPersisted, string.Empty, deployment.AldatorConnectionString);
+                var resultMsg = await RunMessageRecordingPlayerCommand(msgRecIdsToDelete, MessagePlayerCommand.DeleteAllPersistedMessageRecordings, string.Empty, deployment.AldatorConnectionString);
                 if (!string.IsNullOrEmpty(resultMsg))
                 {
                     _logger.LogError("Could not delete the specified message recordings (" + msgRecIdsToDelete + ") and associated message files on disk. The error: " + resultMsg);
@@ -1031,7 +1032,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     msgRecOpStatus.Status = dbMsgRecording.Status;
                     msgRecOpStatus.Name = dbMsgRecording.Name;
                     msgRecOpStatus.ProgressPercent = 0;
-                    msgRecOpStatus.Operation = MessagePlayerCommand.None;
+                    msgRecOpStatus.Operation = MessagePlayerCommand.NoActiveCommand;
                 }
             }
 
@@ -1260,8 +1261,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     case MessagePlayerCommand.Stage:
                     case MessagePlayerCommand.PersistAll:
                     case MessagePlayerCommand.StageAll:
-                    case MessagePlayerCommand.DeletePersisted:
-                    case MessagePlayerCommand.DeleteAllPersisted:
+                    case MessagePlayerCommand.DeletePersistedMessageRecording:
+                    case MessagePlayerCommand.DeleteAllPersistedMessageRecordings:
                         {
                             await Aldator.MessageRecording.Client.ServiceManager.StartMessageRecordingPlayerAndProcessCommand(recordingId, commandId, commandActionParameter, aldatorGridConnection, null);
                             break;
@@ -1281,22 +1282,22 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                             Aldator.MessageRecording.Client.ServiceManager.ResumeMessageRecordingPlayer(aldatorGridConnection, null);
                             break;
                         }
-                    case MessagePlayerCommand.GetFromPersisted:
+                    case MessagePlayerCommand.GetPersistedMessageRecording:
                         {
                             await GetPersistedMessageRecording(recordingId, commandActionParameter, aldatorGridConnection);
                             break;
                         }
-                    case MessagePlayerCommand.GetAllFromPersisted:
+                    case MessagePlayerCommand.GetAllPersistedMessageRecordings:
                         {
                             await GetAllPersistedMessageRecordings(commandActionParameter, aldatorGridConnection);
                             break;
                         }
-                    case MessagePlayerCommand.DeleteFromPersisted:
+                    case MessagePlayerCommand.DeleteSpecifiedMessageRecordings:
                         {
                             await DeletePersistedMessageRecording(recordingId, commandActionParameter, aldatorGridConnection);
                             break;
                         }
-                    case MessagePlayerCommand.DeleteAllFromPersisted:
+                    case MessagePlayerCommand.DeleteAllMessageRecordings:
                         {
                             await DeleteAllPersistedMessageRecordings(commandActionParameter, aldatorGridConnection);
                             break;

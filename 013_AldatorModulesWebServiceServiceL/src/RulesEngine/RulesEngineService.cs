@@ -1,10 +1,13 @@
 #nullable disable
 using System;
-using Aldator.Client.Attributes;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.IO.Compression;
 using System.Linq;
-using Aldator.Modules.DigitalTwin.Abstractions;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using Aldator.Modules.WebService.DataLayer.EfClasses;
+using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.DigitalTwin.RulesEngine.Common.DataModel;
 using Aldator.Modules.DigitalTwin.RulesEngine.ModelParser;
 using Aldator.Modules.DigitalTwin.RulesEngine.ModelParser.Parser;
@@ -13,6 +16,13 @@ namespace Aldator.Modules.WebService.ServiceLayer.RulesEngine
 {
     public class RulesEngineService : IRulesEngineService
     {
+        private readonly DataContext _context;
+
+        public RulesEngineService(DataContext context)
+        {
+            _context = context;
+        }
+
         public List<ValidationError> ValidateRule(ModelRuleDTO ruleToValidate, RulesEngineModelDTO model)
         {
             var errors = new List<ValidationError>();
@@ -35,6 +45,31 @@ namespace Aldator.Modules.WebService.ServiceLayer.RulesEngine
                 errors.Add(new ValidationError { ErrorMessage = e.Message, RuleName = ruleToValidate.Name });
             }
             return errors;
+        }
+
+        /// <summary>
+        /// Validates a rule against a model of the deployment; the model's zip file holds its definition as JSON.
+        /// </summary>
+        public List<ValidationError> ValidateRule(ModelRuleDTO ruleDefinition, string modelName, ExternalDeploymentKey externalDeploymentKey)
+        {
+            var module = _context.Organizations
+                .Where(o => o.ExternalId == externalDeploymentKey.ExtOrgId)
+                .SelectMany(o => o.Deployments)
+                .Where(d => d.ExternalId == externalDeploymentKey.ExtDeploymentId)
+                .SelectMany(d => d.Modules)
+                .Include(m => m.ResourceFiles)
+                .SingleOrDefault(m => m.Name == modelName)
+                ?? throw new KeyNotFoundException("Model '" + modelName + "' does not exist");
+
+            var modelFile = module.ResourceFiles.FirstOrDefault(f => f.ResourceFileType == ResourceFileType.ModelZip)
+                ?? throw new KeyNotFoundException("Model '" + modelName + "' has no model file");
+
+            using var zip = new ZipArchive(new MemoryStream(modelFile.FileContents));
+            var definition = zip.Entries.FirstOrDefault(e => e.Name.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidDataException("The model file of '" + modelName + "' holds no model definition");
+            using var reader = new StreamReader(definition.Open());
+
+            return ValidateRule(ruleDefinition, JsonConvert.DeserializeObject<RulesEngineModelDTO>(reader.ReadToEnd()));
         }
 
         public List<ValidationError> ValidateModel(RulesEngineModelDTO model)
@@ -171,7 +206,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.RulesEngine
 
         public SchemaDefinitionDTO GetSchemaDefinitionForVersion(string version)
         {
-            return SchemaDefinitionDTO.GetDTOFromSchemaDefinition(ParserStatics.GetSchemaDefinition(version));
+            var schemaDefinition = ParserStatics.GetSchemaDefinition(version);
+            return schemaDefinition == null ? null : SchemaDefinitionDTO.GetDTOFromSchemaDefinition(schemaDefinition);
         }
     }
 }

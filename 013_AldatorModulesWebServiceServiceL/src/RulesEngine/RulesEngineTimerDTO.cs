@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Aldator.Modules.DigitalTwin.Abstractions;
 using Aldator.Modules.DigitalTwin.RulesEngine.Common.DataModel;
 
 namespace Aldator.Modules.WebService.ServiceLayer.RulesEngine

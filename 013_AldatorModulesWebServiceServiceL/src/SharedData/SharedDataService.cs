@@ -29,7 +29,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.SharedData
             }
             var cache = GetCache(userName, orgExtId, deploymentExtId, modelName);
             var response = await cache.AddAsync(objectName, objectData);
-            if (response.Result == ServerResult.KeyExists)
+            if (response.Result == ServerResult.AlreadyExistsError)
                 throw new DuplicateNameException($"An object named '{objectName}' already exists in the namespace {modelName}");
             return;
         }
@@ -55,7 +55,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.SharedData
         {
             var cache = GetCache(userName, orgExtId, deploymentExtId, modelName);
             var response = await cache.RemoveAsync(objectName);
-            if (response.Result == ServerResult.KeyNotFound)
+            if (response.Result == ServerResult.NotFound)
                 throw new ObjectNotFoundException("delete", objectName);
             return;
         }
@@ -91,7 +91,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.SharedData
         {
             var cache = GetCache(userName, orgExtId, deploymentExtId, modelName);
             var response = await cache.ReadAsync(objectName);
-            if (response.Result == ServerResult.KeyNotFound)
+            if (response.Result == ServerResult.NotFound)
                 throw new ObjectNotFoundException("read", objectName);
             return response.Value;
         }
@@ -104,7 +104,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.SharedData
             foreach (var objectName in objectNames)
             {
                 var response = cache.Read(objectName);
-                if (response.Result == ServerResult.Ok)
+                if (response.Result == ServerResult.Retrieved)
                 {
                     var sharedDataObject = new SharedDataObjectWithName(objectName, response.Value);
                     results.Add(sharedDataObject);
@@ -117,7 +117,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.SharedData
         {
             var cache = GetCache(userName, orgExtId, deploymentExtId, modelName);
             var response = await cache.UpdateAsync(objectName, objectData);
-            if (response.Result == ServerResult.KeyNotFound)
+            if (response.Result == ServerResult.NotFound)
                 throw new ObjectNotFoundException("update", objectName);
             return;
         }

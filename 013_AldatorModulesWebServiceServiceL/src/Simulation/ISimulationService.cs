@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Simulation
 {
+    using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+
     public interface ISimulationService : IDeploymentCrudService<SimulationStateControl>
     {
         Task<SimulationParameters> GetSimulationParameters(string userId, ExternalDeploymentKey deploymentKey);

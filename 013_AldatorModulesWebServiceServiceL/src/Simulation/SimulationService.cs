@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using Aldator.Client;
 using Aldator.Connectors.Common.MessageRecording;
 using Aldator.Modules.Common;
-using Aldator.Modules.Common.ErrorHandling;
-using Aldator.Modules.Common.Types;
 using Aldator.Modules.WebService.DataLayer.EfClasses;
 using Aldator.Modules.WebService.ServiceLayer.Deployment;
 using Aldator.Modules.WebService.ServiceLayer.Recording;
@@ -46,7 +44,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
         {
             var cache = new CacheBuilder<string, SimulationStateControl>(cacheName, gridConnection)
                   // to be compatible for  C#  clients
-                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize)
+                .SetSerialization(CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<SimulationStateControl>)
                 .Build();
 
             _logger.LogInformation("[SimulationService] Building the cache with CamelCaseJsonSerialization serializer.");
@@ -73,7 +71,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                 double effectiveSpeedup = 0;
                 DateTimeOffset currentSimTime = DateTimeOffset.FromUnixTimeMilliseconds(0);
                 SimulationStatus controlStatus = sim.Status;
-                SimulationStopReason stopReason = SimulationStopReason.None;
+                SimulationStopReason stopReason = SimulationStopReason.NotSet;
 
 
                 // Get the simulation state control from the cache
@@ -95,9 +93,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                 }
                 else
                 {
-                    if (sim.Status == SimulationStatus.None)
+                    if (sim.Status == SimulationStatus.Unknown)
                     {
-                        controlStatus = SimulationStatus.Enabled;
+                        controlStatus = SimulationStatus.Stopped;
                     }
                 }
 
@@ -136,7 +134,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
             var depSvc = new DeploymentService(_context);
             var deployment = depSvc.GetDeploymentEntity(userId, deploymentKey);
             _context.Entry(deployment).Collection(d => d.Simulations).Load();
-            if (simulationParams.SimulationType == SimulationType.Recording)
+            if (simulationParams.SimulationType == SimulationType.MessagePlayback)
             {
                 _context.Entry(deployment).Collection(d => d.MessageRecordings).Load();
             }
@@ -173,8 +171,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                     TargetSpeedup = simulationParams.TargetSpeedup,
                     RecordingId = simulationParams.RecordingId,
                     EndTime =  endTime ,
-                    StopReason = SimulationStopReason.None,
-                    SimulationType = SimulationType.Service
+                    StopReason = SimulationStopReason.NotSet,
+                    SimulationType = SimulationType.Basic
                 };
                                
                 deployment.Simulations.Add(sim);
@@ -196,12 +194,12 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
             switch (command)
             {
                 case SimulationCommand.Enable:
-                    sim.Status = SimulationStatus.Enabled;
+                    sim.Status = SimulationStatus.Stopped;
                     resultMessage = "Simulation mode is enabled";
                     break;
 
                 case SimulationCommand.Start:
-                    sim.Status = SimulationStatus.Started;
+                    sim.Status = SimulationStatus.Running;
                     if (simulationParams.StartTime.Year < 1900)
                     {
                         sim.StartTime = DateTimeOffset.UtcNow;
@@ -228,7 +226,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                     break;
 
                 case SimulationCommand.Resume:
-                    sim.Status     = SimulationStatus.Started;
+                    sim.Status     = SimulationStatus.Running;
                     sim.StartTime  = simRunning ? GetCurrentTime(controlSim.CurrentSimTime) : DateTimeOffset.UtcNow;
                     sim.StopTime   = simulationParams.EndTime;
                     sim.EndTime = simulationParams.EndTime;
@@ -236,8 +234,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                     break;
 
                 case SimulationCommand.Stop:
-                    sim.Status          = SimulationStatus.Enabled;
-                    sim.StopReason      = SimulationStopReason.UserInitiated; // stop command can only be issued  by user = SimulationStopReason.UserInitiated;
+                    sim.Status          = SimulationStatus.Stopped;
+                    sim.StopReason      = SimulationStopReason.UserRequested; // stop command can only be issued  by user = SimulationStopReason.UserRequested;
                     sim.StopTime        = simRunning ? GetCurrentTime(controlSim.CurrentSimTime) : DateTimeOffset.UtcNow;
                     resultMessage       = "Simulation mode has stopped";
                     break;
@@ -259,7 +257,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
             sim.TimeUnit = simulationParams.TimeUnit;
             sim.TargetSpeedup = simulationParams.TargetSpeedup;
             sim.SimulationType = simulationParams.SimulationType;
-            if (simulationParams.SimulationType == SimulationType.Recording)
+            if (simulationParams.SimulationType == SimulationType.MessagePlayback)
             {
                 sim.RecordingId = simulationParams.RecordingId;
             }
@@ -269,20 +267,20 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
             }
 
 
-            if (simulationParams.SimulationType == SimulationType.Recording &&  
+            if (simulationParams.SimulationType == SimulationType.MessagePlayback &&  
                 command != SimulationCommand.Enable && command != SimulationCommand.Disable)
             {
                 var mr = deployment.MessageRecordings.SingleOrDefault(m => m.RecordingId == simulationParams.RecordingId);
                 var msgCommand = ConvertSimCommandToMsgPlayerCommand(command);
 
                 if (string.IsNullOrEmpty(simulationParams.RecordingId) 
-                    && msgCommand == MessagePlayerCommand.Load)
+                    && msgCommand == MessagePlayerCommand.Start)
                 {
                     throw new ApplicationException("The input simulation recording Id parameter is null or empty.");
                 }
 
                 if (string.IsNullOrEmpty(simulationParams.RecordingId) 
-                    && msgCommand == MessagePlayerCommand.Unload)
+                    && msgCommand == MessagePlayerCommand.Stop)
                 {
                     simulationParams.RecordingId = "not used";
                 }
@@ -303,7 +301,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                         controlSim.CurrentSimTime = sim.StartTime.ToUnixTimeMilliseconds();
                         controlSim.SimulationType = sim.SimulationType;
                         controlSim.RecordingId = sim.RecordingId;
-                        controlSim.StopReason = SimulationStopReason.None;
+                        controlSim.StopReason = SimulationStopReason.NotSet;
                     }
                 }
                 else if (command == SimulationCommand.Stop)
@@ -336,7 +334,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                     EffectiveSpeedup = simulationParams.TargetSpeedup,
                     RecordingId = sim.RecordingId,
                     SimulationType  = sim.SimulationType,
-                    StopReason = SimulationStopReason.None
+                    StopReason = SimulationStopReason.NotSet
                 };
 
                 var result = await AddAsync(deployment, controlSim);
@@ -354,7 +352,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
 
         public async Task<SimulationStatus> GetSimulationStatus(string userId, ExternalDeploymentKey deploymentKey, DataLayer.EfClasses.Deployment deployment)
         {
-            SimulationStatus status = SimulationStatus.None;
+            SimulationStatus status = SimulationStatus.Unknown;
 
             if (deployment is null)
             {
@@ -375,15 +373,15 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
 
         private MessagePlayerCommand ConvertSimCommandToMsgPlayerCommand(SimulationCommand simCommand)
         {
-            MessagePlayerCommand msgCommand = MessagePlayerCommand.Load;
+            MessagePlayerCommand msgCommand = MessagePlayerCommand.Start;
          
             switch (simCommand)
             {
                 case SimulationCommand.Start:
-                    msgCommand = MessagePlayerCommand.Load;
+                    msgCommand = MessagePlayerCommand.Start;
                     break;
                 case SimulationCommand.Stop:
-                    msgCommand = MessagePlayerCommand.Unload;
+                    msgCommand = MessagePlayerCommand.Stop;
                     break;
                 case SimulationCommand.Pause:
                     msgCommand = MessagePlayerCommand.Pause;

@@ -2,6 +2,8 @@ using Aldator.Modules.WebService.DataLayer.EfClasses;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Widget;
 
+using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+
 /// <summary>
 /// Interface for widgets.
 /// </summary>
@@ -29,6 +31,11 @@ public interface IWidgetService
     /// <exception cref="ValidationException">if data is incorrect.</exception>
     /// <exception cref="AlreadyAddedException">if already added.</exception>
     Task<DataLayer.EfClasses.Widget> AddNewWidgetAsync(string userName, ExternalDeploymentKey externalDeploymentKey, WidgetDetails newWidget);
+
+    /// <summary>
+    /// Adds a new widget to a deployment whose widgets are loaded.
+    /// </summary>
+    Task<DataLayer.EfClasses.Widget> AddNewWidgetAsync(Deployment deployment, WidgetDetails newWidget);
 
     /// <summary>
     /// Adds a new widget.

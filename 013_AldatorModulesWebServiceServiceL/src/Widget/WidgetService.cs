@@ -175,7 +175,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Widget
         /// <exception cref="DuplicateNameException">If a widget already exists with the given name.</exception>
         /// <exception cref="ApplicationException">If there was an error querying the schema to
         /// determine the widget fields' types.</exception>
-        private async Task<Widget> AddNewWidgetAsync(Deployment deployment, WidgetDetails newWidget)
+        public async Task<Widget> AddNewWidgetAsync(Deployment deployment, WidgetDetails newWidget)
         {
             if (newWidget == null)
             {

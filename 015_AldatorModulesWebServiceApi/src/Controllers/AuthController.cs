@@ -121,9 +121,9 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
             await _opSessionStore.AddOrUpdateSessionAsync(
             sid: sessionId,
-            subject: request.Username,
+            userId: request.Username,
             authTimeUtc: authTimeUtc,
-            absoluteLifetime: TimeSpan.FromSeconds(Convert.ToDouble(absoluteRefreshTokenLifetimeSec))
+            sessionTimeout: TimeSpan.FromSeconds(Convert.ToDouble(absoluteRefreshTokenLifetimeSec))
             );
 
             // Build a standard scope list (include admin if user is in Administrator role)
@@ -133,22 +133,22 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
             // Issue access token with identity claims and session id (sid)
             var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(
-                subject: request.Username,
-                username: user.UserName ?? user.Email!,
+                userId: request.Username,
+                userName: user.UserName ?? user.Email!,
                 roles: roles,
-                scopeAldator: scopes.ToArray(),
+                scopes: scopes.ToArray(),
                 sessionId: sessionId,
                 authTimeUtc: authTimeUtc
             );
 
             var refresh = await _refreshTokenStore.GenerateRefreshTokenAsync(
                 userId: request.Username,              // internal id you use elsewhere
-                username: user.UserName ?? user.Email!,
+                userName: user.UserName ?? user.Email!,
                 clientId: _clientId,
                 roles: roles,
                 scopes: scopes.ToArray(),
-                sid: sessionId,
-                authTimeUtc: authTimeUtc
+                sessionId: sessionId,
+                authTime: authTimeUtc
             );
 
             return Ok(new { access_token = accessToken, token_type = "Bearer", expires_in = expiresSec, refresh_token = refresh.Token });
@@ -171,9 +171,9 @@ namespace Aldator.Modules.WebService.Api.Controllers
             [FromQuery] string nonce)
         {
             var checkResult = _storeCheckerService.GetStoreStatus();
-            if (checkResult != StoreStatusResult.StoreFound)
+            if (checkResult != StoreStatusResult.Ready)
             {
-                int errorCode = checkResult == StoreStatusResult.StoreNotRunning ? 503 : 502; //502 - bad gateway - store not found. 
+                int errorCode = checkResult == StoreStatusResult.NotReady ? 503 : 502; //502 - bad gateway - store not found. 
                 string paramPrefix = redirectUri.EndsWith("/") ? "login?errorCode=" : "/login?errorCode=";
                 var redirectUrl = $"{redirectUri}{paramPrefix}{errorCode}"; // potential that redirectUri has ? in it
                 return Redirect(redirectUrl);
@@ -395,9 +395,9 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
             await _opSessionStore.AddOrUpdateSessionAsync(
             sid: sessionId,
-            subject: user.Email!,
+            userId: user.Email!,
             authTimeUtc: authTimeUtc,
-            absoluteLifetime: TimeSpan.FromSeconds(Convert.ToDouble(absoluteRefreshTokenLifetimeSec))
+            sessionTimeout: TimeSpan.FromSeconds(Convert.ToDouble(absoluteRefreshTokenLifetimeSec))
             );
 
             // Resolve AuthorizationRequest from state parameter
@@ -530,7 +530,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
                     codeInfo.UserId,
                     codeInfo.UserId,
                     roles: roles,
-                    scopeAldator: requestedScopes.ToArray(),
+                    scopes: requestedScopes.ToArray(),
                     sessionId: sid,
                     authTimeUtc: codeInfo.AuthTimeUtc
                 );
@@ -589,7 +589,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
                 _logger.LogInformation("/auth/token[refresh_token](3) userId: {user}, authTimeUtc={Time:o}, Kind={Kind}", stored.UserId, stored.AuthTimeUtc, stored.AuthTimeUtc.Kind);
 
-                var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(stored.UserId, stored.ClientId, roles: stored.Roles, scopeAldator: stored.Scopes, sessionId: sid, authTimeUtc: stored.AuthTimeUtc);
+                var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(stored.UserId, stored.ClientId, roles: stored.Roles, scopes: stored.Scopes, sessionId: sid, authTimeUtc: stored.AuthTimeUtc);
 
                 int refExp = (int)Math.Max(0, (newRt.ExpiresAtUtc - newRt.CreatedAtUtc).TotalSeconds);
                 int refAbsExp = (int)Math.Max(0, (newRt.AbsoluteExpiresAtUtc - newRt.CreatedAtUtc).TotalSeconds);

@@ -112,7 +112,7 @@ public class ContinuousMachineLearningController : ControllerBase
                     // Only settings at Automated level copy ML algorithm entries from the store
                     // into the database before replying; every other level skips the
                     // synchronization entirely.
-                    if (result.AutoRetrainingLevel == RetrainingLevel.Automated) 
+                    if (result.AutoRetrainingLevel == RetrainingLevel.AutomatedRetraining) 
                     {
                         // A new manager is built per call from this controller's context, settings
                         // service and logger; no manager instance is shared between requests.
@@ -219,7 +219,7 @@ public class ContinuousMachineLearningController : ControllerBase
 
             // Automated level is accepted only when SupportsAutomatedRetraining returns true for
             // the requested algorithm type; Manual or other levels pass for any type.
-            if (retrainingSettings.AutoRetrainingLevel == RetrainingLevel.Automated && !MachineLearningAlgorithmRetrainingSettings.SupportsAutomatedRetraining(algorithmType))
+            if (retrainingSettings.AutoRetrainingLevel == RetrainingLevel.AutomatedRetraining && !MachineLearningAlgorithmRetrainingSettings.SupportsAutomatedRetraining(algorithmType))
             {
                 var message = "This type of algorithm does not support automated retraining.";
                 _logger.LogError(message);

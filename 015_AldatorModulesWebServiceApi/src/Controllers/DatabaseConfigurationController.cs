@@ -11,16 +11,11 @@
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Aldator.MCP.Tools;
 using Aldator.Modules.Common;
 using Aldator.Modules.WebService.Api.Attributes;
 using Aldator.Modules.WebService.Api.Shared.Attributes;
-using Aldator.Modules.WebService.Api.Shared.Swagger;
-using Aldator.Modules.WebService.Api.Statistics;
 using Aldator.Modules.WebService.DatabaseConfiguration.DTO;
 using static Aldator.Modules.WebService.ServiceLayer.StoreChecker.IStoreCheckerService;
-using StoreStatus = Aldator.Modules.WebService.ServiceLayer.StoreChecker.IStoreCheckerService.StoreStatus;
-using Aldator.Modules.WebService.DataLayer.Exceptions;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Aldator.Modules.WebService.ServiceLayer.StoreChecker;

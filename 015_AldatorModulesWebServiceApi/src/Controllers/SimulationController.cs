@@ -47,7 +47,7 @@ public class SimulationController : ControllerBase
     /// Local diagnostic log; every failure branch in this class writes an entry here before
     /// returning.
     /// </summary>
-    private readonly ILogger<AccountController> _logger;
+    private readonly ILogger<SimulationController> _logger;
     /// <summary>
     /// Per-deployment log keyed by user and ExternalDeploymentKey, always called with "system" as
     /// its last argument; only ProcessSimulationCommand writes to it.
@@ -64,7 +64,7 @@ public class SimulationController : ControllerBase
     public SimulationController(
         ISimulationService simulationService,
         IDatabaseConfigurationStore databaseConfigurationStore,
-        ILogger<AccountController> logger,
+        ILogger<SimulationController> logger,
         IGridLogger gridLogger
 )
     {

@@ -19,7 +19,6 @@ using Aldator.Modules.WebService.Api.Models;
 using Aldator.Modules.WebService.Api.Shared.Attributes;
 using Aldator.Modules.WebService.ServiceLayer;
 using Aldator.Modules.WebService.ServiceLayer.Database;
-using Aldator.Modules.WebService.ServiceLayer.DeploymentManagement;
 using Aldator.Modules.WebService.ServiceLayer.DigitalTwinMetadata;
 
 using Swashbuckle.AspNetCore.Annotations;
@@ -346,7 +345,7 @@ public class TwinsController : ControllerBase
         {
             // Only request.Description is taken from the body; the twin to change is identified by
             // the route name.
-            await _digitalTwinMetadataService.UpdateDigitalTwinMetadataAsync(userId, deploymentKey, twinName, request.Description);
+            await _digitalTwinMetadataService.UpdateDigitalTwinMetadataAsync(userId, deploymentKey, twinName, request.Description, null);
             // 200 with no body.
             return Ok();
         }

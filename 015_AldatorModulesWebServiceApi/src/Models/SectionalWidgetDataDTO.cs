@@ -1,4 +1,3 @@
-using Aldator.Client.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 

@@ -82,6 +82,12 @@ namespace Aldator.Client.Net.Messaging
                     response.EventType = invokeEvent.EventType = EventType.PostEventMerge;
                     invokeEvent.ResultKey = invokeEvent.InvokeContext.ResultsKey;
                 }
+                else if (response.EventType == EventType.InvokeEval && invokeEvent.InvokeContext.ReqHdr.AppId == SystemAppIds.Internal)
+                {
+                    // An invoke-once (InvokeOnce sends it for the internal app) goes to the invoke-once handlers.
+                    response.EventType = invokeEvent.EventType = EventType.InvokeOnceEval;
+                    invokeEvent.ResultKey = invokeEvent.InvokeContext.ResultsKey;
+                }
                 else if (response.EventType == EventType.InvokeOneKey)
                 {
                     invokeEvent.ResultKey = ObjectKey.InlineInvokeKey;

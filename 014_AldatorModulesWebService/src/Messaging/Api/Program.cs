@@ -29,7 +29,7 @@ namespace Aldator.Modules.WebService.Messaging.Api
                 {
                     webBuilder.ConfigureKestrel((context, options) =>
                     {
-                        ILogger logger = Log.ForContext<Startup>();
+                        Serilog.ILogger logger = Log.ForContext<Startup>();
 
                         var certSection = context.Configuration.GetSection("Kestrel:Endpoints:Https:Certificate");
 

@@ -110,6 +110,11 @@ namespace Aldator.Modules.WebService.Messaging.Api
                services.AddDbContext<DataContext>(options => options.UseSqlite(connString, b => b.MigrationsAssembly("SqliteMigrations")),
                     ServiceLifetime.Scoped, ServiceLifetime.Scoped);
                break;
+            case "postgresql":
+               Console.WriteLine("Configuring database for use with PostgreSQL");
+               services.AddDbContext<DataContext>(options => options.UseNpgsql(connString, b => b.MigrationsAssembly("PostgreSQLMigrations")),
+                    ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+               break;
             case "inmemory":
                Console.WriteLine("Configuring database for use with an in-memory store");
                services.AddDbContext<DataContext>(options => options.UseInMemoryDatabase(connString), 

@@ -21,7 +21,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using Aldator.Connectors.Common.MessageRecording;
 using Aldator.Modules.Common.PersistenceProviderDefinitions;
-using Aldator.Modules.Common.Toolbox;
+using static Aldator.Modules.Common.Toolbox;
 using Aldator.Sql.PersistenceProviders.Data;
 
 namespace Aldator.Sql.PersistenceProviders.Provider

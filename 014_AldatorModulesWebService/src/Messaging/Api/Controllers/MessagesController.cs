@@ -14,7 +14,6 @@ using Aldator.Modules.Common;
 using Aldator.Modules.WebService.Api.Shared.Attributes;
 using Aldator.Modules.WebService.DataLayer.EfCode;
 using Aldator.Modules.WebService.ServiceLayer.ApiKey;
-using Aldator.Modules.WebService.ServiceLayer.LoadedModule;
 using Aldator.Modules.WebService.Messaging.Api.Services;
 
 namespace Aldator.Modules.WebService.Messaging.Api.Controllers

@@ -5,9 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Aldator.Client;
-using Aldator.Client.Interfaces;
-using Aldator.Client.Linq;
-using Aldator.Client.Query.Parser.Visitor;
 using Aldator.Modules.Common;
 using Aldator.Modules.WebService.DataLayer.EfIdentity;
 using Aldator.Modules.WebService.ServiceLayer.Auth;
@@ -47,8 +44,8 @@ namespace Aldator.Modules.WebService.Api.Services
         static Lazy<Cache<string, RefreshTokenDetails>> _sydavanCache = new(() =>
         {
             return new CacheBuilder<string, RefreshTokenDetails>(
-                        name: "__RefreshTokenDetails",
-                        connection: GridConnection.Connect(_connectionString))
+                        cacheName: "__RefreshTokenDetails",
+                        gridConnection: GridConnection.Connect(_connectionString))
                     .SetSerialization(
                         serializer: DefaultModuleSerialization.Serialize<RefreshTokenDetails>,
                         deserializer: DefaultModuleSerialization.Deserialize<RefreshTokenDetails>)
@@ -166,7 +163,7 @@ namespace Aldator.Modules.WebService.Api.Services
             if (!_useMemoryCache)
             {
                 var response = await _sydavanCache.Value.ReadOrAddAsync(
-                    factory: async (entry) =>
+                    asyncValueFactory: async (entry) =>
                     {
                         var dbValue = await FindByHashAsync(tokenHash);
 
@@ -220,7 +217,7 @@ namespace Aldator.Modules.WebService.Api.Services
             if (!_useMemoryCache)
             {
                 var response = await _sydavanCache.Value.ReadOrAddAsync(
-                    factory: async (entry) =>
+                    asyncValueFactory: async (entry) =>
                     {
                         var dbValue = await FindByHashAsync(tokenHash);
 
@@ -312,7 +309,7 @@ namespace Aldator.Modules.WebService.Api.Services
             return success;
         }
 
-        public async Task<(bool Success, RefreshTokenDetails? NewToken, string? Error)> RotateAsync(
+        public async Task<(bool ok, RefreshTokenDetails? newRecord, string? error)> RotateAsync(
             string currentToken,
             string userId,
             string clientId)
@@ -526,7 +523,7 @@ namespace Aldator.Modules.WebService.Api.Services
             if (!_useMemoryCache)
             {
                 var response = await _sydavanCache.Value.RemoveAsync(tokenHash);
-                return response.Result == ServerResult.Removed || response.Result == ServerResult.Invalidated;
+                return response.Result == ServerResult.Removed || response.Result == ServerResult.NotFound;
             }
             else
             {
