@@ -47,11 +47,11 @@ public class DatabaseConfigurationTests
         {
             // the exit (from the response's OnCompleted) can close the connection before the sent 202 has left the process
         }
+        var written = JsonNode.Parse(File.ReadAllText(Path.Combine(api.ContentRoot, "appsettings.linux.json")))["DatabaseConfiguration"];
+        File.Delete(Path.Combine(SystemdCredsSecretStore.CredentialStoreDirectory, "aldator-db-key-" + written["ACDatabase"]["ProtectedPassword"]["KeyId"].GetValue<string>()));
         Assert.True(api.Process.WaitForExit(30000));
         Assert.Equal(75, api.Process.ExitCode);
-        var written = JsonNode.Parse(File.ReadAllText(Path.Combine(api.ContentRoot, "appsettings.linux.json")))["DatabaseConfiguration"];
         Assert.Contains(written["State"].GetValue<string>(), new[] { "ChangeInProgress", "Normal" }); // Normal: the polling committed it first
         Assert.Equal(new NpgsqlConnectionStringBuilder(newWebDb) { Password = null }.ConnectionString, written["ACDatabase"]["ConnectionString"].GetValue<string>());
-        File.Delete(Path.Combine(SystemdCredsSecretStore.CredentialStoreDirectory, "aldator-db-key-" + written["ACDatabase"]["ProtectedPassword"]["KeyId"].GetValue<string>()));
     }
 }
