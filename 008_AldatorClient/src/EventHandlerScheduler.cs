@@ -38,7 +38,8 @@ namespace Aldator.Client
             }
         }
 
-        private static async Task RunAsync(Store store, InvokeEventContext invokeEventContext, Func<Task> handler)
+        // Also runs the invoke-once handlers (InvokeOnceHandler), which pass their own logger.
+        internal static async Task RunAsync(Store store, InvokeEventContext invokeEventContext, Func<Task> handler, ILogger logger = null)
         {
             try
             {
@@ -49,6 +50,7 @@ namespace Aldator.Client
                 }
                 catch (Exception ex)
                 {
+                    logger?.LogError(ex, "Unhandled exception thrown from {EventType} handler.", invokeEventContext.EventType);
                     invokeEventContext.ErrorData = new UTF8Encoding(false).GetBytes(ex.ToString());
                     failed = 1;
                 }
@@ -56,7 +58,7 @@ namespace Aldator.Client
             }
             catch (Exception ex)
             {
-                GridConnection.LoggerFactory.CreateLogger("Aldator.Client.ServiceEvents")
+                (logger ?? GridConnection.LoggerFactory.CreateLogger("Aldator.Client.ServiceEvents"))
                     .LogError(ex, "Failed to complete {EventType} event.", invokeEventContext.EventType);
             }
         }
@@ -104,8 +106,7 @@ namespace Aldator.Client
             Enqueue(objKey, cache.Store, invokeEventContext, async () =>
             {
                 var invokeArgs = InvokeOperationArgs.FromRawParamData(await ReadParamsAsync(cache.Store, invokeEventContext).ConfigureAwait(false));
-                invokeEventContext.InlineResultData = await cache.OnSingleObjectInvoke(objKey,
-                    new SingleObjectInvokeArgs(invokeArgs.OperationId, invokeArgs.Bytes)).ConfigureAwait(false);
+                invokeEventContext.InlineResultData = await cache.OnSingleObjectInvoke(objKey, invokeArgs).ConfigureAwait(false);
             });
         }
     }

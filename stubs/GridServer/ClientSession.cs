@@ -92,7 +92,7 @@ namespace GridServer
                     return true;
 
                 case MessageType.Put:
-                    rc = await PutAsync(hdr);
+                    await PutAsync(hdr);
                     return true;
 
                 case MessageType.Remove:
@@ -175,7 +175,7 @@ namespace GridServer
         }
 
         // Put: header, optional ExtendedDataHeader, object data, then the announced blocks.
-        private async Task<int> PutAsync(MessageHeader hdr)
+        private async Task PutAsync(MessageHeader hdr)
         {
             var body = await ReadAsync(hdr.TotalLength);
             var pos = 0;
@@ -209,7 +209,6 @@ namespace GridServer
             reply.Param1 = version;
             reply.LockTicket = hdr.LockTicket;
             await SendAsync(reply);
-            return rc;
         }
 
         // Long poll: settle the previous event with the disposition this request carries, then send

@@ -34,7 +34,6 @@ namespace GridServer
     internal static class Invokes
     {
         private const uint IndexOpQuery = 1, IndexOpInvoke = 2, IndexOpInvokeOneKey = 3, IndexOpCount = 4;
-        private const uint NamespaceInfoAppId = 0x30000009;
         private const uint PostEventAppId = 0x40000001;     // AsyncResponse reads an eval of this app as a posted event
 
         private static readonly ConcurrentDictionary<ulong, PendingInvoke> s_pending = new ConcurrentDictionary<ulong, PendingInvoke>();
@@ -53,9 +52,6 @@ namespace GridServer
                     if (ihdr.Reserved == IndexOpQuery)
                         keys.ForEach(k => list.Write(k.ToByteArray()));
                     return (1, list.ToArray());
-
-                case IndexOpInvoke when ihdr.AppId == SystemAppIds.Internal && ihdr.Reserved2 == NamespaceInfoAppId:
-                    return ((int)ReturnCode.NotImplemented, null);
 
                 case IndexOpInvoke when ihdr.InvocationGridId == ServerInvocationGrid.Id:
                     var answer = ServerInvocationGrid.Run(ihdr.AppId, inlineParams);

@@ -1,6 +1,6 @@
 // Stand-in for the grid server, for tests and local runs: selects a cache's objects by a query
-// spec, evaluating its expression byte code against each object's property spec (both are the
-// client's TypedIndexCollection layout).
+// spec, evaluating its expression byte code (equality tests, Not and And) against each object's
+// property spec (both are the client's TypedIndexCollection layout).
 using Aldator.Client.Net;
 using Aldator.Client.QuerySupport.Generation;
 using Aldator.Client.QuerySupport.TypeSystem;
@@ -39,49 +39,30 @@ namespace GridServer
             switch (op)
             {
                 case OpCode.Compare:
-                case OpCode.StringContains:
                     var comparison = code[pc];
                     int a = BitConverter.ToUInt16(code, pc + 1), b = BitConverter.ToUInt16(code, pc + 3);
                     pc += 5;
                     var comparands = (Comparands)(comparison >> 4);
                     var left = comparands == Comparands.QuerySpecWithPropertySpec ? query : props;
                     var right = comparands == Comparands.PropertySpecWithQuerySpec ? query : props;
-                    return op == OpCode.Compare
-                        ? Compare(left, a, right, b, (ComparisonOperator)(comparison & 0xF))
-                        : left.Value(a) is TypedIndexValue<string> host && right.Value(b) is TypedIndexValue<string> part &&
-                          host.Value != null && part.Value != null && host.Value.Contains(part.Value, StringComparison.Ordinal);
+                    return Compare(left, a, right, b, (ComparisonOperator)(comparison & 0xF));
                 case OpCode.Not:
                     return !Evaluate(code, ref pc, query, props);
                 case OpCode.And:
-                case OpCode.Or:
-                case OpCode.Equals:
                     var first = Evaluate(code, ref pc, query, props);
                     var second = Evaluate(code, ref pc, query, props);
-                    return op == OpCode.And ? first && second : op == OpCode.Or ? first || second : first == second;
+                    return first && second;
                 default:
                     throw new NotSupportedException($"Query op code {op} is not supported by the grid stand-in.");
             }
         }
 
-        // Equal values have the same type code, null flag and payload bytes; ordering uses the client's value types.
+        // Equal values have the same type code, null flag and payload bytes.
         private static bool Compare(Spec left, int a, Spec right, int b, ComparisonOperator op)
         {
-            if (!left.Has(a) || !right.Has(b))
-                return false;
-            if (op == ComparisonOperator.Equal || op == ComparisonOperator.NotEqual)
-                return left.Raw(a).SequenceEqual(right.Raw(b)) == (op == ComparisonOperator.Equal);
-            TypedIndexValue x = left.Value(a), y = right.Value(b);
-            if (x.IsNull || y.IsNull || x.GetType() != y.GetType())
-                return false;
-            var c = x.CompareTo(y);
-            return op switch
-            {
-                ComparisonOperator.LessThan => c < 0,
-                ComparisonOperator.LessOrEqual => c <= 0,
-                ComparisonOperator.GreaterThan => c > 0,
-                ComparisonOperator.GreaterOrEqual => c >= 0,
-                _ => false,
-            };
+            if (op != ComparisonOperator.Equal && op != ComparisonOperator.NotEqual)
+                throw new NotSupportedException($"Comparison {op} is not supported by the grid stand-in.");
+            return left.Has(a) && right.Has(b) && left.Raw(a).SequenceEqual(right.Raw(b)) == (op == ComparisonOperator.Equal);
         }
 
         // A TypedIndexCollection: header, then per slot an int byte count (0 = empty) and the value.
@@ -116,8 +97,6 @@ namespace GridServer
 
             public byte[] Payload(int slot) =>
                 _blob.AsSpan(_offsets[slot] + BlobValueHeader.Size, (int)BitConverter.ToUInt32(_blob, _offsets[slot])).ToArray();
-
-            public TypedIndexValue Value(int slot) => Has(slot) ? TypedIndexValue.Create(_blob, _offsets[slot]) : null;
         }
     }
 }

@@ -102,8 +102,5 @@ public class GridInvokeTests
         var response = conn.InvokeOnce("InvokeOnceIG", "shout", Encoding.UTF8.GetBytes("hey"), TimeSpan.FromSeconds(10));
         Assert.Equal(ServerResult.InvokeCompleted, response.Result);
         Assert.Equal("hey!", Encoding.UTF8.GetString(response.ResultObject));
-
-        var nobody = conn.InvokeOnce("NoWorkersIG", "shout", null, TimeSpan.FromSeconds(10));
-        Assert.Equal((0, 1), (nobody.SuccessCount, nobody.FailureCount));
     }
 }

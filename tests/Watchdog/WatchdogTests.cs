@@ -10,16 +10,21 @@ public class WatchdogTests
     private const string Local = "127.0.0.1", Peer = "127.0.0.2", LockKey = "maint_lock_obj";
 
     [Fact]
-    public async Task MaintenanceEvent_HostLeavesAndServiceStopsBeforeApproval_ThenServiceStartsAndLockIsReleased()
+    public async Task MaintenanceEvent_LockWaitedFor_HostLeavesAndServiceStopsBeforeApproval_ThenServiceStartsAndLockIsReleased()
     {
         using var run = new WatchdogRun();
         try
         {
+            Assert.Equal(ServerResult.Added, WatchdogRun.LockCache.Add(LockKey, "other-host").Result);
             run.SetEvents(WatchdogRun.Event("reboot", "Reboot", TimeSpan.FromMinutes(15)),
                 WatchdogRun.Event("other-vm", "Redeploy", TimeSpan.FromMinutes(15), vm: "another-vm"),
                 WatchdogRun.Event("started", "Freeze", TimeSpan.Zero, status: "Started"));
+            run.WaitFor("Another host holds the maintenance lock object");
+            Assert.False(run.Approved("reboot", 3));
+            Assert.Equal("Active", await run.HostStatus(Local));
 
-            run.WaitFor("Issuing Leave command to local host.");
+            WatchdogRun.LockCache.Remove(LockKey);
+            run.WaitFor("Issuing Leave command to local host.", 10);
             Assert.Equal(Local, WatchdogRun.LockHolder);
             run.WaitFor("Stopping AldaTor service.", 60);
             Assert.True(run.Approved("reboot"));
@@ -40,7 +45,7 @@ public class WatchdogTests
     }
 
     [Fact]
-    public async Task MaintenanceEvent_OnlyActiveHostIsLeftRunning_TooLittleTimeStopsTheServiceWithoutLeave()
+    public async Task MaintenanceEvent_OnlyActiveHostIsLeftRunning_TooLittleTimeStopsTheServiceWithoutLeave_LockLostWhenTakenOver()
     {
         using var run = new WatchdogRun();
         try
@@ -60,30 +65,6 @@ public class WatchdogTests
             Assert.True(run.Logged("Stopping AldaTor service."));
             Assert.Equal(Local, WatchdogRun.LockHolder);
             Assert.Equal("Active", await run.HostStatus(Local));
-        }
-        finally
-        {
-            WatchdogRun.LockCache.Remove(LockKey);
-        }
-    }
-
-    [Fact]
-    public async Task MaintenanceLock_WaitedForWhileAnotherHostHoldsIt_TouchedEachPoll_LockLostWhenTakenOver()
-    {
-        using var run = new WatchdogRun();
-        try
-        {
-            Assert.Equal(ServerResult.Added, WatchdogRun.LockCache.Add(LockKey, "other-host").Result);
-            run.SetEvents(WatchdogRun.Event("reboot", "Reboot", TimeSpan.FromMinutes(15)));
-            run.WaitFor("Another host holds the maintenance lock object");
-            Assert.False(run.Approved("reboot", 3));
-            Assert.Equal("Active", await run.HostStatus(Local));
-
-            WatchdogRun.LockCache.Remove(LockKey);
-            run.WaitFor("Issuing Leave command to local host.", 10);
-            Assert.Equal(Local, WatchdogRun.LockHolder);
-            Assert.True(run.Approved("reboot", 60));
-            run.WaitFor("Touched maintenance lock.");
 
             WatchdogRun.LockCache.Update(LockKey, "other-host");
             run.WaitFor("maintenance lock object was taken over by another host.");

@@ -13,7 +13,6 @@ public enum DatabaseConfigurationSyncState
     ConfigurationMissing,
     UpdatedAldaTorStore,
     LocalStoreUpdate,
-    LocalStoreUpdateRequiresRestart,
     LocalConfigurationUpdatedRestartRequired,
     MarkedAsUnrecoverable
 }

@@ -148,13 +148,6 @@ namespace Aldator.Connectors.Common.MessageRecording
         /// </summary>
         [EnumMember(Value = "Forward")]
         [Display(Name = "Forward")]
-        Forward,
-
-        /// <summary>
-        /// Gets all messages of a staged message recording.
-        /// </summary>
-        [EnumMember(Value = "StagedMessageRecordingGetAllMessages")]
-        [Display(Name = "Get All Messages of Staged Message Recording")]
-        StagedMessageRecordingGetAllMessages
+        Forward
     }
 }

@@ -17,7 +17,7 @@ namespace Aldator.Collections
         }
 
         /// <summary>
-        /// A random value, or the default when the dictionary is empty.
+        /// A random value; throws InvalidOperationException when the dictionary is empty.
         /// </summary>
         public TValue GetRandomValue()
         {
@@ -25,14 +25,14 @@ namespace Aldator.Collections
         }
 
         /// <summary>
-        /// A random value among those that match, or the default when none matches.
+        /// A random value among those that match; throws InvalidOperationException when none matches.
         /// </summary>
         public TValue GetRandomValue(Func<TValue, bool> predicate)
         {
             var candidates = Values.Where(predicate).ToList();
             if (candidates.Count == 0)
             {
-                return default;
+                throw new InvalidOperationException("No value matches.");
             }
 
             lock (s_random)

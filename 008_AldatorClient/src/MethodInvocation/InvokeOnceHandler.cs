@@ -1,7 +1,6 @@
 using Aldator.Client.Net;
 using Microsoft.Extensions.Logging;
 using System;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Aldator.Client.MethodInvocation
@@ -35,7 +34,7 @@ namespace Aldator.Client.MethodInvocation
         // Runs Evaluate, merges its result into the invoke's result object and reports completion.
         internal void DoEval(InvokeEventContext invokeEventContext, InvokeOperationArgs invokeArgs)
         {
-            _ = Task.Run(() => Complete(invokeEventContext, () =>
+            _ = EventHandlerScheduler.RunAsync(GridConnection.Store, invokeEventContext, () => Task.Run(() =>
             {
                 byte[] result = Evaluate(invokeArgs.Bytes);
                 if (result != null)
@@ -43,38 +42,15 @@ namespace Aldator.Client.MethodInvocation
                     GridConnection.Store.AddOrMerge(invokeEventContext.ResultKey, result, existing => Merge(existing, result),
                         invokeEventContext.Timeout, invokeEventContext.CancellationToken);
                 }
-            }));
+            }), _logger);
         }
 
         // Merges the partial result held under the params key into the result object.
         internal void DoMerge(InvokeEventContext invokeEventContext)
         {
-            _ = Task.Run(() => Complete(invokeEventContext, () =>
+            _ = EventHandlerScheduler.RunAsync(GridConnection.Store, invokeEventContext, () => Task.Run(() =>
                 GridConnection.Store.Merge(invokeEventContext.ResultKey, invokeEventContext.ParamsKey, Merge,
-                    invokeEventContext.Timeout, invokeEventContext.CancellationToken)));
-        }
-
-        private void Complete(InvokeEventContext invokeEventContext, Action step)
-        {
-            try
-            {
-                int failed = 0;
-                try
-                {
-                    step();
-                }
-                catch (Exception ex)
-                {
-                    _logger?.LogError(ex, "Unhandled exception thrown from InvokeOnce handler.");
-                    invokeEventContext.ErrorData = new UTF8Encoding(false).GetBytes(ex.ToString());
-                    failed = 1;
-                }
-                GridConnection.Store.CompleteInvoke(invokeEventContext, 1 - failed, failed);
-            }
-            catch (Exception ex)
-            {
-                _logger?.LogError(ex, "Failed to complete InvokeOnce operation.");
-            }
+                    invokeEventContext.Timeout, invokeEventContext.CancellationToken)), _logger);
         }
     }
 }

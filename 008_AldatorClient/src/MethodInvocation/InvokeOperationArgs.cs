@@ -9,16 +9,12 @@ namespace Aldator.Client.MethodInvocation
     /// event carries: an Int32 byte count of the UTF-8 operation id (-1 for null), the id's
     /// bytes, then the payload (the layout <see cref="EventPayload"/> decodes).
     /// </summary>
-    internal class InvokeOperationArgs
+    internal class InvokeOperationArgs : SingleObjectInvokeArgs
     {
         internal InvokeOperationArgs(string operationId, byte[] bytes)
+            : base(operationId, bytes)
         {
-            OperationId = operationId;
-            Bytes = bytes;
         }
-
-        public string OperationId { get; }
-        public byte[] Bytes { get; }
 
         public static byte[] EncodeInvokeParam(string operationId, byte[] payload)
         {

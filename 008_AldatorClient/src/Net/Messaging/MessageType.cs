@@ -6,8 +6,6 @@ namespace Aldator.Client.Net.Messaging
     /// </summary>
     enum MessageType : uint
     {
-        Invalid = 0,
-
         // object access requests
         Read = 1,
         Put = 2,
