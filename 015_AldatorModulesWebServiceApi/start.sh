@@ -39,13 +39,11 @@ trap 'kill $gridpid 2>/dev/null || true; as_pg "$pgbin/pg_ctl" -D "$run/pg/data"
 for _ in $(seq 100); do [ -f "$run/home/sydavan_params.txt" ] && break; sleep 0.2; done
 
 export SYDAVAN_HOME="$run/home"
-export ConnectionStrings__postgres="Host=127.0.0.1;Port=$pgport;Database=aldator_web;Username=postgres"
-export ConnectionStrings__IdentityDBConnection="Host=127.0.0.1;Port=$pgport;Database=aldator_identity;Username=postgres"
-# The database configuration the program keeps in sync with the grid (a provider change rewrites it)
+# The database configuration the program opens its databases from and keeps in sync with the grid (a provider change rewrites it)
 [ -f "$api/appsettings.linux.json" ] || cat > "$api/appsettings.linux.json" <<EOF
 { "DatabaseConfiguration": { "Provider": "PostgreSQL",
-    "ACDatabase": { "ConnectionString": "$ConnectionStrings__postgres" },
-    "ISDatabase": { "ConnectionString": "$ConnectionStrings__IdentityDBConnection" } } }
+    "ACDatabase": { "ConnectionString": "Host=127.0.0.1;Port=$pgport;Database=aldator_web;Username=postgres" },
+    "ISDatabase": { "ConnectionString": "Host=127.0.0.1;Port=$pgport;Database=aldator_identity;Username=postgres" } } }
 EOF
 export Security__Authentication__ValidIssuer="http://127.0.0.1:$port/auth"
 export Security__Authentication__AdminPassword="$(cat "$run/admin-password")"

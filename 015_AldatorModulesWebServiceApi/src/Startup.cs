@@ -200,15 +200,36 @@ namespace Aldator.Modules.WebService.Api
 
             }).AddSwaggerGenNewtonsoftSupport();
 
-            /// Check the database type and configure the database accordingly.
+            /// Check the database type and configure the database accordingly: the saved database configuration (the OS settings
+            /// file of the content root) decides; without that file or its DatabaseConfiguration section, DatabaseType and ConnectionStrings do.
+            var dbConfigStore = new DatabaseConfigurationStore(Path.Combine(_hostingEnv.ContentRootPath,
+                OperatingSystem.IsWindows() ? "appsettings.windows.json" : "appsettings.linux.json"));
+            ActiveCachingDBConfig savedDbConfig = null;
+            try
+            {
+                savedDbConfig = dbConfigStore.ReadAsync(CancellationToken.None).GetAwaiter().GetResult();
+            }
+            catch (Exception ex) when (ex is FileNotFoundException || ex is InvalidOperationException)
+            {
+            }
+
             var dbType = Configuration["DatabaseType"];
 
             var connString = Configuration.GetConnectionString(dbType);
             var identityDBConnString = Configuration.GetConnectionString("IdentityDBConnection");
 
+            if (savedDbConfig != null)
+            {
+                var savedConnections = savedDbConfig.ToDBConfiguration(new DatabaseConnectionStringResolver(new DatabaseEncryptionKeyProvider()));
+                dbType = savedConnections.Provider.ToString();
+                connString = savedConnections.ACDatabase.ConnectionString;
+                identityDBConnString = savedConnections.ISDatabase.ConnectionString;
+            }
+
             switch (dbType.ToLowerInvariant())
             {
                 case "mssql":
+                case "sqlserver":
                 case "mylocaldb":
                     Console.WriteLine("Configuring database for use with MS SQL");
                     services.AddDbContext<DataContext>(options =>
@@ -303,8 +324,7 @@ namespace Aldator.Modules.WebService.Api
 
             /// Database configuration: the local copy in the OS settings file of the content root, the grid copy, their polling and key exchange
             services.TryAddSingleton(resolver => GridConnection.Connect(Configuration["Security:Authentication:DefaultAldatorConnectionString"]));
-            services.TryAddSingleton<IDatabaseConfigurationStore>(new DatabaseConfigurationStore(Path.Combine(_hostingEnv.ContentRootPath,
-                OperatingSystem.IsWindows() ? "appsettings.windows.json" : "appsettings.linux.json")));
+            services.TryAddSingleton<IDatabaseConfigurationStore>(dbConfigStore);
             services.TryAddSingleton<IDatabaseEncryptionKeyProvider, DatabaseEncryptionKeyProvider>();
             services.TryAddSingleton<IDatabaseConnectionStringResolver, DatabaseConnectionStringResolver>();
             services.TryAddTransient<ConnectionStringValidator>();

@@ -37,10 +37,10 @@ public class DatabaseConfigurationTests
         Assert.True(info.GetProperty("requiresServerCredentials").GetBoolean());
 
         // the change is written to the settings file (password encrypted), then the program exits to be restarted
-        string newWebDb = TestPostgres.NewDatabase();
+        string newWebDb = TestPostgres.NewDatabase(), newIdentityDb = TestPostgres.NewDatabase();
         try
         {
-            var change = await api.SendAsync(HttpMethod.Post, path + "change-provider", token, Config(newWebDb, api.IdentityDb));
+            var change = await api.SendAsync(HttpMethod.Post, path + "change-provider", token, Config(newWebDb, newIdentityDb));
             Assert.Equal(HttpStatusCode.Accepted, change.StatusCode);
         }
         catch (HttpRequestException)
@@ -48,10 +48,29 @@ public class DatabaseConfigurationTests
             // the exit (from the response's OnCompleted) can close the connection before the sent 202 has left the process
         }
         var written = JsonNode.Parse(File.ReadAllText(Path.Combine(api.ContentRoot, "appsettings.linux.json")))["DatabaseConfiguration"];
-        File.Delete(Path.Combine(SystemdCredsSecretStore.CredentialStoreDirectory, "aldator-db-key-" + written["ACDatabase"]["ProtectedPassword"]["KeyId"].GetValue<string>()));
         Assert.True(api.Process.WaitForExit(30000));
         Assert.Equal(75, api.Process.ExitCode);
         Assert.Contains(written["State"].GetValue<string>(), new[] { "ChangeInProgress", "Normal" }); // Normal: the polling committed it first
         Assert.Equal(new NpgsqlConnectionStringBuilder(newWebDb) { Password = null }.ConnectionString, written["ACDatabase"]["ConnectionString"].GetValue<string>());
+
+        // started again, the program opens the saved databases: it creates and migrates them, signs in from the new
+        // identity database and keeps a new twin in the new database
+        try
+        {
+            api.Start();
+            token = (await api.LoginAsync()).Tokens.GetProperty("access_token").GetString();
+            var (org, deployment) = api.OnPremDeployment(newWebDb);
+            string twins = $"api/v1/Twins/{org}/{deployment}";
+            Assert.Equal(HttpStatusCode.Created, (await api.SendAsync(HttpMethod.Post, twins, token, new { digitalTwinName = "Pump" })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await api.SendAsync(HttpMethod.Get, twins + "/Pump", token)).StatusCode);
+            using var connection = new NpgsqlConnection(newWebDb);
+            connection.Open();
+            Assert.Equal(1L, new NpgsqlCommand("SELECT count(*) FROM \"DigitalTwinMetadata\" WHERE \"DigitalTwinName\" = 'Pump'", connection).ExecuteScalar());
+        }
+        finally
+        {
+            foreach (var database in new[] { "ACDatabase", "ISDatabase" })
+                File.Delete(Path.Combine(SystemdCredsSecretStore.CredentialStoreDirectory, "aldator-db-key-" + written[database]["ProtectedPassword"]["KeyId"].GetValue<string>()));
+        }
     }
 }

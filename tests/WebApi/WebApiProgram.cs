@@ -24,7 +24,9 @@ public sealed class WebApiProgram : IDisposable
 
     private readonly string _dir = Directory.CreateTempSubdirectory("webapi").FullName;
     private readonly List<string> _log = new();
-    private readonly Process _process, _grid;
+    private readonly string _build = AppContext.BaseDirectory.Replace("/tests/bin/", "/015_AldatorModulesWebServiceApi/bin/"), _sydavanHome;
+    private readonly Process _grid;
+    private Process _process;
 
     public int Port { get; } = FreePort();
     public string Issuer => $"http://127.0.0.1:{Port}/auth";
@@ -39,8 +41,7 @@ public sealed class WebApiProgram : IDisposable
 
     internal WebApiProgram(bool privateGrid)
     {
-        string build = AppContext.BaseDirectory.Replace("/tests/bin/", "/015_AldatorModulesWebServiceApi/bin/");
-        File.Copy(Path.Combine(build, "appsettings.json"), Path.Combine(_dir, "appsettings.json"));
+        File.Copy(Path.Combine(_build, "appsettings.json"), Path.Combine(_dir, "appsettings.json"));
         var request = new CertificateRequest("CN=test token signing", SigningKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using (var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)))
         {
@@ -51,29 +52,38 @@ public sealed class WebApiProgram : IDisposable
             DatabaseConfiguration = new { Provider = "PostgreSQL", ACDatabase = new { ConnectionString = WebDb }, ISDatabase = new { ConnectionString = IdentityDb } }
         }));
 
-        string sydavanHome = Environment.GetEnvironmentVariable("SYDAVAN_HOME");
+        _sydavanHome = Environment.GetEnvironmentVariable("SYDAVAN_HOME");
         if (privateGrid)
         {
-            sydavanHome = Directory.CreateDirectory(Path.Combine(_dir, "home")).FullName;
+            _sydavanHome = Directory.CreateDirectory(Path.Combine(_dir, "home")).FullName;
             string gridServer = AppContext.BaseDirectory.Replace("/tests/bin/", "/stubs/GridServer/bin/") + "GridServer.dll";
             _grid = Process.Start(new ProcessStartInfo("dotnet", $"{gridServer} {FreePort()}")
             {
-                Environment = { ["SYDAVAN_HOME"] = sydavanHome },
+                Environment = { ["SYDAVAN_HOME"] = _sydavanHome },
                 RedirectStandardOutput = true
             });
-            Poll(() => File.Exists(Path.Combine(sydavanHome, "sydavan_params.txt")), "the grid stand-in to start");
+            Poll(() => File.Exists(Path.Combine(_sydavanHome, "sydavan_params.txt")), "the grid stand-in to start");
         }
 
-        var start = new ProcessStartInfo("dotnet", $"{Path.Combine(build, "Aldator.Modules.WebService.Api.dll")} --urls http://127.0.0.1:{Port} --contentRoot {_dir}")
+        Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+        {
+            BaseAddress = new Uri($"http://127.0.0.1:{Port}/"),
+            Timeout = TimeSpan.FromSeconds(30)
+        };
+        Start();
+    }
+
+    /// <summary>Starts the program (again, after it has ended: as start.sh does on its restart request).</summary>
+    public void Start()
+    {
+        var start = new ProcessStartInfo("dotnet", $"{Path.Combine(_build, "Aldator.Modules.WebService.Api.dll")} --urls http://127.0.0.1:{Port} --contentRoot {_dir}")
         {
             WorkingDirectory = _dir,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             Environment =
             {
-                ["SYDAVAN_HOME"] = sydavanHome,
-                ["ConnectionStrings__postgres"] = WebDb,
-                ["ConnectionStrings__IdentityDBConnection"] = IdentityDb,
+                ["SYDAVAN_HOME"] = _sydavanHome,
                 ["Security__Authentication__ValidIssuer"] = Issuer,
                 ["Security__Authentication__AdminPassword"] = AdminPassword,
                 ["DatabaseConfigurationPolling__InitialDelaySeconds"] = "1",
@@ -88,12 +98,6 @@ public sealed class WebApiProgram : IDisposable
         _process.ErrorDataReceived += (_, e) => { lock (_log) _log.Add(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-
-        Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
-        {
-            BaseAddress = new Uri($"http://127.0.0.1:{Port}/"),
-            Timeout = TimeSpan.FromSeconds(30)
-        };
         Poll(() => _process.HasExited || Http.GetAsync("/").Result.IsSuccessStatusCode, "the web API to start");
         Assert.False(_process.HasExited, Log);
     }
@@ -117,10 +121,10 @@ public sealed class WebApiProgram : IDisposable
         return await Http.SendAsync(request);
     }
 
-    /// <summary>The external IDs of the organization and deployment the on-prem start made.</summary>
-    public (string Org, string Deployment) OnPremDeployment()
+    /// <summary>The external IDs of the organization and deployment the on-prem start made (in WebDb, or the database given).</summary>
+    public (string Org, string Deployment) OnPremDeployment(string webDb = null)
     {
-        using var connection = new NpgsqlConnection(WebDb);
+        using var connection = new NpgsqlConnection(webDb ?? WebDb);
         connection.Open();
         using var command = new NpgsqlCommand("""
             SELECT o."ExternalId", d."ExternalId" FROM "Deployments" d JOIN "Organizations" o ON o."OrganizationId" = d."OrganizationId"
