@@ -28,6 +28,11 @@ namespace Aldator.Connectors.Common
         /// Interval in hours.
         /// </summary>
         [EnumMember(Value = "Hours")]
-        Hours
+        Hours,
+        /// <summary>
+        /// Each item, rather than a time interval.
+        /// </summary>
+        [EnumMember(Value = "Each")]
+        Each
     }
 }

@@ -434,7 +434,7 @@ namespace Aldator.Modules.Common
                     createPolicy: null,
                     tags: null, CancellationToken.None);
 
-                // Response needs to be accepted or added (GenAI Module 
+                // Response needs to be updated or added (GenAI Module 
                 // where don't know want to know if prev payload same and need replacing).
                 if ((crspNotif.Result != ServerResult.Updated)
                     && (crspNotif.Result != ServerResult.Added))
@@ -524,8 +524,8 @@ namespace Aldator.Modules.Common
                         throw new AldatorModuleException($"The API module '{modelName}' and object ID '{objectId}' encountered an error but did not return error data.");
                     }
                     throw new AldatorModuleException($"The API module '{modelName}' and object ID '{objectId}' encountered an error:{Environment.NewLine}{Encoding.UTF8.GetString(irsp.ErrorData)}");
-                case ServerResult.InvokeEntryPointException:
-                    // For an entry-point exception, the result object is parsed as a response
+                case ServerResult.InvokeCompleted:
+                    // For a completed invoke, the result object is parsed as a response
                     // payload and its status decides the outcome: three statuses throw and every
                     // other status is returned. This is the only branch that returns, so any other
                     // server result, Posted included, reaches the throw at the end.

@@ -44,7 +44,7 @@ public static class EventListenerManager
         String failedMsg = string.Empty;
         switch (resp.Result)
         {
-            case ServerResult.InvokeDeliveryFailed:
+            case ServerResult.UnhandledExceptionInCallback:
                 if (resp.ErrorData != null)
                 {
                     failedMsg = Encoding.UTF8.GetString(resp.ErrorData);

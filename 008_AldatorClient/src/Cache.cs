@@ -502,7 +502,7 @@ namespace Aldator.Client
             // confirms that version.
             InProcResult inProc = CheckInProcCaches(ref objectKey, options, lockObj);
 
-            // A hit inside the coherency interval returns a Hit with an empty lock token and makes
+            // A hit inside the coherency interval returns an UncheckedHit with an empty lock token and makes
             // no server call. CheckInProcCaches never sets this flag for locking reads.
             if (inProc.InCoherencyInterval)
             {
@@ -562,7 +562,7 @@ namespace Aldator.Client
                 coherencyInterval = options.CoherencyInterval;
             }
 
-            // Only Default and OverrideCoherencyInterval consult the client cache. The deep-copy
+            // Only ReturnCachedReference and OverrideCoherencyInterval consult the client cache. The deep-copy
             // usages skip it, so what they return never comes from the client cache's stored
             // instance; they fall through to the network cache, whose bytes are deserialized on
             // demand.
@@ -656,7 +656,7 @@ namespace Aldator.Client
                     }
 
                     // The client-cache version was confirmed, so the cached instance is returned
-                    // as UpToDate and its entry is touched. The reply's lock token and flags are
+                    // as CheckedHit and its entry is touched. The reply's lock token and flags are
                     // passed through, so a locking read that hits here still returns its new lock.
                     if (inProc.HitType == InProcHitType.ClientCache && inProc.Version == readResponse.Version)
                     {

@@ -506,8 +506,8 @@ namespace Aldator.Client
                     // same parsing.
                     case "hosts":
                     case "bootstrapgateways":
-                        // A value of exactly '~' after trimming takes the gateways and the secure,
-                        // ignore-key-app-id and local-client flags from
+                        // A value of exactly '~' after trimming takes the gateways and the secure
+                        // and local-client flags from
                         // InstalledParams.GetGateways instead of from the string.
                         if (tokenPair[1].Trim() == "~")
                         {
@@ -576,7 +576,7 @@ namespace Aldator.Client
                                 {
                                     // A bare host without a port is accepted only for those two
                                     // local names. Its port comes from the local server params in
-                                    // the params directory, and that file's ignoreKeyAppId
+                                    // the params directory, and the default ignoreKeyAppId
                                     // replaces the current value. Example: 'hosts=localhost' adds
                                     // localhost with the installed gateway client port, while
                                     // 'hosts=srv1' throws.
@@ -1076,7 +1076,7 @@ namespace Aldator.Client
             return (count, cacheBytes);
         }
 
-        /// <summary>EDITOR BROWSABLE NEVER: Query the client cache params managed by the local client instance.</summary>
+        /// <summary>EDITOR BROWSABLE NEVER: Query the client cache size managed by the local client instance.</summary>
         [EditorBrowsable(EditorBrowsableState.Never)]
         public Task<uint> CheckClientCacheSizeAsync()
         {

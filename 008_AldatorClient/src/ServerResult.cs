@@ -86,18 +86,8 @@ namespace Aldator.Client
         RetrievedStale = 15,
 
         /// <summary>
-        /// The invoked handler's entry point threw; the result object holds the handler's response.
-        /// </summary>
-        InvokeEntryPointException = 16,
-
-        /// <summary>
-        /// An invocation could not be delivered to a handler; ErrorData may describe why.
-        /// </summary>
-        InvokeDeliveryFailed = 17,
-
-        /// <summary>
         /// No loaded module handles the posted event's target.
         /// </summary>
-        NoSuchLoadedModule = 18
+        NoSuchLoadedModule = 16
     }
 }

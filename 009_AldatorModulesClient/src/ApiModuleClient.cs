@@ -124,7 +124,7 @@ public class ApiModuleClient
 
     /// <summary>
     /// Decodes a single-object response in two layers: the server result first, then the module
-    /// status inside the SMI payload. It returns bytes only for Completed plus Success; every other
+    /// status inside the SMI payload. It returns bytes only for InvokeCompleted plus Success; every other
     /// combination throws. Shared with the generic client.
     /// </summary>
     internal static byte[] HandleCompletedSMI(InvokeResponse response, string moduleName, string objectId)
@@ -132,7 +132,7 @@ public class ApiModuleClient
         switch (response.Result)
         {
             case ServerResult.InvokeCompleted:
-                // Only a Completed server result carries an SMI response, so ResultObject is
+                // Only an InvokeCompleted server result carries an SMI response, so ResultObject is
                 // parsed only here.
                 var smiResponse = SmiResponsePayload.ParseSmiResponsePayload(response.ResultObject);
                 switch (smiResponse.ResponseStatus)

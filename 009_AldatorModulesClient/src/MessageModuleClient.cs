@@ -143,7 +143,7 @@ public class MessageModuleClient
                     throw new AldatorModuleException((string)$"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error: {Encoding.UTF8.GetString(responseFuture.ErrorData)}");
                 }
             default:
-                // Any other result, including Completed, throws a base Exception.
+                // Any other result, including InvokeCompleted, throws a base Exception.
                 throw new Exception($"Unexpected result from PostEventAsync: {responseFuture.Result}");
         }
     }

@@ -125,6 +125,8 @@ public class GridClientTests
         var oslo = cache.QueryObjects().Where(p => p.City == "Oslo").ToList();
         Assert.Equal(new[] { "Ann", "Bob" }, oslo.Select(p => p.Name).OrderBy(n => n));
         Assert.Equal(new[] { "cid" }, cache.QueryObjects().Where(p => p.Age == 30 && p.City != "Oslo").SelectKeys(cache));
+        Assert.Equal(new[] { "bob", "cid" }, cache.QueryObjects().Where(p => p.Age > 40 || p.City == "Rome").SelectKeys(cache).OrderBy(k => k));
+        Assert.Equal(new[] { "ann", "cid" }, cache.QueryObjects().Where(p => p.Age >= 30 && p.Age < 41).SelectKeys(cache).OrderBy(k => k));
         Assert.Equal(new[] { "ann", "bob", "cid" }, cache.QueryObjects().SelectKeys(cache).OrderBy(k => k));
     }
 

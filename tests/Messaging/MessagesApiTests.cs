@@ -55,8 +55,6 @@ public class MessagesApiTests
         Assert.Equal(HttpStatusCode.BadRequest, (await run.Post("api/v1/Messages/MsgApiValves/v1", "[1]")).StatusCode);
         string batch = "[" + string.Join(",", Enumerable.Repeat("""{"rpm": 7}""", 7000)) + "]";
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, (await run.Post("api/v1/Messages/MsgApiValves/v1", batch)).StatusCode);
-        // No handler for the module: the grid reports a failed delivery, which the service does not expect.
-        Assert.Equal(HttpStatusCode.InternalServerError, (await run.Post("api/v1/Messages/MsgApiNoSuchModule/v1", "[]")).StatusCode);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 namespace Backend.Tests.Modules;
 
 /// <summary>
-/// 009's clients against the grid stand-in; each test plays the module host (absent from the tree) by registering
+/// 009's clients and 006's MessageSender against the grid stand-in; each test plays the module host (absent from the tree) by registering
 /// the handlers the host would register on the module's cache.
 /// </summary>
 public class ModuleClientTests
@@ -112,5 +112,28 @@ public class ModuleClientTests
 
         var failed = await Assert.ThrowsAsync<AldatorModuleException>(() => client.SendMessageAsync("broken", Utf8("{}")));
         Assert.Contains("handler failed", failed.Message);
+    }
+
+    [Fact]
+    public async Task MessageSender_SendsMessagesAndVerbsToTheModuleHost()
+    {
+        var conn = Connect();
+        var hostCache = new CacheBuilder<string, byte[]>("DtPumps", conn).Build();
+        hostCache.AddOrUpdate("p1", Utf8("north"));
+        var received = new TaskCompletionSource<EventPayload>();
+        ServiceEvents.SetPostedEventHandler(hostCache, (string key, EventPayload payload) => received.TrySetResult(payload));
+        string invoked = null;
+        ServiceEvents.SetSingleObjectInvokeHandler(hostCache, (key, args) =>
+        {
+            invoked = $"{args.OperationId}:{key}:{Encoding.UTF8.GetString(SmiRequestPayload.ParseSmiRequestPayload(args.Bytes).Payload)}";
+            return new SmiResponsePayload { ResponseStatus = SmiResponseStatus.Success, Payload = null }.ToBytes();
+        });
+        var sender = new MessageSender(conn);
+
+        await sender.SendToMessageModuleAsync("DtPumps", "p1", [Utf8("{\"rpm\":7}")]);
+        Assert.Equal(MessageList.Pack([Utf8("{\"rpm\":7}")]), (await received.Task.WaitAsync(TimeSpan.FromSeconds(10))).Bytes);
+
+        Assert.Equal(SmiResponseStatus.Success, await sender.SendDTVerbAsync("DtPumps", "p1", "Step", Utf8("fast"), simulationTime: 1500));
+        Assert.Equal("Step\t1500:p1:fast", invoked);
     }
 }

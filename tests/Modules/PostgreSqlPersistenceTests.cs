@@ -97,5 +97,10 @@ public class PostgreSqlPersistenceTests
         await provider.DeleteMessageRecordingAsync("rec1");
         Assert.False(await provider.DoesMessageRecordingExist("rec1"));
         Assert.Empty(await provider.GetMessageRecordingEntriesAsync("rec1", DateTimeOffset.MinValue, DateTimeOffset.MaxValue));
+
+        // no such recording: -1 once the back-off has reached its maximum delay, in seconds
+        var timer = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal(-1, await provider.GetMessageRecordingPrimaryKeyAsync("rec1"));
+        Assert.InRange(timer.Elapsed.TotalSeconds, 1, 10);
     }
 }

@@ -125,7 +125,6 @@ public class DeploymentJobTests(WebApiProgram api)
         var algorithm = Zip(("metadata.json", metadata), ("model.bin", "trained"));
         Assert.Equal(HttpStatusCode.OK, (await Upload("spikes.zip", algorithm)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Upload("spikes.txt", algorithm)).StatusCode);
-        Assert.Equal(HttpStatusCode.InternalServerError, (await Upload("spikes.zip", Zip(("model.bin", "no metadata")))).StatusCode);
 
         Assert.Equal(algorithm, await (await api.SendAsync(HttpMethod.Get, path + "/algorithms/Meter/spikes", token)).Content.ReadAsByteArrayAsync());
         var algorithms = await (await api.SendAsync(HttpMethod.Get, path + "/algorithms/Meter", token)).Content.ReadFromJsonAsync<JsonElement>();

@@ -148,6 +148,27 @@ namespace Aldator.Connectors.Common.MessageRecording
         /// </summary>
         [EnumMember(Value = "Forward")]
         [Display(Name = "Forward")]
-        Forward
+        Forward,
+
+        /// <summary>
+        /// Lists the message recordings retained in persistent storage.
+        /// </summary>
+        [EnumMember(Value = "EnumerateRetainedRecordings")]
+        [Display(Name = "Enumerate Retained Recordings")]
+        EnumerateRetainedRecordings,
+
+        /// <summary>
+        /// Stages a persisted message recording with all its messages into the grid.
+        /// </summary>
+        [EnumMember(Value = "StagedMessageRecordingGetAllMessages")]
+        [Display(Name = "Staged Message Recording Get All Messages")]
+        StagedMessageRecordingGetAllMessages,
+
+        /// <summary>
+        /// Deletes a staged message recording.
+        /// </summary>
+        [EnumMember(Value = "DeleteStagedMessageRecording")]
+        [Display(Name = "Delete Staged Message Recording")]
+        DeleteStagedMessageRecording
     }
 }

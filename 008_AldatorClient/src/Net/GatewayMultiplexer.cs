@@ -941,7 +941,7 @@ namespace Aldator.Client.Net
                 throw new InvalidOperationException("couldn't find local bootstrap gateway");
             }
 
-            // The fourth argument is the local-gateway flag rather than AllowUntrusted, and the
+            // An untrusted certificate is allowed rather than AllowUntrusted's setting, and the
             // certificate common name is empty.
             var gw = new Gateway(gwConfig,
                 _connectionConfig.MaxPoolSize,

@@ -109,8 +109,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             // Should only ever be one. We don't need to track it to get its details
             var account = GetAccountEntityWithOrgsAsNoTracking(userName);
 
-            // Throws InvalidOperationException when the user has no accepted OnPrem membership and
-            // no Cloud organization, or several accepted OnPrem memberships, so such accounts
+            // Throws InvalidOperationException when the user has no accepted Group membership and
+            // no Personal organization, or several accepted Group memberships, so such accounts
             // cannot get details at all.
             var defaultOrg = GetDefaultOrganization(userName);
 
@@ -127,9 +127,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
                 pendingOrgInvitationNames.Add(ao.Organization.OrgName);
             }
 
-            // Tier and status come from the default organization: for a user with only the Cloud
+            // Tier and status come from the default organization: for a user with only the Personal
             // organization made at sign-up that is that organization, and for a user with exactly
-            // one accepted OnPrem membership it is that group's.
+            // one accepted Group membership it is that group's.
             var result = new AccountDetails
             {
                 Name = account.AccountName,
@@ -144,7 +144,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
 
         /// <summary>
         /// Passing a null organization name means no existing organization is looked up, so this
-        /// always creates a new Cloud organization named after the account.
+        /// always creates a new Personal organization named after the account.
         /// </summary>
         public void AddNewAccount(AccountDetails account)
         {
@@ -152,8 +152,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
         }
 
         /// <summary>
-        /// Joins an existing organization named orgToAddIn as an accepted Member, or otherwise
-        /// creates a new organization with this account as accepted Owner and one deployment.
+        /// Joins an existing organization named orgToAddIn as an accepted User, or otherwise
+        /// creates a new organization with this account as accepted Administrator and one deployment.
         /// Throws ArgumentNullException for null input and DuplicateNameException for a taken name,
         /// and may write DisplayName back into the caller's AccountDetails.
         /// </summary>
@@ -231,7 +231,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             {
                 // The existing organization is tracked from the lookup, so adding to its
                 // collection is enough for the membership and the new account to be inserted;
-                // joiners get Member, not Owner.
+                // joiners get User, not Administrator.
                 org.OrganizationAccounts.Add(new AccountOrganization
                 {
                     Account = newAccount, // To be normalized
@@ -282,10 +282,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             // Get the default user org
             var defaultUserOrg = account.AccountOrganizations.SingleOrDefault(ao => ao.Organization.OrgType == OrgType.Personal);
 
-            // Exactly one accepted OnPrem membership wins even when a Cloud organization exists;
-            // none falls back to the Cloud organization; two or more throw. Pending OnPrem
-            // invitations are not counted. The Cloud lookup runs before this check, so two Cloud
-            // links throw even when a group applies. E.g. accepted OnPrem "A" plus Cloud "acct1"
+            // Exactly one accepted Group membership wins even when a Personal organization exists;
+            // none falls back to the Personal organization; two or more throw. Pending Group
+            // invitations are not counted. The Personal lookup runs before this check, so two Personal
+            // links throw even when a group applies. E.g. accepted Group "A" plus Personal "acct1"
             // returns "A".
             if (groupOrgs.Count() == 1)
             {
@@ -308,7 +308,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
             }
             else
             {
-                // Several accepted OnPrem memberships raise an error instead of choosing one of
+                // Several accepted Group memberships raise an error instead of choosing one of
                 // them.
                 throw new InvalidOperationException($"{userName} is a member of multiple group orgs.");
             }

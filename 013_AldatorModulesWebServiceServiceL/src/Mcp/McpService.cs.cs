@@ -85,7 +85,7 @@ public class McpService : IMcpService
         // Explicitly loads the deployment's Modules so the in-memory filter on the next line sees
         // them; GetDefaultDeployment loads only the organization's Deployments.
         _context.Entry(deployment).Collection(d => d.Modules).Load();
-        // Keeps only modules whose ModuleType is Object. The result is a deferred query over the
+        // Keeps only modules whose ModuleType is Dt. The result is a deferred query over the
         // loaded list, so the Any check below and any later reading of Data each enumerate it
         // again.
         var modelNames = deployment.Modules.Where(m => m.ModuleType == ModuleType.Dt).Select(m => m.Name);

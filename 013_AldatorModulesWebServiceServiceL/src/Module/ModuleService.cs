@@ -862,9 +862,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         /// <summary>
         /// Ensures that the state of the modules in the deployment match what's expected, and remediates the deployment.
         /// If a module's state is marked as not deployed, it is removed from the grid.
-        /// If a module's state is marked as deployed, its invocation grid is checked in the grid;
+        /// If a module's state is marked as running, its invocation grid is checked in the grid;
         /// if it is not found, the module is started again.
-        /// If a module's state is marked as aborted, it is restarted.
+        /// If a module's state is marked as error, it is restarted.
         /// </summary>
         public Task<DataLayer.EfClasses.Module[]> SynchronizeDatagridAsync(string userName, string orgName, string deploymentName)
         {

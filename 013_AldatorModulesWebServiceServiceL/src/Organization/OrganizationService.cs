@@ -415,7 +415,7 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
             }
         }
 
-        // turn the personal org into the new project organization
+        // turn the personal org into the new group organization
         var personalOrg = account.AccountOrganizations.Single().Organization;
         personalOrg.OrgType = OrgType.Group;
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Aldator.Client;
+using Aldator.Connectors.Common;
 using Aldator.Connectors.Common.MessageRecording;
 using Aldator.MessageRecording.Client;
 using Aldator.Modules.Common;
@@ -53,7 +54,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
         protected override Cache<string, MessageRecordingMetadata> BuildCache(GridConnection gridConnection, string cacheName)
         {
             var cache = new CacheBuilder<string, MessageRecordingMetadata>(cacheName, gridConnection).SetSerialization(
-                CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize).Build();
+                CamelCaseJsonSerialization.Serialize, CamelCaseJsonSerialization.Deserialize<MessageRecordingMetadata>).Build();
             _logger.LogInformation("[MessageRecordingService] Building the cache with CamelCaseJsonSerialization serializer.");
             return cache;
         }

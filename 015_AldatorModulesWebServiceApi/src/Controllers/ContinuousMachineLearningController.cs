@@ -109,7 +109,7 @@ public class ContinuousMachineLearningController : ControllerBase
             {
                 try
                 {
-                    // Only settings at Automated level copy ML algorithm entries from the store
+                    // Only settings at AutomatedRetraining level copy ML algorithm entries from the store
                     // into the database before replying; every other level skips the
                     // synchronization entirely.
                     if (result.AutoRetrainingLevel == RetrainingLevel.AutomatedRetraining) 
@@ -217,7 +217,7 @@ public class ContinuousMachineLearningController : ControllerBase
 
             BinaryClassificationAlgorithm algorithmType = retrainingSettings.AlgorithmType;
 
-            // Automated level is accepted only when SupportsAutomatedRetraining returns true for
+            // AutomatedRetraining level is accepted only when SupportsAutomatedRetraining returns true for
             // the requested algorithm type; Manual or other levels pass for any type.
             if (retrainingSettings.AutoRetrainingLevel == RetrainingLevel.AutomatedRetraining && !MachineLearningAlgorithmRetrainingSettings.SupportsAutomatedRetraining(algorithmType))
             {

@@ -175,7 +175,8 @@ namespace Aldator.Sql.PersistenceProviders.Provider
             }
 
             // The loop below waits between attempts for delays taken from this sequence and stops
-            // once the current delay equals 1000, the value it was created with.
+            // once the current delay has reached 1000, the maximum it was created with (900 or
+            // more, since the sequence adds up to 10% jitter either way).
             var delaySequence = ExponentialBackoffSequence.Create(1000);
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
@@ -207,7 +208,7 @@ namespace Aldator.Sql.PersistenceProviders.Provider
                 delaySequence.MoveNext();
                 await Task.Delay(delaySequence.Current).ConfigureAwait(false);
             }
-            while (delaySequence.Current != 1000);
+            while (delaySequence.Current < 900);
 
             // The elapsed time is only included when the Stopwatch was started, which needs both
             // time tracking and Information-level logging to be enabled.

@@ -92,4 +92,73 @@ namespace Aldator.Modules.WebService.Messaging.Api.Services
 
         private static string CreateMsgRESTServiceModuleInstanceKey(string modelName, string instanceId) => modelName + "__" + instanceId;
     }
+
+    [DataContract]
+    public class DataSourceMessage
+    {
+        private static readonly byte MessageVersion = 1;
+        private static readonly UInt16 MessageCode = 0xA5A5;
+        private static readonly DateTime Epoch = new(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc);
+
+        [DataMember(Name = "instanceId"), Required]
+        public string InstanceId { get; set; }
+
+        [DataMember(Name = "payload"), Required]
+        public JObject Payload { get; set; }
+
+        [DataMember(Name = "timestamp"), Required]
+        public DateTime Timestamp { get; set; } = DateTime.MinValue;
+
+        public static IEnumerable<DataSourceMessage> DeserializeMessages(byte[] serverResult)
+        {
+            if (!serverResult.Any())
+            {
+                return Enumerable.Empty<DataSourceMessage>();
+            }
+
+            int passedBytes = 0;
+            var messages = new LinkedList<DataSourceMessage>();
+            using (var memStream = new MemoryStream(serverResult))
+            using (var reader = new BinaryReader(memStream))
+            {
+                while (passedBytes < memStream.Length)
+                {
+                    if (reader.ReadByte() != MessageVersion)
+                    {
+                        throw new ProtocolViolationException("Unexpected version in log message header.");
+                    }
+
+                    passedBytes += 1;
+                    // skip reserved byte
+                    _ = memStream.ReadByte();
+                    passedBytes += 1;
+                    if (reader.ReadUInt16() != MessageCode)
+                    {
+                        throw new ProtocolViolationException("Unexpected code in log message header.");
+                    }
+
+                    passedBytes += 2;
+                    uint seconds = reader.ReadUInt32();
+                    passedBytes += 4;
+                    uint payloadSize = reader.ReadUInt32();
+                    passedBytes += 4;
+
+                    if (payloadSize > 0)
+                    {
+                        var messagePayload = new byte[payloadSize];
+                        memStream.Read(messagePayload, 0, (int)payloadSize);
+                        passedBytes += (int)payloadSize;
+
+                        var decoder = new UTF8Encoding(false, true);
+                        var dataSourceMessage = JsonConvert.DeserializeObject<DataSourceMessage>(decoder.GetString(messagePayload));
+                        dataSourceMessage.Timestamp = Epoch.AddSeconds(seconds);
+
+                        messages.AddLast(dataSourceMessage);
+                    }
+                }
+            }
+
+            return messages;
+        }
+    }
 }
