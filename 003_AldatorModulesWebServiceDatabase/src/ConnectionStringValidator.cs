@@ -508,8 +508,8 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                     string value = part.Substring(separatorIndex + 1).Trim();
 
                     // Remove quotes if present
-                    if (value.StartsWith("\"") && value.EndsWith("\"") ||
-                        value.StartsWith("'") && value.EndsWith("'"))
+                    if (value.Length >= 2 && (value.StartsWith("\"") && value.EndsWith("\"") ||
+                        value.StartsWith("'") && value.EndsWith("'")))
                     {
                         // Quotes are stripped only when the same quote character opens and closes
                         // the value, so 'abc' becomes abc, while a value opened with ' and closed
