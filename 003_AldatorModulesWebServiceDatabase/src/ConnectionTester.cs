@@ -37,26 +37,26 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 switch (configuration.Provider)
                 {
                     case DatabaseProvider.SqlServer:
-                        (bool ok, string issue) = await TestMSSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString);
+                        (bool ok, string issue) = await TestMSSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestMSSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString);
+                        return await TestMSSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
                     case DatabaseProvider.PostgreSQL:
-                        (ok, issue) = await TestPostgreSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString);
+                        (ok, issue) = await TestPostgreSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestPostgreSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString);
+                        return await TestPostgreSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
                     case DatabaseProvider.Sqlite:
-                        (ok, issue) = await TestSQLiteConnectivityAsync(configuration.ISDatabase.ConnectionString);
+                        (ok, issue) = await TestSQLiteConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestSQLiteConnectivityAsync(configuration.ACDatabase.ConnectionString);
+                        return await TestSQLiteConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
                     default:
                         throw new NotSupportedException($"Provider {configuration.Provider.GetDisplayName()} is not supported.");
                 }
