@@ -44,10 +44,9 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         {
             try
             {
-                // This check has to run first: TestIfDatabasesExistsAsync swallows connection
-                // errors as (false, false), so without it an unreachable server would be reported
-                // as success with both databases missing.
-                var (success, serverError) = await _tester.TestServerConnectivityAsync(configuration);
+                // This check has to run first, so that an unreachable server is reported with the
+                // tester's error instead of an exception from the database lookup.
+                var (success, serverError) = await _tester.TestServerConnectivityAsync(configuration, cancellationToken);
               
                 if (!success)
                 {
@@ -65,7 +64,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 }
                 
                 // ac and is tell whether the AC and IS databases exist; any error during the
-                // lookup makes both false.
+                // lookup propagates to the catch below.
                 var (ac, @is) = await TestIfDatabasesExistsAsync(configuration);
 
                 // Even with a missing database the result has Success = true; the message names
@@ -147,9 +146,9 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         /// </summary>
         private async Task<(bool ac, bool @is)> TestIfDatabasesExistsAsync(ActiveCachingDBConfig configuration)
         {
-            // Both flags start false, and the default branch and the catch also return (false,
-            // false), so an unknown provider, a resolver or connection error and truly missing
-            // databases all give the same result.
+            // Both flags start false, and the default branch also returns (false, false), so an
+            // unknown provider and truly missing databases give the same result; a resolver or
+            // connection error is rethrown.
             var result = (ac: false, @is: false);
 
             try
@@ -158,7 +157,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 {
                     case DatabaseProvider.SqlServer:
                         // AC is checked before IS; if the AC check throws, the IS check never runs
-                        // and the catch reports both as missing.
+                        // and the catch rethrows the error.
                         result.ac = await TestMSSQLDatabaseExistsAsync(GetACConnectionString(configuration));
                         result.@is = await TestMSSQLDatabaseExistsAsync(GetISConnectionString(configuration));
                         break;
@@ -181,7 +180,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             }
             catch
             {
-                return (false, false);
+                throw;
             }
         }
 
