@@ -17,13 +17,13 @@ namespace Aldator.Connectors.Common
 
         [JsonPropertyName("awsQueueUrl")] public string AwsQueueUrl { get; }
 
-        public SqsConnectorStartupObject(string name, int ordinalConnectionType, string awsAccessKey,
-            string awsPrivateKey, string awsQueueRegion, string awsQueueUrl)
+        public SqsConnectorStartupObject(string connectorName, int connectionType, string awsAccessKey,
+            string awsSecretKey, string awsQueueRegion, string awsQueueUrl)
         {
-            this.ConnectorName = name;
-            this.ConnectionType = ordinalConnectionType;
+            this.ConnectorName = connectorName;
+            this.ConnectionType = connectionType;
             this.AwsAccessKey = awsAccessKey;
-            this.AwsSecretKey = awsPrivateKey;
+            this.AwsSecretKey = awsSecretKey;
             this.AwsQueueRegion = awsQueueRegion;
             this.AwsQueueUrl = awsQueueUrl;
         }
