@@ -61,7 +61,7 @@ public static class AlertProviderStatics
         // The Name, Description, and Type fields are used in the GUI.
         var class_parms = new List<ProviderParameter>();
 
-        switch (providerType)
+        switch (GetAvailableProviders().FirstOrDefault(p => string.Compare(p, providerType, StringComparison.OrdinalIgnoreCase) == 0))
         {
             case "Slack":
                 class_parms.Add(SlackUrlParameter);
