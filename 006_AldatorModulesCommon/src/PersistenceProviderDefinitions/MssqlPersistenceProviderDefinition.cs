@@ -10,7 +10,7 @@ public class MssqlPersistenceProviderDefinition
 
     public override string ToString()
     {
-        return $"ConnectionString: {ConnectionString}, " +
+        return $"ConnectionString: <hidden>, " +
                $"CreateTableIfMissing: {CreateTableIfMissing}";
     }
 }
