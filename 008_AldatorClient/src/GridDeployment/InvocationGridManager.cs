@@ -139,6 +139,8 @@ namespace Aldator.Client.GridDeployment
                 {
                     // Shutdown first if already running.
                     StopIG(conn, igName);
+                    // StopIG also removes the stored archive, which may share this key; store it again.
+                    StoreZipInService(pathToZip, ig.ID, conn);
                 }
             }
 
