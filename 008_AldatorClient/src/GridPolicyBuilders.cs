@@ -46,6 +46,7 @@ class CreatePolicyBuilder
         BackingStoreEventInterval = createPolicy.BackingStoreEventInterval;
         BackingStoreMode = createPolicy.BackingStoreMode;
         PreemptionPriority = createPolicy.PreemptionPriority;
+        NewCacheName = createPolicy.NewCacheName;
 
         if( createPolicy.Dependencies != null ){
             _dependencies = new List<DependencySpec>( createPolicy.Dependencies.Count );
