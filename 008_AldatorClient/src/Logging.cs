@@ -213,8 +213,8 @@ namespace Aldator.Client
         public const int ReleaseLockAsyncTime = 1_285;
         public const int ClearAsyncDone = 1_286;
         public const int ClearAsyncTime = 1_287;
-        public const int QueryCountAsyncDone = 1_286;
-        public const int QueryCountAsyncTime = 1_287;
+        public const int QueryCountAsyncDone = 1_296;
+        public const int QueryCountAsyncTime = 1_297;
         public const int PostEventAsyncDone = 1_288;
         public const int PostEventAsyncTime = 1_289;
 
