@@ -265,6 +265,11 @@ namespace Aldator.Client
                 return null;
             }
 
+            if (readResult.ErrorCode != ErrorCode.Success)
+            {
+                throw new AldatorException("read", (int)readResult.ErrorCode, key.ToString());
+            }
+
             return Encoding.UTF8.GetString(readResult.ObjectData);
         }
 
@@ -292,6 +297,11 @@ namespace Aldator.Client
             if (readResult.ErrorCode == ErrorCode.ObjectNotFound)
             {
                 return null;
+            }
+
+            if (readResult.ErrorCode != ErrorCode.Success)
+            {
+                throw new AldatorException("read", (int)readResult.ErrorCode, key.ToString());
             }
 
             return Encoding.Unicode.GetString(readResult.ObjectData);
@@ -323,6 +333,11 @@ namespace Aldator.Client
                 return null;
             }
 
+            if (readResult.ErrorCode != ErrorCode.Success)
+            {
+                throw new AldatorException("read", (int)readResult.ErrorCode, key.ToString());
+            }
+
             return Encoding.UTF8.GetString(readResult.ObjectData);
         }
 
@@ -350,6 +365,11 @@ namespace Aldator.Client
             if (readResult.ErrorCode == ErrorCode.ObjectNotFound)
             {
                 return null;
+            }
+
+            if (readResult.ErrorCode != ErrorCode.Success)
+            {
+                throw new AldatorException("read", (int)readResult.ErrorCode, key.ToString());
             }
 
             return Encoding.Unicode.GetString(readResult.ObjectData);
