@@ -565,6 +565,9 @@ namespace Aldator.Client.Net
                             response.InvokeEventContext.ServerEpoch = serverEpoch;
                         }
 
+                        bool keysPending = response.InvokeEventContext?.NumKeys > 0;
+                        bool keysReading = false;
+
                         try
                         {
                             if (response.EventType == EventType.InvokeEval)
@@ -595,6 +598,8 @@ namespace Aldator.Client.Net
 
                             if (response.InvokeEventContext?.NumKeys > 0)
                             {
+                                keysReading = true;
+
                                 if ((d == AsyncEventDiposition.InvokeStarted) && (response.InvokeEventContext.EvalKeyPipeline != null))
                                 {
                                     // READ and deliver keys to the pipeline.
@@ -610,12 +615,26 @@ namespace Aldator.Client.Net
                                     // FLUSH keys from the stream without reading/deserializing them.
                                     AsyncResponse.FlushInvokeKeys(stream, response.InvokeEventContext.NumKeys);
                                 }
+
+                                keysReading = false;
+                                keysPending = false;
                             }
                         }
                         catch (Exception ex)
                         {
                             _logger.LogError(ex, "Unhandled exception thrown from event callback for appId {AppId}.", response.ObjectKey.AppId);
                             d = AsyncEventDiposition.NotHandled;
+
+                            if (keysReading)
+                            {
+                                // The stream position is unknown; the connection can no longer be used.
+                                throw new IOException("Invoke keys could not be read from the event stream.", ex);
+                            }
+
+                            if (keysPending)
+                            {
+                                AsyncResponse.FlushInvokeKeys(stream, response.InvokeEventContext.NumKeys);
+                            }
                         }
                     }
                 }
