@@ -35,6 +35,8 @@ namespace Aldator.Client.Net {
 
         private IPAddress _hostID = IPAddress.None;
 
+        private readonly object _hostIdLock = new object();
+
         private string _hostName;
         
         public BitArray PartitionMap;
@@ -258,7 +260,7 @@ namespace Aldator.Client.Net {
             }
         }
         public IPAddress GetHostID(bool isLocalClient) {
-            lock(_hostID) {
+            lock(_hostIdLock) {
                 if (_hostID != IPAddress.None) {
                     return _hostID;
                 }
@@ -280,7 +282,7 @@ namespace Aldator.Client.Net {
         
         public async Task<IPAddress> GetHostIdAsync(bool isLocalClient) {
             IPAddress hostID;
-            lock(_hostID) {
+            lock(_hostIdLock) {
                 if (_hostID != IPAddress.None) {
                     return _hostID;
                 }
@@ -297,7 +299,7 @@ namespace Aldator.Client.Net {
                     throw;
                 }                
             }
-            lock(_hostID) {
+            lock(_hostIdLock) {
                 _hostID = hostID;
             }
             return _hostID;
@@ -495,7 +497,7 @@ namespace Aldator.Client.Net {
                     if (compTask == timeoutTask) {
                         throw new TimeoutException($"Connection attempt to gateway at {_gw.IP}:{_gw.Port} timed out after {connectTimeoutMillis} milliseconds.");
                     }
-                    
+                    await connectTask.ConfigureAwait(false);
                 }
                 else if (_gw.IP != IPAddress.None) {
                     _tcpClient.Connect(ip, _gw.Port);
@@ -533,6 +535,7 @@ namespace Aldator.Client.Net {
                     if (compTask == timeoutTask) {
                         throw new TimeoutException($"Connection attempt to gateway at {_gw.IP}:{_gw.Port} timed out after {connectTimeoutMillis} milliseconds.");
                     }
+                    connectTask.GetAwaiter().GetResult();
                 }
                 else {
                     if (_gw.IP != IPAddress.None) {
