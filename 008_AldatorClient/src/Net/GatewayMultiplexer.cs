@@ -233,7 +233,14 @@ namespace Aldator.Client.Net
                                     // Registering the bootstrap gateway under its own IP before
                                     // UpdateGateways lets that method find and reuse it, so its
                                     // open connection pool carries over instead of being rebuilt.
-                                    _ipToGateway.Add(gw.IP, gw);
+                                    if (!_ipToGateway.ContainsKey(gw.IP))
+                                    {
+                                        _ipToGateway.Add(gw.IP, gw);
+                                    }
+                                    else
+                                    {
+                                        gw.Shutdown();
+                                    }
                                 }
                                 finally
                                 {
@@ -355,7 +362,14 @@ namespace Aldator.Client.Net
                                 try
                                 {
                                     _critSec.Enter();
-                                    _ipToGateway.Add(gw.IP, gw);
+                                    if (!_ipToGateway.ContainsKey(gw.IP))
+                                    {
+                                        _ipToGateway.Add(gw.IP, gw);
+                                    }
+                                    else
+                                    {
+                                        gw.Shutdown();
+                                    }
                                 }
                                 finally
                                 {
@@ -954,7 +968,16 @@ namespace Aldator.Client.Net
 
             // The gateway is returned alongside its host ID, so the caller can use and then shut
             // it down.
-            var ipAddress = await gw.GetHostIdAsync(true).ConfigureAwait(false);
+            IPAddress ipAddress;
+            try
+            {
+                ipAddress = await gw.GetHostIdAsync(true).ConfigureAwait(false);
+            }
+            catch
+            {
+                gw.Shutdown();
+                throw;
+            }
 
             return (ipAddress, gw);
         }
@@ -977,9 +1000,17 @@ namespace Aldator.Client.Net
                 _connectionConfig.KeepaliveIdleTime,
                 _connectionConfig.LocalIP,
                 _logger);
-            // GetHostID runs before the tuple is built, so a failure here happens before the
-            // caller receives the gateway to shut down.
-            return (gw.GetHostID(true), gw);
+            // GetHostID runs before the tuple is built, so on a failure the gateway is shut down
+            // here, because the caller never receives it.
+            try
+            {
+                return (gw.GetHostID(true), gw);
+            }
+            catch
+            {
+                gw.Shutdown();
+                throw;
+            }
         }
 
         /// <summary>
