@@ -51,6 +51,10 @@ namespace Aldator.Client.Net.Messaging
                         response.EventType = invokeEvent.EventType = EventType.InvokeLogBlock;
                     }
                 }
+                else
+                {
+                    invokeEvent.ResultKey = invokeEvent.InvokeContext.ResultsKey;
+                }
 
                 response.InvokeEventContext = invokeEvent;
             }
