@@ -307,7 +307,7 @@ namespace Aldator.Client.Net.Messaging
                     break;
 
                 default:
-                    if (response.ErrorCode < 0)
+                    if (replyHdr.ReturnCode < 0)
                     {
                         throw new NotImplementedException(string.Format("Unexpected error code {0} returned in server's read metadata response", replyHdr.ReturnCode));
                     }
