@@ -24,7 +24,7 @@ namespace Aldator.Client.Net.Messaging
                     key, version, lockToken, objectData, encodedKeyString, propertySpec, flags, 
                     policy, isLocalClient, chunkKeyCount, effectiveChunkSize);
 
-                await stream.WriteAsync(rentedSendBuffer, 0, writeLen);
+                await stream.WriteAsync(rentedSendBuffer, 0, writeLen, cancellationToken);
                 await stream.FlushAsync();
             }
             finally
@@ -69,7 +69,7 @@ namespace Aldator.Client.Net.Messaging
             bool isLocalClient, uint chunkKeyCount, uint effectiveChunkSize)
         {
             MessageHeader hdr = new MessageHeader();
-            InitMessageHeader(ref hdr, ref key, policy, version, flags, lockToken, isLocalClient);
+            InitMessageHeader(ref hdr, ref key, policy, version, flags, lockToken, isLocalClient, chunkKeyCount, effectiveChunkSize);
             ExtendedDataHeader extHdr = new ExtendedDataHeader();
             (int extDataLength, bool useExtHeaders) = InitializeExtendedHeader(ref extHdr, flags, objectData, encodedKeyString, propertySpec, policy);
 
