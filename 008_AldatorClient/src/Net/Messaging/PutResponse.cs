@@ -107,6 +107,12 @@ namespace Aldator.Client.Net.Messaging
                     throw new ProtocolViolationException(
                         "Unexpected return code in response header during put operation.");
                 }
+
+                if ((putFlags & PutFlags.LockOnCreate) != 0 && (response.PutResultFlags & Net.PutResultFlags.ObjCreated) != 0)
+                {
+                    response.LockToken = new LockToken(replyHeader.LockTicket);
+                    LockToken.ValidateResponseToken(originatingLockToken, response.LockToken);
+                }
             }
             else if (replyHeader.ReturnCode == -1)
             {
