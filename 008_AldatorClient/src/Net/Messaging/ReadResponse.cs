@@ -114,7 +114,7 @@ namespace Aldator.Client.Net.Messaging
                     break;
 
                 default:
-                    if (response.ErrorCode < 0)
+                    if (replyHeader.ReturnCode < 0)
                     {
                         throw new NotImplementedException(
                             $"Unexpected error code {replyHeader.ReturnCode} returned in server's read response");
