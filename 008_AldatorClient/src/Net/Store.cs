@@ -174,6 +174,9 @@ namespace Aldator.Client.Net
                         try
                         {
                             response = await requestFunc(stream).ConfigureAwait(false);
+                            conn.PriorResponseType = response.GetType();
+                            conn.PriorDataLength = response.DataLength;
+                            conn.PriorErrorCode = response.ErrorCode;
                         }
                         catch (ThreadAbortException)
                         {
@@ -738,13 +741,14 @@ namespace Aldator.Client.Net
                 invokeParam = InvokeParamHolder.None;
 
             CancellationToken ct;
+            CancellationTokenSource cancellationTokenSource = null;
             if (timeout == TimeSpan.Zero)
             {
                 ct = CancellationToken.None;
             }
             else
             {
-                var cancellationTokenSource = new CancellationTokenSource(timeout);
+                cancellationTokenSource = new CancellationTokenSource(timeout);
                 ct = cancellationTokenSource.Token;
             }
 
@@ -803,6 +807,7 @@ namespace Aldator.Client.Net
                 {
                     _invokeSemaphore.Release();
                 }
+                cancellationTokenSource?.Dispose();
             }
         }
 
@@ -815,13 +820,14 @@ namespace Aldator.Client.Net
                 invokeParam = InvokeParamHolder.None;
 
             CancellationToken ct;
+            CancellationTokenSource cancellationTokenSource = null;
             if (timeout == TimeSpan.Zero)
             {
                 ct = CancellationToken.None;
             }
             else
             {
-                var cancellationTokenSource = new CancellationTokenSource(timeout);
+                cancellationTokenSource = new CancellationTokenSource(timeout);
                 ct = cancellationTokenSource.Token;
             }
 
@@ -877,6 +883,7 @@ namespace Aldator.Client.Net
                 {
                     _invokeSemaphore.Release();
                 }
+                cancellationTokenSource?.Dispose();
             }
 
             return (InvokeResponse)response;
@@ -1164,6 +1171,7 @@ namespace Aldator.Client.Net
                 CompleteInvokeRequest.WriteToStream(stream, invokeEventContext, successCount, failCount, IsLocalClient);
                 return CompleteInvokeResponse.ReadResponse(stream, invokeEventContext);
             }, cancellationTokenSource.Token);
+            cancellationTokenSource.Dispose();
             return (CompleteInvokeResponse)response;
         }
 
@@ -1317,6 +1325,7 @@ namespace Aldator.Client.Net
                         _logger.LogTrace("Unexpected result in merge while attempting to create Key1 result object: {ErrorCode}", createResp.ErrorCode);
                     }
                 }
+                ct.ThrowIfCancellationRequested();
             }
             finally
             {
@@ -1786,7 +1795,7 @@ namespace Aldator.Client.Net
             var key = ObjectKey.ObjectKeyForAppInfoRegistration(appId);
             var descBytes = RemoteStoresDescriptor.Serialize(descriptor);
             var putResponse = await PutAsync(key, VersionToken.Empty, LockToken.Empty, new MemoryStream(descBytes),
-                null, null, PutFlags.None, AppInfoObjectPolicy).ConfigureAwait(false);
+                null, null, PutFlags.ObjMustNotExist, AppInfoObjectPolicy).ConfigureAwait(false);
             if (putResponse.ErrorCode == ErrorCode.ObjectAlreadyExists)
             {
                 ReadResponse readResponse;
