@@ -72,6 +72,10 @@ namespace Aldator.Client.QuerySupport.Compiler
         internal void Revert(HashRepresentationCheckpoint checkpoint)
         {
             hashTermBytes.RemoveRange(checkpoint.Position, hashTermBytes.Count - checkpoint.Position);
+            if (currentQueryClauseStart >= checkpoint.Position)
+            {
+                currentQueryClauseStart = -1;
+            }
         }
 
         public int Count
