@@ -74,7 +74,9 @@ namespace Aldator.Client.QuerySupport.Parsing.Visitors
             querySourceMapping.AddMapping(queryModel.MainFromClause, newLambdaParameter);
 
             var replacedOrderingExpression = ReferenceReplacingExpressionVisitor.ReplaceClauseReferences(ordering.Expression, querySourceMapping, true);
-            var methodInfo = ordering.OrderingDirection == OrderingDirection.Asc ? OrderBy_1.MakeGenericMethod(sourceElementType, targetElementType) : OrderByDescending_1.MakeGenericMethod(sourceElementType, targetElementType);
+            var methodInfo = index > 0
+                ? (ordering.OrderingDirection == OrderingDirection.Asc ? ThenBy_1 : ThenByDescending_1).MakeGenericMethod(sourceElementType, targetElementType)
+                : ordering.OrderingDirection == OrderingDirection.Asc ? OrderBy_1.MakeGenericMethod(sourceElementType, targetElementType) : OrderByDescending_1.MakeGenericMethod(sourceElementType, targetElementType);
             ApplyMethodAsPostQueryTransform(methodInfo, sourceElementType, Expression.Lambda(replacedOrderingExpression, newLambdaParameter));
         }
 
@@ -170,6 +172,12 @@ namespace Aldator.Client.QuerySupport.Parsing.Visitors
         private static readonly MethodInfo OrderByDescending_1 =
             GetMethod((IEnumerable<int> e) => e.OrderByDescending(i => i));
 
+        private static readonly MethodInfo ThenBy_1 =
+            GetMethod((IEnumerable<int> e) => e.OrderBy(i => i).ThenBy(i => i));
+
+        private static readonly MethodInfo ThenByDescending_1 =
+            GetMethod((IEnumerable<int> e) => e.OrderBy(i => i).ThenByDescending(i => i));
+
         private static readonly MethodInfo Select_1 =
             GetMethod((IEnumerable<int> e) => e.Select(i => i));
 
@@ -193,11 +201,11 @@ namespace Aldator.Client.QuerySupport.Parsing.Visitors
                 var currentExpression = QueryContext.TranslatorResult.PostQueryTransformsExpression;
                 var previousTargetType = currentExpression.Type.GetGenericArguments()[1];
 
-                var newSourceType = typeof(IEnumerable<>).MakeGenericType(sourceElementType);
+                var newSourceType = method.GetParameters()[0].ParameterType;
                 var methodSource = ((LambdaExpression)currentExpression).Body;
                 if (newSourceType != previousTargetType)
                 {
-                    Expression.Convert(methodSource, newSourceType);
+                    methodSource = Expression.Convert(methodSource, newSourceType);
                 }
                 var lambdaExpression = Expression.Lambda(Expression.Call(method, methodSource, bodyClauseExpression), QueryContext.TranslatorResult.PostQueryTransformsParameter);
                 QueryContext.TranslatorResult.PostQueryTransformsExpression = lambdaExpression;
