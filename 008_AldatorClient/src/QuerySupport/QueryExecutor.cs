@@ -165,7 +165,7 @@ namespace Aldator.Client.QuerySupport
             {
                 if (TranslatorResult.IsCount)
                 {
-                    long filteredValuesCount = await GetFilteredValuesCountAsync(queryModel).ConfigureAwait(false);
+                    long filteredValuesCount = await GetFilteredValuesCountAsync(queryModel, cancellationToken).ConfigureAwait(false);
 
                     if (typeof(T) == typeof(long))
                     {
@@ -185,7 +185,7 @@ namespace Aldator.Client.QuerySupport
 
             public Task<T> ExecuteSingleAsync<T>(QueryModel queryModel, bool returnDefaultWhenEmpty, CancellationToken cancellationToken = default)
             {
-                return GetProjectedValuesAndApplyResultOpsAsync<T>(queryModel, returnDefaultWhenEmpty);
+                return GetProjectedValuesAndApplyResultOpsAsync<T>(queryModel, returnDefaultWhenEmpty, cancellationToken);
             }
 
             private T GetProjectedValuesAndApplyResultOps<T>(QueryModel queryModel, bool returnDefaultWhenEmpty = false)
@@ -219,7 +219,7 @@ namespace Aldator.Client.QuerySupport
 
             private async Task<T> GetProjectedValuesAndApplyResultOpsAsync<T>(QueryModel queryModel, bool returnDefaultWhenEmpty = false, CancellationToken cancellationToken = default)
             {
-                var filteredValues = await GetFilteredValuesAsync(queryModel);
+                var filteredValues = await GetFilteredValuesAsync(queryModel, cancellationToken);
 
                 var projectedValues = ApplyProjection(filteredValues);
 
