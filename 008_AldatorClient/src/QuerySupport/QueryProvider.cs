@@ -42,7 +42,8 @@ namespace Aldator.Client.QuerySupport
                 Type elementType = TypeHelper.GetElementType(expression.Type);
                 return (IQueryable) Activator.CreateInstance(
                     typeof(QueryProvider<,,>).MakeGenericType(typeof(TKey), typeof(TValue), elementType),
-                    Cache, expression);
+                    BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null,
+                    new object[] { Cache, expression }, null);
             }
             catch (TargetInvocationException tie)
             {
