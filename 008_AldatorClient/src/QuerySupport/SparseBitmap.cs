@@ -153,7 +153,12 @@ namespace Aldator.Client.QuerySupport {
         } else if (myStart > valStart) {
           valIdx++;
         } else {
-          _bitChunks[myIdx++].Bits &= value._bitChunks[valIdx++].Bits;
+          _bitChunks[myIdx].Bits &= value._bitChunks[valIdx++].Bits;
+          if (_bitChunks[myIdx].Bits == 0) {
+            RemoveAt(myIdx);
+          } else {
+            ++myIdx;
+          }
         }
       }
       if (myIdx < _chunkCount) {
