@@ -80,7 +80,8 @@ namespace Aldator.Client.QuerySupport.TypeSystem
                     StringBuilder sb = _signatureString;
                     // Encoding.Unicode is UTF-16, so every character contributes two bytes to the
                     // hash input.
-                    _signatureBytes = s_tlsHasher.Value.ComputeHash(Encoding.Unicode.GetBytes(sb.ToString()));
+                    _frozenSignatureString = sb.ToString();
+                    _signatureBytes = s_tlsHasher.Value.ComputeHash(Encoding.Unicode.GetBytes(_frozenSignatureString));
                     _signatureString = null;
                 }
                 return _signatureBytes;
