@@ -76,6 +76,8 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
             // For link to location on drilldown
             if (this.Property != other.Property)
                 return false;
+            if (this.GroupName != other.GroupName)
+                return false;
 
             return true;
         }
