@@ -700,6 +700,7 @@ namespace Aldator.Sql.PersistenceProviders.Provider
                 StartTime = row.StartTime,
                 StopTime = row.StopTime,
                 Name = row.Name ?? string.Empty,
+                MaxRecordingSize = row.MaxRecordingSize,
                 Status = MessageRecordingStatus.Completed | MessageRecordingStatus.PayloadDataAvailable
             };
         }
