@@ -194,7 +194,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Account
                 org = new Organization
                 {
                     OrgType = deploymentType == DataLayer.EfClasses.DeploymentType.OnPrem ? OrgType.Group : OrgType.Personal,
-                    OrgName = orgToAddIn != null ? orgToAddIn : account.Name,
+                    OrgName = !string.IsNullOrEmpty(orgToAddIn) ? orgToAddIn : account.Name,
                     ActivationStatus = account.Status,
                     ResourceTier = account.ResourceTier,
                     ExternalId = OrganizationService.GenerateExternalId(_context),
