@@ -49,6 +49,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.AiAssistant
             }
         }
 
+        private static void EnsurePromptsLoaded(string prompt)
+        {
+            if (_systemPrompt == null || prompt == null)
+            {
+                throw new Exception("The AI prompt files could not be loaded. Please check the AiAssistant/Prompts directory.");
+            }
+        }
+
         public AiAssistantService(DataContext context, IOrganizationService orgService, IModuleSchemaService moduleSchemaService,
            IModuleService moduleService, IConfiguration configuration)
         {
@@ -555,6 +563,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.AiAssistant
         AiChatResponse IAiAssistantService.GenerateAiChatResponse(string username, ExternalDeploymentKey externalDeploymentKey,
             ExternalOrganizationKey externalOrgKey, string modelName, AiPrompt prompt)
         {
+            EnsurePromptsLoaded(_generalChatPrompt);
             var deployment = GetDeployment(username, externalDeploymentKey);
             var apiKey = _orgService.GetExternalApiKeys(username, externalOrgKey, ExternalApiKeys.OpenAI);
 
@@ -638,6 +647,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.AiAssistant
         AiQueryGenerationResponse IAiAssistantService.GenerateQuery(string username, ExternalDeploymentKey externalDeploymentKey, ExternalOrganizationKey externalOrgKey,
             string modelName, AiPrompt prompt)
         {
+            EnsurePromptsLoaded(_queryPrompt);
             var deployment = GetDeployment(username, externalDeploymentKey);
             var apiKey = _orgService.GetExternalApiKeys(username, externalOrgKey, ExternalApiKeys.OpenAI);
 
@@ -835,6 +845,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.AiAssistant
         AiChartGenerationResponse IAiAssistantService.GenerateChart(string username, ExternalDeploymentKey externalDeploymentKey, ExternalOrganizationKey externalOrgKey,
             string modelName, AiPrompt prompt)
         {
+            EnsurePromptsLoaded(_chartPrompt);
             var deployment = GetDeployment(username, externalDeploymentKey);
             var apiKey = _orgService.GetExternalApiKeys(username, externalOrgKey, ExternalApiKeys.OpenAI);
 
