@@ -304,6 +304,10 @@ namespace Aldator.Modules.WebService.Api.Services
             }
             else
             {
+                if (_store.TryGetValue(HashToken(currentToken, _seed), out var oldToken))
+                {
+                    oldToken.Revoked = true;
+                }
                 _store[newTokenDetails.TokenHash] = newTokenDetails;
             }
             return success;
@@ -323,6 +327,13 @@ namespace Aldator.Modules.WebService.Api.Services
                 return (false, null, "Invalid refresh token.");
             }
 
+            // Strict "one-time-use": if already replaced, this is reuse
+            if (!string.IsNullOrEmpty(current.ReplacedByTokenHash))
+            {
+                await RevokeAllForFamilyAsync(current.FamilyId, "reuse_detected");
+                return (false, null, "Detected the reuse of refresh token.");
+            }
+
             if (!current.IsActive(DateTime.UtcNow, RTOptions.ClockSkew))
             {
                 return (false, null, "The refresh token is expired or revoked.");
@@ -340,13 +351,6 @@ namespace Aldator.Modules.WebService.Api.Services
                 // Session ended -> revoke whole family
                 await RevokeAllForFamilyAsync(current.FamilyId, "session_expired_absolute");
                 return (false, null, "The user session expired by reaching the absolute timeout.");
-            }
-
-            // Strict "one-time-use": if already replaced, this is reuse
-            if (!string.IsNullOrEmpty(current.ReplacedByTokenHash))
-            {
-                await RevokeAllForFamilyAsync(current.FamilyId, "reuse_detected");
-                return (false, null, "Detected the reuse of refresh token.");
             }
 
             // Compute next expiry bounded by absolute session end
@@ -382,7 +386,15 @@ namespace Aldator.Modules.WebService.Api.Services
             current.ReplacedByTokenHash = newToken.TokenHash;
 
             // persist old token
-            var response = await _sydavanCache.Value.UpdateAsync(currentTokenHash, current);
+            if (!_useMemoryCache)
+            {
+                var response = await _sydavanCache.Value.UpdateAsync(currentTokenHash, current);
+            }
+            else
+            {
+                _store[currentTokenHash] = current;
+                _store[newTokenHash] = newToken;
+            }
             await RotateTokensInDatabaseAsync(currentTokenHash, newToken);
 
             return (true, newToken, null);
@@ -463,17 +475,28 @@ namespace Aldator.Modules.WebService.Api.Services
             var nowUtc = DateTime.UtcNow;
 
             // cache
-            var all = _sydavanCache.Value.QueryObjects()
-                .Where(x => x.SessionId == sid && x.RevokedAtUtc == null)
-                .ToList();
-
-            if (all?.Count > 0)
+            if (!_useMemoryCache)
             {
-                foreach (var item in all)
+                var all = _sydavanCache.Value.QueryObjects()
+                    .Where(x => x.SessionId == sid && x.RevokedAtUtc == null)
+                    .ToList();
+
+                if (all?.Count > 0)
                 {
-                    item.Revoked = true;
-                    item.RevokedAtUtc = nowUtc;
-                    await _sydavanCache.Value.UpdateAsync(item.TokenHash, item);
+                    foreach (var item in all)
+                    {
+                        item.Revoked = true;
+                        item.RevokedAtUtc = nowUtc;
+                        await _sydavanCache.Value.UpdateAsync(item.TokenHash, item);
+                    }
+                }
+            }
+            else
+            {
+                foreach (var v in _store.Values.Where(x => x.SessionId == sid && x.RevokedAtUtc == null))
+                {
+                    v.Revoked = true;
+                    v.RevokedAtUtc = nowUtc;
                 }
             }
 
@@ -492,17 +515,28 @@ namespace Aldator.Modules.WebService.Api.Services
             var nowUtc = DateTime.UtcNow;
 
             // cache
-            var all = _sydavanCache.Value.QueryObjects()
-                .Where(x => x.FamilyId == familyId && x.RevokedAtUtc == null)
-                .ToList();
-
-            if (all?.Count > 0)
+            if (!_useMemoryCache)
             {
-                foreach (var item in all)
+                var all = _sydavanCache.Value.QueryObjects()
+                    .Where(x => x.FamilyId == familyId && x.RevokedAtUtc == null)
+                    .ToList();
+
+                if (all?.Count > 0)
                 {
-                    item.Revoked = true;
-                    item.RevokedAtUtc = nowUtc;
-                    await _sydavanCache.Value.UpdateAsync(item.TokenHash, item);
+                    foreach (var item in all)
+                    {
+                        item.Revoked = true;
+                        item.RevokedAtUtc = nowUtc;
+                        await _sydavanCache.Value.UpdateAsync(item.TokenHash, item);
+                    }
+                }
+            }
+            else
+            {
+                foreach (var v in _store.Values.Where(x => x.FamilyId == familyId && x.RevokedAtUtc == null))
+                {
+                    v.Revoked = true;
+                    v.RevokedAtUtc = nowUtc;
                 }
             }
 
@@ -522,6 +556,7 @@ namespace Aldator.Modules.WebService.Api.Services
 
             if (!_useMemoryCache)
             {
+                await RevokeTokenInDatabaseAsync(tokenHash, "deleted");
                 var response = await _sydavanCache.Value.RemoveAsync(tokenHash);
                 return response.Result == ServerResult.Removed || response.Result == ServerResult.NotFound;
             }
