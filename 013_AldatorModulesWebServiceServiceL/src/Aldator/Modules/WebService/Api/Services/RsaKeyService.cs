@@ -59,6 +59,7 @@ public class RsaKeyService : IRsaKeyService
 
     public JsonWebKey GetPublicJwk()
     {
-        return JsonWebKeyConverter.ConvertFromRSASecurityKey(Key);
+        var publicKey = new RsaSecurityKey(Key.Rsa.ExportParameters(false)) { KeyId = Key.KeyId };
+        return JsonWebKeyConverter.ConvertFromRSASecurityKey(publicKey);
     }
 }
