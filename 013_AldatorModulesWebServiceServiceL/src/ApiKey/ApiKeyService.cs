@@ -269,6 +269,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.ApiKey
 
             apiKey.Description = newDescription;
             _context.SaveChanges();
+            _apiKeysCache.Value.AddOrUpdate(apiKey.KeyValue, string.IsNullOrEmpty(apiKey.Description) ? "" : apiKey.Description);
         }
     }
 }
