@@ -118,7 +118,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
                 return true;
             }
 
-            var policy = _sydavanCache.Value.GetPolicyBuilder();
+            var policy = _sydavan64encodedCache.Value.GetPolicyBuilder();
             policy.Timeout = ttl ?? DefaultTtl;
             policy.TimeoutType = TimeoutType.Sliding;
             var response = await _sydavan64encodedCache.Value.AddOrUpdateAsync(state, request, policy.Build());
