@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -84,7 +86,14 @@ public class CimdResolverService : ICimdResolverService
         {
             _logger.LogInformation($"FetchAndParse: {clientIdUri.ToString()}");
 
-            using var response = await _httpClient.GetAsync(clientIdUri);
+            var addresses = await Dns.GetHostAddressesAsync(clientIdUri.DnsSafeHost);
+            if (addresses.Length == 0 || addresses.Any(IsInternalAddress))
+            {
+                _logger.LogWarning("CIMD client_id {Url} resolves to a non-public address", clientIdUri);
+                return null;
+            }
+
+            using var response = await _httpClient.GetAsync(clientIdUri, HttpCompletionOption.ResponseHeadersRead);
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning("CIMD fetch for {Url} returned {StatusCode}", clientIdUri, response.StatusCode);
@@ -98,7 +107,16 @@ public class CimdResolverService : ICimdResolverService
             }
 
             await using var stream = await response.Content.ReadAsStreamAsync();
-            metadata = await JsonSerializer.DeserializeAsync<CimdMetadata>(stream);
+            var buffer = new byte[_maxResponseBytes + 1];
+            int total = 0, read;
+            while (total < buffer.Length && (read = await stream.ReadAsync(buffer, total, buffer.Length - total)) > 0)
+                total += read;
+            if (total > _maxResponseBytes)
+            {
+                _logger.LogWarning("CIMD document at {Url} exceeds size limit ({Length} bytes)", clientIdUri, total);
+                return null;
+            }
+            metadata = JsonSerializer.Deserialize<CimdMetadata>(buffer.AsSpan(0, total));
         }
         catch (Exception ex)
         {
@@ -168,6 +186,16 @@ public class CimdResolverService : ICimdResolverService
         return client;
     }
 
+    private static bool IsInternalAddress(IPAddress address)
+    {
+        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+        if (IPAddress.IsLoopback(address) || address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any)) return true;
+        if (address.AddressFamily == AddressFamily.InterNetworkV6)
+            return address.IsIPv6LinkLocal;
+        var b = address.GetAddressBytes();
+        return b[0] == 0 || (b[0] == 169 && b[1] == 254);
+    }
+
     private string GetDefaultInternalLoginUrl()
     {
         var issuer = _configuration["Security:Authentication:ValidIssuer"];
@@ -196,6 +224,7 @@ public class CimdResolverService : ICimdResolverService
             Uri.TryCreate(registered, UriKind.Absolute, out var uri) &&
             uri.Scheme == requested.Scheme &&
             uri.Host == requested.Host &&
+            (uri.Port == requested.Port || uri.IsLoopback) &&
             uri.AbsolutePath.TrimEnd('/') == requested.AbsolutePath.TrimEnd('/'));
     }
 }
