@@ -80,8 +80,22 @@ public class OAuthClientAuthenticatorService : IOAuthClientAuthenticatorService
 
         _logger.LogInformation("Retrieving client JWKS from {JwksUri}", client.JwksUri);
 
-        var jwksJson = await _httpClient.GetStringAsync(client.JwksUri, cancellationToken);
-        var jwks = new JsonWebKeySet(jwksJson);
+        JsonWebKeySet jwks;
+        try
+        {
+            var jwksJson = await _httpClient.GetStringAsync(client.JwksUri, cancellationToken);
+            jwks = new JsonWebKeySet(jwksJson);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            _logger.LogError(
+                ex,
+                "Failed to retrieve or parse JWKS from {JwksUri} for client {ClientId}",
+                client.JwksUri,
+                client.ClientId);
+
+            return false;
+        }
 
         var validationParameters = new TokenValidationParameters
         {
