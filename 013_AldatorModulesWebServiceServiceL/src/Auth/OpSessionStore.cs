@@ -65,11 +65,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             }
             else
             {
-                _sessions[sid] = new OpSession()
-                {
-                    UserId = userId,
-                    AuthTimeUtc = authTimeUtc
-                };
+                _sessions[sid] = opSession;
                 return true;
             }
         }
