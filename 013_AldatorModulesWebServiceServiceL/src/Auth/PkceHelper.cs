@@ -85,7 +85,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
             foreach (char c in s)
             {
                 // unreserved = ALPHA / DIGIT / "-" / "." / "_" / "~"
-                if (!(char.IsLetterOrDigit(c) || c == '-' || c == '.' || c == '_' || c == '~'))
+                if (!(char.IsAsciiLetterOrDigit(c) || c == '-' || c == '.' || c == '_' || c == '~'))
                     return false;
             }
 
