@@ -1173,7 +1173,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Connection
                 catch (KeyNotFoundException knfEx)
                 {
                     _logger.LogInformation(knfEx, $"Attempted to restart a connection that does not exist: {conn.ConnectionName}");
-                    restartedConnNames.Add(conn.ConnectionName);
+                    exceptions.Add(knfEx);
                 }
                 catch (InvalidOperationException ioEx)
                 {
