@@ -54,7 +54,7 @@ public class DbSynchronizationManager
                     var algoReferenceName = oldSettings.AlgorithmReferenceName; 
                     var newSettings = await _settingsService.GetAsync(deployment,MachineLearningTrainedAlgorithmInfo.GetStoreKey(modelName, algoReferenceName));
                     
-                    var filestream = await(new AnomalyDetectionManager(modelName, algoReferenceName, deployment.AldatorConnectionString, _logger)
+                    using var filestream = await(new AnomalyDetectionManager(modelName, algoReferenceName, deployment.AldatorConnectionString, _logger)
                         .GetAlgorithmFromStoreAsync());
 
                     using (var memoryStream = new MemoryStream())
