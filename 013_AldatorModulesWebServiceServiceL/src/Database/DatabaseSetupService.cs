@@ -171,8 +171,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Database
                 ConnectionStringExampleAC =
                     @"Data Source=C:\ProgramData\AldaTor Software\WebService.Api\sydavan_activecaching_web.db;Mode=ReadWriteCreate",
                 ConnectionStringExampleIS =
-                    "Data Source=C:\\\\ProgramData\\\\AldaTor Software\\\\" +
-                    "WebService.Api\\\\aldator_identityservice.db;Mode=ReadWriteCreate"
+                    "Data Source=C:\\ProgramData\\AldaTor Software\\" +
+                    "WebService.Api\\aldator_identityservice.db;Mode=ReadWriteCreate"
             }
         };
         }
@@ -416,6 +416,8 @@ public DatabaseProviderInfo? GetDatabaseProviderInfo(
                     aldaTorConfiguration.State = DatabaseConfigurationStatus.Normal;
                     await SaveDatabaseConfigurationAsync(aldaTorConfiguration, cancellationToken);
                     await _databaseConfigurationStore.SaveAsync(aldaTorConfiguration, CancellationToken.None);
+                    _databaseConfigurationStore.LocalDatabaseConfigurationStatus.Provider = aldaTorConfiguration.Provider;
+                    _databaseConfigurationStore.LocalDatabaseConfigurationStatus.Status = LocalDatabaseConfigurationStatusEnum.Configured;
                     _logger.LogInformation($"The database configuration change was completed by host {localIP?.ToString()}.");
 
                     return new DatabaseConfigurationSyncResult
@@ -689,7 +691,8 @@ public DatabaseProviderInfo? GetDatabaseProviderInfo(
                     ISDatabase = configuration.ISDatabase with { ProtectedPassword = null },
                     Stamp = configuration.Stamp,
                     DatabaseServerIP = configuration.DatabaseServerIP,
-                    LastModifiedByHostIP = configuration.LastModifiedByHostIP
+                    LastModifiedByHostIP = configuration.LastModifiedByHostIP,
+                    State = configuration.State
                 };
             }
 
