@@ -89,6 +89,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.DigitalTwinMetadata
                 };
                 deployment.DigitalTwins.Add(digitalTwin);
             }
+            else
+            {
+                await _context.Entry(digitalTwin).Collection(d => d.ObjectModels).LoadAsync();
+            }
             if (digitalTwin.ObjectModels.Any(m => m.Name == objectModelName))
             {
                 throw new ArgumentException($"An object model named '{objectModelName}' already exists in this digital twin.");
