@@ -86,7 +86,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             string? pathToZip = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.zip");
             var removeConfigObject = false;
             var removeModuleSchema = false;
-            var removePmiObject = true;
+            var removePmiObject = false;
             string? errorMsg = string.Empty;
             try
             {
@@ -534,7 +534,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
         }
         private async Task<IEnumerable<string>> DeleteAllModules(DlDeployment deployment, bool removeExistingInstances)
         {
-            var modulesToDelete = deployment.Modules;
+            var modulesToDelete = deployment.Modules.ToList();
             if (!modulesToDelete.Any())
             {
                 return Enumerable.Empty<string>();
