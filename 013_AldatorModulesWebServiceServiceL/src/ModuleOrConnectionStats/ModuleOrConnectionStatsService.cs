@@ -420,6 +420,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.ModuleOrConnectionStats
     {
       var deployment = _deploymentService.GetDeploymentEntity(userId, deploymentKey);
       _gridConnections.Remove(deployment.Name, out var _);
+      _widgetCaches.Remove(deployment.Name);
+      _moduleResultsCaches.Remove(deployment.Name);
+      _connectorResultsCaches.Remove(deployment.Name);
     }
   }
 }
