@@ -653,6 +653,11 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
             }
             else
             {
+                if (!org.OrganizationAccounts.Any(oa => oa.Account.AccountName == memberName))
+                {
+                    continue;
+                }
+
                 var accountForOrg = _context.Accounts.SingleOrDefault(a => a.AccountName == memberName);
                 if (accountForOrg != null)
                 {
@@ -769,13 +774,20 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
             org.OpenAIKey = string.IsNullOrEmpty(externalKeysUpdate.NewValue) ? string.Empty : externalKeysUpdate.NewValue;
         }
 
-        _organizationKeysCache.Value.Remove(externalOrganizationKey.ExtOrgId);
         _context.SaveChanges();
+        _organizationKeysCache.Value.Remove(externalOrganizationKey.ExtOrgId);
     }
 
     public string? GetExternalApiKeys(string accountName, ExternalOrganizationKey externalOrganizationKey,
         ExternalApiKeys keyType)
     {
+        var memberOrg = GetOrganizationWithMembers(externalOrganizationKey, trackChanges: false, accountName,
+            accountMustBeAdmin: false);
+        if (!memberOrg.OrganizationAccounts.Any(oa => oa.Account.AccountName == accountName))
+        {
+            throw new UnauthorizedAccessException($"{accountName} is not a member of {memberOrg.OrgName}");
+        }
+
         var readResult = _organizationKeysCache.Value.ReadOrAdd(entry =>
         {
             IQueryable<Organization> query = _context.Organizations;
@@ -784,6 +796,10 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
                 .Include(o => o.OrganizationAccounts)
                 .ThenInclude(oa => oa.Account)
                 .SingleOrDefault(o => o.ExternalId == externalOrganizationKey.ExtOrgId);
+            if (org == null)
+            {
+                throw new KeyNotFoundException($"Organization with external ID of '{externalOrganizationKey.ExtOrgId}' does not exist");
+            }
 
             return new ValueFactoryResult<OrganizationKeys>(new OrganizationKeys()
                 {
