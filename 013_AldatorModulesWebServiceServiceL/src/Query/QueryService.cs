@@ -218,7 +218,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
 
             await Task.WhenAll(
                 dbQueries
-                    .Where(query => !gridQueries.Contains(query.QueryName))
+                    .Where(query => query.IsRunning && !gridQueries.Contains(query.QueryName))
                     .Select(async query => await _continuousQueryGridService.AddAsync(deployment, query)));
         }
 
@@ -759,11 +759,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
                 throw new ApplicationException($"Could not complete the query for model {querySpec.ModelName} due to an internal error. Please contact Contoso Systems if this issue persists.");
             }
 
-            // After running an adhoc query, add it to the database query table
-            await AddQueryToDb(deployment, querySpec);
-            if (querySpec.Continuous)
+            // After running an adhoc query, add it to the database query table if it is not saved yet
+            if (deployment.Queries?.Any(q => q.QueryName == querySpec.QueryName) != true)
             {
-                await AddContinuousQuery(deployment, querySpec);
+                await AddQueryToDb(deployment, querySpec);
+                if (querySpec.Continuous)
+                {
+                    await AddContinuousQuery(deployment, querySpec);
+                }
             }
 
             if (response.ResultObject?.Any() != true)
@@ -1129,6 +1132,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
             existingQuery.IconColor = querySpec.IconColor;
             existingQuery.IconName = querySpec.IconName;
             existingQuery.IconUrl = querySpec.IconUrl;
+            var wasContinuous = existingQuery.Continuous;
             existingQuery.Continuous = querySpec.Continuous;
             existingQuery.PropertyNamesCollection = String.Join(',', querySpec.PropertyNames);
             existingQuery.ModelName = querySpec.ModelName;
@@ -1143,11 +1147,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Query
             existingQuery.WhereClause = JsonConvert.SerializeObject(querySpec.Where);
             existingQuery.AnomalyPrompt = querySpec.AnomalyPrompt;
 
-            if(querySpec.Continuous && existingQuery.IsRunning)
+            if((wasContinuous || querySpec.Continuous) && existingQuery.IsRunning)
             {
                 // Update the query in the gridservice if it is currently running
                 await _continuousQueryGridService.RemoveAsync(deployment, queryName);
-                await _continuousQueryGridService.AddAsync(deployment, querySpec);
+                if (querySpec.Continuous)
+                    await _continuousQueryGridService.AddAsync(deployment, querySpec);
+                else
+                    existingQuery.IsRunning = false;
             }
 
             await _context.SaveChangesAsync();
