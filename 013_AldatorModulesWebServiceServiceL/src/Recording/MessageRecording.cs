@@ -40,8 +40,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             {
                 hash = hash * 23 + Id.GetHashCode();
                 hash = hash * 23 + (Name?.GetHashCode() ?? 0);
-                hash = hash * 23 + StartTime.GetHashCode();
-                hash = hash * 23 + StopTime.GetHashCode();
+                hash = hash * 23 + StartTime.ToUnixTimeMilliseconds().GetHashCode();
+                hash = hash * 23 + (StopTime.HasValue ? StopTime.Value.ToUnixTimeMilliseconds() : 0).GetHashCode();
                 hash = hash * 23 + Status.GetHashCode();
                 hash = hash * 23 + MaxRecordingSize.GetHashCode();
             }
