@@ -245,7 +245,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             var newMsgRecStateControl = new MessageRecordingStateControl();
             newMsgRecStateControl.Id = newMessageRecording.Id;
             newMsgRecStateControl.Name = newMessageRecording.Name;
-            newMsgRecStateControl.RecordingDurationSeconds = newMessageRecording.Duration;
+            newMsgRecStateControl.RecordingDurationSeconds = recDurationSecs;
             newMsgRecStateControl.StartTime = newMessageRecording.StartTime.ToUnixTimeSeconds();
             newMsgRecStateControl.Status = newMessageRecording.Status;
             newMsgRecStateControl.MaxRecordingSize = newMessageRecording.MaxRecordingSize;
@@ -301,7 +301,13 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             var newMsgRecStateControl = new MessageRecordingStateControl();
             newMsgRecStateControl.Id = newMessageRecording.Id;
             newMsgRecStateControl.Name = newMessageRecording.Name;
-            newMsgRecStateControl.RecordingDurationSeconds = newMessageRecording.Duration;
+            newMsgRecStateControl.RecordingDurationSeconds = newMessageRecording.TimeUnit switch
+            {
+                TimeIntervalUnit.Hours => newMessageRecording.Duration * 3600,
+                TimeIntervalUnit.Minutes => newMessageRecording.Duration * 60,
+                TimeIntervalUnit.Milliseconds => newMessageRecording.Duration / 1000,
+                _ => newMessageRecording.Duration
+            };
             newMsgRecStateControl.StartTime = newMessageRecording.StartTime.ToUnixTimeSeconds();
             newMsgRecStateControl.Status = newMessageRecording.Status;
             newMsgRecStateControl.MaxRecordingSize = newMessageRecording.MaxRecordingSize;
@@ -661,8 +667,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                             msgRecStateControl = new MessageRecordingStateControl();    // Make sure it is not null. 
                         }
                         msgRecStateControl.Id = messageRecording.RecordingId;
-                        msgRecStateControl.Name = messageRecording.RecordingId;
-                        msgRecStateControl.RecordingDurationSeconds = messageRecording.Duration;
+                        msgRecStateControl.Name = messageRecording.Name;
+                        msgRecStateControl.RecordingDurationSeconds = messageRecording.TimeUnit switch
+                        {
+                            TimeIntervalUnit.Hours => messageRecording.Duration * 3600,
+                            TimeIntervalUnit.Minutes => messageRecording.Duration * 60,
+                            TimeIntervalUnit.Milliseconds => messageRecording.Duration / 1000,
+                            _ => messageRecording.Duration
+                        };
                         msgRecStateControl.StartTime = messageRecording.StartTime.ToUnixTimeSeconds();
                         msgRecStateControl.StopTime = (messageRecording.StopTime.HasValue ? messageRecording.StopTime.Value.ToUnixTimeSeconds() : 0);
                         msgRecStateControl.Status = MessageRecordingStatus.Persisting;
@@ -695,6 +707,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     }
                 case MessageRecordingAction.Stage:
                     {
+                        var previousStatus = messageRecording != null ? messageRecording.Status : MessageRecordingStatus.Staging;
                         if (messageRecording == null)
                         {
                             var newMsgRecording = new MessageRecording
@@ -736,7 +749,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                         {
                             var msgToDelete = deployment.MessageRecordings.SingleOrDefault(m => m.RecordingId == recordingId);
 
-                            _context.Remove(msgToDelete);
+                            if (messageRecording == null)
+                            {
+                                _context.Remove(msgToDelete);
+                            }
+                            else
+                            {
+                                messageRecording.Status = previousStatus;
+                            }
                             await _context.SaveChangesAsync();
 
                             await RemoveAsync(deployment, msgRecStateControl.Id);
@@ -822,7 +842,13 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     }
                     msgRecStateControl.Id = messageRecording.RecordingId;
                     msgRecStateControl.Name = messageRecording.Name;
-                    msgRecStateControl.RecordingDurationSeconds = messageRecording.Duration;
+                    msgRecStateControl.RecordingDurationSeconds = messageRecording.TimeUnit switch
+                    {
+                        TimeIntervalUnit.Hours => messageRecording.Duration * 3600,
+                        TimeIntervalUnit.Minutes => messageRecording.Duration * 60,
+                        TimeIntervalUnit.Milliseconds => messageRecording.Duration / 1000,
+                        _ => messageRecording.Duration
+                    };
                     msgRecStateControl.StartTime = messageRecording.StartTime.ToUnixTimeSeconds();
                     msgRecStateControl.StopTime = (messageRecording.StopTime.HasValue ? messageRecording.StopTime.Value.ToUnixTimeSeconds() : 0);
                     msgRecStateControl.Status = messageRecording.Status;
@@ -872,19 +898,6 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             {
                 foreach (var msgRec in persistedMsgRecordings)
                 {
-                    // Update the analytics object to count down the current message pages
-                    var msgRecStateControl = await GetAsync(deployment, msgRec.Id);
-                    if (msgRecStateControl == null)
-                    {
-                        msgRecStateControl = new MessageRecordingStateControl();  // To make sure it is not null!
-                    }
-                    msgRecStateControl.Id = msgRec.Id;
-                    msgRecStateControl.Name = msgRec.Name;
-                    msgRecStateControl.StartTime = msgRec.StartTime.ToUnixTimeSeconds();
-                    msgRecStateControl.StopTime = (msgRec.StopTime.HasValue ? msgRec.StopTime.Value.ToUnixTimeSeconds() : 0);
-                    msgRecStateControl.Status = MessageRecordingStatus.Staging;
-                    msgRecStateControl.Operation = MessagePlayerCommand.StageAll;
-                    await AddOrUpdateAsync(deployment, msgRecStateControl);  // To confirm the tracking registration
                     var recId = msgRec.Id;
                     var entityMsgRecording = deployment.MessageRecordings.SingleOrDefault(m => m.RecordingId == recId);
                     if (entityMsgRecording == null)
@@ -917,6 +930,23 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                             entityMsgRecording.StopTime = msgRec.StopTime;
                             entityMsgRecording.Status = MessageRecordingStatus.Staging;
                         }
+                    }
+
+                    if (!msgRecordingsToSkip.Contains(recId))
+                    {
+                        // Update the analytics object to count down the current message pages
+                        var msgRecStateControl = await GetAsync(deployment, msgRec.Id);
+                        if (msgRecStateControl == null)
+                        {
+                            msgRecStateControl = new MessageRecordingStateControl();  // To make sure it is not null!
+                        }
+                        msgRecStateControl.Id = msgRec.Id;
+                        msgRecStateControl.Name = msgRec.Name;
+                        msgRecStateControl.StartTime = msgRec.StartTime.ToUnixTimeSeconds();
+                        msgRecStateControl.StopTime = (msgRec.StopTime.HasValue ? msgRec.StopTime.Value.ToUnixTimeSeconds() : 0);
+                        msgRecStateControl.Status = MessageRecordingStatus.Staging;
+                        msgRecStateControl.Operation = MessagePlayerCommand.StageAll;
+                        await AddOrUpdateAsync(deployment, msgRecStateControl);  // To confirm the tracking registration
                     }
                 }
 
