@@ -228,8 +228,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                 case SimulationCommand.Resume:
                     sim.Status     = SimulationStatus.Running;
                     sim.StartTime  = simRunning ? GetCurrentTime(controlSim.CurrentSimTime) : DateTimeOffset.UtcNow;
-                    sim.StopTime   = simulationParams.EndTime;
-                    sim.EndTime = simulationParams.EndTime;
+                    sim.StopTime   = simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime;
+                    sim.EndTime = simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime;
                     resultMessage  = "Simulation mode has resumed";
                     break;
 
@@ -294,7 +294,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                    controlSim.TimeUnit = simulationParams.TimeUnit;
                    controlSim.TargetSpeedup = simulationParams.TargetSpeedup;
                    controlSim.EffectiveSpeedup = simulationParams.TargetSpeedup;
-                   controlSim.EndTime =  simulationParams.EndTime.ToUnixTimeSeconds();
+                   controlSim.EndTime =  (simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime).ToUnixTimeSeconds();
                    if (command == SimulationCommand.Start)
                     {
                         controlSim.StartTime =  sim.StartTime.ToUnixTimeSeconds();
