@@ -169,6 +169,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.StoreChecker
                     {
                         _isStoreReady = true;
                     }
+                    else
+                    {
+                        _isStoreReady = false;
+                    }
                 }
                 else
                 {
