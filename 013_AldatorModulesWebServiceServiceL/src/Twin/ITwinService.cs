@@ -4,6 +4,9 @@ using System.Threading.Tasks;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Twin
 {
+    using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
+    using Module = Aldator.Modules.WebService.DataLayer.EfClasses.Module;
+
     public interface ITwinService
     {
         Task<IEnumerable<Module>> AddNewTwinModel(string userName, string orgName, string deploymentName, TwinDetails newTwin, ResourceFile modelResourceFile, ResourceFile initResourceFile,
