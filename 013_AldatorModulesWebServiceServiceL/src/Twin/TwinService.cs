@@ -26,6 +26,7 @@ using System.Threading.Tasks;
 
 namespace Aldator.Modules.WebService.ServiceLayer.Twin
 {
+    using Deployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
     using Module = Aldator.Modules.WebService.DataLayer.EfClasses.Module;
 
     public class TwinService : ITwinService
@@ -73,6 +74,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
 
         private async Task StartRuleBasedTwin(Deployment deployment, Module twin, bool firstStart)
         {
+            if (_simulationService is not null)
+            {
+                if (await _simulationService.GetSimulationStatus(null, ExternalDeploymentKey.EmptyKey, deployment) == SimulationStatus.Running)
+                {
+                    throw new ApplicationException("Cannot deploy a new model when simulation is active.");
+                }
+            }
+
             var moduleFile = twin.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.Module);
 
             if (moduleFile == null)
@@ -108,7 +117,10 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
             {
                 await InitializeInstancesFromCsv(deployment, twin);
             }
+        }
 
+        private async Task StartCodeBasedTwin(Deployment deployment, Module twin, bool firstStart)
+        {
             if (_simulationService is not null)
             {
                 if (await _simulationService.GetSimulationStatus(null, ExternalDeploymentKey.EmptyKey, deployment) == SimulationStatus.Running)
@@ -116,10 +128,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
                     throw new ApplicationException("Cannot deploy a new model when simulation is active.");
                 }
             }
-        }
 
-        private async Task StartCodeBasedTwin(Deployment deployment, Module twin, bool firstStart)
-        {
             ResourceFile? moduleFile = twin.ResourceFiles.FirstOrDefault(m => m.ResourceFileType == ResourceFileType.Module);
 
             if (moduleFile == null)
@@ -166,14 +175,6 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
             if (firstStart)
             {
                 await InitializeInstancesFromCsv(deployment, twin);
-            }
-
-            if (_simulationService is not null)
-            {
-                if (await _simulationService.GetSimulationStatus(null, ExternalDeploymentKey.EmptyKey, deployment) == SimulationStatus.Running)
-                {
-                    throw new ApplicationException("Cannot deploy a new model when simulation is active.");
-                }
             }
         }
 
@@ -366,7 +367,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
 
                 var twinEntity = new Module
                 {
-                    Name = newTwin.ModelName,
+                    Name = moduleDescriptor.ModuleName,
                     Status = newTwin.Status,
                     TargetRuntime = newTwin.TargetRuntime,
                     ResourceFiles = new List<ResourceFile> { modelResourceFile },
@@ -467,7 +468,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Twin
 
         private async Task<IEnumerable<string>> DeleteAllTwins(Deployment deployment, bool removeExistingInstances)
         {
-            var twins = deployment.Modules.Where(m => m.ModuleType == ModuleType.Model);
+            var twins = deployment.Modules.Where(m => m.ModuleType == ModuleType.Model).ToList();
 
             if (!twins.Any())
             {
