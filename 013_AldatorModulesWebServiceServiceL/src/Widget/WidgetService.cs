@@ -581,9 +581,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Widget
             efWidget.LastAnomalyCaptureTime = widget.LastAnomalyCaptureTime;
             efWidget.AnomalyPrompt = widget.AnomalyPrompt;
 
+            efWidget.DataExporters?.Clear();
             if (widget.ExportTo?.Any() == true)
             {
-                efWidget.DataExporters.Clear();
                 foreach (var dataExporter in widget.ExportTo)
                 {
                     var entity = this._context.DataExporters.SingleOrDefault(d => d.DataExporterName == dataExporter);
