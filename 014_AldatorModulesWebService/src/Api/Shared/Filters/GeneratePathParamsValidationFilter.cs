@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Reflection;
@@ -49,7 +50,7 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
                     CustomAttributeData length = attributes.FirstOrDefault(p => p.AttributeType == typeof(StringLengthAttribute));
                     if (length != null)
                     {
-                        if (length.NamedArguments.Count == 1)
+                        if (length.NamedArguments.Any(p => p.MemberName == "MinimumLength"))
                         {
                             minLengthValue =
                                 (from p in length.NamedArguments
@@ -82,10 +83,11 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
                     CustomAttributeData range = attributes.FirstOrDefault(p => p.AttributeType == typeof(RangeAttribute));
                     if (range != null)
                     {
-                        int min = (int)range.ConstructorArguments[0].Value;
-                        int max = (int)range.ConstructorArguments[1].Value;
+                        int offset = range.ConstructorArguments.Count == 3 ? 1 : 0;
+                        decimal? min = ToRangeBound(range.ConstructorArguments[offset].Value);
+                        decimal? max = ToRangeBound(range.ConstructorArguments[offset + 1].Value);
 
-                        if (uriParameter.Schema.Type == "string")
+                        if (uriParameter.Schema.Type == "integer" || uriParameter.Schema.Type == "number")
                         {
                             uriParameter.Schema.Minimum = min;
                             uriParameter.Schema.Maximum = max;
@@ -93,6 +95,16 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
                     }
                 }
             }
+        }
+
+        private static decimal? ToRangeBound(object value)
+        {
+            if (value is string text)
+            {
+                return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal parsed) ? parsed : (decimal?)null;
+            }
+
+            return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
         }
     }
 }
