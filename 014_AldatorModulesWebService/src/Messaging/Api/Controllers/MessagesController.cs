@@ -82,6 +82,7 @@ namespace Aldator.Modules.WebService.Messaging.Api.Controllers
         [HttpPost]
         [Route("{module}/{instanceId}")]
         [SwaggerOperation("PostModuleMessage")]
+        [RequestSizeLimit(MaxPayloadSize)]
         [AllowAnonymous]
         public async Task<IActionResult> PostModuleMessageAsync([FromRoute][Required] string module, [FromRoute][Required] string instanceId, [FromQuery] string apiKey, [FromBody] IEnumerable<JObject> payload)
         {
