@@ -125,6 +125,12 @@ namespace Aldator.Modules.WebService.Messaging.Api
                             {
                                 config.AddJsonFile("appsettings.linux.json", optional: true, reloadOnChange: true);
                             }
+
+                            config.AddEnvironmentVariables();
+                            if (args != null)
+                            {
+                                config.AddCommandLine(args);
+                            }
                         }
                     });
                     
