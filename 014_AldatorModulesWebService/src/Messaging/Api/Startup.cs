@@ -44,7 +44,7 @@ namespace Aldator.Modules.WebService.Messaging.Api
       // This method gets called by the runtime. Use this method to add services to the container.
       public void ConfigureServices(IServiceCollection services)
       {
-         IdentityModelEventSource.ShowPII = true;
+         IdentityModelEventSource.ShowPII = _hostingEnv.IsDevelopment();
 
          services.AddSerilog( (x, loggerConfiguration) => loggerConfiguration.ReadFrom.Configuration(Configuration).ReadFrom.Services(x).Enrich.FromLogContext(), writeToProviders: false);
          services.AddApplicationInsightsTelemetry();
@@ -185,7 +185,7 @@ namespace Aldator.Modules.WebService.Messaging.Api
                  {
                     homePage += "<p>Listening on the following addresses: " + string.Join(", ", serverAddressesFeature.Addresses) + "</p>";
                  }
-                 homePage += "<p>Request URL: " + Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request) + "<p>";
+                 homePage += "<p>Request URL: " + System.Net.WebUtility.HtmlEncode(Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request)) + "<p>";
 
                  await context.Response.WriteAsync(homePage);
               });
