@@ -70,7 +70,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
             }
             else
             {
-                return ACAuthSchemeName;
+                return DTAuthSchemeName;
             }
         }
 
