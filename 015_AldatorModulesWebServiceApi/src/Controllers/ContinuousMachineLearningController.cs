@@ -106,6 +106,11 @@ public class ContinuousMachineLearningController : ControllerBase
         {
             MachineLearningAlgorithmRetrainingSettings result =
                 await _retrainingSettingsService.GetAsync(userId, deploymentKey, key);
+            if (result == null)
+            {
+                _logger.LogWarning("User {0} attempted to retrieve a nonexistent setting: {1}", userId, key);
+                return NotFound();
+            }
             {
                 try
                 {
@@ -476,7 +481,10 @@ public class ContinuousMachineLearningController : ControllerBase
                     if (key.StartsWith(modelName))
                     {
                         MachineLearningAlgorithmRetrainingSettings mlAlgorithmSetting = await _retrainingSettingsService.GetAsync(userId, deploymentKey, key);
-                        results.Add(mlAlgorithmSetting);
+                        if (mlAlgorithmSetting?.DigitalTwinModelName == modelName)
+                        {
+                            results.Add(mlAlgorithmSetting);
+                        }
                     }
                 }
             }
