@@ -3,6 +3,7 @@ using Microsoft.OpenApi.Models;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using System.Linq;
 
 namespace Aldator.Modules.WebService.Api.Shared.Filters
@@ -77,10 +78,11 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
                     var rangeAttribute = attributeCustomAttributes.FirstOrDefault(p => p.AttributeType == typeof(RangeAttribute));
                     if (rangeAttribute != null)
                     {
-                        var min = (int)rangeAttribute.ConstructorArguments[0].Value;
-                        var max = (int)rangeAttribute.ConstructorArguments[1].Value;
+                        var offset = rangeAttribute.ConstructorArguments.Count == 3 ? 1 : 0; // Range(Type, string, string) has the operand type first
+                        var min = ToRangeBound(rangeAttribute.ConstructorArguments[offset].Value);
+                        var max = ToRangeBound(rangeAttribute.ConstructorArguments[offset + 1].Value);
 
-                        if (operationParameter.Schema.Type == "string")
+                        if (operationParameter.Schema.Type == "integer" || operationParameter.Schema.Type == "number")
                         {
                             operationParameter.Schema.Minimum = min;
                             operationParameter.Schema.Maximum = max;
@@ -88,6 +90,16 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
                     }
                 }
             }
+        }
+
+        private static decimal? ToRangeBound(object value)
+        {
+            if (value is string text)
+            {
+                return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : (decimal?)null;
+            }
+
+            return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
         }
     }
 }
