@@ -229,7 +229,7 @@ namespace AzureWatchdogService
         /// </remarks>
         public async Task SendStopRequest()
         {
-            HttpClient httpClient = new HttpClient();
+            using (HttpClient httpClient = new HttpClient())
             using (Stream stream = await httpClient.GetStreamAsync(_stopRequestUrl))
             using (StreamReader streamReader = new StreamReader(stream))
             using (JsonTextReader jsonTextReader = new JsonTextReader(streamReader))
