@@ -315,6 +315,10 @@ namespace AzureWatchdogService
                         {
                             HandleMaintenanceCompletion(_maintenanceState[missingEventId], cancellationToken);
                         }
+                        catch (Exception ex) when (!(ex is OperationCanceledException))
+                        {
+                            Log.Error(ex, "Error handling completion of maintenance event {EventId}.", missingEventId);
+                        }
                         finally
                         {
                             _maintenanceState.Remove(missingEventId);
@@ -502,7 +506,14 @@ namespace AzureWatchdogService
             Log.Information("Advising Azure to proceed with maintenance.");
             var approval = new ScheduledEventsApproval();
             approval.StartRequests.Add(new StartRequest(e.EventId));
-            await client.ExpediteScheduledEventsAsync(approval, cancellationToken);
+            try
+            {
+                await client.ExpediteScheduledEventsAsync(approval, cancellationToken);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                Log.Warning(ex, "Unable to advise Azure to proceed with maintenance.");
+            }
 
             return new MaintenanceStateRecord
             {
@@ -638,7 +649,13 @@ namespace AzureWatchdogService
 
                 // if service doesn't restart within two minutes... it won't auto-join... and some human will have to intervene
 
-                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
+                try
+                {
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(2));
+                }
+                catch (System.ServiceProcess.TimeoutException)
+                {
+                }
                 sc.Refresh();
 
                 if (sc.Status != ServiceControllerStatus.Running)
@@ -648,7 +665,8 @@ namespace AzureWatchdogService
                 else
                 {
                     Log.Information("AldaTor service restarted. Waiting 2 minutes for store load balancing.");
-                    Thread.Sleep(TimeSpan.FromMinutes(2));
+                    ct.WaitHandle.WaitOne(TimeSpan.FromMinutes(2));
+                    ct.ThrowIfCancellationRequested();
                 }
 
                 try

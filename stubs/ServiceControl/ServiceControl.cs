@@ -91,8 +91,15 @@ namespace System.ServiceProcess
         {
             if (!SpinWait.SpinUntil(() => Status == desiredStatus, timeout))
             {
-                throw new System.TimeoutException($"The service {ServiceName} did not reach the status {desiredStatus}.");
+                throw new TimeoutException($"The service {ServiceName} did not reach the status {desiredStatus}.");
             }
+        }
+    }
+
+    public class TimeoutException : Exception
+    {
+        public TimeoutException(string message) : base(message)
+        {
         }
     }
 }
