@@ -21,16 +21,16 @@ namespace Aldator.Connectors.Common
         [JsonPropertyName("messageFilterDependencyKeys")]
         public List<string> MessageFilterDependencyKeys { get; }
 
-        public KafkaConnectorStartupObject(string name, int ordinalConnectionType,
-            Dictionary<string, dynamic> properties, Dictionary<string, string> moduleToConsumeTopicMap,
-            Dictionary<string, string> moduleToSourceTopicMap = null,
+        public KafkaConnectorStartupObject(string connectorName, int connectionType,
+            Dictionary<string, dynamic> kafkaProperties, Dictionary<string, string> moduleNameToConsumeTopicMap,
+            Dictionary<string, string> moduleNameToSourceTopicMap = null,
             List<string> messageFilterDependencyKeys = null)
         {
-            this.ConnectorName = name;
-            this.ConnectionType = ordinalConnectionType;
-            this.KafkaProperties = properties;
-            this.ModuleNameToConsumeTopicMap = moduleToConsumeTopicMap;
-            this.ModuleNameToSourceTopicMap = moduleToSourceTopicMap;
+            this.ConnectorName = connectorName;
+            this.ConnectionType = connectionType;
+            this.KafkaProperties = kafkaProperties;
+            this.ModuleNameToConsumeTopicMap = moduleNameToConsumeTopicMap;
+            this.ModuleNameToSourceTopicMap = moduleNameToSourceTopicMap;
             this.MessageFilterDependencyKeys = messageFilterDependencyKeys;
         }
 
