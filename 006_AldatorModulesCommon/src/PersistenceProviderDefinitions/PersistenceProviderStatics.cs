@@ -156,7 +156,7 @@ public static class PersistenceProviderStatics
         // The Name, Description, and Type fields are used in the GUI.
         var class_parms = new List<ProviderParameter>();
 
-        switch (providerType)
+        switch (GetAvailableProviders().FirstOrDefault(p => string.Compare(p, providerType, StringComparison.OrdinalIgnoreCase) == 0))
         {
             case "SQL Server":
             case "SQLite": // The parameter required is common to both mssql and sqlite.
