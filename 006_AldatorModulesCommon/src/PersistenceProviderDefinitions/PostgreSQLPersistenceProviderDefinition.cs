@@ -10,7 +10,7 @@ public class PostgreSQLPersistenceProviderDefinition
 
     public override string ToString()
     {
-        return $"ConnectionString: {ConnectionString}, " +
+        return $"ConnectionString: <hidden>, " +
                $"CreateTableIfMissing: {CreateTableIfMissing}";
     }
 }
