@@ -51,8 +51,8 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
         [DataMember(Name = "groupName")]
         public string GroupName { get; set; }
         /// <summary>
-        /// Compares instance, type, anomaly start, timestamp, module, query, widget and property
-        /// with ordinal, case-sensitive string equality. Message, GroupName and both ids take no
+        /// Compares instance, type, anomaly start, timestamp, module, query, widget, property and
+        /// group name with ordinal, case-sensitive string equality. Message and both ids take no
         /// part, so two notifications that differ only there count as equal. A null argument gives
         /// false.
         /// </summary>
@@ -99,6 +99,11 @@ namespace Aldator.Modules.WebService.DataLayer.EfClasses
             }
 
             if (this.Property != other.Property)
+            {
+                return false;
+            }
+
+            if (this.GroupName != other.GroupName)
             {
                 return false;
             }
