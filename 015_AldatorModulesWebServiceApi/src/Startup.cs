@@ -112,7 +112,7 @@ namespace Aldator.Modules.WebService.Api
         // This method gets called by the runtime. Use this method to add services to the container.
         public void ConfigureServices(IServiceCollection services)
         {
-            IdentityModelEventSource.ShowPII = true;
+            IdentityModelEventSource.ShowPII = _hostingEnv.IsDevelopment();
             services.AddSerilog((d, lc) => lc
                 .ReadFrom.Configuration(Configuration)
                 .ReadFrom.Services(d)
@@ -705,7 +705,7 @@ namespace Aldator.Modules.WebService.Api
                     {
                         responseStr += "<p>Listening on the following addresses: " + string.Join(", ", serverAddressesFeature.Addresses) + "</p>";
                     }
-                    responseStr += "<p>Request URL: " + Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request) + "<p>";
+                    responseStr += "<p>Request URL: " + System.Net.WebUtility.HtmlEncode(Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request)) + "<p>";
                     await context.Response.WriteAsync(responseStr);
                 });
             });
