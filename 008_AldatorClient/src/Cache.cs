@@ -2130,9 +2130,9 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1287, "QueryObjectCountAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(1297, "QueryObjectCountAsync completed in {Duration} ms", elapsedMilliseconds);
             }
-            _logger.LogInformation(1286, "QueryObjectCountAsync of {CacheName} completed successfully ({count} objects).", Name, count);
+            _logger.LogInformation(1296, "QueryObjectCountAsync of {CacheName} completed successfully ({count} objects).", Name, count);
 
             return count;
         }
