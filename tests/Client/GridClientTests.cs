@@ -128,6 +128,7 @@ public class GridClientTests
         Assert.Equal(new[] { "bob", "cid" }, cache.QueryObjects().Where(p => p.Age > 40 || p.City == "Rome").SelectKeys(cache).OrderBy(k => k));
         Assert.Equal(new[] { "ann", "cid" }, cache.QueryObjects().Where(p => p.Age >= 30 && p.Age < 41).SelectKeys(cache).OrderBy(k => k));
         Assert.Equal(new[] { "ann", "bob", "cid" }, cache.QueryObjects().SelectKeys(cache).OrderBy(k => k));
+        Assert.Equal(new[] { "Ann", "Cid", "Bob" }, cache.QueryObjects().OrderBy(p => p.Age).ThenBy(p => p.City).Select(p => p.Name).ToList());
     }
 
     [Fact]

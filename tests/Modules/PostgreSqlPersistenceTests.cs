@@ -91,8 +91,8 @@ public class PostgreSqlPersistenceTests
         Assert.Equal(3, pumpEntries[0].Partition);
         Assert.Equal(3, all.Count);
         Assert.Equal(start.AddSeconds(1), all[0].Timestamp);
-        Assert.Equal(("Run", start, MessageRecordingStatus.Completed | MessageRecordingStatus.PayloadDataAvailable),
-            (metadata.Name, metadata.StartTime, metadata.Status));
+        Assert.Equal(("Run", start, MessageRecordingStatus.Completed | MessageRecordingStatus.PayloadDataAvailable, 10),
+            (metadata.Name, metadata.StartTime, metadata.Status, metadata.MaxRecordingSize));
 
         await provider.DeleteMessageRecordingAsync("rec1");
         Assert.False(await provider.DoesMessageRecordingExist("rec1"));

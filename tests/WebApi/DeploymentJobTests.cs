@@ -95,6 +95,10 @@ public class DeploymentJobTests(WebApiProgram api)
         Assert.Equal("Paused", parameters.GetProperty("status").GetString());
         Assert.Equal(1, parameters.GetProperty("effectiveSpeedup").GetDouble());
 
+        // without an end time in the parameters, a resumed simulation runs until the maximum time
+        Assert.Equal(HttpStatusCode.NoContent, (await api.SendAsync(HttpMethod.Post, path + "/Resume", token, Parameters(1))).StatusCode);
+        Assert.Equal(DateTimeOffset.MaxValue.ToUnixTimeSeconds(), Json(control.Read("DT_simulation").Value).GetProperty("endTime").GetInt64());
+
         Assert.Equal(HttpStatusCode.NoContent, (await api.SendAsync(HttpMethod.Post, path + "/Stop", token, Parameters(1))).StatusCode);
         Assert.Equal("UserRequested", (await (await api.SendAsync(HttpMethod.Get, path, token)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("stopReason").GetString());
     }
