@@ -1,7 +1,0 @@
-namespace Aldator.Modules.Common;
-
-public enum ProviderType
-{
-    Alert,
-    Persistence
-}
