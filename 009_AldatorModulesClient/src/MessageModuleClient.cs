@@ -134,13 +134,13 @@ public class MessageModuleClient
                 // Null and empty error data give the same "no error data" message.
                 if (responseFuture.ErrorData == null || responseFuture.ErrorData.Length == 0)
                 {
-                    throw new AldatorModuleException((string)$"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error but did not return error data.");
+                    throw new AldatorModuleException($"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error but did not return error data.");
                 }
                 else
                 {
                     // Error data is read as UTF-8 text and appended after a colon and space,
                     // without the newline the API client uses.
-                    throw new AldatorModuleException((string)$"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error: {Encoding.UTF8.GetString(responseFuture.ErrorData)}");
+                    throw new AldatorModuleException($"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error: {Encoding.UTF8.GetString(responseFuture.ErrorData)}");
                 }
             default:
                 // Any other result, including InvokeCompleted, throws a base Exception.

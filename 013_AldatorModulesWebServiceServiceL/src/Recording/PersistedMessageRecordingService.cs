@@ -212,7 +212,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     Status = stagedMsgRecording.Status,
                     PersistenceProvider = string.Empty,
                     MaxRecordingSize = stagedMsgRecording.MaxRecordingSize,
-                    Duration = stagedMsgRecordingParams is not null ? stagedMsgRecordingParams.RecordingDurationSeconds : (int)((stagedMsgRecording.StopTime.HasValue ? (TimeSpan)(stagedMsgRecording.StopTime.Value - stagedMsgRecording.StartTime) : TimeSpan.Zero).TotalSeconds),
+                    Duration = stagedMsgRecordingParams is not null ? stagedMsgRecordingParams.RecordingDurationSeconds : (int)((stagedMsgRecording.StopTime.HasValue ? stagedMsgRecording.StopTime.Value - stagedMsgRecording.StartTime : TimeSpan.Zero).TotalSeconds),
                     TimeUnit = TimeIntervalUnit.Each
                 };
 

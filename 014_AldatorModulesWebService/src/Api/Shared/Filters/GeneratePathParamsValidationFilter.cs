@@ -101,7 +101,7 @@ namespace Aldator.Modules.WebService.Api.Shared.Filters
         {
             if (value is string text)
             {
-                return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal parsed) ? parsed : (decimal?)null;
+                return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal parsed) ? parsed : null;
             }
 
             return Convert.ToDecimal(value, CultureInfo.InvariantCulture);

@@ -78,7 +78,7 @@ namespace Aldator.Modules.WebService.Messaging.Api.Services
                     .SetKeyEncoder(new Aldator.Client.KeyEncoding.LegacyStringKeyEncoder())
                     .Build());
 
-            byte[] argument = BitConverter.GetBytes((int)0);
+            byte[] argument = BitConverter.GetBytes(0);
             InvokeResponse result = await cache.SingleObjectServerInvokeAsync(CreateMsgRESTServiceModuleInstanceKey(modelName, instanceId),
                                                                                            argument,
                                                                                            ServerInvokeOpCode.AcknowledgeReceivedTwinMessages,
