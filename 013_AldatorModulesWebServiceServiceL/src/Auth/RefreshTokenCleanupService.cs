@@ -92,7 +92,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
                 try
                 {
                     using var scope = _scopeFactory.CreateScope();
-                    var branolioIdentityContext = scope.ServiceProvider.GetRequiredService<AldatorIdentityDbContext>();
+                    var identityContext = scope.ServiceProvider.GetRequiredService<AldatorIdentityDbContext>();
 
                     var now = DateTime.UtcNow;
                     _logger.LogInformation(
@@ -101,7 +101,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Auth
                         now - opts.KeepExpiredFor,
                         now - opts.KeepRevokedFor);
 
-                    var deleted = await PurgeTokensFromDatabaseAsync(branolioIdentityContext, opts.KeepExpiredFor, opts.KeepRevokedFor, stoppingToken);
+                    var deleted = await PurgeTokensFromDatabaseAsync(identityContext, opts.KeepExpiredFor, opts.KeepRevokedFor, stoppingToken);
 
                     _logger.LogInformation(
                         "Deleted {DeletedCount} refresh tokens " +
