@@ -14,7 +14,7 @@ using Aldator.Client;
 using Aldator.Client.GridDeployment;
 using Aldator.Modules.Abstractions;
 
-using EfGem        = Aldator.Modules.WebService.DataLayer.EfClasses;
+using EfClasses    = Aldator.Modules.WebService.DataLayer.EfClasses;
 using DlDeployment = Aldator.Modules.WebService.DataLayer.EfClasses.Deployment;
 using DlModule     = Aldator.Modules.WebService.DataLayer.EfClasses.Module;
 
@@ -373,8 +373,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Module
             _context.Add(modulePackage);
             foreach (var module in packageDescriptor.Modules)
             {
-                var targetRuntime = (EfGem.TargetRuntime)Enum.Parse(typeof(EfGem.TargetRuntime), module.Runtime, true);
-                var moduleType = (EfGem.ModuleType)Enum.Parse(typeof(EfGem.ModuleType), module.ModuleType, true);
+                var targetRuntime = (EfClasses.TargetRuntime)Enum.Parse(typeof(EfClasses.TargetRuntime), module.Runtime, true);
+                var moduleType = (EfClasses.ModuleType)Enum.Parse(typeof(EfClasses.ModuleType), module.ModuleType, true);
                 ModuleConfig config = new()
                 {
                     PersistenceProviderName = persistenceProviderName,
