@@ -124,15 +124,15 @@ public class MessageModuleClient
         byte[] packedMessages = MessageList.Pack(new List<byte[]> { message });
 
         // The timeout is passed through; null is forwarded as-is.
-        var responseFuture = await typedCache.PostEventAsync(objectId, infoJsonString, packedMessages, timeout);
-        switch (responseFuture.Result)
+        var response = await typedCache.PostEventAsync(objectId, infoJsonString, packedMessages, timeout);
+        switch (response.Result)
         {
             // Posted is the only success result; the task completes without a value.
             case ServerResult.Posted:
                 return;
             case ServerResult.UnhandledExceptionInCallback:
                 // Null and empty error data give the same "no error data" message.
-                if (responseFuture.ErrorData == null || responseFuture.ErrorData.Length == 0)
+                if (response.ErrorData == null || response.ErrorData.Length == 0)
                 {
                     throw new AldatorModuleException($"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error but did not return error data.");
                 }
@@ -140,11 +140,11 @@ public class MessageModuleClient
                 {
                     // Error data is read as UTF-8 text and appended after a colon and space,
                     // without the newline the API client uses.
-                    throw new AldatorModuleException($"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error: {Encoding.UTF8.GetString(responseFuture.ErrorData)}");
+                    throw new AldatorModuleException($"The message handler for module '{typedCache.Name}' and object ID '{objectId}' encountered an error: {Encoding.UTF8.GetString(response.ErrorData)}");
                 }
             default:
                 // Any other result, including InvokeCompleted, throws a base Exception.
-                throw new Exception($"Unexpected result from PostEventAsync: {responseFuture.Result}");
+                throw new Exception($"Unexpected result from PostEventAsync: {response.Result}");
         }
     }
 }
