@@ -10,7 +10,7 @@ namespace AzureWatchdogService
             if (args.Length > 0 &&
                 args[0].EndsWith("debug", StringComparison.CurrentCultureIgnoreCase))
             {
-                var s = new Service1();
+                var s = new WatchdogService();
                 s.Debug(args);
                 Console.WriteLine("The Azure watchdog process is running...");
                 Console.WriteLine("Hit ENTER to stop.");
@@ -19,7 +19,7 @@ namespace AzureWatchdogService
             }
             else
             {
-                ServiceBase.Run(new ServiceBase[] { new Service1() });
+                ServiceBase.Run(new ServiceBase[] { new WatchdogService() });
             }
         }
     }

@@ -18,7 +18,7 @@ using Serilog.Events;
 
 namespace AzureWatchdogService
 {
-    public class Service1 : ServiceBase
+    public class WatchdogService : ServiceBase
     {
         private const string SERVICE_NAME = "sydavan";
 
@@ -42,7 +42,7 @@ namespace AzureWatchdogService
 
         private IContainer components;
 
-        public Service1()
+        public WatchdogService()
         {
             InitializeComponent();
         }
