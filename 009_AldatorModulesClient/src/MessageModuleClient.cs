@@ -68,9 +68,9 @@ public class MessageModuleClient
     /// </summary>
     internal virtual Cache BuildCache(string moduleName, GridConnection gridConnection)
     {
-        var builder = new CacheBuilder<string, byte[]>(moduleName, gridConnection)
-            .SetClientCache("none", 0);
-        return builder.Build();
+        return new CacheBuilder<string, byte[]>(moduleName, gridConnection)
+            .SetClientCache("none", 0)
+            .Build();
     }
 
     /// <summary>
