@@ -106,7 +106,7 @@ namespace Aldator.Modules.WebService.Api
             _hostingEnv = env;
             Configuration = configuration;
             DeploymentType = SLHelper.GetDeploymentType(Configuration);
-            IdentityServiceProviderType providerType = SLHelper.GetIdentityServiceProviderType(Configuration);
+            SLHelper.GetIdentityServiceProviderType(Configuration);
         }
 
         // This method gets called by the runtime. Use this method to add services to the container.

@@ -491,7 +491,6 @@ namespace Aldator.Modules.WebService.Api.Controllers
             var roles = new List<string>();
             if (request.GrantType == "authorization_code")
             {
-                var acRegisteredClient = _identityClients.Get(_clientId);
                 // retrieve the record saved in the first phase of authentication
                 var codeInfo = _authorizationCodeStore.Get(request.Code);
                 if (codeInfo == null)
@@ -639,7 +638,6 @@ namespace Aldator.Modules.WebService.Api.Controllers
             // Get the record first - needed for userId and clientId checks - can only revoke if they match the cookie claims.
             var principal = authResult.Principal;
             var retrievedUserId = principal.FindFirst("sub")?.Value;
-            var sessionId = principal.FindFirst("sid")?.Value;
 
             if (string.IsNullOrEmpty(hint) || hint == "refresh_token" || hint == "access_token")
             {

@@ -388,7 +388,7 @@ namespace Aldator.Modules.WebService.Api.Services
             // persist old token
             if (!_useMemoryCache)
             {
-                var response = await _sydavanCache.Value.UpdateAsync(currentTokenHash, current);
+                await _sydavanCache.Value.UpdateAsync(currentTokenHash, current);
             }
             else
             {
