@@ -6,7 +6,7 @@ using Xunit;
 namespace Backend.Tests.Client;
 
 /// <summary>
-/// The grid client's jobs C1-C4 and C6 from a caller's code, against the grid stand-in (stubs/GridServer)
+/// The grid client from a caller's code, against the grid stand-in (stubs/GridServer)
 /// that .ci/run starts and names through SYDAVAN_HOME.
 /// </summary>
 public class GridClientTests

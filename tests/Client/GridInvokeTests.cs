@@ -8,7 +8,7 @@ using Xunit;
 namespace Backend.Tests.Client;
 
 /// <summary>
-/// Job C5 (and the invoke side of C6): each invoke kind reaches the handler this client registered
+/// Each invoke kind reaches the handler this client registered
 /// through ServiceEvents on the grid stand-in's event channel, and the handler's result comes back.
 /// </summary>
 public class GridInvokeTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Backend.Tests.Client;
 
 /// <summary>
-/// Job C7: invocation grids started, listed, attached and stopped through the grid stand-in, with the
+/// Invocation grids started, listed, attached and stopped through the grid stand-in, with the
 /// example worker tests/IgWorker005 (which writes its startup parameter to the cache named after its grid).
 /// </summary>
 public class InvocationGridTests

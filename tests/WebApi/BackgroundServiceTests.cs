@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests.WebApi;
 
-/// <summary>W10: the background services of a web API of its own, with a grid stand-in of its own that the test stops.</summary>
+/// <summary>The background services of a web API of its own, with a grid stand-in of its own that the test stops.</summary>
 public class BackgroundServiceTests
 {
     [Fact]

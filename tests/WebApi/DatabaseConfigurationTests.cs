@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests.WebApi;
 
-/// <summary>W7 over HTTP against a web API of its own (with its own grid stand-in): a provider change ends it.</summary>
+/// <summary>The database configuration over HTTP against a web API of its own (with its own grid stand-in): a provider change ends it.</summary>
 public class DatabaseConfigurationTests
 {
     [Fact]

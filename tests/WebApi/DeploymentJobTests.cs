@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Backend.Tests.WebApi;
 
-/// <summary>W4-W6, W8, W9 over HTTP against the started web API, with the grid stand-in of .ci/run.</summary>
+/// <summary>A deployment's data exporters, simulation, machine learning, rule-based models and MCP tools over HTTP against the started web API, with the grid stand-in of .ci/run.</summary>
 [Collection("WebApi")]
 public class DeploymentJobTests(WebApiProgram api)
 {

@@ -13,7 +13,7 @@ namespace Backend.Tests.WebApi;
 [CollectionDefinition("WebApi")]
 public class WebApiCollection : ICollectionFixture<WebApiProgram> { }
 
-/// <summary>W1-W3 over HTTP against one started web API (on-prem, PostgreSQL, the grid stand-in of .ci/run).</summary>
+/// <summary>The host page, Swagger, sign-in and twins over HTTP against one started web API (on-prem, PostgreSQL, the grid stand-in of .ci/run).</summary>
 [Collection("WebApi")]
 public class WebApiTests(WebApiProgram api)
 {
