@@ -15,7 +15,7 @@ namespace Backend.Tests.WebApi;
 
 /// <summary>A deployment's data exporters, simulation, machine learning, rule-based models and MCP tools over HTTP against the started web API, with the grid stand-in of .ci/run.</summary>
 [Collection("WebApi")]
-public class DeploymentJobTests(WebApiProgram api)
+public class DeploymentTests(WebApiProgram api)
 {
     private static readonly GridConnection Grid = GridConnection.Connect("bootstrapGateways=~");
 
