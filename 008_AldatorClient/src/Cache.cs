@@ -334,19 +334,19 @@ namespace Aldator.Client
         /// </summary>
         void LogConfiguration(GridConnection conn)
         {
-            _logger.LogInformation(1200, "Cache {CacheName} initialized, App ID {AppId}", Name, Id);
+            _logger.LogInformation(LoggingEvents.CacheInitialized, "Cache {CacheName} initialized, App ID {AppId}", Name, Id);
             // An unnamed cache is identified by its app id in the remaining messages; for example,
             // Id 7 with no name appears as "(AppId 7)".
             var cacheName = Name ?? $"(AppId {Id})";
             // A zero default timeout is written as "Infinite". Any other value uses TimeSpan's own
             // formatting; for example, five minutes appears as 00:05:00.
             var timeout = _defaultCreatePolicy.Timeout == TimeSpan.Zero ? "Infinite" : _defaultCreatePolicy.Timeout.ToString();
-            _logger.LogInformation(1201, "{CacheName} default timeout: {Timeout} ({TimeoutType})", cacheName, timeout, _defaultCreatePolicy.TimeoutType);
-            _logger.LogInformation(1203, "{CacheName} client cache type: {ClientCacheName}", cacheName, _clientCache.GetType().Name);
-            _logger.LogInformation(1202, "{CacheName} network cache capacity: {NetworkCacheCapacity} bytes", cacheName, _netCache.MaxMemory);
-            _logger.LogInformation(1204, "{CacheName} coherency interval: {CoherencyInterval}", cacheName, _coherencyInterval);
-            _logger.LogInformation(1205, "{CacheName} remote read-through enabled: {RemoteReadThrough}", cacheName, _useServiceEventForReadThrough);
-            _logger.LogInformation(1206, "{CacheName} grid connection: {ConnString}", cacheName, conn.ConnectionString);
+            _logger.LogInformation(LoggingEvents.CacheDefaultTimeout, "{CacheName} default timeout: {Timeout} ({TimeoutType})", cacheName, timeout, _defaultCreatePolicy.TimeoutType);
+            _logger.LogInformation(LoggingEvents.ClientCacheCapacity, "{CacheName} client cache type: {ClientCacheName}", cacheName, _clientCache.GetType().Name);
+            _logger.LogInformation(LoggingEvents.NetworkCacheCapacity, "{CacheName} network cache capacity: {NetworkCacheCapacity} bytes", cacheName, _netCache.MaxMemory);
+            _logger.LogInformation(LoggingEvents.CoherencyInterval, "{CacheName} coherency interval: {CoherencyInterval}", cacheName, _coherencyInterval);
+            _logger.LogInformation(LoggingEvents.RemoteReadThrough, "{CacheName} remote read-through enabled: {RemoteReadThrough}", cacheName, _useServiceEventForReadThrough);
+            _logger.LogInformation(LoggingEvents.CacheConnectionString, "{CacheName} grid connection: {ConnString}", cacheName, conn.ConnectionString);
         }
 
         (TValue, int) Deserialize(byte[] bytes)
@@ -384,7 +384,7 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsed = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogTrace(1207, "Deserialized {ObjectSize} bytes in {Duration} milliseconds.", bytes.Length, elapsed);
+                    _logger.LogTrace(LoggingEvents.DeserializeTime, "Deserialized {ObjectSize} bytes in {Duration} milliseconds.", bytes.Length, elapsed);
                 }
             }
             // Reached on both branches, so the trace event is written for the byte-array shortcut
@@ -426,7 +426,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsed = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogTrace(1208, "Serialized to {ObjectSize} bytes in {Duration} milliseconds.", stream.Length, elapsed);
+                _logger.LogTrace(LoggingEvents.SerializeTime, "Serialized to {ObjectSize} bytes in {Duration} milliseconds.", stream.Length, elapsed);
             }
 
             return size;
@@ -508,7 +508,7 @@ namespace Aldator.Client
             {
                 // Cache hit within coherency interval. Return without having to contact AldaTor service.
                 Log.AccessObjectStop(ErrorCode.Success);
-                _logger.LogDebug(1001, "Within coherency interval, using locally cached instance.");
+                _logger.LogDebug(LoggingEvents.CacheHitInCoherencyInterval, "Within coherency interval, using locally cached instance.");
                 return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
             // If set, see if we are caching by version. If so, and we get a hit here and
@@ -521,7 +521,7 @@ namespace Aldator.Client
                 // local copy is returned without asking the server whether a newer one exists.
                 // This is skipped for locking reads, empty caller versions and local misses.
                 Log.AccessObjectStop(ErrorCode.Success);
-                _logger.LogDebug(1049, "'Fast read' cache hit, using locally cached instance.");
+                _logger.LogDebug(LoggingEvents.FastReadHit, "'Fast read' cache hit, using locally cached instance.");
                 return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
 
@@ -535,7 +535,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsed = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1002, "Retrieval completed in {Duration} ms", elapsed);
+                _logger.LogDebug(LoggingEvents.RetrievalTime, "Retrieval completed in {Duration} ms", elapsed);
             }
 
             return response;
@@ -571,7 +571,7 @@ namespace Aldator.Client
                 var clientEntry = _clientCache.Get(ref objectKey);
                 if (clientEntry != null)
                 {
-                    _logger.LogTrace(1209, "Key exists in client cache.");
+                    _logger.LogTrace(LoggingEvents.KeyInClientCache, "Key exists in client cache.");
                     // A client hit records the stored version and the live object; nothing is
                     // deserialized on this path.
                     version = clientEntry.Version;
@@ -596,7 +596,7 @@ namespace Aldator.Client
                 var netEntry = _netCache.Get(ref objectKey);
                 if (netEntry != null)
                 {
-                    _logger.LogTrace(1210, "Key exists in network cache.");
+                    _logger.LogTrace(LoggingEvents.KeyInNetCache, "Key exists in network cache.");
                     version = netEntry.Version;
                     bytes = netEntry.Value;
                     hitType = InProcHitType.NetworkCache;
@@ -614,7 +614,7 @@ namespace Aldator.Client
 
             if (hitType == InProcHitType.None)
             {
-                _logger.LogTrace(1211, "Object not in in-proc client or network caches.");
+                _logger.LogTrace(LoggingEvents.InprocCacheMiss, "Object not in in-proc client or network caches.");
             }
 
             // Bytes are filled only for network-cache hits. Object is filled for client hits and
@@ -652,7 +652,7 @@ namespace Aldator.Client
                     // takes the full object from the reply.
                     if (inProc.HitType != InProcHitType.None && inProc.Version != readResponse.Version)
                     {
-                        _logger.LogTrace(1212, "In-process version was out-of-date. Full object retrieved.");
+                        _logger.LogTrace(LoggingEvents.InprocStale, "In-process version was out-of-date. Full object retrieved.");
                     }
 
                     // The client-cache version was confirmed, so the cached instance is returned
@@ -661,14 +661,14 @@ namespace Aldator.Client
                     if (inProc.HitType == InProcHitType.ClientCache && inProc.Version == readResponse.Version)
                     {
                         Log.InProcCacheRequest(InProcCacheOutcome.Hit);
-                        _logger.LogTrace(1213, "Client cache version was up-to-date.");
+                        _logger.LogTrace(LoggingEvents.InProcCurrent, "Client cache version was up-to-date.");
                         _clientCache.Touch(ref objectKey);
                         response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.CheckedHit, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
                     }
                     else if (inProc.HitType == InProcHitType.NetworkCache && inProc.Version == readResponse.Version)
                     {
                         Log.InProcCacheRequest(InProcCacheOutcome.Hit);
-                        _logger.LogTrace(1214, "Network cache version was up-to-date.");
+                        _logger.LogTrace(LoggingEvents.NetCacheCurrent, "Network cache version was up-to-date.");
                         _netCache.Touch(ref objectKey);
                         (TValue cachedValue, _) = Deserialize(inProc.Bytes);
                         response = new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, cachedValue, InProcCacheResult.CheckedHit, inProc.Version, readResponse.LockToken, readResponse.ResultFlags);
@@ -730,7 +730,7 @@ namespace Aldator.Client
                     // Any other code closes the trace span and throws, with the key's ToString in
                     // the exception message.
                     Log.AccessObjectStop(readResponse.ErrorCode);
-                    _logger.LogError(1215, "Unexpected read response: {ErrorCode}", readResponse.ErrorCode);
+                    _logger.LogError(LoggingEvents.BadRetrieveResponse, "Unexpected read response: {ErrorCode}", readResponse.ErrorCode);
                     throw AldatorException.GetException("read", (int)readResponse.ErrorCode, key.ToString());
             }
             return response;
@@ -766,7 +766,7 @@ namespace Aldator.Client
             {
                 response = await ReadInternalAsync(key, options, ReadFlags.None, LockToken.Empty, AccessOperation.Read, cancellationToken).ConfigureAwait(false);
             }
-            _logger.LogInformation(1250, "ReadAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.ReadAsyncComplete, "ReadAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -819,12 +819,12 @@ namespace Aldator.Client
             Func<Task<CacheResponse<TKey, TValue>>> lockingOperation,
             CancellationToken ct)
         {
-            _logger.LogTrace(1252, "Waiting for exclusive access among callers of this cache instance.");
+            _logger.LogTrace(LoggingEvents.WaitForExclusiveAsync, "Waiting for exclusive access among callers of this cache instance.");
 
             // Wait until we have access to this key
             await synchronizer.Mutex.WaitAsync(ct).ConfigureAwait(false);
 
-            _logger.LogTrace(1253, "Exclusive access obtained for this cache instance. Polling service.");
+            _logger.LogTrace(LoggingEvents.DoneWaitingForExclusiveAsync, "Exclusive access obtained for this cache instance. Polling service.");
             try
             {
                 // Send request to server until we find out that the object is not in the locked state.
@@ -835,7 +835,7 @@ namespace Aldator.Client
                 {
                     if (ct.IsCancellationRequested)
                     {
-                        _logger.LogDebug(1026, "Cancellation requested by caller.");
+                        _logger.LogDebug(LoggingEvents.ExclusivePollingCanceled, "Cancellation requested by caller.");
                         ct.ThrowIfCancellationRequested();
                     }
 
@@ -1005,10 +1005,10 @@ namespace Aldator.Client
                 {
                     case ServerResult.Retrieved:
                         // We got an object, so return the response.
-                        _logger.LogInformation(1254, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                        _logger.LogInformation(LoggingEvents.ReadOrAddAsyncComplete, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                         return response;
                     case ServerResult.NotFound:
-                        _logger.LogTrace(1255, "Object not found, calling valueFactory to create object");
+                        _logger.LogTrace(LoggingEvents.ReadOrAddAsyncCallingFactory, "Object not found, calling valueFactory to create object");
 
                         ValueFactoryResult<TValue> factoryResult = null;
 
@@ -1030,19 +1030,19 @@ namespace Aldator.Client
                             // Exception indicates that the callback determined that the object doesn't exist, so
                             // return NotFound to the caller and ensure that the object is removed from the cache
                             // if it exists in the cache.
-                            _logger.LogDebug(1256, "valueFactory did not return a value to add.");
+                            _logger.LogDebug(LoggingEvents.ReadOrAddAsyncFactoryNoValue, "valueFactory did not return a value to add.");
 
                             // The remove's own result is discarded, and the caller gets NotFound
                             // with Removed whatever the grid held. The remove also clears both
                             // local caches for the key.
                             await RemoveAsync(key, cancellationToken).ConfigureAwait(false); 
-                            _logger.LogInformation(1254, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.NotFound);
+                            _logger.LogInformation(LoggingEvents.ReadOrAddAsyncComplete, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.NotFound);
                             return new CacheResponse<TKey, TValue>(ServerResult.NotFound, key, InProcCacheResult.Removed, "read or add");
                         }
                         catch
                         {
                             // Application callback generated an exception
-                            _logger.LogWarning(1257, "Unhandled exception thrown from supplied valueFactory callback.");
+                            _logger.LogWarning(LoggingEvents.ReadOrAddAsyncFactoryThrew, "Unhandled exception thrown from supplied valueFactory callback.");
                             // The factory's exception is rethrown unchanged after the same remove,
                             // so a failing source leaves nothing for the key in the grid or in the
                             // local caches.
@@ -1060,7 +1060,7 @@ namespace Aldator.Client
                         {
                             case ServerResult.Added:
                                 // We added the object, so return success to the caller.
-                                _logger.LogInformation(1254, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.Added);
+                                _logger.LogInformation(LoggingEvents.ReadOrAddAsyncComplete, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.Added);
                                 // Built from the factory's value plus the add's version and lock
                                 // token, because put responses carry no value of their own.
                                 return new CacheResponse<TKey, TValue>(ServerResult.Added, "read or add", key, factoryResult.ValueToAdd, addResponse.InProcCacheResult, addResponse.Version, addResponse.LockToken, ReadResultFlags.None);
@@ -1098,7 +1098,7 @@ namespace Aldator.Client
 
                             if (issuedRequest)
                             {
-                                _logger.LogTrace(1258, "Polling to wait for another client to finish add operation.");
+                                _logger.LogTrace(LoggingEvents.ReadOrAddAsyncStartPolling, "Polling to wait for another client to finish add operation.");
 
                                 // We're the first waiter for this object, so it's our job to poll the service
                                 // until the other caller finishes the add operation. Any other waiters will wait
@@ -1116,7 +1116,7 @@ namespace Aldator.Client
                                         pollResponse = await ReadInternalAsync(key, options, pollFlags, LockToken.Empty, AccessOperation.ReadThroughPoll, cancellationToken).ConfigureAwait(false);
                                         if (pollResponse.Result != ServerResult.ReadThroughPending)
                                         {
-                                            _logger.LogTrace(1259, "Polling complete.");
+                                            _logger.LogTrace(LoggingEvents.ReadOrAddAsyncDonePolling, "Polling complete.");
                                             break;
                                         }
                                         // Polls are spaced by the same retry interval that the
@@ -1146,12 +1146,12 @@ namespace Aldator.Client
                                 // Return a response to this caller.
                                 if (pollResponse.Result == ServerResult.Retrieved)
                                 {
-                                    _logger.LogInformation(1254, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
+                                    _logger.LogInformation(LoggingEvents.ReadOrAddAsyncComplete, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
                                     return pollResponse;
                                 }
                                 else if (pollResponse.Result == ServerResult.NotFound)
                                 {
-                                    _logger.LogInformation(1254, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
+                                    _logger.LogInformation(LoggingEvents.ReadOrAddAsyncComplete, "ReadOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
                                     return pollResponse;
                                 }
                                 else
@@ -1159,13 +1159,13 @@ namespace Aldator.Client
                                     // Any other poll result, for example an AlreadyLockedError, is
                                     // still handed back to the caller after the warning instead of
                                     // throwing.
-                                    _logger.LogWarning(1260, "Received unexpected server result {ServerResult} while polling for read-through completion for {CacheName} - {keyName}.", pollResponse.Result, Name, key);
+                                    _logger.LogWarning(LoggingEvents.ReadOrAddAsyncBadPollingResult, "Received unexpected server result {ServerResult} while polling for read-through completion for {CacheName} - {keyName}.", pollResponse.Result, Name, key);
                                     return pollResponse;
                                 }
                             }
                             else
                             {
-                                _logger.LogTrace(1261, "Waiting for another caller to finish add operation.");
+                                _logger.LogTrace(LoggingEvents.ReadOrAddAsyncWaitingForPoller, "Waiting for another caller to finish add operation.");
                                 // Non-pollers only wait for the poller to finish. They then break
                                 // out of the switch and loop back to read for themselves, rather
                                 // than sharing the poller's response.
@@ -1286,7 +1286,7 @@ namespace Aldator.Client
                 // including a successful locked read, whose lock token the caller then holds.
                 if (response.Result == ServerResult.NotFound)
                 {
-                    _logger.LogTrace(1262, "Object not found, calling valueFactory to create object");
+                    _logger.LogTrace(LoggingEvents.ReadExOrAddAsyncCallingFactory, "Object not found, calling valueFactory to create object");
 
                     ValueFactoryResult<TValue> factoryResult = null;
 
@@ -1307,7 +1307,7 @@ namespace Aldator.Client
                         // Exception indicates that the callback determined that the object doesn't exist, so
                         // return NotFound to the caller and ensure that the object is removed from the cache
                         // if it exists in the cache.
-                        _logger.LogDebug(1263, "valueFactory did not return a value to add.");
+                        _logger.LogDebug(LoggingEvents.ReadExOrAddAsyncFactoryNoValue, "valueFactory did not return a value to add.");
 
                         // This causes the lock to be released
                         await RemoveAsync(key, cancellationToken).ConfigureAwait(false);
@@ -1316,7 +1316,7 @@ namespace Aldator.Client
                     catch
                     {
                         // Application callback generated an exception
-                        _logger.LogWarning(1264, "Unhandled exception thrown from supplied valueFactory callback.");
+                        _logger.LogWarning(LoggingEvents.ReadExOrAddAsyncFactoryThrew, "Unhandled exception thrown from supplied valueFactory callback.");
                         // This causes the lock to be released
                         await RemoveAsync(key, cancellationToken).ConfigureAwait(false);
                         throw;
@@ -1341,7 +1341,7 @@ namespace Aldator.Client
                 return response;
             }, cancellationToken).ConfigureAwait(false);
 
-            _logger.LogInformation(1265, "ReadExclusiveOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.ReadExclusiveOrAddAsyncDone, "ReadExclusiveOrAddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1371,7 +1371,7 @@ namespace Aldator.Client
             var response = await EnqueueExclusiveRequestAsync(key, 
                 () => ReadInternalAsync(key, options, ReadFlags.ReadAndLock, LockToken.Empty, AccessOperation.ReadExclusive, cancellationToken), 
                 cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1251, "ReadExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.ReadExclusiveAsyncDone, "ReadExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1398,7 +1398,7 @@ namespace Aldator.Client
             // as AlreadyLockedError instead of being retried.
             CacheResponse<TKey, TValue> response = await ReadInternalAsync(key, options, ReadFlags.ReadAndLock, LockToken.Empty, 
                 AccessOperation.ReadExclusive, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1266, "TryReadExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.TryReadExclusiveAsyncDone, "TryReadExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1430,7 +1430,7 @@ namespace Aldator.Client
             // Sending the caller's token with ReadAndLock makes CreateCacheResponse report an
             // object locked by someone else as AlreadyLockedError for a refresh.
             CacheResponse<TKey, TValue> response = await ReadInternalAsync(key, options, ReadFlags.ReadAndLock, lockToken, AccessOperation.ReadLocked, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1267, "ReadLockedAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.ReadLockedAsyncDone, "ReadLockedAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1480,7 +1480,7 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1268, "PutAsync operation completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.PutAsyncTime, "PutAsync operation completed in {Duration} ms", elapsedMilliseconds);
                 }
                 return response;
             }
@@ -1583,7 +1583,7 @@ namespace Aldator.Client
             // the result flags report which of the two happened.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, PutFlags.None, "add or update", policy, tags, 
                 LockToken.Empty, VersionToken.Empty, AccessOperation.AddOrUpdate, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1269, "AddOrUpdateAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.AddOrUpdateAsyncComplete, "AddOrUpdateAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1608,7 +1608,7 @@ namespace Aldator.Client
             // overwrite, which is what ReadOrAdd relies on to detect a concurrent add.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, PutFlags.ObjMustNotExist, "add", policy, tags, 
                 LockToken.Empty, VersionToken.Empty, AccessOperation.Add, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1270, "AddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.AddAsyncComplete, "AddAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1632,7 +1632,7 @@ namespace Aldator.Client
             // token comes back in the response for a later update or release.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, PutFlags.ObjMustNotExist | PutFlags.LockOnCreate, "add and lock", policy, tags, 
                 LockToken.Empty, VersionToken.Empty, AccessOperation.AddExclusive, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1271, "AddExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.AddExclusiveAsyncComplete, "AddExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1656,7 +1656,7 @@ namespace Aldator.Client
             // the put carries a null policy and skips the dependency check.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, putFlags, "update", policy, tags, 
                 LockToken.Empty, VersionToken.Empty, AccessOperation.Update, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1272, "UpdateAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.UpdateAsyncComplete, "UpdateAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1690,7 +1690,7 @@ namespace Aldator.Client
             // AlreadyLockedError.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, putFlags, "update and release lock", policy, tags, 
                 lockToken, VersionToken.Empty, AccessOperation.UpdateAndRelease, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1273, "UpdateAndReleaseExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.UpdateAndReleaseAsyncComplete, "UpdateAndReleaseExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1721,7 +1721,7 @@ namespace Aldator.Client
             // update the caller still holds the lock under its token.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, putFlags, "update and retain lock", policy, tags, 
                 lockToken, VersionToken.Empty, AccessOperation.UpdateAndRetain, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1274, "UpdateAndRetainExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.UpdateAndRetainAsyncComplete, "UpdateAndRetainExclusiveAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1747,7 +1747,7 @@ namespace Aldator.Client
             // reply maps to VersionMismatchError and the local caches are left untouched.
             CacheResponse<TKey, TValue> response = await PutInternalAsync(key, value, putFlags, "update (optimistic)", policy, tags, 
                 LockToken.Empty, version, AccessOperation.UpdateOptimistic, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1275, "UpdateOptimisticAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.UpdateOptimisticAsyncComplete, "UpdateOptimisticAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1788,7 +1788,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1276, "Removal completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.RemoveAsyncTime, "Removal completed in {Duration} ms", elapsedMilliseconds);
             }
 
             switch (response.ErrorCode)
@@ -1828,7 +1828,7 @@ namespace Aldator.Client
             // promises. ReadOrAdd and the load handler use this to clear a key after a factory
             // miss.
             CacheResponse<TKey, TValue> response = await RemoveInternalAsync(key, RemoveFlags.None, LockToken.Empty, VersionToken.Empty, "remove", AccessOperation.Remove, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1277, "RemoveAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.RemoveAsyncComplete, "RemoveAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1852,7 +1852,7 @@ namespace Aldator.Client
             // RemoveLocked together with the caller's token removes an object that the caller has
             // locked.
             CacheResponse<TKey, TValue> response = await RemoveInternalAsync(key, RemoveFlags.RemoveLocked, lockToken, VersionToken.Empty, "remove locked", AccessOperation.RemoveLocked, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1278, "RemoveLockedAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.RemoveLockedAsyncComplete, "RemoveLockedAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1877,7 +1877,7 @@ namespace Aldator.Client
 
             CacheResponse<TKey, TValue> response = await RemoveInternalAsync(key, RemoveFlags.RemoveIfSameVersion, LockToken.Empty, version, "remove (optimistic)", 
                 AccessOperation.RemoveOptimistic, cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1279, "RemoveOptimisticAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.RemoveOptimisticAsyncComplete, "RemoveOptimisticAsync {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1928,7 +1928,7 @@ namespace Aldator.Client
             // NotFound returns at once, so locking a missing key does not wait for it to appear.
             CacheResponse<TKey, TValue> response = await EnqueueExclusiveRequestAsync(key, 
                 () => AcquireLockInternalAsync(key, LockToken.Empty, "acquire lock", AccessOperation.AcquireLock, cancellationToken), cancellationToken).ConfigureAwait(false);
-            _logger.LogInformation(1280, "GetExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.GetExclusiveAsyncDone, "GetExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1960,7 +1960,7 @@ namespace Aldator.Client
                 // with an empty token, the same code that ReadLocked gives in that situation.
                 response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "refresh lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
             }
-            _logger.LogInformation(1281, "RefreshExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.RefreshLockAsyncDone, "RefreshExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -1998,7 +1998,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1285, "ReleaseExclusiveLockAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.ReleaseLockAsyncTime, "ReleaseExclusiveLockAsync completed in {Duration} ms", elapsedMilliseconds);
             }
 
             switch (response.ErrorCode)
@@ -2018,7 +2018,7 @@ namespace Aldator.Client
                 default:
                     throw AldatorException.GetException("release lock", (int)response.ErrorCode, key.ToString());
             }
-            _logger.LogInformation(1282, "ReleaseExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
+            _logger.LogInformation(LoggingEvents.ReleaseLockAsyncDone, "ReleaseExclusiveLockAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
             return cacheResponse;
         }
 
@@ -2065,9 +2065,9 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1283, "GetMetadataAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.GetMetaAsyncTime, "GetMetadataAsync completed in {Duration} ms", elapsedMilliseconds);
             }
-            _logger.LogInformation(1284, "GetMetadataAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
+            _logger.LogInformation(LoggingEvents.GetMetaAsyncDone, "GetMetadataAsync of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
             return cacheResponse;
         }
 
@@ -2094,7 +2094,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1287, "ClearAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.ClearAsyncTime, "ClearAsync completed in {Duration} ms", elapsedMilliseconds);
             }
             // Any non-success code throws, with an empty key string in the message because no
             // single key is involved.
@@ -2104,7 +2104,7 @@ namespace Aldator.Client
             }
             else
             {
-                _logger.LogInformation(1286, "ClearAsync of {CacheName} completed successfully.", Name);
+                _logger.LogInformation(LoggingEvents.ClearAsyncDone, "ClearAsync of {CacheName} completed successfully.", Name);
             }
         }
 
@@ -2130,9 +2130,9 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1297, "QueryObjectCountAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.QueryCountAsyncTime, "QueryObjectCountAsync completed in {Duration} ms", elapsedMilliseconds);
             }
-            _logger.LogInformation(1296, "QueryObjectCountAsync of {CacheName} completed successfully ({count} objects).", Name, count);
+            _logger.LogInformation(LoggingEvents.QueryCountAsyncDone, "QueryObjectCountAsync of {CacheName} completed successfully ({count} objects).", Name, count);
 
             return count;
         }
@@ -2309,10 +2309,10 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1289, "PostEventAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.PostEventAsyncTime, "PostEventAsync completed in {Duration} ms", elapsedMilliseconds);
             }
 
-            _logger.LogInformation(1288, "PostEventAsync to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.PostEventAsyncDone, "PostEventAsync to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -2442,10 +2442,10 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1047, "SingleObjectInvokeAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.SingleInvokeTime, "SingleObjectInvokeAsync completed in {Duration} ms", elapsedMilliseconds);
             }
 
-            _logger.LogInformation(1048, "SingleObjectInvokeAsync to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.SingleInvokeDone, "SingleObjectInvokeAsync to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -2590,10 +2590,10 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1047, "SingleObjectInvoke completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.SingleInvokeTime, "SingleObjectInvoke completed in {Duration} ms", elapsedMilliseconds);
             }
 
-            _logger.LogInformation(1048, "SingleObjectInvoke to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.SingleInvokeDone, "SingleObjectInvoke to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -2707,10 +2707,10 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1050, "InvokeAsync completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.InvokeTime, "InvokeAsync completed in {Duration} ms", elapsedMilliseconds);
             }
 
-            _logger.LogInformation(1051, "InvokeAsync to {CacheName} completed with result: {ServerResult}", Name, response.Result);
+            _logger.LogInformation(LoggingEvents.InvokeDone, "InvokeAsync to {CacheName} completed with result: {ServerResult}", Name, response.Result);
             return response;
         }
 
@@ -2858,10 +2858,10 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1050, "Invoke completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.InvokeTime, "Invoke completed in {Duration} ms", elapsedMilliseconds);
             }
 
-            _logger.LogInformation(1051, "Invoke to {CacheName} completed with result: {ServerResult}", Name, response.Result);
+            _logger.LogInformation(LoggingEvents.InvokeDone, "Invoke to {CacheName} completed with result: {ServerResult}", Name, response.Result);
             return response;
         }
         #endregion
@@ -2909,7 +2909,7 @@ namespace Aldator.Client
                     throw new NotSupportedException("Unexpected event type routed to expiration handler.");
             }
 
-            _logger.LogDebug(1290, "Invoking expiration hander for {CacheName}[{Key}]", Name, key);
+            _logger.LogDebug(LoggingEvents.ExpirationHandler, "Invoking expiration hander for {CacheName}[{Key}]", Name, key);
             // ExpirationCallback is called with no null check and awaited without a timeout, so it
             // has to be set before such events arrive.
             ObjectDisposition disposition = await ExpirationCallback(key, reason).ConfigureAwait(false);
@@ -2949,7 +2949,7 @@ namespace Aldator.Client
             ValueFactoryResult< TValue> result;
             try
             {
-                _logger.LogDebug(1291, "Invoking LoadObject hander for {CacheName}[{Key}]", Name, key);
+                _logger.LogDebug(LoggingEvents.LoadObjectHandler, "Invoking LoadObject hander for {CacheName}[{Key}]", Name, key);
                 result = await LoadObjectCallback(key).ConfigureAwait(false);
             }
             catch
@@ -3005,7 +3005,7 @@ namespace Aldator.Client
             switch (response.Result)
             {
                 case ServerResult.Retrieved:
-                    _logger.LogDebug(1292, "Invoking StoreObject hander for {CacheName}[{Key}]", Name, key);
+                    _logger.LogDebug(LoggingEvents.StoreObjectHandler, "Invoking StoreObject hander for {CacheName}[{Key}]", Name, key);
                     await StoreObjectCallback(key, response.Value).ConfigureAwait(false);
                     break;
                 case ServerResult.NotFound:
@@ -3036,7 +3036,7 @@ namespace Aldator.Client
             {
                 key = _keyEncoder.FromBytes(objKey.ManagedKeyBytes);
             }
-            _logger.LogDebug(1293, "Invoking EraseObject hander for {CacheName}[{Key}]", Name, key);
+            _logger.LogDebug(LoggingEvents.EraseObjectHandler, "Invoking EraseObject hander for {CacheName}[{Key}]", Name, key);
             return EraseObjectCallback(key);
         }
 
@@ -3063,7 +3063,7 @@ namespace Aldator.Client
 
             try
             {
-                _logger.LogDebug(1294, "Invoking PostEvent hander for {CacheName}[{Key}]", Name, key);
+                _logger.LogDebug(LoggingEvents.PostedEventHandler, "Invoking PostEvent hander for {CacheName}[{Key}]", Name, key);
                 await PostedEventCallback(key, eventPayload).ConfigureAwait(false);
             }
             catch (Exception e)
@@ -3096,7 +3096,7 @@ namespace Aldator.Client
 
             try
             {
-                _logger.LogDebug(1295, "Invoking SingleObjectInvoke hander for {CacheName}[{Key}]", Name, key);
+                _logger.LogDebug(LoggingEvents.SingleObjectInvokeHandler, "Invoking SingleObjectInvoke hander for {CacheName}[{Key}]", Name, key);
                 return await SingleObjectInvokeCallback(key, invokeArgs).ConfigureAwait(false);
             }
             catch (Exception e)
@@ -3246,7 +3246,7 @@ namespace Aldator.Client
             {
                 // Cache hit within coherency interval. Return without having to contact AldaTor service.
                 Log.AccessObjectStop(ErrorCode.Success);
-                _logger.LogDebug(1001, "Within coherency interval, using locally cached instance.");
+                _logger.LogDebug(LoggingEvents.CacheHitInCoherencyInterval, "Within coherency interval, using locally cached instance.");
 
                 return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
@@ -3257,7 +3257,7 @@ namespace Aldator.Client
             else if (!options.FastReadVersion.IsEmpty && !lockObj && inProc.HitType != InProcHitType.None && inProc.Version == options.FastReadVersion)
             {
                 Log.AccessObjectStop(ErrorCode.Success);
-                _logger.LogDebug(1049, "'Fast read' cache hit, using locally cached instance.");
+                _logger.LogDebug(LoggingEvents.FastReadHit, "'Fast read' cache hit, using locally cached instance.");
 
                 return new CacheResponse<TKey, TValue>(ServerResult.Retrieved, "read", key, inProc.Object, InProcCacheResult.UncheckedHit, inProc.Version, LockToken.Empty, ReadResultFlags.None);
             }
@@ -3270,7 +3270,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1002, "Retrieval completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.RetrievalTime, "Retrieval completed in {Duration} ms", elapsedMilliseconds);
             }
 
             return response;
@@ -3302,7 +3302,7 @@ namespace Aldator.Client
                 {
                     response = ReadInternal(key, options, ReadFlags.None, LockToken.Empty, AccessOperation.Read, cancellationToken);
                 }
-                _logger.LogInformation(1003, "Read of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.ReadComplete, "Read of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3348,10 +3348,10 @@ namespace Aldator.Client
                     {
                         case ServerResult.Retrieved:
                             // We got an object, so return the response.
-                            _logger.LogInformation(1004, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                            _logger.LogInformation(LoggingEvents.ReadOrAddComplete, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                             return response;
                         case ServerResult.NotFound:
-                            _logger.LogTrace(1005, "Object not found, calling valueFactory to create object");
+                            _logger.LogTrace(LoggingEvents.ReadOrAddCallingFactory, "Object not found, calling valueFactory to create object");
 
                             ValueFactoryResult<TValue> factoryResult = null;
 
@@ -3372,18 +3372,18 @@ namespace Aldator.Client
                                 // Exception indicates that the callback determined that the object doesn't exist, so
                                 // return NotFound to the caller and ensure that the object is removed from the cache
                                 // if it exists in the cache.
-                                _logger.LogDebug(1006, "valueFactory did not return a value to add.");
+                                _logger.LogDebug(LoggingEvents.ReadOrAddFactoryNoValue, "valueFactory did not return a value to add.");
 
                                 // The remove's result is discarded, and NotFound is returned
                                 // whatever the grid held.
                                 Remove(key, cancellationToken);
-                                _logger.LogInformation(1004, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.NotFound);
+                                _logger.LogInformation(LoggingEvents.ReadOrAddComplete, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.NotFound);
                                 return new CacheResponse<TKey, TValue>(ServerResult.NotFound, key, InProcCacheResult.Removed, "read or add");
                             }
                             catch
                             {
                                 // Application callback generated an exception so propagate it.
-                                _logger.LogWarning(1007, "Unhandled exception thrown from supplied valueFactory callback.");
+                                _logger.LogWarning(LoggingEvents.ReadOrAddFactoryThrew, "Unhandled exception thrown from supplied valueFactory callback.");
                                 Remove(key, cancellationToken);
                                 throw;
                             }
@@ -3397,7 +3397,7 @@ namespace Aldator.Client
                             {
                                 case ServerResult.Added:
                                     // We added the object, so return success to the caller.
-                                    _logger.LogInformation(1004, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.Added);
+                                    _logger.LogInformation(LoggingEvents.ReadOrAddComplete, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, ServerResult.Added);
                                     return new CacheResponse<TKey, TValue>(ServerResult.Added, "read or add", key, factoryResult.ValueToAdd, addResponse.InProcCacheResult, addResponse.Version, addResponse.LockToken, ReadResultFlags.None);
                                 case ServerResult.AlreadyExistsError:
                                     // Object was added by another client, so retry the Read call.
@@ -3431,7 +3431,7 @@ namespace Aldator.Client
 
                                 if (issuedRequest)
                                 {
-                                    _logger.LogTrace(1008, "Polling to wait for another client to finish add operation.");
+                                    _logger.LogTrace(LoggingEvents.ReadOrAddStartPolling, "Polling to wait for another client to finish add operation.");
 
                                     // We're the first waiter for this object, so it's our job to poll the service
                                     // until the other caller finishes the add operation. Any other waiters will wait
@@ -3448,7 +3448,7 @@ namespace Aldator.Client
                                             pollResponse = ReadInternal(key, options, pollFlags, LockToken.Empty, AccessOperation.ReadThroughPoll, cancellationToken);
                                             if (pollResponse.Result != ServerResult.ReadThroughPending)
                                             {
-                                                _logger.LogTrace(1009, "Polling complete.");
+                                                _logger.LogTrace(LoggingEvents.ReadOrAddDonePolling, "Polling complete.");
                                                 break;
                                             }
 
@@ -3478,23 +3478,23 @@ namespace Aldator.Client
                                     // Return a response to this caller.
                                     if (pollResponse.Result == ServerResult.Retrieved)
                                     {
-                                        _logger.LogInformation(1004, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
+                                        _logger.LogInformation(LoggingEvents.ReadOrAddComplete, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
                                         return pollResponse;
                                     }
                                     else if (pollResponse.Result == ServerResult.NotFound)
                                     {
-                                        _logger.LogInformation(1004, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
+                                        _logger.LogInformation(LoggingEvents.ReadOrAddComplete, "ReadOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, pollResponse.Result);
                                         return pollResponse;
                                     }
                                     else
                                     {
-                                        _logger.LogWarning(1010, "Received unexpected server result {ServerResult} while polling for read-through completion for {CacheName} - {keyName}.", pollResponse.Result, Name, key);
+                                        _logger.LogWarning(LoggingEvents.ReadOrAddBadPollingResult, "Received unexpected server result {ServerResult} while polling for read-through completion for {CacheName} - {keyName}.", pollResponse.Result, Name, key);
                                         return pollResponse;
                                     }
                                 }
                                 else
                                 {
-                                    _logger.LogTrace(1011, "Waiting for another caller to finish add operation.");
+                                    _logger.LogTrace(LoggingEvents.ReadOrAddWaitingForPoller, "Waiting for another caller to finish add operation.");
                                     // Blocks until the poller, whether blocking or async,
                                     // completes its task, then loops back to read again.
                                     pollCompletionTask.Wait();
@@ -3567,7 +3567,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1012, "Removal completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.RemoveTime, "Removal completed in {Duration} ms", elapsedMilliseconds);
             }
 
             switch (response.ErrorCode)
@@ -3607,7 +3607,7 @@ namespace Aldator.Client
                 // No tokens and RemoveFlags.None: removes even a locked object, which is why
                 // ReadOrAdd and OnLoadObjectAsync use it to clear a key.
                 CacheResponse<TKey, TValue> response = RemoveInternal(key, RemoveFlags.None, LockToken.Empty, VersionToken.Empty, "remove", AccessOperation.Remove, cancellationToken);
-                _logger.LogInformation(1013, "Remove {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.RemoveComplete, "Remove {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3631,7 +3631,7 @@ namespace Aldator.Client
             {
                 // RemoveLocked with the caller's token, mirroring RemoveLockedAsync.
                 CacheResponse<TKey, TValue> response = RemoveInternal(key, RemoveFlags.RemoveLocked, lockToken, VersionToken.Empty, "remove locked", AccessOperation.RemoveLocked, cancellationToken);
-                _logger.LogInformation(1014, "RemoveLocked {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.RemoveLockedComplete, "RemoveLocked {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3655,7 +3655,7 @@ namespace Aldator.Client
                 // The version is checked on the server; a mismatch returns VersionMismatchError
                 // and leaves the local copies in place.
                 CacheResponse<TKey, TValue> response = RemoveInternal(key, RemoveFlags.RemoveIfSameVersion, LockToken.Empty, version, "remove (optimistic)", AccessOperation.RemoveOptimistic, cancellationToken);
-                _logger.LogInformation(1015, "RemoveOptimistic {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.RemoveOptimisticComplete, "RemoveOptimistic {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3713,7 +3713,7 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1016, "Put operation completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.PutTime, "Put operation completed in {Duration} ms", elapsedMilliseconds);
                 }
                 return response;
             }
@@ -3737,7 +3737,7 @@ namespace Aldator.Client
                 // No existence condition, so the result is Added or Updated depending on whether
                 // the key existed.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, PutFlags.None, "add or update", policy, tags, LockToken.Empty, VersionToken.Empty, AccessOperation.AddOrUpdate, cancellationToken);
-                _logger.LogInformation(1017, "AddOrUpdate of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.AddOrUpdateComplete, "AddOrUpdate of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3760,7 +3760,7 @@ namespace Aldator.Client
                 // ObjMustNotExist makes an existing key come back as AlreadyExistsError, which the
                 // blocking ReadOrAdd loop uses to retry its read.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, PutFlags.ObjMustNotExist, "add", policy, tags, LockToken.Empty, VersionToken.Empty, AccessOperation.Add, cancellationToken);
-                _logger.LogInformation(1018, "Add of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.AddComplete, "Add of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3782,7 +3782,7 @@ namespace Aldator.Client
                 CreatePolicy policy = createPolicy ?? _defaultCreatePolicy;
                 // Add and lock in one request; the lock token arrives in the response.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, PutFlags.ObjMustNotExist | PutFlags.LockOnCreate, "add and lock", policy, tags, LockToken.Empty, VersionToken.Empty, AccessOperation.AddExclusive, cancellationToken);
-                _logger.LogInformation(1019, "AddExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.AddExclusiveComplete, "AddExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3835,7 +3835,7 @@ namespace Aldator.Client
                 // ObjMustExist, plus UpdateTimeout when set above, with no lock and no version
                 // token.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, flags, "update", policy, tags, LockToken.Empty, VersionToken.Empty, AccessOperation.Update, cancellationToken);
-                _logger.LogInformation(1020, "Update of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.UpdateComplete, "Update of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3867,7 +3867,7 @@ namespace Aldator.Client
                 // Unlocks on a successful update, like the async release variant.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, flags, "update and release lock", policy,
                     tags, lockToken, VersionToken.Empty, AccessOperation.UpdateAndRelease, cancellationToken);
-                _logger.LogInformation(1021, "UpdateAndReleaseExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.UpdateAndReleaseComplete, "UpdateAndReleaseExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3896,7 +3896,7 @@ namespace Aldator.Client
                 (PutFlags flags, CreatePolicy policy) = ProcessUpdatePolicy(PutFlags.ObjMustExist | PutFlags.UpdateLockedObj, updatePolicy);
                 // Keeps the lock after a successful update, like the async retain variant.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, flags, "update and retain lock", policy, tags, lockToken, VersionToken.Empty, AccessOperation.UpdateAndRetain, cancellationToken);
-                _logger.LogInformation(1022, "UpdateAndRetainExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.UpdateAndRetainComplete, "UpdateAndRetainExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3920,7 +3920,7 @@ namespace Aldator.Client
                 // The version token goes out with UpdateIfSameVersion; a mismatch becomes
                 // VersionMismatchError.
                 CacheResponse<TKey, TValue> response = PutInternal(key, value, flags, "update (optimistic)", policy, tags, LockToken.Empty, version, AccessOperation.UpdateOptimistic, cancellationToken);
-                _logger.LogInformation(1023, "UpdateOptimistic of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.UpdateOptimisticComplete, "UpdateOptimistic of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -3953,12 +3953,12 @@ namespace Aldator.Client
                 ++synchronizer.PendingExclusiveRequestCount;
             }
 
-            _logger.LogTrace(1024, "Waiting for exclusive access among callers of this cache instance.");
+            _logger.LogTrace(LoggingEvents.WaitForExclusive, "Waiting for exclusive access among callers of this cache instance.");
 
             // Wait until we have access to this key
             synchronizer.Mutex.Wait(ct);
 
-            _logger.LogTrace(1025, "Exclusive access obtained for this cache instance. Polling service.");
+            _logger.LogTrace(LoggingEvents.DoneWaitingForExclusive, "Exclusive access obtained for this cache instance. Polling service.");
 
             try
             {
@@ -3968,7 +3968,7 @@ namespace Aldator.Client
                 {
                     if (ct.IsCancellationRequested)
                     {
-                        _logger.LogDebug(1026, "Cancellation requested by caller.");
+                        _logger.LogDebug(LoggingEvents.ExclusivePollingCanceled, "Cancellation requested by caller.");
                         ct.ThrowIfCancellationRequested();
                     }
 
@@ -4061,7 +4061,7 @@ namespace Aldator.Client
                 {
                     // We didn't get an object, so call the supplied factory function to create
                     // it and add to the cache.
-                    _logger.LogTrace(1028, "Object not found, calling valueFactory to create object");
+                    _logger.LogTrace(LoggingEvents.ReadExOrAddCallingFactory, "Object not found, calling valueFactory to create object");
 
                     ValueFactoryResult<TValue> factoryResult = null;
 
@@ -4082,7 +4082,7 @@ namespace Aldator.Client
                         // Exception indicates that the callback determined that the object doesn't exist, so
                         // return NotFound to the caller and ensure that the object is removed from the cache
                         // if it exists in the cache.
-                        _logger.LogDebug(1029, "valueFactory did not return a value to add.");
+                        _logger.LogDebug(LoggingEvents.ReadExOrAddFactoryNoValue, "valueFactory did not return a value to add.");
 
                         // This causes the lock to be released
                         Remove(key, cancellationToken);
@@ -4091,7 +4091,7 @@ namespace Aldator.Client
                     catch
                     {
                         // Application callback generated an exception
-                        _logger.LogWarning(1030, "Unhandled exception thrown from supplied valueFactory callback.");
+                        _logger.LogWarning(LoggingEvents.ReadExOrAddFactoryThrew, "Unhandled exception thrown from supplied valueFactory callback.");
                         // This causes the lock to be released
                         Remove(key, cancellationToken);
                         throw;
@@ -4116,7 +4116,7 @@ namespace Aldator.Client
             }, 
             cancellationToken);
 
-            _logger.LogInformation(1031, "ReadExclusiveOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+            _logger.LogInformation(LoggingEvents.ReadExclusiveOrAddDone, "ReadExclusiveOrAdd of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
             return response;
         }
 
@@ -4166,7 +4166,7 @@ namespace Aldator.Client
                     return ReadInternal(key, options, ReadFlags.ReadAndLock, LockToken.Empty, AccessOperation.ReadExclusive, cancellationToken);
                 },
                     cancellationToken);
-                _logger.LogInformation(1027, "ReadExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.ReadExclusiveDone, "ReadExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -4192,7 +4192,7 @@ namespace Aldator.Client
                 // AlreadyLockedError.
                 CacheResponse<TKey, TValue> response = ReadInternal(key, options, ReadFlags.ReadAndLock, LockToken.Empty, 
                     AccessOperation.ReadExclusive, cancellationToken);
-                _logger.LogInformation(1032, "TryReadExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.TryReadExclusiveDone, "TryReadExclusive of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -4223,7 +4223,7 @@ namespace Aldator.Client
             {
                 // With the caller's token, a lock held by someone else maps to AlreadyLockedError.
                 CacheResponse<TKey, TValue> response = ReadInternal(key, options, ReadFlags.ReadAndLock, lockToken, AccessOperation.ReadLocked, cancellationToken);
-                _logger.LogInformation(1033, "ReadLocked of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.ReadLockedDone, "ReadLocked of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -4250,7 +4250,7 @@ namespace Aldator.Client
             if (logging)
             {
                 var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                _logger.LogDebug(1034, "AcquireLock completed in {Duration} ms", elapsedMilliseconds);
+                _logger.LogDebug(LoggingEvents.AcquireLockTime, "AcquireLock completed in {Duration} ms", elapsedMilliseconds);
             }
 
             switch (response.ErrorCode)
@@ -4286,7 +4286,7 @@ namespace Aldator.Client
                     return AcquireLockInternal(key, LockToken.Empty, "acquire lock", AccessOperation.AcquireLock, cancellationToken);
                 },
                     cancellationToken);
-                _logger.LogInformation(1035, "GetExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.GetExclusiveDone, "GetExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -4317,7 +4317,7 @@ namespace Aldator.Client
                     // AlreadyLockedError with an empty token.
                     response = new CacheResponse<TKey, TValue>(ServerResult.AlreadyLockedError, "refresh lock", key, InProcCacheResult.NotUsed, VersionToken.Empty, LockToken.Empty);
                 }
-                _logger.LogInformation(1036, "RefreshExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.RefreshLockDone, "RefreshExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }
@@ -4354,7 +4354,7 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1037, "ReleaseExclusiveLock completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.ReleaseLockTime, "ReleaseExclusiveLock completed in {Duration} ms", elapsedMilliseconds);
                 }
 
                 switch (response.ErrorCode)
@@ -4374,7 +4374,7 @@ namespace Aldator.Client
                     default:
                         throw AldatorException.GetException("release lock", (int)response.ErrorCode, key.ToString());
                 }
-                _logger.LogInformation(1038, "ReleaseExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
+                _logger.LogInformation(LoggingEvents.ReleaseLockDone, "ReleaseExclusiveLock of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
                 return cacheResponse;
             }
         }
@@ -4420,9 +4420,9 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1039, "GetMetadata completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.GetMetaTime, "GetMetadata completed in {Duration} ms", elapsedMilliseconds);
                 }
-                _logger.LogInformation(1040, "GetMetadata of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
+                _logger.LogInformation(LoggingEvents.GetMetaDone, "GetMetadata of {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, cacheResponse.Result);
                 return cacheResponse;
             }
         }
@@ -4448,7 +4448,7 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1041, "Clear completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.ClearTime, "Clear completed in {Duration} ms", elapsedMilliseconds);
                 }
                 
                 if (response.ErrorCode != ErrorCode.Success)
@@ -4459,7 +4459,7 @@ namespace Aldator.Client
                 }
                 else
                 {
-                    _logger.LogInformation(1042, "Clear of {CacheName} completed successfully.", Name);
+                    _logger.LogInformation(LoggingEvents.ClearDone, "Clear of {CacheName} completed successfully.", Name);
                 }
             }
         }
@@ -4484,9 +4484,9 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1043, "QueryObjectCount completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.QueryCountTime, "QueryObjectCount completed in {Duration} ms", elapsedMilliseconds);
                 }
-                _logger.LogInformation(1044, "QueryObjectCount of {CacheName} completed successfully ({count} objects).", Name, count);
+                _logger.LogInformation(LoggingEvents.QueryCountDone, "QueryObjectCount of {CacheName} completed successfully ({count} objects).", Name, count);
                 return count;
             }
         }
@@ -4568,10 +4568,10 @@ namespace Aldator.Client
                 if (logging)
                 {
                     var elapsedMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1045, "PostEvent completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.PostEventTime, "PostEvent completed in {Duration} ms", elapsedMilliseconds);
                 }
 
-                _logger.LogInformation(1046, "PostEvent to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
+                _logger.LogInformation(LoggingEvents.PostEventDone, "PostEvent to {CacheName}[{Key}] completed with result: {ServerResult}", Name, key, response.Result);
                 return response;
             }
         }

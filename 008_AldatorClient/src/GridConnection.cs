@@ -838,28 +838,28 @@ namespace Aldator.Client
         /// </summary>
         void LogConfiguration()
         {
-            _logger.LogInformation(2001, "Use secure connection: {UseSecure}", UseSecure);
-            _logger.LogInformation(2002, "Max conn pool size: {MaxPoolSize}", MaxPoolSize);
-            _logger.LogInformation(2003, "Max request retries: {MaxRequestRetries}", MaxRequestRetries);
-            _logger.LogInformation(2004, "Event handling connections: {EventConnCount}", EventConnectionCount);
+            _logger.LogInformation(LoggingEvents.UseSecure, "Use secure connection: {UseSecure}", UseSecure);
+            _logger.LogInformation(LoggingEvents.MaxPoolSize, "Max conn pool size: {MaxPoolSize}", MaxPoolSize);
+            _logger.LogInformation(LoggingEvents.MaxRequestRetries, "Max request retries: {MaxRequestRetries}", MaxRequestRetries);
+            _logger.LogInformation(LoggingEvents.EventConnectionCount, "Event handling connections: {EventConnCount}", EventConnectionCount);
             // Reading IsLocalClient can throw here for an empty or mixed gateway list, which
             // aborts the Connect call that invoked this method.
             if (!IsLocalClient && EventConnectionCount > 1)
             {
-                _logger.LogInformation(2005, "Only one event handling connection will be used because this is a remote client application.");
+                _logger.LogInformation(LoggingEvents.OneEventConnection, "Only one event handling connection will be used because this is a remote client application.");
             }
 
             // Gateways are numbered from 1, in collection order.
             int counter = 1;
             foreach (var gateway in BootstrapGateways)
             {
-                _logger.LogInformation(2006, "Bootstrap gateway {GatewayCounter}: {Host}:{Port}", counter, gateway.Host, gateway.Port);
+                _logger.LogInformation(LoggingEvents.BootstrapGateway, "Bootstrap gateway {GatewayCounter}: {Host}:{Port}", counter, gateway.Host, gateway.Port);
                 counter++;
             }
 
-            _logger.LogInformation(2008, "IgnoreKeyAppId: {IgnoreKeyAppId}", IgnoreKeyAppId);
-            _logger.LogInformation(2007, "Not ready timeout: {NotReadyTimeoutSecs} seconds", NotReadyTimeoutSecs);
-            _logger.LogInformation(2009, "Gateway mode: {GatewayMode}", GatewayMode);
+            _logger.LogInformation(LoggingEvents.IgnoreKeyAppId, "IgnoreKeyAppId: {IgnoreKeyAppId}", IgnoreKeyAppId);
+            _logger.LogInformation(LoggingEvents.NotReadyTimeout, "Not ready timeout: {NotReadyTimeoutSecs} seconds", NotReadyTimeoutSecs);
+            _logger.LogInformation(LoggingEvents.GatewayMode, "Gateway mode: {GatewayMode}", GatewayMode);
             _logger.LogInformation(2010, "Keepalive idle time: {KeepaliveIdleTime}", KeepaliveIdleTime);
             _logger.LogInformation(2011, "Bootstrap connect timeout: {BootstrapConnectTimeout}", BootstrapConnectTimeout);
             _logger.LogInformation(2012, "Gateway recovery delay: {GatewayRecoveryDelay}", GatewayRecoveryDelay);
@@ -1049,11 +1049,11 @@ namespace Aldator.Client
                     // Elapsed covers parameter encoding, the remote call and building the
                     // response.
                     double elapsedMilliseconds = sw.Elapsed.TotalMilliseconds;
-                    _logger.LogDebug(1052, "InvokeOnce completed in {Duration} ms", elapsedMilliseconds);
+                    _logger.LogDebug(LoggingEvents.InvokeOnceTime, "InvokeOnce completed in {Duration} ms", elapsedMilliseconds);
                 }
 
                 // Logged at Information level on every call, whatever the debug setting.
-                _logger.LogInformation(1053, "InvokeOnce to completed with result: {ServerResult}", response.Result);
+                _logger.LogInformation(LoggingEvents.InvokeOnceDone, "InvokeOnce to completed with result: {ServerResult}", response.Result);
                 return response;
             }
         }

@@ -188,25 +188,25 @@ namespace Aldator.Client.GridDeployment
                     Process p = procs[0];
                     p.EnableRaisingEvents = true; // must set this after the process has started
                     p.Exited += (sender, e) => OnAldatorServiceExited(e);
-                    _logger.LogInformation(new EventId(1401),
+                    _logger.LogInformation(new EventId(LoggingEvents.HookedSydavanServiceExit),
                         "Successfully hooked the AldaTor service's process exit event");
                 }
                 else if (procs.Length > 1)
                 {
-                    _logger.LogWarning(new EventId(1402),
+                    _logger.LogWarning(new EventId(LoggingEvents.WarnMultipleSydavanServices),
                         "Unable to hook into AldaTor service's exit event. Multiple {serviceName} processes were found.",
                         serviceProcName);
                 }
                 else
                 {
-                    _logger.LogWarning(new EventId(1403),
+                    _logger.LogWarning(new EventId(LoggingEvents.WarnSydavanServiceNotFound),
                         "Unable to hook into AldaTor service's exit event. A {serviceName} process was not found.",
                         serviceProcName);
                 }
             }
             catch (Exception e)
             {
-                _logger.LogWarning(new EventId(1404),
+                _logger.LogWarning(new EventId(LoggingEvents.CantHookIntoSydavanService),
                     "Unable to hook into AldaTor service's exit event ({ErrMessage}). This worker process may not shut down " +
                     "automatically if the AldaTor service is stopped. (This warning can be ignored during debugging)",
                     e.Message);

@@ -384,13 +384,13 @@ namespace Aldator.Client.Net {
                         Stream stream = conn.GetStream();
                         await GetClientCacheSizeRequest.WriteToStreamAsync(stream, true, CancellationToken.None).ConfigureAwait(false);
                         await GetClientCacheSizeResponse.ReadResponseAsync(stream).ConfigureAwait(false);
-                        _logger.LogTrace(1501, "Keepalive ping to {IP}:{Port} completed.", IP, Port);
+                        _logger.LogTrace(LoggingEvents.KeepaliveCompleted, "Keepalive ping to {IP}:{Port} completed.", IP, Port);
                     }
                     catch (Exception ex) {
                         conn.CloseOnDispose = true;
-                        _logger.LogWarning(1502, 
+                        _logger.LogWarning(LoggingEvents.KeepaliveFailed, 
                                            "Keepalive ping failed to {IP}:{Port}. The connection will be closed.", IP, Port);
-                        _logger.LogDebug(1503, ex, "Exception details");
+                        _logger.LogDebug(LoggingEvents.KeepaliveException, ex, "Exception details");
                     }
                     finally {
                         conn.Dispose();

@@ -200,7 +200,7 @@ namespace Aldator.Client.Net
                     if (MessagingHelper.IsConnectivityException(e))
                     {
                         Trace.Log.ConnectionError();
-                        _logger.LogDebug(1303, "Error connecting to {Host}", gw.IP.ToString());
+                        _logger.LogDebug(LoggingEvents.ConnectionError, "Error connecting to {Host}", gw.IP.ToString());
                         if (gw != null)
                         {
                             gw.Failed = true;
@@ -211,7 +211,7 @@ namespace Aldator.Client.Net
                         continue;
                     }
 
-                    _logger.LogError(1304, e, "An unexpected error occurred making request to {Host}.", e);
+                    _logger.LogError(LoggingEvents.UnexpectedConnectionError, e, "An unexpected error occurred making request to {Host}.", e);
                     throw;
                 }
 
@@ -311,7 +311,7 @@ namespace Aldator.Client.Net
                     if (MessagingHelper.IsConnectivityException(e))
                     {
                         Trace.Log.ConnectionError();
-                        _logger.LogDebug(1305, "Error connecting to {Host}", gw.IP.ToString());
+                        _logger.LogDebug(LoggingEvents.ConnectionErrorAsync, "Error connecting to {Host}", gw.IP.ToString());
                         if (gw != null)
                         {
                             gw.Failed = true;
@@ -322,7 +322,7 @@ namespace Aldator.Client.Net
                         continue;
                     }
 
-                    _logger.LogError(1306, e, "An unexpected error occurred making request to {Host}.", e);
+                    _logger.LogError(LoggingEvents.UnexpectedConnectionErrorAsync, e, "An unexpected error occurred making request to {Host}.", e);
                     throw;
                 }
 
@@ -431,11 +431,11 @@ namespace Aldator.Client.Net
                     var elapsed = DateTime.UtcNow - retryStartTime;
                     if (elapsed > _notReadyTimeout)
                     {
-                        _logger.LogTrace(1308, "{ErrorCode} retries exhausted during PutAsync, returning error.", response.ErrorCode);
+                        _logger.LogTrace(LoggingEvents.LowMemRetriesExhausted, "{ErrorCode} retries exhausted during PutAsync, returning error.", response.ErrorCode);
                         break;
                     }
 
-                    _logger.LogTrace(1307, "PutAsync operation returned {ErrorCode}, retrying.", response.ErrorCode);
+                    _logger.LogTrace(LoggingEvents.LowMemRetry, "PutAsync operation returned {ErrorCode}, retrying.", response.ErrorCode);
                     // Delay to give grid time to apply new state (client will be informed of NotReady condition at a time that
                     // may precede grid transitioning to a ready state). So we retry until grid is ready or NotReadyTimeout
                     // is reached. We delay 5 ms for retries in the first second of waiting, as client's partition map is
@@ -483,11 +483,11 @@ namespace Aldator.Client.Net
                     var elapsed = DateTime.UtcNow - retryStartTime;
                     if (elapsed > _notReadyTimeout)
                     {
-                        _logger.LogTrace(1308, "{ErrorCode} retries exhausted during Put, returning error.", response.ErrorCode);
+                        _logger.LogTrace(LoggingEvents.LowMemRetriesExhausted, "{ErrorCode} retries exhausted during Put, returning error.", response.ErrorCode);
                         break;
                     }
 
-                    _logger.LogTrace(1307, "Put operation returned {ErrorCode}, retrying.", response.ErrorCode);
+                    _logger.LogTrace(LoggingEvents.LowMemRetry, "Put operation returned {ErrorCode}, retrying.", response.ErrorCode);
                     // Delay to give grid time to apply new state (client will be informed of NotReady condition at a time that
                     // may precede grid transitioning to a ready state). So we retry until grid is ready or NotReadyTimeout
                     // is reached. We delay 5 ms for retries in the first second of waiting, as client's partition map is
@@ -1758,7 +1758,7 @@ namespace Aldator.Client.Net
 
         private void ReregisterRemoteStoreAccess()
         {
-            _logger.LogWarning(1302, "Reregistering remote store access for store: {ConnString}.", this.GridConnection.ConnectionString);
+            _logger.LogWarning(LoggingEvents.ReregisterRemoteStoreAccess, "Reregistering remote store access for store: {ConnString}.", this.GridConnection.ConnectionString);
             _remoteStoreRegistrationGuard.Wait();
             try
             {
@@ -1835,7 +1835,7 @@ namespace Aldator.Client.Net
 
         private async Task ReregisterRemoteStoreAccessAsync()
         {
-            _logger.LogWarning(1301, "Reregistering remote store access for store: {ConnString}.", this.GridConnection.ConnectionString);
+            _logger.LogWarning(LoggingEvents.ReregisterRemoteStoreAccessAsync, "Reregistering remote store access for store: {ConnString}.", this.GridConnection.ConnectionString);
             await _remoteStoreRegistrationGuard.WaitAsync().ConfigureAwait(false);
             try
             {
