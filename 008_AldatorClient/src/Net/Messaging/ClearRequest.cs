@@ -31,7 +31,7 @@ namespace Aldator.Client.Net.Messaging
         private static void InitMessageHeader(ref MessageHeader hdr, uint appId, bool isLocalClient)
         {
 			hdr.Code = MessageHeaderCode.MessageHeader;
-			hdr.Version = 200;
+			hdr.Version = MessageHeader.MessageHeaderVersion;
 			hdr.ProcessId = ClientInfo.ProcessId;
 			hdr.InitCount = 1;
             hdr.ClientVersion = 328;

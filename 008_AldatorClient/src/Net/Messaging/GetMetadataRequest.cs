@@ -32,7 +32,7 @@ namespace Aldator.Client.Net.Messaging
         public static void InitMessageHeader(ref MessageHeader hdr, ref ObjectKey key, bool isLocalClient)
         {
             hdr.Code = MessageHeaderCode.MessageHeader;
-            hdr.Version = 200;
+            hdr.Version = MessageHeader.MessageHeaderVersion;
             hdr.ProcessId = ClientInfo.ProcessId;
             hdr.InitCount = 1;
             hdr.ClientVersion = 328;

@@ -171,7 +171,7 @@ namespace Aldator.Client.Net.Messaging
             bool isLocalClient, uint chunkKeyCount = 0, uint effectiveChunkSize = 0)
         {
             hdr.Code = MessageHeaderCode.MessageHeader;
-            hdr.Version = 200;
+            hdr.Version = MessageHeader.MessageHeaderVersion;
             hdr.ProcessId = ClientInfo.ProcessId;
             hdr.InitCount = 1;
             hdr.ClientVersion = 328;

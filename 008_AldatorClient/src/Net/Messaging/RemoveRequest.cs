@@ -44,7 +44,7 @@ namespace Aldator.Client.Net.Messaging
         private static void InitMessageHeader(ref MessageHeader hdr, ref ObjectKey key, VersionToken version, LockToken lockToken, RemoveFlags flags, bool isLocalClient)
         {
             hdr.Code = MessageHeaderCode.MessageHeader;
-            hdr.Version = 200;
+            hdr.Version = MessageHeader.MessageHeaderVersion;
             hdr.ProcessId = ClientInfo.ProcessId;
             hdr.InitCount = 1;
             hdr.ClientVersion = 328;

@@ -34,7 +34,7 @@ namespace Aldator.Client.Net.Messaging
             }
 
             hdr.Code = MessageHeaderCode.MessageHeader;
-            hdr.Version = 200;
+            hdr.Version = MessageHeader.MessageHeaderVersion;
             hdr.ProcessId = ClientInfo.ProcessId;
             hdr.InitCount = 1;
             hdr.ClientVersion = 328;

@@ -59,7 +59,7 @@ namespace Aldator.Client.Net.Messaging
         public static void InitMessageHeader(ref MessageHeader hdr, ref ObjectKey key, ref SydavanObjMetadata sydavanObjMetadata, LockToken lockToken, PutFlags flags, bool isLocalClient)
         {
             hdr.Code = MessageHeaderCode.MessageHeader;
-            hdr.Version = 200;
+            hdr.Version = MessageHeader.MessageHeaderVersion;
             hdr.ProcessId = ClientInfo.ProcessId;
             hdr.InitCount = 1;
             hdr.ClientVersion = 328;
