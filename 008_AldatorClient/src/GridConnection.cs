@@ -389,21 +389,21 @@ namespace Aldator.Client
         /// <summary>
         /// Default 16; the maxPoolSize option accepts 1 through 128.
         /// </summary>
-        internal int MaxPoolSize { get; private set; } = 16;
+        internal int MaxPoolSize { get; private set; } = ConnectionDefaults.MaxPoolSize;
 
         /// <summary>
         /// Default 2; maxRequestRetries accepts any non-negative integer, so 0 is allowed.
         /// </summary>
-        internal int MaxRequestRetries { get; private set; } = 2;
+        internal int MaxRequestRetries { get; private set; } = ConnectionDefaults.MaxRequestRetries;
 
         /// <summary>
         /// Default 4; eventConnectionCount accepts 0 and up. LogConfiguration notes that only one
         /// is used when the client is not local.
         /// </summary>
-        internal int EventConnectionCount { get; private set; } = 4;
+        internal int EventConnectionCount { get; private set; } = ConnectionDefaults.EventConnectionCount;
 
         //NotReadyTimeoutSecs - Skip a potentially not-ready partition after this time. 2.0 seconds is the default.
-        internal double NotReadyTimeoutSecs { get; private set; } = 2;
+        internal double NotReadyTimeoutSecs { get; private set; } = ConnectionDefaults.NotReadyTimeoutSecs;
 
         /// <summary>
         /// Filled by the parse, from explicit hosts or the '~' params, or by the provider loop in
@@ -623,7 +623,7 @@ namespace Aldator.Client
                             int size;
                             // Inclusive range 1 to 128: '0' and '129' throw, as does a non-integer
                             // such as '16.5'.
-                            if (!int.TryParse(tokenPair[1], out size) || size < 1 || size > 128)
+                            if (!int.TryParse(tokenPair[1], out size) || size < 1 || size > ConnectionDefaults.ConnectionPoolLimit)
                             {
                                 throw new ArgumentException("Invalid maxPoolSize setting. Expecting positive integer between 1 and 128 (inclusive).", "connString");
                             }
