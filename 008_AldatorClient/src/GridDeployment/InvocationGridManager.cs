@@ -439,10 +439,10 @@ namespace Aldator.Client.GridDeployment
                         var codeKeyData = Convert.FromBase64String(existingIg.CodeLocation);
                         // CodeLocation was written as base64 of the archive key's bytes; a decoded
                         // length other than 40 throws before anything is removed.
-                        if (codeKeyData.Length != 40)
+                        if (codeKeyData.Length != ObjectKey.Size)
                             throw new InvalidOperationException("Expecting key to zip file to be 40 bytes.");
 
-                        ObjectKey zipFileKey = new ObjectKey(codeKeyData, 0, 40);
+                        ObjectKey zipFileKey = new ObjectKey(codeKeyData, 0, ObjectKey.Size);
 
                         conn.Store.Remove(zipFileKey, VersionToken.Empty, LockToken.Empty, RemoveFlags.None);
                         // Falls into the shared branch, so the descriptor is removed after the
@@ -648,10 +648,10 @@ namespace Aldator.Client.GridDeployment
             // Reverses the encoding done in DeployZipThroughService, turning the base64 text back
             // into the key's bytes.
             byte[] codeLocationKey = Convert.FromBase64String(ig.CodeLocation);
-            if (codeLocationKey.Length != 40)
+            if (codeLocationKey.Length != ObjectKey.Size)
                 throw new InvalidOperationException("Expecting key to zip file to be 40 bytes.");
 
-            ObjectKey zipFileKey = new ObjectKey(codeLocationKey, 0, 40);
+            ObjectKey zipFileKey = new ObjectKey(codeLocationKey, 0, ObjectKey.Size);
 
             var readFileResponse = conn.Store.Read(zipFileKey, LockToken.Empty, VersionToken.Empty, ReadFlags.None,
                     keyList: null,

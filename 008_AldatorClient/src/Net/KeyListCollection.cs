@@ -61,7 +61,7 @@ namespace Aldator.Client.Net
                 KeyListHeader keyListHeader = KeyListHeader.Deserialize(keyListBytes);
                 Count = (int)keyListHeader.KeyCount;
                 // validate sizes
-                int expectedLength = KeyListHeader.Size + Count * 40;
+                int expectedLength = KeyListHeader.Size + Count * ObjectKey.Size;
                 if (keyListBytes.Length != expectedLength)
                 {
                     throw new ArgumentException(
@@ -71,13 +71,13 @@ namespace Aldator.Client.Net
             }
             else
             {
-                if (keyListBytes.Length % 40 != 0)
+                if (keyListBytes.Length % ObjectKey.Size != 0)
                 {
                     throw new ArgumentException(
                         String.Format("Array containing key list has invalid length: {0}",
                                       keyListBytes.Length), "keyListBytes");
                 }
-                Count = keyListBytes.Length / 40;
+                Count = keyListBytes.Length / ObjectKey.Size;
             }
         }
 
@@ -88,8 +88,8 @@ namespace Aldator.Client.Net
             int position = _hasHeader ? KeyListHeader.Size : 0;
             for(int i = 0;i < this.Count; i++)
             {
-                yield return new ObjectKey(_keyListBytes, position, 40);
-                position += 40;
+                yield return new ObjectKey(_keyListBytes, position, ObjectKey.Size);
+                position += ObjectKey.Size;
             }
         }
 
@@ -111,11 +111,11 @@ namespace Aldator.Client.Net
                 if (index < 0)
                     throw new ArgumentOutOfRangeException("index", "index is less than 0");
                 
-                int position = index * 40;
+                int position = index * ObjectKey.Size;
                 if (_hasHeader)
                     position += KeyListHeader.Size;
                 
-                return new ObjectKey(_keyListBytes, position, 40);
+                return new ObjectKey(_keyListBytes, position, ObjectKey.Size);
             }
         }
 

@@ -314,10 +314,10 @@ namespace Aldator.Client.Net.Messaging
                 {
                     // read keys in block of 250 keys at a time
                     var keysToRead = remainingKeys < 250 ? remainingKeys : 250;
-                    MessagingHelper.Recv(stream, keyBuffer, keysToRead * 40);
+                    MessagingHelper.Recv(stream, keyBuffer, keysToRead * ObjectKey.Size);
                     for (int i = 0; i < keysToRead; i++)
                     {
-                        yield return new ObjectKey(keyBuffer, i * 40, 40);
+                        yield return new ObjectKey(keyBuffer, i * ObjectKey.Size, ObjectKey.Size);
                     }
 
                     remainingKeys -= keysToRead;
@@ -343,7 +343,7 @@ namespace Aldator.Client.Net.Messaging
                 {
                     // read keys in block of 250 keys at a time
                     int keysToRead = remainingKeys < 250 ? remainingKeys : 250;
-                    MessagingHelper.Recv(stream, keyBuffer, keysToRead * 40);
+                    MessagingHelper.Recv(stream, keyBuffer, keysToRead * ObjectKey.Size);
                     remainingKeys -= keysToRead;
                 }
             }

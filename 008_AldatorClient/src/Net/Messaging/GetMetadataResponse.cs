@@ -346,7 +346,7 @@ namespace Aldator.Client.Net.Messaging
 
         private static async Task<ObjectKey[]> ReadAdditionalParentKeysAsync(Stream stream, int additionalParentKeyCount)
         {
-            const int keyLength = 40;
+            const int keyLength = ObjectKey.Size;
             int payloadLength = keyLength * additionalParentKeyCount;
             byte[] readBuffer = new byte[payloadLength];
             await MessagingHelper.RecvAsync(stream, readBuffer, payloadLength).ConfigureAwait(false);
@@ -356,7 +356,7 @@ namespace Aldator.Client.Net.Messaging
 
         private static ObjectKey[] ReadAdditionalParentKeys(Stream stream, int additionalParentKeyCount)
         {
-            const int keyLength = 40;
+            const int keyLength = ObjectKey.Size;
             int payloadLength = keyLength * additionalParentKeyCount;
             byte[] readBuffer = new byte[payloadLength];
             MessagingHelper.Recv(stream, readBuffer, payloadLength);
@@ -366,7 +366,7 @@ namespace Aldator.Client.Net.Messaging
 
         private static ObjectKey[] BufferToKeys(byte[] readBuffer, int keyCount)
         {
-            const int keyLength = 40;
+            const int keyLength = ObjectKey.Size;
             var additionalParentKeys = new ObjectKey[keyCount];
 
             int count = 0;

@@ -148,9 +148,9 @@ namespace Aldator.Client.Net.Messaging
                     messageHeader.Param3 = reader.ReadUInt32();
                     messageHeader.Param4 = reader.ReadUInt32();
                     messageHeader.Param5 = reader.ReadUInt32();
-                    messageHeader.Key = new ObjectKey(reader.ReadBytes(40), 0, 40);
-                    messageHeader.Key1 = new ObjectKey(reader.ReadBytes(40), 0, 40);
-                    messageHeader.Key2 = new ObjectKey(reader.ReadBytes(40), 0, 40);
+                    messageHeader.Key = new ObjectKey(reader.ReadBytes(ObjectKey.Size), 0, ObjectKey.Size);
+                    messageHeader.Key1 = new ObjectKey(reader.ReadBytes(ObjectKey.Size), 0, ObjectKey.Size);
+                    messageHeader.Key2 = new ObjectKey(reader.ReadBytes(ObjectKey.Size), 0, ObjectKey.Size);
 
                     messageHeader.TotalLength = reader.ReadUInt32();
                     messageHeader.DataLength = reader.ReadUInt32();

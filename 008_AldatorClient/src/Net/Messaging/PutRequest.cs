@@ -383,7 +383,7 @@ namespace Aldator.Client.Net.Messaging
             if (hasAdditionalLinks)
             {
                 extHeader.NumBlocks++;
-                int additionalLinksLength = (createPolicy.Dependencies.Count - 2) * 40;
+                int additionalLinksLength = (createPolicy.Dependencies.Count - 2) * ObjectKey.Size;
                 extDataLength += additionalLinksLength;
                 useExtHeaders = true;
 
@@ -421,7 +421,7 @@ namespace Aldator.Client.Net.Messaging
             for (int i = 2, count = createPolicy.Dependencies.Count; i < count; i++)
             {
                 DependencySpec spec = createPolicy.Dependencies[i];
-                stream.Write(spec.ObjectKey.ToByteArray(), 0, 40);
+                stream.Write(spec.ObjectKey.ToByteArray(), 0, ObjectKey.Size);
             }
         }
     }
