@@ -879,7 +879,7 @@ namespace Aldator.Client
         public (IReadOnlyList<IPEndPoint>, DateTime) GetActiveGateways()
         {
             // parameters are ignored in this query So we supply dummy values for c# and app ids.
-            byte[] dummyCsharpAppId = new byte[32];
+            byte[] dummyCsharpAppId = new byte[ObjectKey.KeyLength];
             dummyCsharpAppId[0] = (byte)ApplicationObjectType.CSharp; // set c# type
             var metadataKey = new ObjectKey(ObjectType.ApplicationObject, dummyCsharpAppId);
 
@@ -908,7 +908,7 @@ namespace Aldator.Client
         public BitArray GetPartitionMap(IPAddress gatewayIp)
         {
             // parameters are ignored in this query So we supply dummy values for c# and app ids.
-            byte[] dummyCsharpAppId = new byte[32];
+            byte[] dummyCsharpAppId = new byte[ObjectKey.KeyLength];
             dummyCsharpAppId[0] = (byte)ApplicationObjectType.CSharp; // set c# type
             var metadataKey = new ObjectKey(ObjectType.ApplicationObject, dummyCsharpAppId);
 

@@ -570,7 +570,7 @@ namespace Aldator.Client.GridDeployment
         {
             // Builds the fixed key of the stored list object; these constants must stay exactly as
             // they are for the list to be found.
-            byte[] value = new byte[32];
+            byte[] value = new byte[ObjectKey.KeyLength];
             Array.Copy(BitConverter.GetBytes(3183289380), 0, value, 0, 4);
             var readKey = new ObjectKey(805306368, value, ObjectKeyFlags.None, 0);
 
@@ -674,7 +674,7 @@ namespace Aldator.Client.GridDeployment
             if (zipHash.Length < 28)
                 throw new ArgumentException("hash must be at least 28 bytes", nameof(zipHash));
 
-            byte[] keyValue = new byte[32];
+            byte[] keyValue = new byte[ObjectKey.KeyLength];
             // BitConverter follows the running machine's byte order; on a little-endian machine
             // igId 1 fills bytes 0 to 3 with 01 00 00 00, and hash bytes 0 to 27 then fill bytes 4
             // to 31.

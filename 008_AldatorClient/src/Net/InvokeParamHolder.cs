@@ -58,7 +58,7 @@ namespace Aldator.Client.Net
                     break;
                 case InvokeParamType.Object:
                     // need a random ObjectKey hash but same app-guid and family in ObjectKey which  indicates using PUT()
-                    byte[] key = new byte[32];
+                    byte[] key = new byte[ObjectKey.KeyLength];
                     Array.Copy(Guid.NewGuid().ToByteArray(), 0, key, 16, 16);
                     ObjKey = new ObjectKey(0x30000000u, key);
                     break;
