@@ -272,7 +272,7 @@ namespace Aldator.Client.Net
             Array.Copy(appIdBytes, 0, keyBytes, 4, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 8, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 12, 4);
-            return new ObjectKey(0x30000001u,
+            return new ObjectKey(SystemAppIds.AppNames,
                     keyBytes, flags, 0);
         }
 
