@@ -13,7 +13,7 @@ namespace Aldator.Client.KeyEncoding
 
         private protected override byte[] ToKeyBytes(byte[] hash)
         {
-            BitConverter.GetBytes(BitConverter.ToUInt32(hash, 0) % 1024).CopyTo(hash, 0);
+            BitConverter.GetBytes(BitConverter.ToUInt32(hash, 0) % RegionMapper.RegionCount).CopyTo(hash, 0);
             return hash;
         }
     }

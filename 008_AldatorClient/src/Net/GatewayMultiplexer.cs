@@ -53,7 +53,7 @@ namespace Aldator.Client.Net
         private GridConnection _connectionConfig;
 
         // _critSec protects these:
-        private Gateway[] _regionToGateway = new Gateway[1024];
+        private Gateway[] _regionToGateway = new Gateway[RegionMapper.RegionCount];
         /// <summary>
         /// Host ID reported by the local bootstrap gateway. It is set by the local refresh loops
         /// and stays IPAddress.None for remote clients.
@@ -1022,7 +1022,7 @@ namespace Aldator.Client.Net
             // Builds a complete new region table and IP map from the server's list, installs them
             // only when every region has an owner, then shuts down gateways no longer listed.
             // Throws NotReadyException otherwise.
-            Gateway[] newRegionToGateway = new Gateway[1024];
+            Gateway[] newRegionToGateway = new Gateway[RegionMapper.RegionCount];
             RouletteDictionary<IPAddress, Gateway> newIPToGateway = new RouletteDictionary<IPAddress, Gateway>(new IPAddressEqualityComparer());
 
             // Copy data from native gateway descriptor to the new map.  Existing gateways are
@@ -1068,7 +1068,7 @@ namespace Aldator.Client.Net
                 {
                     // Each gateway claims the regions its map marks. When two claim the same
                     // region, the one enumerated later wins.
-                    for (int region = 0; region < 1024; ++region)
+                    for (int region = 0; region < RegionMapper.RegionCount; ++region)
                     {
                         if (gw.HasRegion(region))
                             newRegionToGateway[region] = gw;

@@ -295,7 +295,7 @@ namespace Aldator.Client.Net
 
         internal static ObjectKey ObjectKeyForPartitionAccess(uint appId, uint partitionNumber)
         {
-            if (partitionNumber >= 1024)
+            if (partitionNumber >= RegionMapper.RegionCount)
             {
                 throw new ArgumentOutOfRangeException(nameof(partitionNumber), partitionNumber,
                     $"Partition number cannot exceed {1023};");

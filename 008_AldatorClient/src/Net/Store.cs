@@ -1866,7 +1866,7 @@ namespace Aldator.Client.Net
             // Try to retrieve digital twin stats from each of the first 1024 master
             // nodes. These will be aggregated in the reply to give us the stats
             // for each node in the grid.
-            for (int pid = 0; pid < 1024; pid++)
+            for (int pid = 0; pid < RegionMapper.RegionCount; pid++)
             {
                 if (partMap[pid])
                 {
@@ -1914,7 +1914,7 @@ namespace Aldator.Client.Net
             // Try to retrieve key lists from each of the first 1024 master
             // nodes. These will be aggregated in the reply to give us the stats
             // for each node in the grid.
-            for (int pid = 0; pid < 1024; pid++)
+            for (int pid = 0; pid < RegionMapper.RegionCount; pid++)
             {
                 if (partMap[pid])
                 {
