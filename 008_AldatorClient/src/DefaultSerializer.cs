@@ -67,7 +67,7 @@ namespace Aldator.Client
         {
             byte[] bytes = Encoding.UTF8.GetBytes(obj);
             stream.Write(bytes, 0, bytes.Length);
-            return (int)obj.Length * sizeof(char); ;
+            return obj.Length * sizeof(char);
         }
     };
 

@@ -181,7 +181,7 @@ class CreatePolicy
     {
         if( _dependencies != null ){
             foreach( DependencySpec dep in _dependencies ){
-                if( (object)dep.Store != (object)cache.Store ){
+                if( dep.Store != cache.Store ){
                     throw new ArgumentException( $"Dependencies must be in" +
                         $" the same AldaTor data grid.", "createPolicy" );
                 }

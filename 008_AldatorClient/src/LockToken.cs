@@ -100,7 +100,7 @@ namespace Aldator.Client
         /// </remarks>
         public bool Equals(LockToken other)
         {
-            const uint mask = unchecked((uint)~(LockToken.IsNewMask));
+            const uint mask = unchecked(~LockToken.IsNewMask);
 
             uint lhsTicket = _lockTicket & mask;
             uint rhsTicket = other._lockTicket & mask;

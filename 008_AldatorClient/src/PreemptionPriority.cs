@@ -11,11 +11,11 @@ namespace Aldator.Client
         /// be added to the working set once all space has been consumed by objects with this
         /// priority.  
         /// </summary>
-        NotRemovable = (byte)0,
+        NotRemovable = 0,
 
         /// <summary>
         /// This is the norm.  It is the best choice, unless you have a very compelling reason.
         /// </summary>
-        Normal = (byte)1,
+        Normal = 1,
     }
 }

@@ -131,7 +131,7 @@ namespace Aldator.Client.Net {
             if (gwInfo.Port > 65535) {
                 throw new ArgumentOutOfRangeException(nameof(gwInfo), gwInfo.Port, "Invalid TCP/IP port");
             }
-            Port = (ushort)gwInfo.Port;
+            Port = gwInfo.Port;
             UseSecure = useSecure;
             CertCommonName = certCommonName;
             AllowUntrusted = allowUntrusted;

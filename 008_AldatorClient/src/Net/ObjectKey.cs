@@ -38,7 +38,7 @@ namespace Aldator.Client.Net
         // These allow the ObjectKey structure to be serialized via simple memberwise copying. See KeyLength above for the
         // constant that defines the length of the object key (excluding to prefix length).
         [FieldOffset(0)]
-        internal fixed byte Bytes[(int)Size];
+        internal fixed byte Bytes[Size];
         /// <summary>
         /// Overlaps the first four bytes of Bytes; its top four bits mark the key kind, which
         /// IsManagementKey tests and the To conversions rewrite while keeping the low 28 bits.
@@ -267,7 +267,7 @@ namespace Aldator.Client.Net
         {
             var flags = ObjectKeyFlags.UseExtendedId;
             var keyBytes = new byte[KeyLength];
-            var appIdBytes = BitConverter.GetBytes((uint)appId);
+            var appIdBytes = BitConverter.GetBytes(appId);
             Array.Copy(appIdBytes, 0, keyBytes, 0, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 4, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 8, 4);
@@ -284,7 +284,7 @@ namespace Aldator.Client.Net
         {
             var flags = ObjectKeyFlags.UseExtendedId;
             var keyBytes = new byte[KeyLength];
-            var appIdBytes = BitConverter.GetBytes((uint)appId);
+            var appIdBytes = BitConverter.GetBytes(appId);
             Array.Copy(appIdBytes, 0, keyBytes, 0, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 4, 4);
             Array.Copy(appIdBytes, 0, keyBytes, 8, 4);
@@ -488,7 +488,7 @@ namespace Aldator.Client.Net
             }
 
             hash = unchecked((int)((hash ^ 16777619) + this.AppId));
-            return (int)hash;
+            return hash;
         }
 
         public unsafe bool IsNullKey
@@ -497,7 +497,7 @@ namespace Aldator.Client.Net
             {
                 // AppId, the Flags byte and all 32 key bytes must be zero; TypeIndex and Reserved
                 // are not checked, so a key differing only in them still counts as null.
-                if (AppId != 0 || (byte)Flags != 0)
+                if (AppId != 0 || Flags != 0)
                 {
                     return false;
                 }

@@ -1584,7 +1584,7 @@ namespace Aldator.Client.Net
                 cancellationToken.ThrowIfCancellationRequested();
                 foreach (var item in ret)
                 {
-                    var key = ObjectKey.ObjectKeyForAppNameRegistration((uint)item.Id);
+                    var key = ObjectKey.ObjectKeyForAppNameRegistration(item.Id);
                     var getResponse = this.Read(key, LockToken.Empty, VersionToken.Empty, 0, null, default(ObjectKey?), cancellationToken);
                     switch (getResponse.ErrorCode)
                     {
@@ -1671,7 +1671,7 @@ namespace Aldator.Client.Net
                 cancellationToken.ThrowIfCancellationRequested();
                 foreach (var item in ret)
                 {
-                    var key = ObjectKey.ObjectKeyForAppNameRegistration((uint)item.Id);
+                    var key = ObjectKey.ObjectKeyForAppNameRegistration(item.Id);
                     var getResponse = await this.ReadAsync(key, LockToken.Empty, VersionToken.Empty, 0, null, default(ObjectKey?), cancellationToken).ConfigureAwait(false);
                     switch (getResponse.ErrorCode)
                     {

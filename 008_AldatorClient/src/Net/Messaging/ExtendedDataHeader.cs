@@ -35,24 +35,24 @@ namespace Aldator.Client.Net.Messaging
 			BinaryWriter s = new BinaryWriter(new MemoryStream(buffer, arrayIndex, val.Size, true));
 			s.Write((uint)val.Code);
 
-			s.Write((uint)val.Reserved0);
+			s.Write(val.Reserved0);
 
-			s.Write((uint)val.Reserved1);
+			s.Write(val.Reserved1);
 
-			s.Write((uint)val.NumBlocks);
+			s.Write(val.NumBlocks);
 
-			s.Write((uint)val.BufLen0);
+			s.Write(val.BufLen0);
 
 			s.Write((uint)val.BlockType0);
 
-			s.Write((uint)val.BufLen1);
+			s.Write(val.BufLen1);
 
 			s.Write((uint)val.BlockType1);
 
 			if (val.NumBlocks == 3)
 			{
 				// handle case where we only have two blocks
-				s.Write((uint)val.BufLen2);
+				s.Write(val.BufLen2);
 
 				s.Write((uint)val.BlockType2);
 			}

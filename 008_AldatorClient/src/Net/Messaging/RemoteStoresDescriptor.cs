@@ -50,7 +50,7 @@ namespace Aldator.Client.Net.Messaging
 
                     for (; k < (79 + 1); k++)
                     {
-                        *(buff + k) = (byte)0;
+                        *(buff + k) = 0;
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace Aldator.Client.QuerySupport.Generation
             if (result2 == null)
                 return result1;
 
-            if ((object)result1 == LeftValue && (object)result2 == RightValue)
+            if (result1 == LeftValue && result2 == RightValue)
                 return this;
 
             return new AndExpression(result1, result2);
@@ -51,7 +51,7 @@ namespace Aldator.Client.QuerySupport.Generation
             if (result2 == null)
                 return result1;
 
-            if ((object)result1 == LeftValue && (object)result2 == RightValue)
+            if (result1 == LeftValue && result2 == RightValue)
                 return this;
 
             return new AndExpression(result1, result2);

@@ -30,9 +30,9 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
 				if (value == null)
 					throw new ArgumentNullException(nameof(value));
 				if (value.NodeType != ExpressionType.Constant)
-					throw new ArgumentException(string.Format("Expected a ConstantExpression, got a {0} expression.", (object)value.NodeType));
+					throw new ArgumentException(string.Format("Expected a ConstantExpression, got a {0} expression.", value.NodeType));
 				if (!typeof(TimeSpan).IsAssignableFrom(value.Type))
-					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'TimeSpan' was expected.", (object)value.Type));
+					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'TimeSpan' was expected.", value.Type));
 				_timeout = value;
 			}
 		}

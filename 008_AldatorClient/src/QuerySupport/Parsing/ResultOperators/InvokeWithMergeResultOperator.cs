@@ -30,7 +30,7 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
 				if (value == null)
 					throw new ArgumentNullException(nameof(value));
 				if (!typeof(TimeSpan).IsAssignableFrom(value.Type))
-					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'TimeSpan' was expected.", (object)value.Type));
+					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'TimeSpan' was expected.", value.Type));
 				_timeout = value;
 			}
 		}
@@ -49,7 +49,7 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
 				if (value == null)
 					throw new ArgumentNullException(nameof(value));
 				if (!typeof(TimeSpan).IsAssignableFrom(value.Type))
-					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning a delegate type was expected.", (object)value.Type));
+					throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning a delegate type was expected.", value.Type));
 				_evalMethod = value;
 			}
 		}

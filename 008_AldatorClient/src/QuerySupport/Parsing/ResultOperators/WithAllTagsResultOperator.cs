@@ -25,7 +25,7 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
                 if (!typeof(IEnumerable<string>).IsAssignableFrom(value.Type))
-                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", (object)value.Type));
+                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", value.Type));
                 _tags = value;
             }
         }
@@ -69,7 +69,7 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
                 if (!typeof(IEnumerable<string>).IsAssignableFrom(value.Type))
-                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", (object)value.Type));
+                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", value.Type));
                 _tagsSet = value;
             }
         }
@@ -82,7 +82,7 @@ namespace Aldator.Client.QuerySupport.Parsing.ResultOperators
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
                 if (!typeof(IEnumerable<string>).IsAssignableFrom(value.Type))
-                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", (object)value.Type));
+                    throw new ArgumentException(string.Format("The value expression returns '{0}', an expression returning 'IEnumerable<string>' was expected.", value.Type));
                 _tagsNotSet = value;
             }
         }
