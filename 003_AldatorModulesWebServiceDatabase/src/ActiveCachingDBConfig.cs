@@ -53,7 +53,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
             // given.
             ArgumentNullException.ThrowIfNull(connectionStringResolver);
 
-            DBConfiguration result = new()
+            return new DBConfiguration()
             {
                 Provider = this.Provider,
                 State    = this.State,
@@ -70,8 +70,6 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                     ProtectedPassword = null
                 },
             };
-
-            return result;
         }
     }
 }

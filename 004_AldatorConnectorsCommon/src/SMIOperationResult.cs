@@ -38,9 +38,8 @@ namespace Aldator.Connectors.Common
             {
                 PropertyNameCaseInsensitive = true
             };
-            var obj = JsonSerializer.Deserialize<SMIOperationResult>(jsonObject, options)
+            return JsonSerializer.Deserialize<SMIOperationResult>(jsonObject, options)
                         ?? throw new InvalidOperationException("JSON deserializer returned null for SMIOperationResult.");
-            return obj;
         }
     }
 

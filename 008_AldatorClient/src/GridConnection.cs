@@ -518,7 +518,6 @@ namespace Aldator.Client
                             var gws = installedParams.GatewayConfigs;
                             bool secure = installedParams.IsSecureClientAccess;
                             bool localClient = installedParams.IsLocalAccess;
-                            bool ignorekeyappid = ConnectionDefaults.IgnoreKeyAppId;
 
                             // Gateways from the params are appended after any added by earlier
                             // hosts entries.
@@ -531,7 +530,7 @@ namespace Aldator.Client
                             // useSecure combination is rejected after the loop, while a later
                             // ignoreKeyAppId option overrides this value.
                             checkedConnString.UseSecure = secure;
-                            checkedConnString.IgnoreKeyAppId = ignorekeyappid;
+                            checkedConnString.IgnoreKeyAppId = ConnectionDefaults.IgnoreKeyAppId;
 
                             // Private is set only when the params mark a local client; otherwise
                             // GatewayMode keeps its current value.
@@ -584,13 +583,12 @@ namespace Aldator.Client
                                         string.Equals(hostPair[0], "127.0.0.1", StringComparison.Ordinal))
                                     {
                                         var localPort = InstalledParams.GetLocalServerPort(InstalledParams.GetParamsDir());
-                                        bool ignorekeyappid = ConnectionDefaults.IgnoreKeyAppId;
                                         // Local connection
              
                                         checkedConnString.BootstrapGateways.Add(
                                             new GatewayConfig { Host = hostPair[0], Port = localPort });
                                         checkedConnString.GatewayMode = GatewayMode.Private;
-                                        checkedConnString.IgnoreKeyAppId = ignorekeyappid;
+                                        checkedConnString.IgnoreKeyAppId = ConnectionDefaults.IgnoreKeyAppId;
                                     }
                                     else 
                                     {

@@ -40,11 +40,9 @@ namespace Aldator.Connectors.Common.MessageRecording
                 PropertyNameCaseInsensitive = true
             };
 
-            var mcre = JsonSerializer.Deserialize<MessageRecordingEntry>(jsonObject, options) ??
+            return JsonSerializer.Deserialize<MessageRecordingEntry>(jsonObject, options) ??
                         throw new InvalidOperationException(
                             "JSON deserializer returned null for MessageRecordingEntry.");
-
-            return mcre;
         }
 
     }

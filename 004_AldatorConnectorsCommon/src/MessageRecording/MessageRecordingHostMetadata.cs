@@ -56,11 +56,9 @@ namespace Aldator.Connectors.Common.MessageRecording
         {
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 
-            var mcre = JsonSerializer.Deserialize<MessageRecordingHostMetadata>(jsonObject, options) ??
+            return JsonSerializer.Deserialize<MessageRecordingHostMetadata>(jsonObject, options) ??
                         throw new InvalidOperationException(
                             "JSON deserializer returned null for MessageRecordingHostMetadata.");
-
-            return mcre;
         }
 
         public override int GetHashCode()

@@ -654,8 +654,7 @@ namespace Aldator.Client.Net
                 stream =>
                 {
                     GetMetadataRequest.WriteToStream(stream, key, IsLocalClient);
-                    var response = GetMetadataResponse.ReadResponse(stream);
-                    return response;
+                    return GetMetadataResponse.ReadResponse(stream);
                 }, cancellationToken);
         }
 

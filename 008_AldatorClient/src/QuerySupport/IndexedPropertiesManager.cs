@@ -234,11 +234,9 @@ namespace Aldator.Client.QuerySupport
                 }
             }
 
-            List<PropertyInfo> l = t.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(
+            return t.GetProperties(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(
                 pi => (pi.IsDefined(typeof(SydavanIndexAttribute), true) || propsImplementingAnnotatedInterfaceProps.Contains(pi)) && pi.CanRead && pi.GetIndexParameters().Length == 0).OrderBy(
                 pi => pi.Name).ToList();
-
-            return l;
         }
 
         private IEnumerable<PropertyInfo> GetIndexPropertiesInBaseClasses(Type t)

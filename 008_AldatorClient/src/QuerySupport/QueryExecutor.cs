@@ -297,14 +297,12 @@ namespace Aldator.Client.QuerySupport
                 var querySpec = TranslatorResult.FilterExpression?.GetQuerySpecCollection();
 
                 var objectKeyCollection = await Cache.Store.QueryAsync(Cache.Id, querySpec).ConfigureAwait(false);
-                var filteredValues = objectKeyCollection.ToAsyncEnumerableV2(
+                return objectKeyCollection.ToAsyncEnumerableV2(
                         (objectKey, ct) => Cache.ReadInternalAsync(objectKey, default, Net.ReadFlags.None, LockToken.Empty, Trace.AccessOperation.QueryRead, default(TKey), ct),
                         cancellationToken)
                     .Where(cr => cr.Result != ServerResult.NotFound)
                     .Select(cr => (TFiltered) cr.Value)
                     .ToBlockingEnumerable();
-
-                return filteredValues;
             }
 
             private IEnumerable<TKey> GetKeysForFilteredValues(QueryModel queryModel)

@@ -77,10 +77,9 @@ namespace Aldator.Client.QuerySupport.TypeSystem
             {
                 if (_signatureBytes == null)
                 {
-                    StringBuilder sb = _signatureString;
                     // Encoding.Unicode is UTF-16, so every character contributes two bytes to the
                     // hash input.
-                    _frozenSignatureString = sb.ToString();
+                    _frozenSignatureString = _signatureString.ToString();
                     _signatureBytes = s_tlsHasher.Value.ComputeHash(Encoding.Unicode.GetBytes(_frozenSignatureString));
                     _signatureString = null;
                 }
