@@ -149,7 +149,7 @@ namespace Aldator.Modules.Common
                 _caches.GetOrAdd(modelName,
                 key =>
                 {
-                    CacheBuilder<string, byte[]> machedBuilder = new CacheBuilder<string, byte[]>(key, _conn).
+                    CacheBuilder<string, byte[]> cacheBuilder = new CacheBuilder<string, byte[]>(key, _conn).
                      SetClientCache("none", 0);
                     // The key encoder is chosen only when the cache is first created; for the
                     // MessageRecordingPlayer model it is the partition-object encoder, so objects
@@ -158,10 +158,10 @@ namespace Aldator.Modules.Common
                     if (String.Compare(modelName, "MessageRecordingPlayer", StringComparison.Ordinal) == 0)
                     {
                         // The Message Region Player uses 'composite keys'
-                        machedBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
+                        cacheBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
                     }
 
-                    return machedBuilder.Build();
+                    return cacheBuilder.Build();
                 }),
                 modelName, objectId, verb, messages,
                 senderAppId: 0, messageTimestamp: simulationTime, timeout: timeout);
@@ -199,17 +199,17 @@ namespace Aldator.Modules.Common
             return SendDTMessageAsync(
                 _appIdCaches.GetOrAdd(appId,
                 key => {
-                    CacheBuilder<string, byte[]> machedBuilder = new CacheBuilder<string, byte[]>(key, _conn).
+                    CacheBuilder<string, byte[]> cacheBuilder = new CacheBuilder<string, byte[]>(key, _conn).
                      SetClientCache("none", 0);
                     // Comparing against Constants.MessagePlayerAppId does the same job as the name
                     // check in the other overload: only that app gets the composite-key encoder.
                     if (appId == Constants.MessagePlayerAppId)
                     {
                         // The Message Region Player uses 'composite keys'
-                        machedBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
+                        cacheBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
                     }
 
-                    return machedBuilder.Build();
+                    return cacheBuilder.Build();
                 }),
                 appId.ToString(), objectId, verb, messages,
                 senderAppId: senderAppId, messageTimestamp: simulationTime, timeout: timeout);
@@ -484,15 +484,15 @@ namespace Aldator.Modules.Common
             Cache<string, byte[]> cache = _caches.GetOrAdd(modelName,
                 key =>
                 {
-                    CacheBuilder<string, byte[]> machedBuilder = new CacheBuilder<string, byte[]>(key, _conn).
+                    CacheBuilder<string, byte[]> cacheBuilder = new CacheBuilder<string, byte[]>(key, _conn).
                      SetClientCache("none", 0);
                     if (String.Compare(modelName, "MessageRecordingPlayer", StringComparison.Ordinal) == 0)
                     {
                         // The DT Message Replay Player uses 'composite keys'
-                        machedBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
+                        cacheBuilder.SetKeyEncoder(new PartitionObjectStringKeyEncoder());
                     }
 
-                    return machedBuilder.Build();
+                    return cacheBuilder.Build();
                 });
 
             // The request carries the object ID inside the payload as well as in the invoke key.

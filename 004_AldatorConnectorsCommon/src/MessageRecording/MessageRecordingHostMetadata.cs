@@ -75,12 +75,12 @@ namespace Aldator.Connectors.Common.MessageRecording
             if (obj.GetType() != this.GetType())
                 return false;
 
-            var mrscaf = obj as MessageRecordingHostMetadata;
-            if (mrscaf == null)
+            var other = obj as MessageRecordingHostMetadata;
+            if (other == null)
                 return false;
 
             // Return true if the fields fields match
-            return Compare(this, mrscaf);
+            return Compare(this, other);
         }
 
         public bool Equals(MessageRecordingHostMetadata mrscaf)
@@ -92,9 +92,9 @@ namespace Aldator.Connectors.Common.MessageRecording
             return Compare(this, mrscaf);
         }
 
-        private static bool Compare(MessageRecordingHostMetadata mrscaf1, MessageRecordingHostMetadata mrscaf2)
+        private static bool Compare(MessageRecordingHostMetadata left, MessageRecordingHostMetadata right)
         {
-            return (mrscaf1.Id == mrscaf2.Id) && (mrscaf1.Name == mrscaf2.Name) && (mrscaf1.StartTime == mrscaf2.StartTime) && (mrscaf1.StopTime == mrscaf2.StopTime) && (mrscaf1.Status == mrscaf2.Status);
+            return (left.Id == right.Id) && (left.Name == right.Name) && (left.StartTime == right.StartTime) && (left.StopTime == right.StopTime) && (left.Status == right.Status);
         }
 
 
