@@ -13,7 +13,7 @@ namespace Backend.Tests.Messaging;
 /// </summary>
 sealed class MessagingRun : IDisposable
 {
-    private static readonly string Build = AppContext.BaseDirectory.Replace("/tests/bin/", "/014_AldatorModulesWebService/bin/");
+    private static readonly string Build = AppContext.BaseDirectory.Replace("/tests/bin/", "/Aldator.Modules.WebService.Messaging.Api/bin/");
     private static readonly string Folder = Path.GetFullPath(Path.Combine(Build, "../../.."));
     private readonly List<string> _log = new();
     private readonly Process _process;

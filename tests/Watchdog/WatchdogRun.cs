@@ -34,7 +34,7 @@ sealed class WatchdogRun : IDisposable
         MgtRest = MgtRest.Start(MgtRestPort);
         Http.DefaultRequestHeaders.Add("Metadata", "true");
 
-        string build = AppContext.BaseDirectory.Replace("/tests/bin/", "/016_AzureWatchdogService/bin/");
+        string build = AppContext.BaseDirectory.Replace("/tests/bin/", "/AzureWatchdogService/bin/");
         foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
         {
             string target = Path.Combine(_dir, Path.GetRelativePath(build, file));

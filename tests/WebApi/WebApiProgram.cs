@@ -24,7 +24,7 @@ public sealed class WebApiProgram : IDisposable
 
     private readonly string _dir = Directory.CreateTempSubdirectory("webapi").FullName;
     private readonly List<string> _log = new();
-    private readonly string _build = AppContext.BaseDirectory.Replace("/tests/bin/", "/015_AldatorModulesWebServiceApi/bin/"), _sydavanHome;
+    private readonly string _build = AppContext.BaseDirectory.Replace("/tests/bin/", "/Aldator.Modules.WebService.Api/bin/"), _sydavanHome;
     private readonly Process _grid;
     private Process _process;
 

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the web API (015) on http://127.0.0.1:$PORT (7700) against a private PostgreSQL cluster on 127.0.0.1:$PGPORT (7710)
-# and the grid stand-in (stubs/GridServer) on 127.0.0.1:$GRID_PORT (7720), all kept in 015_AldatorModulesWebServiceApi/.run/,
+# and the grid stand-in (stubs/GridServer) on 127.0.0.1:$GRID_PORT (7720), all kept in Aldator.Modules.WebService.Api/.run/,
 # and stops both when the API ends. The API ending with exit code 75 (its restart request, e.g. after a database provider
 # change) starts it again, as a service manager would. The first start makes the token signing certificate (signing.pfx)
 # and sets the built-in administrator's password (admin@localhost.net): $ADMIN_PASSWORD, else a random one in .run/admin-password.
@@ -49,10 +49,10 @@ export Security__Authentication__ValidIssuer="http://127.0.0.1:$port/auth"
 export Security__Authentication__AdminPassword="$(cat "$run/admin-password")"
 echo "Web API: http://127.0.0.1:$port/ (sign in as admin@localhost.net, password in $run/admin-password)"
 
-dotnet build "$api/015_AldatorModulesWebServiceApi.csproj" >/dev/null
+dotnet build "$api/Aldator.Modules.WebService.Api.csproj" >/dev/null
 while :; do
     status=0
-    dotnet run --no-build --project "$api/015_AldatorModulesWebServiceApi.csproj" -- --urls "http://127.0.0.1:$port" || status=$?
+    dotnet run --no-build --project "$api/Aldator.Modules.WebService.Api.csproj" -- --urls "http://127.0.0.1:$port" || status=$?
     [ "$status" = 75 ] || exit "$status"
     echo "Restarting the web API (restart requested)"
 done
