@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the web API (015) on http://127.0.0.1:$PORT (7700) against a private PostgreSQL cluster on 127.0.0.1:$PGPORT (7710)
+# Starts the web API on http://127.0.0.1:$PORT (7700) against a private PostgreSQL cluster on 127.0.0.1:$PGPORT (7710)
 # and the grid stand-in (stubs/GridServer) on 127.0.0.1:$GRID_PORT (7720), all kept in Aldator.Modules.WebService.Api/.run/,
 # and stops both when the API ends. The API ending with exit code 75 (its restart request, e.g. after a database provider
 # change) starts it again, as a service manager would. The first start makes the token signing certificate (signing.pfx)

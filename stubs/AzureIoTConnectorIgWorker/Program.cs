@@ -1,7 +1,7 @@
 // Stand-in for the Azure IoT Hub connector's invocation-grid worker, which the first commit lacks (the real one
-// reads Azure IoT Hub / Event Hubs). 007's EventListenerManager starts it as a preinstalled IG and signals it
+// reads Azure IoT Hub / Event Hubs). The connector client's EventListenerManager starts it as a preinstalled IG and signals it
 // through InvokeOnce; this worker answers each signal with a success result and keeps the connector's state
-// object in step with Enable / Disable. It runs on 005 like any IG worker.
+// object in step with Enable / Disable. It runs on Aldator.InvocationGrid.Hosting like any IG worker.
 using System.Text;
 using Aldator.Client;
 using Aldator.Client.GridDeployment;

@@ -1,5 +1,5 @@
 // Stand-in for the grid server, for tests and local runs: one in-memory gateway on 127.0.0.1 that
-// owns all 1024 regions and speaks the client's (008's) wire types.
+// owns all 1024 regions and speaks the grid client's wire types.
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Stand-in for the Windows service control manager: the members of System.ServiceProcess that the watchdog (016)
+// Stand-in for the Windows service control manager: the members of System.ServiceProcess that the watchdog
 // calls, where the real classes throw PlatformNotSupportedException (not Windows). ServiceBase.Run starts the
 // services and returns when they are stopped; ServiceController keeps the state of the services in this process
 // (the grid's "sydavan" service, running at start); start and stop take effect at once.

@@ -8,7 +8,7 @@ namespace Backend.Tests.Client;
 
 /// <summary>
 /// Invocation grids started, listed, attached and stopped through the grid stand-in, with the
-/// example worker tests/IgWorker005 (which writes its startup parameter to the cache named after its grid).
+/// example worker tests/ExampleIgWorker (which writes its startup parameter to the cache named after its grid).
 /// </summary>
 public class InvocationGridTests
 {
@@ -18,7 +18,7 @@ public class InvocationGridTests
         var root = testBin;
         while (!File.Exists(Path.Combine(root.FullName, "Backend.slnx")))
             root = root.Parent;
-        return Path.Combine(root.FullName, "tests/IgWorker005/bin", testBin.Parent.Name, testBin.Name);
+        return Path.Combine(root.FullName, "tests/ExampleIgWorker/bin", testBin.Parent.Name, testBin.Name);
     }
 
     private static string Configured(GridConnection conn, string igName) =>
@@ -32,7 +32,7 @@ public class InvocationGridTests
         if (!Directory.Exists(installed))
             Directory.CreateSymbolicLink(installed, WorkerBuild());
 
-        InvocationGridManager.StartPreinstalledIG(conn, "ClientPreinstalledIG", "IgWorker005.dll", null, "ClientIgWorker",
+        InvocationGridManager.StartPreinstalledIG(conn, "ClientPreinstalledIG", "ExampleIgWorker.dll", null, "ClientIgWorker",
             Encoding.UTF8.GetBytes("preinstalled"));
 
         Assert.Equal("preinstalled", Configured(conn, "ClientPreinstalledIG"));
@@ -53,7 +53,7 @@ public class InvocationGridTests
             await Task.Delay(100);
 
         // The worker a developer would start by hand: it finds its grid through the two variables.
-        var start = new ProcessStartInfo("dotnet", Path.Combine(WorkerBuild(), "IgWorker005.dll"));
+        var start = new ProcessStartInfo("dotnet", Path.Combine(WorkerBuild(), "ExampleIgWorker.dll"));
         start.Environment["SYDAVAN_IG_ID"] = "ClientAttachedIG".ToInvocationGridId().ToString();
         start.Environment["SYDAVAN_SERVER_PORT"] = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("SYDAVAN_HOME"), "sydavan_params.txt")).Split()[1];
         using var worker = Process.Start(start);

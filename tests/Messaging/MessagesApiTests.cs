@@ -13,7 +13,7 @@ using Xunit;
 namespace Backend.Tests.Messaging;
 
 /// <summary>
-/// POST api/v1/Messages/{module}/{instanceId} of the started messaging API (014); each test plays the module host:
+/// POST api/v1/Messages/{module}/{instanceId} of the started messaging API; each test plays the module host:
 /// it holds the module's instance in the module's cache and registers the posted-event handler there.
 /// </summary>
 public class MessagesApiTests

@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace Backend.Tests.Messaging;
 
 /// <summary>
-/// One run of the messaging API (014) as its README starts it: its build, from its folder (appsettings.json and
+/// One run of the messaging API as its README starts it: its build, from its folder (appsettings.json and
 /// the messaging.pfx the README step makes), on free 127.0.0.1 ports, with <paramref name="settings"/> given as
 /// command-line settings. The grid is the stand-in SYDAVAN_HOME names. Requests go to the HTTP endpoint and follow
 /// the program's redirect to HTTPS, where only the certificate from the file is accepted.

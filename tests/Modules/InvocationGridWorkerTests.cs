@@ -13,8 +13,8 @@ using Xunit;
 namespace Backend.Tests.Modules;
 
 /// <summary>
-/// Invocation-grid workers started by the grid stand-in's launcher: the example worker on 005 (tests/IgWorker005)
-/// and, through 007, the stand-in for the IoT Hub connector's worker (stubs/AzureIoTConnectorIgWorker).
+/// Invocation-grid workers started by the grid stand-in's launcher: the example worker on Aldator.InvocationGrid.Hosting (tests/ExampleIgWorker)
+/// and, through the IoT connector client, the stand-in for the IoT Hub connector's worker (stubs/AzureIoTConnectorIgWorker).
 /// </summary>
 public class InvocationGridWorkerTests
 {
@@ -44,15 +44,15 @@ public class InvocationGridWorkerTests
     public void ExampleWorker_IsConfiguredSignaledAndShutDownThroughTheGrid()
     {
         var conn = Connect();
-        InvocationGridManager.StartLocalDevIG(conn, "ExampleIG005", "IgWorker005.dll", null,
-            BuildOutput("tests/IgWorker005"), Encoding.UTF8.GetBytes("hello"));
-        var cache = new CacheBuilder<string, byte[]>("ExampleIG005", conn).Build();
+        InvocationGridManager.StartLocalDevIG(conn, "ExampleIG", "ExampleIgWorker.dll", null,
+            BuildOutput("tests/ExampleIgWorker"), Encoding.UTF8.GetBytes("hello"));
+        var cache = new CacheBuilder<string, byte[]>("ExampleIG", conn).Build();
 
         Assert.Equal("hello", Encoding.UTF8.GetString(cache.Read("configured").Value));
         using var worker = Process.GetProcessById(BitConverter.ToInt32(cache.Read("pid").Value));
         InvocationGridManager.SignalAllInvocationGrids(conn);
-        Assert.Equal("ExampleIG005", Encoding.UTF8.GetString(Poll(() => cache.Read("signaled") is { Result: ServerResult.Retrieved } read ? read.Value : null)));
-        Assert.True(InvocationGridManager.StopIG(conn, "ExampleIG005"));
+        Assert.Equal("ExampleIG", Encoding.UTF8.GetString(Poll(() => cache.Read("signaled") is { Result: ServerResult.Retrieved } read ? read.Value : null)));
+        Assert.True(InvocationGridManager.StopIG(conn, "ExampleIG"));
         Assert.True(worker.WaitForExit(20_000));
     }
 

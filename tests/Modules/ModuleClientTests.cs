@@ -11,7 +11,7 @@ using Xunit;
 namespace Backend.Tests.Modules;
 
 /// <summary>
-/// 009's clients and 006's MessageSender against the grid stand-in; each test plays the module host (absent from the tree) by registering
+/// The module clients and the common MessageSender against the grid stand-in; each test plays the module host (absent from the tree) by registering
 /// the handlers the host would register on the module's cache.
 /// </summary>
 public class ModuleClientTests

@@ -9,7 +9,7 @@ using GridServer;
 namespace Backend.Tests.Watchdog;
 
 /// <summary>
-/// One run of the watchdog program (016) as `AzureWatchdogService debug`, from a copy of its build with its own
+/// One run of the watchdog program as `AzureWatchdogService debug`, from a copy of its build with its own
 /// AzureWatchdogService.dll.config, beside the metadata and management REST stand-ins on free 127.0.0.1 ports.
 /// The maintenance lock goes to the grid stand-in that SYDAVAN_HOME names.
 /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Backend.Tests.Watchdog;
 
-/// <summary>The watchdog (016) started as `AzureWatchdogService debug`; one class, so the runs share the grid's lock in turn.</summary>
+/// <summary>The watchdog started as `AzureWatchdogService debug`; one class, so the runs share the grid's lock in turn.</summary>
 public class WatchdogTests
 {
     private const string Local = "127.0.0.1", Peer = "127.0.0.2", LockKey = "maint_lock_obj";

@@ -13,7 +13,7 @@ using Xunit;
 namespace Backend.Tests.WebApi;
 
 /// <summary>
-/// One run of the web API (015) from its build, as `dotnet Aldator.Modules.WebService.Api.dll --urls http://127.0.0.1:P
+/// One run of the web API from its build, as `dotnet Aldator.Modules.WebService.Api.dll --urls http://127.0.0.1:P
 /// --contentRoot DIR`: DIR holds a copy of its appsettings.json, a token signing certificate made here and the database
 /// configuration file; its two databases are new ones on the PostgreSQL of .ci/run. The grid is the stand-in that
 /// SYDAVAN_HOME names, or (privateGrid) a stand-in of its own that <see cref="StopGrid"/> can stop.
