@@ -37,26 +37,26 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 switch (configuration.Provider)
                 {
                     case DatabaseProvider.SqlServer:
-                        (bool ok, string issue) = await TestMSSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        (bool ok, string issue) = await TestMSSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString, cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestMSSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        return await TestMSSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString, cancellationToken);
                     case DatabaseProvider.PostgreSQL:
-                        (ok, issue) = await TestPostgreSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        (ok, issue) = await TestPostgreSQLServerConnectivityAsync(configuration.ISDatabase.ConnectionString, cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestPostgreSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        return await TestPostgreSQLServerConnectivityAsync(configuration.ACDatabase.ConnectionString, cancellationToken);
                     case DatabaseProvider.Sqlite:
-                        (ok, issue) = await TestSQLiteConnectivityAsync(configuration.ISDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        (ok, issue) = await TestSQLiteConnectivityAsync(configuration.ISDatabase.ConnectionString, cancellationToken);
                         if (!ok)
                         {
                             return (false, issue);
                         }
-                        return await TestSQLiteConnectivityAsync(configuration.ACDatabase.ConnectionString).WaitAsync(cancellationToken);
+                        return await TestSQLiteConnectivityAsync(configuration.ACDatabase.ConnectionString, cancellationToken);
                     default:
                         throw new NotSupportedException($"Provider {configuration.Provider.GetDisplayName()} is not supported.");
                 }
@@ -84,7 +84,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         /// server and credentials work, not that the configured database exists. A malformed string
         /// surfaces as ArgumentException and is reported the same way as a server error.
         /// </summary>
-        private async Task<(bool, string)> TestMSSQLServerConnectivityAsync(string connectionString)
+        private async Task<(bool, string)> TestMSSQLServerConnectivityAsync(string connectionString, CancellationToken cancellationToken)
         {
             try
             {
@@ -96,7 +96,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 connStringWithMaster = builder.ConnectionString;
                 using SqlConnection conn = new(connStringWithMaster);
 
-                await conn.OpenAsync();
+                await conn.OpenAsync(cancellationToken);
 
                 // Execute a simple query to verify connectivity
                 await conn.ExecuteScalarAsync<int>("SELECT 1");
@@ -123,7 +123,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         /// Works like the SQL Server test, but the target is the postgres database and the full
         /// exception message is returned without trimming.
         /// </summary>
-        private async Task<(bool, string)> TestPostgreSQLServerConnectivityAsync(string connectionString)
+        private async Task<(bool, string)> TestPostgreSQLServerConnectivityAsync(string connectionString, CancellationToken cancellationToken)
         {
             try
             {
@@ -136,7 +136,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 using NpgsqlConnection connection = new NpgsqlConnection(connStringWithMaster);
 
                 // Attempt to connect using the built connection string
-                await connection.OpenAsync();
+                await connection.OpenAsync(cancellationToken);
 
                 // Execute a simple query to verify connectivity
                 await connection.ExecuteScalarAsync<int>("SELECT 1");
@@ -160,7 +160,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
         /// opening. With no Mode set, Microsoft.Data.Sqlite opens in read-write-create mode, so a
         /// missing file can be created rather than reported.
         /// </summary>
-        private async Task<(bool, string)> TestSQLiteConnectivityAsync(string connectionString)
+        private async Task<(bool, string)> TestSQLiteConnectivityAsync(string connectionString, CancellationToken cancellationToken)
         {
             try
             {
@@ -168,7 +168,7 @@ namespace Aldator.Modules.WebService.DatabaseConfiguration
                 SqliteConnectionStringBuilder builder = new(connectionString);
 
                 using SqliteConnection connection = new SqliteConnection(builder.ConnectionString);
-                await connection.OpenAsync();
+                await connection.OpenAsync(cancellationToken);
 
                 // Execute a simple query to verify connectivity
                 await connection.ExecuteScalarAsync<int>("SELECT 1");
