@@ -301,13 +301,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
             var newMsgRecStateControl = new MessageRecordingStateControl();
             newMsgRecStateControl.Id = newMessageRecording.Id;
             newMsgRecStateControl.Name = newMessageRecording.Name;
-            newMsgRecStateControl.RecordingDurationSeconds = newMessageRecording.TimeUnit switch
-            {
-                TimeIntervalUnit.Hours => newMessageRecording.Duration * 3600,
-                TimeIntervalUnit.Minutes => newMessageRecording.Duration * 60,
-                TimeIntervalUnit.Milliseconds => newMessageRecording.Duration / 1000,
-                _ => newMessageRecording.Duration
-            };
+            newMsgRecStateControl.RecordingDurationSeconds = DurationInSeconds(newMessageRecording.Duration, newMessageRecording.TimeUnit);
             newMsgRecStateControl.StartTime = newMessageRecording.StartTime.ToUnixTimeSeconds();
             newMsgRecStateControl.Status = newMessageRecording.Status;
             newMsgRecStateControl.MaxRecordingSize = newMessageRecording.MaxRecordingSize;
@@ -668,13 +662,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                         }
                         msgRecStateControl.Id = messageRecording.RecordingId;
                         msgRecStateControl.Name = messageRecording.Name;
-                        msgRecStateControl.RecordingDurationSeconds = messageRecording.TimeUnit switch
-                        {
-                            TimeIntervalUnit.Hours => messageRecording.Duration * 3600,
-                            TimeIntervalUnit.Minutes => messageRecording.Duration * 60,
-                            TimeIntervalUnit.Milliseconds => messageRecording.Duration / 1000,
-                            _ => messageRecording.Duration
-                        };
+                        msgRecStateControl.RecordingDurationSeconds = DurationInSeconds(messageRecording.Duration, messageRecording.TimeUnit);
                         msgRecStateControl.StartTime = messageRecording.StartTime.ToUnixTimeSeconds();
                         msgRecStateControl.StopTime = (messageRecording.StopTime.HasValue ? messageRecording.StopTime.Value.ToUnixTimeSeconds() : 0);
                         msgRecStateControl.Status = MessageRecordingStatus.Persisting;
@@ -842,13 +830,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
                     }
                     msgRecStateControl.Id = messageRecording.RecordingId;
                     msgRecStateControl.Name = messageRecording.Name;
-                    msgRecStateControl.RecordingDurationSeconds = messageRecording.TimeUnit switch
-                    {
-                        TimeIntervalUnit.Hours => messageRecording.Duration * 3600,
-                        TimeIntervalUnit.Minutes => messageRecording.Duration * 60,
-                        TimeIntervalUnit.Milliseconds => messageRecording.Duration / 1000,
-                        _ => messageRecording.Duration
-                    };
+                    msgRecStateControl.RecordingDurationSeconds = DurationInSeconds(messageRecording.Duration, messageRecording.TimeUnit);
                     msgRecStateControl.StartTime = messageRecording.StartTime.ToUnixTimeSeconds();
                     msgRecStateControl.StopTime = (messageRecording.StopTime.HasValue ? messageRecording.StopTime.Value.ToUnixTimeSeconds() : 0);
                     msgRecStateControl.Status = messageRecording.Status;
@@ -1391,5 +1373,13 @@ namespace Aldator.Modules.WebService.ServiceLayer.Recording
 
             return resultMessage;
         }
+
+        private static int DurationInSeconds(int duration, TimeIntervalUnit timeUnit) => timeUnit switch
+        {
+            TimeIntervalUnit.Hours => duration * 3600,
+            TimeIntervalUnit.Minutes => duration * 60,
+            TimeIntervalUnit.Milliseconds => duration / 1000,
+            _ => duration
+        };
     }
 }
