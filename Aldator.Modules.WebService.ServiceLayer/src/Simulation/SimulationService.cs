@@ -191,6 +191,9 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
             }
 
 
+            // Without an end time in the parameters, the simulation runs until the maximum time.
+            var requestedEndTime = simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime;
+
             switch (command)
             {
                 case SimulationCommand.Enable:
@@ -228,8 +231,8 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                 case SimulationCommand.Resume:
                     sim.Status     = SimulationStatus.Running;
                     sim.StartTime  = simRunning ? GetCurrentTime(controlSim.CurrentSimTime) : DateTimeOffset.UtcNow;
-                    sim.StopTime   = simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime;
-                    sim.EndTime = simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime;
+                    sim.StopTime   = requestedEndTime;
+                    sim.EndTime = requestedEndTime;
                     resultMessage  = "Simulation mode has resumed";
                     break;
 
@@ -294,7 +297,7 @@ namespace Aldator.Modules.WebService.ServiceLayer.Simulation
                    controlSim.TimeUnit = simulationParams.TimeUnit;
                    controlSim.TargetSpeedup = simulationParams.TargetSpeedup;
                    controlSim.EffectiveSpeedup = simulationParams.TargetSpeedup;
-                   controlSim.EndTime =  (simulationParams.EndTime.Year < 1900 ? Aldator.Modules.Common.Constants.SIM_MAXTIME_DTO : simulationParams.EndTime).ToUnixTimeSeconds();
+                   controlSim.EndTime =  requestedEndTime.ToUnixTimeSeconds();
                    if (command == SimulationCommand.Start)
                     {
                         controlSim.StartTime =  sim.StartTime.ToUnixTimeSeconds();
