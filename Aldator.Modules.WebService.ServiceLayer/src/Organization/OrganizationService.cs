@@ -796,10 +796,6 @@ public void AddNewMember(string accountName, ExternalOrganizationKey externalOrg
                 .Include(o => o.OrganizationAccounts)
                 .ThenInclude(oa => oa.Account)
                 .SingleOrDefault(o => o.ExternalId == externalOrganizationKey.ExtOrgId);
-            if (org == null)
-            {
-                throw new KeyNotFoundException($"Organization with external ID of '{externalOrganizationKey.ExtOrgId}' does not exist");
-            }
 
             return new ValueFactoryResult<OrganizationKeys>(new OrganizationKeys()
                 {
