@@ -33,7 +33,9 @@ public class WebApiTests(WebApiProgram api)
     {
         string verifier = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
         string challenge = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        const string redirect = "http://127.0.0.1/app/";
+        const string redirect = "http://127.0.0.1:7700/";
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.GetAsync("auth/authorize?client_id=ACService&response_type=code&state=s0" +
+            $"&redirect_uri={Uri.EscapeDataString("http://127.0.0.1/app/")}&code_challenge={challenge}&code_challenge_method=S256")).StatusCode);
         var authorize = await api.Http.GetAsync("auth/authorize?client_id=ACService&response_type=code&scope=openid%20api.read&state=s1&nonce=n1" +
             $"&redirect_uri={Uri.EscapeDataString(redirect)}&code_challenge={challenge}&code_challenge_method=S256");
         Assert.Contains("<form method=\"post\" action=\"login\">", await authorize.Content.ReadAsStringAsync());
@@ -47,6 +49,16 @@ public class WebApiTests(WebApiProgram api)
         Assert.Equal(HttpStatusCode.BadRequest, badVerifier.StatusCode);
         var tokens = await Token(("grant_type", "authorization_code"), ("code", code), ("redirect_uri", redirect), ("code_verifier", verifier));
         Assert.False(string.IsNullOrEmpty(tokens.GetProperty("id_token").GetString()));
+        string authTime = new JsonWebToken(tokens.GetProperty("access_token").GetString()).GetClaim("auth_time").Value;
+
+        // signed in already (the cookie), asking for no scope a second later: the code is sent at once, and its tokens keep the sign-in time
+        await Task.Delay(1100);
+        var again = new HttpRequestMessage(HttpMethod.Get, "auth/authorize?client_id=ACService&response_type=code&state=s3" +
+            $"&redirect_uri={Uri.EscapeDataString(redirect)}&code_challenge={challenge}&code_challenge_method=S256");
+        again.Headers.Add("Cookie", cookie);
+        string code2 = (await api.Http.SendAsync(again)).Headers.Location.Fragment.Split('&')[0]["#code=".Length..];
+        var tokens2 = await Token(("grant_type", "authorization_code"), ("code", code2), ("redirect_uri", redirect), ("code_verifier", verifier));
+        Assert.Equal(authTime, new JsonWebToken(tokens2.GetProperty("access_token").GetString()).GetClaim("auth_time").Value);
 
         // a bearer token from this flow is accepted by the API controllers
         var (org, deployment) = api.OnPremDeployment();
@@ -54,7 +66,9 @@ public class WebApiTests(WebApiProgram api)
 
         // refresh rotation: the new refresh token works once, the old one no more
         string oldRefresh = tokens.GetProperty("refresh_token").GetString();
-        string newRefresh = (await Token(("grant_type", "refresh_token"), ("refresh_token", oldRefresh))).GetProperty("refresh_token").GetString();
+        var refreshed = await Token(("grant_type", "refresh_token"), ("refresh_token", oldRefresh));
+        string newRefresh = refreshed.GetProperty("refresh_token").GetString();
+        Assert.Equal(Admin, new JsonWebToken(refreshed.GetProperty("access_token").GetString()).GetClaim("name").Value);
         Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.PostAsync("auth/token", Form(("grant_type", "refresh_token"), ("refresh_token", oldRefresh)))).StatusCode);
 
         var revoke = new HttpRequestMessage(HttpMethod.Post, "auth/revoke") { Content = Form(("token", newRefresh), ("token_type_hint", "refresh_token")) };
@@ -79,7 +93,12 @@ public class WebApiTests(WebApiProgram api)
     public async Task SignInAndApi_RejectBadCredentialsAndATokenWithoutEmailsClaim()
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("auth/loginpwd", new { username = Admin, password = "wrong" })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.PostAsync("auth/login", Form(("Username", Admin), ("Password", "wrong"), ("State", "s2")))).StatusCode);
+        var wrongPassword = await api.Http.PostAsync("auth/login", Form(("Username", Admin), ("Password", "wrong"), ("State", "s2")));
+        Assert.Equal(HttpStatusCode.BadRequest, wrongPassword.StatusCode);
+        // an unknown user gets the same answers, so they don't tell which accounts exist
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("auth/loginpwd", new { username = "nobody@localhost.net", password = "wrong" })).StatusCode);
+        var unknownUser = await api.Http.PostAsync("auth/login", Form(("Username", "nobody@localhost.net"), ("Password", "wrong"), ("State", "s2")));
+        Assert.Equal(await wrongPassword.Content.ReadAsStringAsync(), await unknownUser.Content.ReadAsStringAsync());
 
         string token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
         {

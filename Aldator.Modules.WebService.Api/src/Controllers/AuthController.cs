@@ -73,7 +73,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
             AldatorUser user = await _userManager.FindByNameAsync(request.Username);
             if (user is null)
             {
-                return BadRequest($"User {request.Username} was not found.");
+                return Unauthorized("Invalid username or password.");
             }
 
             var result = await _signInManager.CheckPasswordSignInAsync(user, request.Password, lockoutOnFailure: true);
@@ -186,6 +186,12 @@ namespace Aldator.Modules.WebService.Api.Controllers
                 return BadRequest("Invalid clientId");
             }
 
+            // the code is only ever sent to a redirect URI registered for the client
+            if (!acServiceClient.RedirectUris.Contains(redirectUri))
+            {
+                return BadRequest(new { error = "invalid_request", error_description = "redirect_uri is not registered for this client." });
+            }
+
             bool requestedCode = (responseType?.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("code", StringComparer.Ordinal) ?? false) ? true : false;
             string casedCodeChallengeMethod = (codeChallengeMethod ?? "plain").ToUpperInvariant();
             if (acServiceClient.RequirePkce)
@@ -293,7 +299,8 @@ namespace Aldator.Modules.WebService.Api.Controllers
                             CodeChallengeMethod = casedCodeChallengeMethod,
                             RedirectUri = redirectUri,
                             Nonce = nonce,
-                            SessionId = cookieSessionId
+                            SessionId = cookieSessionId,
+                            AuthTimeUtc = EpochTime.DateTime(long.Parse(principal.FindFirstValue("auth_time")!))
                         });
 
                         // Construct redirect back to client app
@@ -343,8 +350,8 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
             if (user is null)
             {
-                return ReturnHandler(useRedirectToLoginForm, $"{internalLoginURI}?state={model.State}&status=Unauthorized&error=User {model.Username} was not found.",
-                    "User " + model.Username + " was not found");
+                return ReturnHandler(useRedirectToLoginForm, internalLoginURI + "?state=" + model.State + "&status=Unauthorized&error=Invalid username or password.",
+                    "Invalid username or password.");
             }
 
             var result = await _signInManager.CheckPasswordSignInAsync(user, model.Password, lockoutOnFailure: true);
@@ -522,7 +529,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
                 // When the authorization code was initially generated, the login form or other POST request had passed the session id, so we use that here for refresh token association.
                 var sid = codeInfo.SessionId;
                 // Access token scopes should be the requested scopes (PKCE public client, no implicit admin grants here)
-                var requestedScopes = codeInfo.Scope.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+                var requestedScopes = (codeInfo.Scope ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
                 _logger.LogInformation("/auth/token[refresh_token](6a.) userId: {user}, authTimeUtc={Time:o}, Kind={Kind}", codeInfo.UserId, codeInfo.AuthTimeUtc, codeInfo.AuthTimeUtc.Kind);
 
                 var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(
@@ -588,7 +595,7 @@ namespace Aldator.Modules.WebService.Api.Controllers
 
                 _logger.LogInformation("/auth/token[refresh_token](3) userId: {user}, authTimeUtc={Time:o}, Kind={Kind}", stored.UserId, stored.AuthTimeUtc, stored.AuthTimeUtc.Kind);
 
-                var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(stored.UserId, stored.ClientId, roles: stored.Roles, scopes: stored.Scopes, sessionId: sid, authTimeUtc: stored.AuthTimeUtc);
+                var (accessToken, expiresSec) = _jwtService.GenerateAccessToken(stored.UserId, stored.UserName, roles: stored.Roles, scopes: stored.Scopes, sessionId: sid, authTimeUtc: stored.AuthTimeUtc);
 
                 int refExp = (int)Math.Max(0, (newRt.ExpiresAtUtc - newRt.CreatedAtUtc).TotalSeconds);
                 int refAbsExp = (int)Math.Max(0, (newRt.AbsoluteExpiresAtUtc - newRt.CreatedAtUtc).TotalSeconds);
@@ -731,9 +738,10 @@ namespace Aldator.Modules.WebService.Api.Controllers
                     sb.Append($"<iframe src=\"{uri}\" style=\"display:none;width:0;height:0\"></iframe>");
                 }
 
-                if (!string.IsNullOrWhiteSpace(postLogoutRedirectUri))
+                if (!string.IsNullOrWhiteSpace(postLogoutRedirectUri) && acServiceClient is not null
+                    && acServiceClient.PostLogoutRedirectUris.Any(c => c.Contains(postLogoutRedirectUri)))
                 {
-                    sb.Append($"<script>setTimeout(function(){{window.location='{postLogoutRedirectUri}'}},800);</script>");
+                    sb.Append($"<script>setTimeout(function(){{window.location='{System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(postLogoutRedirectUri)}'}},800);</script>");
                 }
 
                 sb.Append("</body></html>");
