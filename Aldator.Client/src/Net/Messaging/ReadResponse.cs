@@ -147,7 +147,7 @@ namespace Aldator.Client.Net.Messaging
                     else
                     {
                         response.LockToken = LockToken.Empty;
-                        if (replyHeader.ReturnCode != 1)
+                        if (replyHeader.ReturnCode != 1 && replyHeader.ReturnCode != 5)
                         {
                             throw new ProtocolViolationException("Server returned lock ticket when no lock was requested.");
                         }
