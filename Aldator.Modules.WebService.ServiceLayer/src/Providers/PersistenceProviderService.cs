@@ -116,19 +116,22 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
 
         private async Task AddPersistenceProviderAsync(DataLayer.EfClasses.Deployment deployment, ConnectionDetails connection)
         {
+            // Update Persistence Provider Database. Don't catch errors - these are fatal.
+            await AddPersistenceProviderToDB(deployment, connection);
             try
             {
-                // Update Persistence Provider Database. Don't catch errors - these are fatal.
-                await AddPersistenceProviderToDB(deployment, connection);
-
-                // Update the persistence provider cache on the AldaTor deployment. Don't catch errors - these are fatal.
+                // Update the persistence provider cache on the AldaTor deployment. Errors here are fatal.
                 await AddPersistenceProviderDefinitionAsync(deployment, connection);
 
                 // Update the persistence provider directory cache on the AldaTor deployment.
                 await AddPersistenceProviderToDirectoryAsync(deployment, connection);
             }
-            catch (ApplicationException)
+            catch (Exception)
             {
+                // Undo the saved row and definition, so that the same name can be added again.
+                var saved = new DataLayer.EfClasses.Connection { ConnectionName = connection.ConnectionName };
+                await RemovePersistenceProviderFromDB(deployment, saved);
+                await RemovePersistenceProviderDefinitionAsync(deployment, saved);
                 throw;
             }
         }
@@ -252,9 +255,14 @@ namespace Aldator.Modules.WebService.ServiceLayer.Providers
             {
                 return response.Value;
             }
-            else
+            else if (response.Result == ServerResult.NotFound)
             {
                 return new List<ProviderDirectoryItem>();
+            }
+            else
+            {
+                // writing an empty directory back would lose every provider already in it
+                throw new ApplicationException($"The persistence provider directory could not be read: {response.Result}");
             }
         }
 
